@@ -1,0 +1,457 @@
+using EnterpriseDT.BouncyCastle.Asn1;
+using EnterpriseDT.BouncyCastle.Asn1.X509;
+using EnterpriseDT.BouncyCastle.Crypto;
+using EnterpriseDT.BouncyCastle.Crypto.Parameters;
+using EnterpriseDT.BouncyCastle.Security;
+using EnterpriseDT.BouncyCastle.Tls;
+using EnterpriseDT.BouncyCastle.Tls.Crypto;
+using EnterpriseDT.BouncyCastle.Tls.Crypto.Impl.BC;
+using EnterpriseDT.Mentalis.Security.Ssl;
+using EnterpriseDT.Util.Debug;
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Reflection;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
+using N8Vm0Y8LLZ5Tt2H5GWV;
+using TloCEdtz8xl32y5LqrU;
+using bPvLd981d3pRctsJbQ8;
+using jbqNkuTgrG6dnn0rBse;
+using ugphhNdCSmbAsfEcqny;
+using Tls.Sockets;
+
+namespace TlsServers
+{
+	internal class ManagedTlsServer : AbstractTlsServer, IDisposable
+	{
+		private static Logger log;
+
+		private SocketController2 socketController;
+
+		private BcTlsCrypto crypto;
+
+		private System.Security.Cryptography.RNGCryptoServiceProvider random;
+
+		private byte[] certificateRequestContext;
+
+		private bool handshakeCompleted = false;
+
+		static ManagedTlsServer()
+		{
+			log = Logger.GetLogger("NorremexTlsServer");
+			try
+			{
+				// Reflection reaches a non-public static table inside X509Name and registers "s"
+				// as a symbol for the ST attribute. Any failure here, such as a missing field or
+				// ST already being mapped, which makes Add throw, is only logged at debug level
+				// and does not stop the type from loading.
+				FieldInfo field = typeof(X509Name).GetField("DefaultSymbolsInternal", BindingFlags.Static | BindingFlags.NonPublic);
+				IDictionary<DerObjectIdentifier, string> value = (IDictionary<DerObjectIdentifier, string>)field.GetValue(null);
+				value.Add(X509Name.ST, "s");
+			}
+			catch (Exception ex)
+			{
+				log.Debug("Couldn't add support for the the 's' attribute to X509Name.", ex);
+			}
+		}
+
+		public void Dispose()
+		{
+			// The RNG is created in the constructor, so Dispose releases it, and any later session
+			// ID or context generation will fail.
+			random.Dispose();
+		}
+
+		public ManagedTlsServer(SocketController2 socketController, BcTlsCrypto crypto)
+			: base(crypto)
+		{
+			this.socketController = socketController;
+			this.crypto = crypto;
+			random = new System.Security.Cryptography.RNGCryptoServiceProvider();
+		}
+
+		protected override ProtocolVersion[] GetSupportedVersions()
+		{
+			// Only the versions enabled in the connection's protocol flags are offered, listed
+			// from lowest to highest.
+			SecureProtocol protocol = socketController.ConnectionInfo().Protocol;
+			IList list = new List<ProtocolVersion>();
+			if ((protocol & SecureProtocol.Tls1) != 0)
+			{
+				list.Add(ProtocolVersion.TLSv10);
+			}
+			if ((protocol & SecureProtocol.Tls11) != 0)
+			{
+				list.Add(ProtocolVersion.TLSv11);
+			}
+			if ((protocol & SecureProtocol.Tls12) != 0)
+			{
+				list.Add(ProtocolVersion.TLSv12);
+			}
+			if ((protocol & SecureProtocol.Tls13) != 0)
+			{
+				list.Add(ProtocolVersion.TLSv13);
+			}
+			ProtocolVersion[] array = new ProtocolVersion[list.Count];
+			list.CopyTo(array, 0);
+			LogProtocolVersions(array);
+			return array;
+		}
+
+		private void LogProtocolVersions(ProtocolVersion[] protocolVersions)
+		{
+			StringBuilder stringBuilder = new StringBuilder("Supported server versions: ");
+			for (int i = 0; i < protocolVersions.Length; i++)
+			{
+				stringBuilder.Append(protocolVersions[i].ToString());
+				if (i + 1 < protocolVersions.Length)
+				{
+					stringBuilder.Append(", ");
+				}
+			}
+			log.Debug(stringBuilder.ToString());
+		}
+
+		protected override int[] GetSupportedCipherSuites()
+		{
+			int[] array = CipherSuiteConverter.UogTrwLlh3(socketController.ConnectionInfo().rF0YIhTUWp());
+			log.Debug("Server cipher suites: {0}", CipherSuiteFormatter.xE8WpNopxb(array));
+			// The configured suites are narrowed to those the crypto provider can actually
+			// perform.
+			return TlsUtilities.GetSupportedCipherSuites(base.Crypto, array);
+		}
+
+		public override ProtocolVersion GetServerVersion()
+		{
+			ProtocolVersion serverVersion = base.GetServerVersion();
+			log.Debug("TLS server negotiated " + serverVersion);
+			return serverVersion;
+		}
+
+		protected TlsCredentialedSigner CreateDheDssCredentials()
+		{
+			log.Error("DHE_DSS certificates not supported");
+			throw new TlsFatalAlert(80);
+		}
+
+		protected TlsCredentialedSigner CreateEcdheEcdsaCredentials()
+		{
+			log.Error("ECDHE_ECDSA certificates not supported");
+			throw new TlsFatalAlert(80);
+		}
+
+		private Certificate BuildCertificateChain(ConnectionCallbacks certificate)
+		{
+			ConnectionCallbacks[] array = certificate.nG28v6kBbf().C5V8zlkppb();
+			CertificateEntry[] array2 = new CertificateEntry[array.Length];
+			for (int i = 0; i < array.Length; i++)
+			{
+				BcTlsCertificate tlsCertificate = new BcTlsCertificate(crypto, array[i].AAo8bgp3kZ());
+				array2[i] = new CertificateEntry(tlsCertificate, null);
+			}
+			// TLS 1.3 certificate messages carry a request context, which is empty in the server's
+			// own handshake certificate. Earlier versions have no such field, hence null.
+			byte[] requestContext = (TlsUtilities.IsTlsV13(m_context) ? TlsUtilities.EmptyBytes : null);
+			return new Certificate(requestContext, array2);
+		}
+
+		protected TlsCredentialedDecryptor CreateRsaDecryptorCredentials()
+		{
+			ConnectionCallbacks certificate = socketController.ConnectionInfo().Certificate;
+			Certificate tlsCertificate = BuildCertificateChain(certificate);
+			if (certificate.AIo8clFDYv())
+			{
+				AsymmetricCipherKeyPair rsaKeyPair = DotNetUtilities.GetRsaKeyPair(certificate.zqQ8OLsF6u());
+				return new BcDefaultTlsCredentialedDecryptor(crypto, tlsCertificate, rsaKeyPair.Private);
+			}
+			// The configured certificate is unusable here, so the handshake fails with alert 42
+			// (bad_certificate).
+			throw new TlsFatalAlert(42);
+		}
+
+		protected TlsCredentialedSigner GetRsaSignerCredentials()
+		{
+			IList<SignatureAndHashAlgorithm> clientSigAlgs = m_context.SecurityParameters.ClientSigAlgs;
+			SignatureAndHashAlgorithm signatureAndHashAlgorithm = null;
+			if (clientSigAlgs != null)
+			{
+				foreach (SignatureAndHashAlgorithm item in clientSigAlgs)
+				{
+					if (TlsUtilities.IsTlsV13(m_context))
+					{
+						// In TLS 1.3 only the RSA-PSS-RSAE schemes (signature codes 4 to 6) are
+						// usable with an RSA key. Legacy rsa (1) is accepted only below TLS 1.3.
+						if (item.Signature >= 4 && item.Signature <= 6)
+						{
+							signatureAndHashAlgorithm = item;
+							break;
+						}
+						continue;
+					}
+					if (item.Signature == 1)
+					{
+						signatureAndHashAlgorithm = item;
+						break;
+					}
+				}
+			}
+			// TLS 1.3 must sign with some scheme, so rsa_pss_rsae_sha256 is used when the client
+			// listed none that matches. Below 1.3 a null algorithm is passed on unchanged.
+			if (signatureAndHashAlgorithm == null && TlsUtilities.IsTlsV13(m_context))
+			{
+				signatureAndHashAlgorithm = SignatureAndHashAlgorithm.rsa_pss_rsae_sha256;
+			}
+			ConnectionCallbacks certificate = socketController.ConnectionInfo().Certificate;
+			Certificate tlsCertificate = BuildCertificateChain(certificate);
+			if (certificate.AIo8clFDYv())
+			{
+				TlsCryptoParameters tlsCryptoParameters = new TlsCryptoParameters(m_context);
+				AsymmetricCipherKeyPair rsaKeyPair = DotNetUtilities.GetRsaKeyPair(certificate.zqQ8OLsF6u());
+				return new BcDefaultTlsCredentialedSigner(tlsCryptoParameters, crypto, rsaKeyPair.Private, tlsCertificate, signatureAndHashAlgorithm);
+			}
+			throw new TlsFatalAlert(42);
+		}
+
+		public override TlsCredentials GetCredentials()
+		{
+			// TLS 1.3 has no key exchange in the cipher suite, so it always goes to the RSA
+			// signer.
+			if (TlsUtilities.IsTlsV13(m_context))
+			{
+				return GetRsaSignerCredentials();
+			}
+			int keyExchangeAlgorithm = m_context.SecurityParameters.KeyExchangeAlgorithm;
+			// The cases are Bouncy Castle KeyExchangeAlgorithm codes. 0, 11 and 20 (NULL, DH_anon,
+			// ECDH_anon) need no server credentials. 5 and 19 (DHE_RSA, ECDHE_RSA) sign with RSA,
+			// and 1 (plain RSA) decrypts with the RSA key. DSS and ECDSA codes abort the
+			// handshake, and any other code ends in alert 80 (internal_error).
+			switch (keyExchangeAlgorithm)
+			{
+			case 3:
+				return CreateDheDssCredentials();
+			case 0:
+			case 11:
+			case 20:
+				return null;
+			case 17:
+				return CreateEcdheEcdsaCredentials();
+			case 5:
+			case 19:
+				return GetRsaSignerCredentials();
+			case 1:
+				return CreateRsaDecryptorCredentials();
+			default:
+				throw new TlsFatalAlert(80);
+			}
+		}
+
+		public override TlsSession GetSessionToResume(byte[] sessionID)
+		{
+			if ((socketController.ConnectionInfo().VXiYvEgRSH() & SecurityFlags.DisableSessionResumption) == 0)
+			{
+				// The cache lookup is skipped entirely when DisableSessionResumption is set. A
+				// cache miss yields null, so a full handshake follows.
+				CachedSession session = socketController.ConnectionInfo().BQiYU3oT7Z().C8xd6Jt6uY(sessionID);
+				if (session != null)
+				{
+					log.Debug("Resuming session based on session ID");
+					return session.y7AdmJrYdw();
+				}
+			}
+			return null;
+		}
+
+		public override byte[] GetNewSessionID()
+		{
+			// Session IDs are 32 bytes, the maximum TLS allows, and they are filled from the
+			// cryptographic RNG.
+			byte[] array = new byte[32];
+			random.GetBytes(array);
+			return array;
+		}
+
+		public override NewSessionTicket GetNewSessionTicket()
+		{
+			log.Debug("GetNewSessionTicket()");
+			if (TlsUtilities.IsTlsV13(m_context) && m_context.ResumableSession != null)
+			{
+				log.Debug("Generating TLS 1.3 session ticket");
+				// The ticket lifetime is 7200 seconds (2 hours), and the ticket body is the
+				// resumable session's ID. Outside TLS 1.3, or with no resumable session, a
+				// zero-lifetime empty ticket is returned.
+				return new NewSessionTicket(7200L, m_context.ResumableSession.SessionID);
+			}
+			return new NewSessionTicket(0L, TlsUtilities.EmptyBytes);
+		}
+
+		public override void NotifyClientVersion(ProtocolVersion clientVersion)
+		{
+			log.Debug("Client version: {0}", clientVersion.ToString());
+		}
+
+		public override void NotifyOfferedCipherSuites(int[] offeredCipherSuites)
+		{
+			base.NotifyOfferedCipherSuites(offeredCipherSuites);
+			log.Debug("Offered client cipher suites: {0}", CipherSuiteFormatter.xE8WpNopxb(offeredCipherSuites));
+		}
+
+		public override void NotifyHandshakeComplete()
+		{
+			// The base handler runs first. Then the flag is set so a later GetCertificateRequest
+			// builds a post-handshake TLS 1.3 context.
+			base.NotifyHandshakeComplete();
+			handshakeCompleted = true;
+			int[] array = new int[1] { m_selectedCipherSuite };
+			log.Debug("Handshake complete. Selected cipher suite: {0}", CipherSuiteFormatter.xE8WpNopxb(array));
+			// Only a resumable session is cached, under the controller's session cache key.
+			if (m_context.ResumableSession != null)
+			{
+				string sessionKey = socketController.GetSessionCacheKey();
+				CachedSession session = new CachedSession(m_context.ResumableSession, sessionKey);
+				socketController.ConnectionInfo().BQiYU3oT7Z().IrhY17Liwd(session);
+				if (m_context.ServerVersion.Equals(ProtocolVersion.TLSv13))
+				{
+					log.Debug("Saved TLS 1.3 session for resumption");
+				}
+				else
+				{
+					log.Debug("Saved TLS 1.2 session for resumption");
+				}
+			}
+			if (socketController.ConnectionInfo().VOgYLrXM6r() != null)
+			{
+				// The completion callback is optional and receives true with no error.
+				socketController.ConnectionInfo().VOgYLrXM6r()(true, null);
+			}
+		}
+
+		public override CertificateRequest GetCertificateRequest()
+		{
+			log.Debug("GetCertificateRequest()");
+			if ((socketController.ConnectionInfo().VXiYvEgRSH() & SecurityFlags.MutualAuthentication) != 0)
+			{
+				// Client certificate type 1 is rsa_sign, which is the only type asked for.
+				short[] array = new short[1] { 1 };
+				IList<SignatureAndHashAlgorithm> list = null;
+				if (TlsUtilities.IsSignatureAlgorithmsExtensionAllowed(m_context.ServerVersion) && list == null)
+				{
+					list = TlsUtilities.GetDefaultSupportedSignatureAlgorithms(m_context);
+				}
+				IList<X509Name> list2 = new List<X509Name>();
+				// The acceptable CA names sent to the client are the subjects of local-machine
+				// root certificates whose key usage allows certificate signing. A root with no key
+				// usage extension is not listed.
+				using (X509Store x509Store = new X509Store(StoreName.Root, StoreLocation.LocalMachine))
+				{
+					x509Store.Open(OpenFlags.OpenExistingOnly);
+					X509Certificate2Enumerator enumerator = x509Store.Certificates.GetEnumerator();
+					while (enumerator.MoveNext())
+					{
+						X509Certificate2 current = enumerator.Current;
+						X509ExtensionEnumerator enumerator2 = current.Extensions.GetEnumerator();
+						while (enumerator2.MoveNext())
+						{
+							System.Security.Cryptography.X509Certificates.X509Extension current2 = enumerator2.Current;
+							if (current2 is X509KeyUsageExtension && (((X509KeyUsageExtension)current2).KeyUsages & X509KeyUsageFlags.KeyCertSign) != 0)
+							{
+								list2.Add(new X509Name(current.SubjectName.Name));
+								break;
+							}
+						}
+					}
+				}
+				if (TlsUtilities.IsTlsV13(m_context))
+				{
+					// The TLS 1.3 certificate request context must be empty during the handshake.
+					// After it, a post-handshake request needs a fresh, unique context, here 32
+					// random bytes.
+					if (handshakeCompleted)
+					{
+						certificateRequestContext = new byte[32];
+						random.GetBytes(certificateRequestContext);
+					}
+					else
+					{
+						certificateRequestContext = TlsUtilities.EmptyBytes;
+					}
+					IList<SignatureAndHashAlgorithm> list3 = null;
+					return new CertificateRequest(certificateRequestContext, list, list3, list2);
+				}
+				// This is the pre-1.3 form of the request, with certificate types and no request
+				// context.
+				return new CertificateRequest(array, list, list2);
+			}
+			return null;
+		}
+
+		public override void NotifySecureRenegotiation(bool secureRenegotiation)
+		{
+			if (!secureRenegotiation)
+			{
+				// Without secure renegotiation, TLS 1.3 defers to the base behaviour. Older
+				// versions only warn and continue.
+				if (TlsUtilities.IsTlsV13(m_context))
+				{
+					base.NotifySecureRenegotiation(secureRenegotiation);
+				}
+				else
+				{
+					log.Warn("Secure renegotiation not enabled");
+				}
+			}
+		}
+
+		public override void NotifyAlertReceived(short alertLevel, short alertDescription)
+		{
+			log.Debug("NotifyAlertReceived(level={0},desc={1})", alertLevel, alertDescription);
+			// Description 0 is close_notify, the peer's orderly shutdown.
+			if (alertDescription == 0)
+			{
+				socketController.aaptsSoHFO(false);
+			}
+		}
+
+		public override bool RequiresCloseNotify()
+		{
+			return true;
+		}
+
+		public override void NotifyClientCertificate(Certificate clientCertificate)
+		{
+			log.Debug("NotifyClientCertificate");
+			try
+			{
+				// An empty client chain ends the handshake with alert 116 (certificate_required).
+				if (clientCertificate.Length == 0)
+				{
+					log.Error("No client certificate supplied");
+					throw new TlsFatalAlert(116);
+				}
+				TlsCertificate certificateAt = clientCertificate.GetCertificateAt(0);
+				// Only the leaf, entry 0, is handed to the verifier, which checks it against this
+				// connection's transport and settings.
+				ConnectionCallbacks serverCertificate = ConnectionCallbacks.UPJ80UTHxo(certificateAt.GetEncoded());
+				CertificateVerifier verifier = new CertificateVerifier(serverCertificate, null);
+				verifier.s1kfawBfuQ(serverCertificate, socketController.Transport(), socketController.ConnectionInfo(), true);
+				log.Info("Client certificate verified successfully");
+			}
+			catch (EnterpriseDT.Mentalis.Security.Certificates.CertificateException ex)
+			{
+				log.Error("Client certificate validation failed: {0}", ex, ex.Message);
+				throw new TlsFatalAlert(42);
+			}
+			catch (EnterpriseDT.Mentalis.Security.Ssl.Shared.SslHandshakeException ex2)
+			{
+				log.Error("Client certificate validation failed: {0}", ex2, ex2.Message);
+				throw new TlsFatalAlert(42);
+			}
+		}
+
+		public override int GetMaxHandshakeMessageSize()
+		{
+			// Handshake messages larger than 65536 bytes (64 KiB) are rejected.
+			return 65536;
+		}
+	}
+}
