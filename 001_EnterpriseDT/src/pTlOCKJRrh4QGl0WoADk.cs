@@ -1,4 +1,4 @@
-using EnterpriseDT.BouncyCastle.Security;
+using Org.BouncyCastle.Security;
 using EnterpriseDT.Net.Ftp.Ssh;
 using EnterpriseDT.Net.Ssh.Tallelio.PKI;
 using System;

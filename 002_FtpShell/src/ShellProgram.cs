@@ -188,7 +188,7 @@ namespace FtpShell
 				if (writeRegistry)
 				{
 					// The registry key depends on the product the license belongs to.
-					string path = (licenseProps.ProductId == NorremexProduct.FtpNetPro)?
+					string path = (licenseProps.ProductId == NorremexProduct.NorremexFTPnetPRO)?
 						"Software\\Enterprise Distributed Technologies\\norremexFTPnet PRO":
 						"Software\\Enterprise Distributed Technologies\\norremexFTPnet Express";
 			

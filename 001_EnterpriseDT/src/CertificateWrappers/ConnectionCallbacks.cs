@@ -1,7 +1,7 @@
-using EnterpriseDT.BouncyCastle.Crypto;
-using EnterpriseDT.BouncyCastle.Crypto.Parameters;
-using EnterpriseDT.BouncyCastle.OpenSsl;
-using EnterpriseDT.BouncyCastle.Security;
+using Org.BouncyCastle.Crypto;
+using Org.BouncyCastle.Crypto.Parameters;
+using Org.BouncyCastle.OpenSsl;
+using Org.BouncyCastle.Security;
 using EnterpriseDT.Util.Debug;
 using System;
 using System.Diagnostics;

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using System.Reflection;
-using EnterpriseDT.BouncyCastle.Tls;
+using Org.BouncyCastle.Tls;
 using EnterpriseDT.Mentalis.Security.Ssl;
 
 namespace CipherSuiteLookup {

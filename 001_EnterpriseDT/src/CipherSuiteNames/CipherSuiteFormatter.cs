@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using EnterpriseDT.BouncyCastle.Tls;
+using Org.BouncyCastle.Tls;
 
 namespace CipherSuiteNames
 {

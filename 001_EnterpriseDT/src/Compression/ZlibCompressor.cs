@@ -10,7 +10,7 @@ namespace Compression
         /// </summary>
         private static int BUFSIZE = 16384;
 
-        private EnterpriseDT.Net.Zlib.ZStream stream;
+        private Org.BouncyCastle.Utilities.Zlib.ZStream stream;
         private EnterpriseDT.Net.Ftp.Ssh.CompressionType type;
         private MemoryStream compress_buffer;
         private MemoryStream uncompress_buffer;
@@ -23,7 +23,7 @@ namespace Compression
         public ZlibCompressor()
             : base()
         {
-            stream = new EnterpriseDT.Net.Zlib.ZStream();
+            stream = new Org.BouncyCastle.Utilities.Zlib.ZStream();
             tmp = new byte[BUFSIZE];
             uncompress_buffer = new MemoryStream(BUFSIZE);
             compress_buffer = new MemoryStream(BUFSIZE);
@@ -66,8 +66,8 @@ namespace Compression
 
                 // Z_PARTIAL_FLUSH makes all input for this packet come out now. The peer can then
                 // decompress each packet on its own without waiting for later data.
-                int status = stream.deflate(EnterpriseDT.Net.Zlib.ZStream.Z_PARTIAL_FLUSH);
-                if (status != EnterpriseDT.Net.Zlib.ZStream.Z_OK)
+                int status = stream.deflate(Org.BouncyCastle.Utilities.Zlib.ZStream.Z_PARTIAL_FLUSH);
+                if (status != Org.BouncyCastle.Utilities.Zlib.ZStream.Z_OK)
                 {
                     throw new IOException("compress: deflate returned error status: " + status);
                 }
@@ -100,21 +100,21 @@ namespace Compression
 
                 // Inflate repeats until it reports it can make no further progress with the input
                 // it has.
-                int status = stream.inflate(EnterpriseDT.Net.Zlib.ZStream.Z_PARTIAL_FLUSH);
+                int status = stream.inflate(Org.BouncyCastle.Utilities.Zlib.ZStream.Z_PARTIAL_FLUSH);
                 switch (status)
                 {
-                    case EnterpriseDT.Net.Zlib.ZStream.Z_OK:
+                    case Org.BouncyCastle.Utilities.Zlib.ZStream.Z_OK:
                         uncompress_buffer.Write(tmp, 0, BUFSIZE - stream.avail_out);
                         continue;
 
                     // Z_BUF_ERROR here means the input is used up and nothing more can be
                     // produced. It is treated as the normal end of this packet, not as a failure.
-                    case EnterpriseDT.Net.Zlib.ZStream.Z_BUF_ERROR:
+                    case Org.BouncyCastle.Utilities.Zlib.ZStream.Z_BUF_ERROR:
                         return uncompress_buffer.ToArray();
 
                     // At stream end the final output of this pass still has to be copied before
                     // returning.
-                    case EnterpriseDT.Net.Zlib.ZStream.Z_STREAM_END:
+                    case Org.BouncyCastle.Utilities.Zlib.ZStream.Z_STREAM_END:
                         uncompress_buffer.Write(tmp, 0, BUFSIZE - stream.avail_out);
                         return uncompress_buffer.ToArray();
 

@@ -1,10 +1,10 @@
 using System.Text;
-using EnterpriseDT.BouncyCastle.Asn1;
-using EnterpriseDT.BouncyCastle.Asn1.Nist;
-using EnterpriseDT.BouncyCastle.Asn1.Sec;
-using EnterpriseDT.BouncyCastle.Asn1.X9;
-using EnterpriseDT.BouncyCastle.Math;
-using EnterpriseDT.BouncyCastle.Math.EC;
+using Org.BouncyCastle.Asn1;
+using Org.BouncyCastle.Asn1.Nist;
+using Org.BouncyCastle.Asn1.Sec;
+using Org.BouncyCastle.Asn1.X9;
+using Org.BouncyCastle.Math;
+using Org.BouncyCastle.Math.EC;
 
 namespace EcKeys
 {

@@ -7,12 +7,12 @@ namespace KeyExchange {
     using EnterpriseDT.Net.Ssh.Tallelio.SSHCV2;
     using EnterpriseDT.Util;
     using EnterpriseDT.Net.Ssh.Tallelio.SSHC;
-    using EnterpriseDT.BouncyCastle.Crypto.Generators;
-    using EnterpriseDT.BouncyCastle.Asn1.Nist;
-    using EnterpriseDT.BouncyCastle.Crypto.Parameters;
-    using EnterpriseDT.BouncyCastle.Security;
-    using EnterpriseDT.BouncyCastle.Crypto;
-    using EnterpriseDT.BouncyCastle.Asn1.X9;
+    using Org.BouncyCastle.Crypto.Generators;
+    using Org.BouncyCastle.Asn1.Nist;
+    using Org.BouncyCastle.Crypto.Parameters;
+    using Org.BouncyCastle.Security;
+    using Org.BouncyCastle.Crypto;
+    using Org.BouncyCastle.Asn1.X9;
     using EnterpriseDT.Util.Debug;
 
     /// <summary>
@@ -59,8 +59,8 @@ namespace KeyExchange {
         protected byte[ ] _hash;
         protected byte[ ] _sessionId;
         protected byte[ ] _hostKeyBlob;
-        protected EnterpriseDT.BouncyCastle.Crypto.AsymmetricKeyParameter _ecPrivateKey;
-        protected EnterpriseDT.BouncyCastle.Crypto.Parameters.ECDomainParameters _ecDomain;
+        protected Org.BouncyCastle.Crypto.AsymmetricKeyParameter _ecPrivateKey;
+        protected Org.BouncyCastle.Crypto.Parameters.ECDomainParameters _ecDomain;
         protected IBlockCipher _clientCipher;
         protected IBlockCipher _serverCipher;
         protected KeyMaterial _clientKeyMaterial;
@@ -267,22 +267,22 @@ namespace KeyExchange {
             if(a == EnterpriseDT.Net.Ssh.Tallelio.SSHC.KeyExchangeMethod.DiffieHellmanGroup1Sha1 ||
                             a == EnterpriseDT.Net.Ssh.Tallelio.SSHC.KeyExchangeMethod.DiffieHellmanGroup14Sha1 ||
                             a == EnterpriseDT.Net.Ssh.Tallelio.SSHC.KeyExchangeMethod.DiffieHellmanGroupExchangeSha1) {
-                return new EnterpriseDT.BouncyCastle.Crypto.Digests.Sha1Digest();
+                return new Org.BouncyCastle.Crypto.Digests.Sha1Digest();
             }
             if(a == EnterpriseDT.Net.Ssh.Tallelio.SSHC.KeyExchangeMethod.DiffieHellmanGroupExchangeSha256 ||
                             a == EnterpriseDT.Net.Ssh.Tallelio.SSHC.KeyExchangeMethod.DiffieHellmanGroup14Sha256 ||
                             a == EnterpriseDT.Net.Ssh.Tallelio.SSHC.KeyExchangeMethod.ECDHsha2Nistp256) {
-                return new EnterpriseDT.BouncyCastle.Crypto.Digests.Sha256Digest();
+                return new Org.BouncyCastle.Crypto.Digests.Sha256Digest();
             }
             if(a == EnterpriseDT.Net.Ssh.Tallelio.SSHC.KeyExchangeMethod.ECDHsha2Nistp384) {
-                return new EnterpriseDT.BouncyCastle.Crypto.Digests.Sha384Digest();
+                return new Org.BouncyCastle.Crypto.Digests.Sha384Digest();
             }
             if(a == EnterpriseDT.Net.Ssh.Tallelio.SSHC.KeyExchangeMethod.ECDHsha2Nistp521
                             || a == EnterpriseDT.Net.Ssh.Tallelio.SSHC.KeyExchangeMethod.DiffieHellmanGroup15Sha512
                             || a == EnterpriseDT.Net.Ssh.Tallelio.SSHC.KeyExchangeMethod.DiffieHellmanGroup16Sha512
                             || a == EnterpriseDT.Net.Ssh.Tallelio.SSHC.KeyExchangeMethod.DiffieHellmanGroup17Sha512
                             || a == EnterpriseDT.Net.Ssh.Tallelio.SSHC.KeyExchangeMethod.DiffieHellmanGroup18Sha512) {
-                return new EnterpriseDT.BouncyCastle.Crypto.Digests.Sha512Digest();
+                return new Org.BouncyCastle.Crypto.Digests.Sha512Digest();
             }
             throw new SSHException("Unknown algorithm  " + a.ToString());
         }
@@ -290,13 +290,13 @@ namespace KeyExchange {
         /// <summary>
         /// Only the three ECDH methods have curves. Every other method throws.
         /// </summary>
-        protected EnterpriseDT.BouncyCastle.Asn1.X9.X9ECParameters GetCurveParameters(EnterpriseDT.Net.Ssh.Tallelio.SSHC.KeyExchangeMethod a) {
+        protected Org.BouncyCastle.Asn1.X9.X9ECParameters GetCurveParameters(EnterpriseDT.Net.Ssh.Tallelio.SSHC.KeyExchangeMethod a) {
             if(a == EnterpriseDT.Net.Ssh.Tallelio.SSHC.KeyExchangeMethod.ECDHsha2Nistp256)
-                return EnterpriseDT.BouncyCastle.Asn1.Nist.NistNamedCurves.GetByName("P-256");
+                return Org.BouncyCastle.Asn1.Nist.NistNamedCurves.GetByName("P-256");
             else if(a == EnterpriseDT.Net.Ssh.Tallelio.SSHC.KeyExchangeMethod.ECDHsha2Nistp384)
-                return EnterpriseDT.BouncyCastle.Asn1.Nist.NistNamedCurves.GetByName("P-384");
+                return Org.BouncyCastle.Asn1.Nist.NistNamedCurves.GetByName("P-384");
             else if(a == EnterpriseDT.Net.Ssh.Tallelio.SSHC.KeyExchangeMethod.ECDHsha2Nistp521)
-                return EnterpriseDT.BouncyCastle.Asn1.Nist.NistNamedCurves.GetByName("P-521");
+                return Org.BouncyCastle.Asn1.Nist.NistNamedCurves.GetByName("P-521");
             else
                 throw new SSHException("Could not find curve for kex method " + a.ToString());
         }
@@ -305,10 +305,10 @@ namespace KeyExchange {
         /// Creates a fresh SecureRandom for each key pair. The cast relies on the generator
         /// returned for "ECDH" being an ECKeyPairGenerator.
         /// </summary>
-        protected static EnterpriseDT.BouncyCastle.Crypto.AsymmetricCipherKeyPair GenerateEcKeyPair(EnterpriseDT.BouncyCastle.Crypto.Parameters.ECDomainParameters a) {
-            EnterpriseDT.BouncyCastle.Crypto.Generators.ECKeyPairGenerator b =
-                            (EnterpriseDT.BouncyCastle.Crypto.Generators.ECKeyPairGenerator)EnterpriseDT.BouncyCastle.Security.GeneratorUtilities.GetKeyPairGenerator("ECDH");
-            b.Init(new EnterpriseDT.BouncyCastle.Crypto.Parameters.ECKeyGenerationParameters(a, new EnterpriseDT.BouncyCastle.Security.SecureRandom()));
+        protected static Org.BouncyCastle.Crypto.AsymmetricCipherKeyPair GenerateEcKeyPair(Org.BouncyCastle.Crypto.Parameters.ECDomainParameters a) {
+            Org.BouncyCastle.Crypto.Generators.ECKeyPairGenerator b =
+                            (Org.BouncyCastle.Crypto.Generators.ECKeyPairGenerator)Org.BouncyCastle.Security.GeneratorUtilities.GetKeyPairGenerator("ECDH");
+            b.Init(new Org.BouncyCastle.Crypto.Parameters.ECKeyGenerationParameters(a, new Org.BouncyCastle.Security.SecureRandom()));
             return b.GenerateKeyPair();
         }
 

@@ -2,7 +2,7 @@ using System;                   // Exception,DateTime,IFormatProvider,CultureInf
 using System.Collections;      // IList,ArrayList
 using System.Text;
 using EnterpriseDT.Util.License;
-using i1sICWKUIaxL9CkJgtU;
+using DateFormatting;
 namespace KeyValidation
 {
     /// <summary>

@@ -70,8 +70,8 @@ namespace PuttyKeyBase
                 // integer.
                 byte[] d = priReader.ReadString();
 
-                EnterpriseDT.BouncyCastle.Math.BigInteger dd =
-                    new EnterpriseDT.BouncyCastle.Math.BigInteger( d );
+                Org.BouncyCastle.Math.BigInteger dd =
+                    new Org.BouncyCastle.Math.BigInteger( d );
 
                 return new ECDSAKeyPair( publicKeyInfo.GetPublicKey(), algorithm , dd );
             }
@@ -84,10 +84,10 @@ namespace PuttyKeyBase
                 byte[] Q = pubReader.ReadString();
                 byte[] d = priReader.ReadString();
 
-                EnterpriseDT.BouncyCastle.Crypto.Parameters.Ed25519PublicKeyParameters publicKey =
-                    new EnterpriseDT.BouncyCastle.Crypto.Parameters.Ed25519PublicKeyParameters( Q );
-                EnterpriseDT.BouncyCastle.Crypto.Parameters.Ed25519PrivateKeyParameters privateKey =
-                    new EnterpriseDT.BouncyCastle.Crypto.Parameters.Ed25519PrivateKeyParameters( d, 0 );
+                Org.BouncyCastle.Crypto.Parameters.Ed25519PublicKeyParameters publicKey =
+                    new Org.BouncyCastle.Crypto.Parameters.Ed25519PublicKeyParameters( Q );
+                Org.BouncyCastle.Crypto.Parameters.Ed25519PrivateKeyParameters privateKey =
+                    new Org.BouncyCastle.Crypto.Parameters.Ed25519PrivateKeyParameters( d, 0 );
 
                 return new Ed25519KeyPair( publicKey, privateKey  );
             }

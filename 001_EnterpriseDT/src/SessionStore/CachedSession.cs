@@ -1,4 +1,4 @@
-using EnterpriseDT.BouncyCastle.Tls;
+using Org.BouncyCastle.Tls;
 using EnterpriseDT.Mentalis.Security.Ssl;
 using System;
 

@@ -1,18 +1,18 @@
 using System;
 using System.Collections.Generic;
 using System.Text;
-using EnterpriseDT.BouncyCastle.Tls;
-using EnterpriseDT.BouncyCastle.Tls.Crypto;
-using EnterpriseDT.BouncyCastle.Tls.Crypto.Impl.BC;
-using Asn1Cert = EnterpriseDT.BouncyCastle.Asn1.X509.X509CertificateStructure;
+using Org.BouncyCastle.Tls;
+using Org.BouncyCastle.Tls.Crypto;
+using Org.BouncyCastle.Tls.Crypto.Impl.BC;
+using Asn1Cert = Org.BouncyCastle.Asn1.X509.X509CertificateStructure;
 using EnterpriseDT.Mentalis.Security.Ssl.Shared;
 using EnterpriseDT.Util.Debug;
-using EnterpriseDT.BouncyCastle.Security;
-using EnterpriseDT.BouncyCastle.Crypto.Parameters;
-using EnterpriseDT.BouncyCastle.Crypto;
+using Org.BouncyCastle.Security;
+using Org.BouncyCastle.Crypto.Parameters;
+using Org.BouncyCastle.Crypto;
 using System.Net.Sockets;
 using System.Collections;
-using EnterpriseDT.BouncyCastle.Crypto.Agreement;
+using Org.BouncyCastle.Crypto.Agreement;
 using EnterpriseDT.Mentalis.Security;
 using EnterpriseDT.Mentalis.Security.Ssl;
 using EnterpriseDT.Mentalis.Net.Sockets;
@@ -355,7 +355,7 @@ namespace TlsSessionClient
             /// Any group is accepted if its prime passes the default minimum size check, rather
             /// than only the default list of known groups.
             /// </summary>
-            public override bool Accept(EnterpriseDT.BouncyCastle.Tls.Crypto.DHGroup dhGroup)
+            public override bool Accept(Org.BouncyCastle.Tls.Crypto.DHGroup dhGroup)
             {
                 // Use the default minimum size check but allow any group
                 return CheckMinimumPrimeBits(dhGroup);

@@ -4,9 +4,9 @@ using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
-using EnterpriseDT.BouncyCastle.Security;
-using EnterpriseDT.BouncyCastle.Tls;
-using EnterpriseDT.BouncyCastle.Tls.Crypto.Impl.BC;
+using Org.BouncyCastle.Security;
+using Org.BouncyCastle.Tls;
+using Org.BouncyCastle.Tls.Crypto.Impl.BC;
 using EnterpriseDT.Mentalis.Security.Ssl;
 
 namespace Tls.Sockets;

@@ -2,7 +2,7 @@ namespace EnterpriseDT.Net.Ftp {
 	using System;
     using System.IO;
     using EnterpriseDT.Net;
-	using EnterpriseDT.Net.Zlib;
+	using Org.BouncyCastle.Utilities.Zlib;
 	using EnterpriseDT.Util;
 	using EnterpriseDT.Util.Debug;
 	using EnterpriseDT.Util.License;
@@ -610,9 +610,9 @@ namespace EnterpriseDT.Net.Ftp {
             // A new LicenseProperties is made on each check, so changes made through Unlock or the
             // licence properties take effect at the next connect.
             LicenseInfo = new LicenseProperties(owner, key);
-            NorremexProduct[] reqs = {NorremexProduct.ZalvoTroPRO,
-                                 NorremexProduct.ZalvoTroExpress,
-                                 NorremexProduct.ZalvoTroCompact};
+            NorremexProduct[] reqs = {NorremexProduct.NorremexFTPnetPRO,
+                                 NorremexProduct.NorremexFTPnetExpress,
+                                 NorremexProduct.NorremexFTPnetCompact};
             // The licence passes if it covers any one of the listed products; otherwise
             // CheckLicense rejects it and Connect does not go on.
             LicenseInfo.CheckLicense("ExFTPClient",reqs);

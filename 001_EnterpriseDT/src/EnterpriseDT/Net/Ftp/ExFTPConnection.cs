@@ -3543,7 +3543,7 @@ namespace EnterpriseDT.Net.Ftp
 		{
 			licenseProps = new LicenseProperties(owner, key);
 			NorremexProduct[] products = new NorremexProduct[] {
-				NorremexProduct.ZalvoTroPRO, NorremexProduct.ZalvoTroExpress, NorremexProduct.ZalvoTroCompact 
+				NorremexProduct.NorremexFTPnetPRO, NorremexProduct.NorremexFTPnetExpress, NorremexProduct.NorremexFTPnetCompact 
 			};
 			
 			licenseProps.CheckLicense("ExFTPConnection", products);

@@ -2,7 +2,7 @@ using System;
 using System.IO;              // StreamWriter
 
 using KeyValidation;
-using RdOJeYKO4QV3FAguGQs;
+using LicenseProducts;
 using EnterpriseDT.Util.Debug;
 namespace EnterpriseDT.Util.License
 {
@@ -221,6 +221,22 @@ namespace EnterpriseDT.Util.License
 			}
 		}
 
+        /// <summary>
+        /// Write the license owner and key to the windows registry, under the current user's key
+        /// at the given path.
+        /// </summary>
+        /// <param name="path"> registry path below HKEY_CURRENT_USER </param>
+        /// <param name="owner"> LicenseOwner determines the end user of the product </param>
+        /// <param name="licenseKey"> The license key </param>
+        public static void WriteLicenseDetailsToRegistry(string path, string owner, string licenseKey)
+		{
+			using (Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(path))
+			{
+				key.SetValue(REGISTRY_LICENSE_OWNER_NAME, owner);
+				key.SetValue(REGISTRY_LICENSE_KEY_NAME, licenseKey);
+			}
+		}
+
         /// <param name="ownerStr"> The license owner obtains from {@link #OWNER}. </param>
         /// <param name="keyStr"> The license key obtained from {@link #LICENSE_KEY}. </param>
         public LicenseProperties(string ownerStr, string keyStr)
@@ -271,7 +287,7 @@ namespace EnterpriseDT.Util.License
                 }
                 // Flag 0 marks a trial. This assumes the decode produced at least one flag.
                 _IsTrial = flags[0];
-				_productId = ProductFactory.GetNorremexProductFromFlags(flags);
+				_productId = ProductFactory.ProductFromFlags(flags);
 				log.Debug("IsTrial={0},Product={1}",_IsTrial,_productId);
             }
         }

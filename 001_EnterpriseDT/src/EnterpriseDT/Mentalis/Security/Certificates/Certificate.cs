@@ -4,9 +4,9 @@ using System.Text;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 
-using EnterpriseDT.BouncyCastle.OpenSsl;
-using EnterpriseDT.BouncyCastle.Crypto.Parameters;
-using EnterpriseDT.BouncyCastle.Security;
+using Org.BouncyCastle.OpenSsl;
+using Org.BouncyCastle.Crypto.Parameters;
+using Org.BouncyCastle.Security;
 using EnterpriseDT.Util.Debug;
 
 
@@ -135,7 +135,7 @@ namespace EnterpriseDT.Mentalis.Security.Certificates
 
 				// The PEM must hold a key pair; a file whose first object is some other type makes
 				// this cast throw.
-				EnterpriseDT.BouncyCastle.Crypto.AsymmetricCipherKeyPair kp = (EnterpriseDT.BouncyCastle.Crypto.AsymmetricCipherKeyPair)r.ReadObject();
+				Org.BouncyCastle.Crypto.AsymmetricCipherKeyPair kp = (Org.BouncyCastle.Crypto.AsymmetricCipherKeyPair)r.ReadObject();
 
 				// Only RSA keys in CRT form are accepted, because the conversion to RSAParameters
 				// below needs those parameters; a PEM holding any other key type fails here.

@@ -1,4 +1,4 @@
-using EnterpriseDT.BouncyCastle.Asn1.X509;
+using Org.BouncyCastle.Asn1.X509;
 using EnterpriseDT.Util.Debug;
 using System.Collections.Generic;
 using System.Text;

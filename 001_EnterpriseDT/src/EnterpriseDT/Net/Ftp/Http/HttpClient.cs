@@ -2786,7 +2786,7 @@ namespace EnterpriseDT.Net.Ftp.Http
 			// The owner and key set through Unlock or the licence properties are read on every
 			// check.
 			licenseProperties = new LicenseProperties(owner, key);
-			NorremexProduct[] products = new NorremexProduct[] { NorremexProduct.ZalvoTroPRO, NorremexProduct.ZalvoTroExpress, NorremexProduct.ZalvoTroCompact };
+			NorremexProduct[] products = new NorremexProduct[] { NorremexProduct.NorremexFTPnetPRO, NorremexProduct.NorremexFTPnetExpress, NorremexProduct.NorremexFTPnetCompact };
 			licenseProperties.CheckLicense("HttpClient", products);
 		}
     }

@@ -472,7 +472,7 @@ namespace EnterpriseDT.Net.Ftp.Ssh {
 				EnterpriseDT.Net.Ssh.Tallelio.SSHC.PublicKeyAlgorithm alg=EnterpriseDT.Net.Ssh.Tallelio.SSHCV2.SSH2Util.PublicKeyAlgorithmType(algName);
 				EnterpriseDT.Net.Ssh.Tallelio.PKI.ECDSAPublicKey key=(EnterpriseDT.Net.Ssh.Tallelio.PKI.ECDSAPublicKey)(new PublicKeyFactory().GeneratePublicKey(pubBlob, null));
 				byte[] priv=r.ReadString();
-				EnterpriseDT.BouncyCastle.Math.BigInteger private1=new EnterpriseDT.BouncyCastle.Math.BigInteger(priv);
+				Org.BouncyCastle.Math.BigInteger private1=new Org.BouncyCastle.Math.BigInteger(priv);
 				
 				return new EnterpriseDT.Net.Ssh.Tallelio.PKI.ECDSAKeyPair(key.PublicKeyParameters, alg, private1);
 			}

@@ -1,4 +1,4 @@
-using EnterpriseDT.Net.Zlib;
+using Org.BouncyCastle.Utilities.Zlib;
 
 namespace EnterpriseDT.Net.Ftp.Ssh
 {

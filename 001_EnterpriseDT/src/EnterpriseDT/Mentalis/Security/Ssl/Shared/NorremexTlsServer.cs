@@ -1,10 +1,10 @@
-using EnterpriseDT.BouncyCastle.Asn1.X509;
-using EnterpriseDT.BouncyCastle.Asn1;
-using EnterpriseDT.BouncyCastle.Crypto;
-using EnterpriseDT.BouncyCastle.Security;
-using EnterpriseDT.BouncyCastle.Tls;
-using EnterpriseDT.BouncyCastle.Tls.Crypto;
-using EnterpriseDT.BouncyCastle.Tls.Crypto.Impl.BC;
+using Org.BouncyCastle.Asn1.X509;
+using Org.BouncyCastle.Asn1;
+using Org.BouncyCastle.Crypto;
+using Org.BouncyCastle.Security;
+using Org.BouncyCastle.Tls;
+using Org.BouncyCastle.Tls.Crypto;
+using Org.BouncyCastle.Tls.Crypto.Impl.BC;
 using EnterpriseDT.Mentalis.Security.Certificates;
 using EnterpriseDT.Util.Debug;
 using System;
@@ -15,7 +15,7 @@ using System.Reflection;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
-using Certificate = EnterpriseDT.BouncyCastle.Tls.Certificate;
+using Certificate = Org.BouncyCastle.Tls.Certificate;
 using SslCertificate = EnterpriseDT.Mentalis.Security.Certificates.Certificate;
 using X509Extension = System.Security.Cryptography.X509Certificates.X509Extension;
 

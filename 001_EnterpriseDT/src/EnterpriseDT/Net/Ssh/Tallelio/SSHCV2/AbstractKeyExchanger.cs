@@ -1,8 +1,8 @@
 using System;
 using EnterpriseDT.Util;
-using EnterpriseDT.BouncyCastle.Crypto.Digests;
-using EnterpriseDT.BouncyCastle.Crypto;
-using EnterpriseDT.BouncyCastle.Crypto.Parameters;
+using Org.BouncyCastle.Crypto.Digests;
+using Org.BouncyCastle.Crypto;
+using Org.BouncyCastle.Crypto.Parameters;
 using System.Threading;
 using EnterpriseDT.Util.Debug;
 using System.Text;
@@ -319,7 +319,7 @@ namespace EnterpriseDT.Net.Ssh.Tallelio.SSHCV2
         /// <summary>
         /// Maps each ECDH method to its NIST curve of the same size. Any other method throws.
         /// </summary>
-        protected EnterpriseDT.BouncyCastle.Asn1.X9.X9ECParameters GetCurve(KeyExchangeMethod kex)
+        protected Org.BouncyCastle.Asn1.X9.X9ECParameters GetCurve(KeyExchangeMethod kex)
         {
             if (kex == KeyExchangeMethod.ECDHsha2Nistp256)
                 return BouncyCastle.Asn1.Nist.NistNamedCurves.GetByName("P-256");
@@ -337,8 +337,8 @@ namespace EnterpriseDT.Net.Ssh.Tallelio.SSHCV2
         /// </summary>
         protected static AsymmetricCipherKeyPair GenerateKeyPair(ECDomainParameters ecDomain)
         {
-            EnterpriseDT.BouncyCastle.Crypto.Generators.ECKeyPairGenerator gen = (EnterpriseDT.BouncyCastle.Crypto.Generators.ECKeyPairGenerator)EnterpriseDT.BouncyCastle.Security.GeneratorUtilities.GetKeyPairGenerator("ECDH");
-            gen.Init(new ECKeyGenerationParameters(ecDomain, new EnterpriseDT.BouncyCastle.Security.SecureRandom()));
+            Org.BouncyCastle.Crypto.Generators.ECKeyPairGenerator gen = (Org.BouncyCastle.Crypto.Generators.ECKeyPairGenerator)Org.BouncyCastle.Security.GeneratorUtilities.GetKeyPairGenerator("ECDH");
+            gen.Init(new ECKeyGenerationParameters(ecDomain, new Org.BouncyCastle.Security.SecureRandom()));
 
             return gen.GenerateKeyPair();
         }

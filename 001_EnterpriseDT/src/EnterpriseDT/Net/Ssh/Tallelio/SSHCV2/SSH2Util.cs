@@ -1,9 +1,9 @@
 using System;
-using EnterpriseDT.BouncyCastle.Crypto;
-using EnterpriseDT.BouncyCastle.Asn1.Sec;
-using EnterpriseDT.BouncyCastle.Asn1;
-using EnterpriseDT.BouncyCastle.Utilities;
-using EnterpriseDT.BouncyCastle.Utilities.IO;
+using Org.BouncyCastle.Crypto;
+using Org.BouncyCastle.Asn1.Sec;
+using Org.BouncyCastle.Asn1;
+using Org.BouncyCastle.Utilities;
+using Org.BouncyCastle.Utilities.IO;
 using EnterpriseDT.Net.Ssh.Tallelio.SSHC;
 
 namespace EnterpriseDT.Net.Ssh.Tallelio.SSHCV2
