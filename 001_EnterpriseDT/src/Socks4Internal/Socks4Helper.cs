@@ -5,8 +5,6 @@ using System.Net.Sockets;
 using EnterpriseDT.Net;
 using EnterpriseDT.Util.Socks;
 using EnterpriseDT.Util.Debug;
-using Kxq7k786OPAiBXKUZ9Q;
-using jDgJdmCZG1bX2wxtxXq;
 
 namespace Socks4Internal
 {

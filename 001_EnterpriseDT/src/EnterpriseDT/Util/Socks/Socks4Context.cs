@@ -1,6 +1,5 @@
 using System.Net;
 
-using Kxq7k786OPAiBXKUZ9Q;
 using Socks4Internal;
 
 namespace EnterpriseDT.Util.Socks

@@ -1,7 +1,5 @@
 using System.Net;
 
-using Kxq7k786OPAiBXKUZ9Q;
-using RjUgO7s7rAN46pWXZOC;
 
 namespace EnterpriseDT.Util.Socks
 {
@@ -12,6 +10,11 @@ namespace EnterpriseDT.Util.Socks
 	/// </summary>
 	public class Socks5Context : SocksContext
 	{
+		/// <summary>Code of the "no authentication" method (see Socks5NoAuthMethod)</summary>
+		public const byte AUTH_NONE = Socks5NoAuthMethod.CODE;
+		/// <summary>Code of the user name/password method (see Socks5UserNamePasswordAuthMethod)</summary>
+		public const byte AUTH_USERPASS = Socks5UserNamePasswordAuthMethod.CODE;
+
 		/// <summary>
 		/// This collection is shared by reference, so callers add and remove methods through the
 		/// AuthMethods property.

@@ -2,7 +2,6 @@ using System;
 
 using EnterpriseDT.Net;
 using EnterpriseDT.Util.Debug;
-using Kxq7k786OPAiBXKUZ9Q;
 
 namespace EnterpriseDT.Util.Socks
 {
