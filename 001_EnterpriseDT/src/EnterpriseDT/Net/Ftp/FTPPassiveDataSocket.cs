@@ -13,19 +13,26 @@ namespace EnterpriseDT.Net.Ftp
     internal override Stream GetStream()
     {
       // GetStream and Close both act on the socket passed to the constructor.
-      return nkkX4mGGIJ.GetStream();
+      return sock.GetStream();
     }
 
 
     internal FTPPassiveDataSocket(BaseSocket sock)
     {
-      nkkX4mGGIJ = sock;
+      this.sock = sock;
+    }
+
+    /// <summary>
+    /// The socket is connected already, directly or through the proxy.
+    /// </summary>
+    internal FTPPassiveDataSocket(ProxyConnectors.ProxyConnector proxyConnector, BaseSocket sock) : this(sock)
+    {
     }
 
 
     internal override void Close()
     {
-      nkkX4mGGIJ.Close();
+      sock.Close();
     }
   }
 }
