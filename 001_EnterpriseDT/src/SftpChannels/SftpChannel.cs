@@ -1,21 +1,18 @@
 using System;
 using EnterpriseDT.Net.Ftp.Ssh;
 using EnterpriseDT.Util.Debug;
-using Sftp;
-using SftpConnection;
-using SftpMessageStore;
-using SshConnectionReceivers;
+using EnterpriseDT.Net.Ssh.Tallelio.SSHC;
 
-namespace SftpChannels
+namespace EnterpriseDT.Net.Ftp.Ssh
 {
-    class SftpChannel : SshConnectionReceiver, ISftpMessageChannel, ChannelReceiver
+    class SFTPChannelReceiver : SSHConnectionReceiver, ISSHChannelEventReceiver
     {
         private static Logger log = Logger.GetLogger("SFTPChannelReceiver");
         /// <summary>
         /// Incoming data is assembled into messages by the receiver, and outgoing messages are
         /// queued in the store.
         /// </summary>
-        internal SftpChannel(MessageStore store) : base()
+        internal SFTPChannelReceiver(SFTPMessageStore store) : base()
         {
             zAssembly = new SftpMessageReceiver(this);
             zStore = store;
@@ -30,12 +27,12 @@ namespace SftpChannels
         {
             lock (this)
             {
-                if (IsConnectionClosed()) throw new SFTPException("Channel closed unexpectedly");
+                if (Closed) throw new SFTPException("Channel closed unexpectedly");
                 return zClosed;
             }
         }
 
-        internal SftpSubsystem SFTP
+        internal SFTPSubsystem SFTP
         {
             set { zSFTP = value; }
         }
@@ -44,11 +41,11 @@ namespace SftpChannels
         {
             // Decoding uses the subsystem's path encoding, so SFTP must be set before any message
             // is read.
-            return SftpMessageParser.ba8jX46Q1J(permanentBuffer, zSFTP.PathEncoding);
+            return SFTPMessageParser.Parse(permanentBuffer, zSFTP.FilenameEncoding);
         }
         public SFTPMessage ReadMessage(byte[] permanentBuffer, int offset, int length)
         {
-            return SftpMessageParser.bAnj9r7m5S(permanentBuffer, offset, length, zSFTP.PathEncoding);
+            return SFTPMessageParser.Parse(permanentBuffer, offset, length, zSFTP.FilenameEncoding);
         }
 
         public void WriteMessage(SFTPMessage message)
@@ -64,26 +61,26 @@ namespace SftpChannels
         {
             base.OnError(t, msg);
             zStore.SetException(t);
-            zSFTP.qniM47cg4W(t);
+            zSFTP.SetError(t);
         }
 
         public void OnChannelClosed()
         {
             log.Debug("Channel closed");
             // Passing null signals a normal close rather than an error.
-            zSFTP.qniM47cg4W(null);
-            zSFTP.J8soNRoxxq().dfoZCdZdkk5("");
+            zSFTP.SetError(null);
+            zSFTP.CloseWithReason("");
         }
 
-        public override void OnStatus(int status, string val)
+        public override void OnConnectionClosed(int status, string val)
         {
-            base.OnStatus(status, val);
+            base.OnConnectionClosed(status, val);
             // Recording the disconnect in the store lets pending operations see the status and
             // reason.
             zStore.SetDisconnected(new DisconnectInfo(status, val));
         }
 
-        public void OnEof()
+        public void OnChannelEOF()
         {
             // Remote EOF closes the whole subsystem, because no more replies can arrive.
             zSFTP.Close();
@@ -92,7 +89,7 @@ namespace SftpChannels
 
         public void OnData(byte[] buffer, int offset, int length)
         {
-            zAssembly.raZjUQckJR(buffer, offset, length);
+            zAssembly.Append(buffer, offset, length);
         }
 
         public void OnExtendedData(int type, byte[] buffer)
@@ -113,13 +110,18 @@ namespace SftpChannels
             log.Error("Received channel error: " + msg);
         }
 
-        public void OnUnhandledMessage(byte messageId, byte[] buffer, int start, int len)
+        public void OnMiscPacket(byte messageId, byte[] buffer, int start, int len)
         {
         }
 
+        public void OnChannelReady()
+        {
+            log.Debug("Channel ready");
+        }
+
         private SftpMessageReceiver zAssembly;
-        private MessageStore zStore;
+        private SFTPMessageStore zStore;
         private bool zClosed = false;
-        private SftpSubsystem zSFTP;
+        private SFTPSubsystem zSFTP;
     }
 }

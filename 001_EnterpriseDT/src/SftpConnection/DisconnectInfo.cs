@@ -1,4 +1,4 @@
-namespace SftpConnection {
+namespace EnterpriseDT.Net.Ftp.Ssh {
   internal class DisconnectInfo {
     private int errorCode;
     private string message;

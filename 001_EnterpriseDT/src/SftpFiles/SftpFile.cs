@@ -2,31 +2,30 @@ using System;
 using System.Text;
 using EnterpriseDT.Net.Ftp.Ssh;
 using EnterpriseDT.Util.Debug;
-using Sftp;
 
-namespace SftpFiles
+namespace EnterpriseDT.Net.Ftp.Ssh
 {
     /// <summary>
     /// Encapsulates a remote SFTP file, its attributes and its handle.
     /// Handles are represented by byte arrays.
     /// </summary>
-    internal class SftpFile
+    internal class SFTPFile
     {
         private static Logger logger = Logger.GetLogger("SFTPFile");
 
         private string filename;
         private string longname;
         private byte[] handle;
-        private SftpSubsystem sft;
-        private FileAttributeSet attrs;
+        private SFTPSubsystem sft;
+        private SFTPFileAttributes attrs;
         private String path;
 
-        public SftpFile(String pathname, FileAttributeSet attrs, SftpSubsystem sft)
+        public SFTPFile(String pathname, SFTPFileAttributes attrs, SFTPSubsystem sft)
             : this(pathname, null, attrs, sft)
         {
 
         }
-        public SftpFile(String pathname, String longname, FileAttributeSet attrs, SftpSubsystem sft)
+        public SFTPFile(String pathname, String longname, SFTPFileAttributes attrs, SFTPSubsystem sft)
         {
             this.path = pathname;
             // Only the part after the last '/' is kept as the name; a path with no slash is used
@@ -45,8 +44,8 @@ namespace SftpFiles
         /// Gets the file attributes, fetching them from the server if not yet known.
         /// </summary>
         /// <returns>The file attributes.</returns>
-        public FileAttributeSet GetAttributes()
-        {
+        public SFTPFileAttributes Attributes
+        { get {
             // Attributes are fetched at most once; if the fetch fails with SFTPException, empty
             // attributes are cached and the server is not asked again.
             if (attrs == null)
@@ -54,20 +53,20 @@ namespace SftpFiles
                 try
                 {
                     if (sft != null)
-                        attrs = sft.GetPathAttributes(path);
+                        attrs = sft.GetAttributes(path);
                     else
-                        attrs = new FileAttributeSet();
+                        attrs = new SFTPFileAttributes();
                 }
                 catch (SFTPException)
                 {
-                    attrs = new FileAttributeSet();
+                    attrs = new SFTPFileAttributes();
                 }
                 // The longname is rebuilt from the fetched attributes, replacing any value set
                 // earlier.
                 longname = buildLongName(attrs);
             }
             return attrs;
-        }
+        } }
 
         public string Name
         {
@@ -77,27 +76,27 @@ namespace SftpFiles
             }
         }
 
-        public string GetLongName()
-        {
+        public string LongName
+        { get {
             return longname;
-        }
+        } }
 
         public void SetLongName(string longname)
         {
             this.longname = longname;
         }
 
-        public string GetPath()
-        {
+        public string AbsolutePath
+        { get {
             return path;
-        }
+        } }
 
         /// <summary>
         /// Tests whether the file is a directory.
         /// </summary>
         public bool IsDirectory()
         {
-            return GetAttributes().SDXkciqm1O();
+            return Attributes.IsDirectory;
         }
 
         /// <summary>
@@ -105,7 +104,7 @@ namespace SftpFiles
         /// </summary>
         public bool IsFile()
         {
-            return GetAttributes().eodkl8cvDt();
+            return Attributes.IsFile;
         }
 
         /// <summary>
@@ -113,7 +112,7 @@ namespace SftpFiles
         /// </summary>
         public bool IsSymlink()
         {
-            return GetAttributes().piNkR83jmF();
+            return Attributes.IsSymlink;
         }
 
         /// <summary>
@@ -121,7 +120,7 @@ namespace SftpFiles
         /// </summary>
         public bool IsHidden()
         {
-            return GetAttributes().vMdkOsDe0i();
+            return Name.StartsWith(".");
         }
 
         /// <summary>
@@ -129,7 +128,7 @@ namespace SftpFiles
         /// </summary>
         public bool IsExecutable()
         {
-            return GetAttributes().QZvkjJvHdf();
+            return (Attributes.Permissions & 0x49) != 0;
         }
 
         /// <summary>
@@ -141,20 +140,18 @@ namespace SftpFiles
             if (sft == null)
                 return false;
             else
-                return sft.IsOpenHandle(handle);
+                return sft.IsValidHandle(handle);
         }
 
-        public byte[] GetKeyBlob()
-        {
+        public byte[] Handle
+        { get {
             return handle;
         }
+        set {
+            this.handle = value;
+        } }
 
-        public void SetKeyBlob(byte[] handle)
-        {
-            this.handle = handle;
-        }
-
-        internal SftpSubsystem GetOwner()
+        internal SFTPSubsystem GetOwner()
         {
             return sft;
         }
@@ -162,15 +159,15 @@ namespace SftpFiles
         public void Close()
         {
             // Throws NullReferenceException when the file was created without a subsystem.
-            sft.CSmim7hcyx(this);
+            sft.CloseFile(this);
         }
 
         public override String ToString()
         {
             // Calling this can cause a server round trip, because both VerifyKeyBlob and
             // GetAttributes may query the subsystem.
-            return Name + " [AP=" + GetPath() + ", O=" + VerifyKeyBlob()
-                    + ", " + GetAttributes() + ", LN=" + GetLongName() + "]";
+            return Name + " [AP=" + AbsolutePath + ", O=" + VerifyKeyBlob()
+                    + ", " + Attributes + ", LN=" + LongName + "]";
         }
 
         /// <summary>
@@ -196,20 +193,20 @@ namespace SftpFiles
         /// </summary>
         /// <param name="attrs">The attributes to build the string from</param>
         /// <returns>The longname string</returns>
-        private String buildLongName(FileAttributeSet attrs)
+        private String buildLongName(SFTPFileAttributes attrs)
         {
             StringBuilder name = new StringBuilder();
 
-            String permissions = attrs.sx8kM41hiH();
+            String permissions = attrs.PermissionString;
             // Each field is right-padded or left-padded to a fixed width, and fields longer than
             // the width are not cut; for example, length 644471 becomes "  644471".
             name.Append(SpaceStr(10 - permissions.Length)).Append(permissions);
             name.Append("   1 "); // no link info
-            name.Append(attrs.kfIkWeJODo()).Append(SpaceStr(8 - attrs.kfIkWeJODo().Length)).Append(" ");
-            name.Append(attrs.F4dkBfBuPh()).Append(SpaceStr(8 - attrs.F4dkBfBuPh().Length)).Append(" ");
-            String length = Convert.ToString(attrs.L22k0sq7N6());
+            name.Append(attrs.User).Append(SpaceStr(8 - attrs.User.Length)).Append(" ");
+            name.Append(attrs.Group).Append(SpaceStr(8 - attrs.Group.Length)).Append(" ");
+            String length = Convert.ToString(attrs.Size);
             name.Append(SpaceStr(8 - length.Length)).Append(length).Append(" ");
-            String datetime = attrs.niHksjSEAV();
+            String datetime = attrs.ModifiedTimeString;
             name.Append(SpaceStr(12 - datetime.Length)).Append(datetime).Append(" ").Append(filename);
 
             return name.ToString();

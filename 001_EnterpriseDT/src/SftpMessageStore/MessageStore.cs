@@ -1,18 +1,18 @@
-namespace SftpMessageStore {
-  internal class MessageStore {
+namespace EnterpriseDT.Net.Ftp.Ssh {
+  internal class SFTPMessageStore {
     private System.Exception exception;
-    private MessageStore.MessageStoreState state = 
-    MessageStore.MessageStoreState.OPEN;
+    private SFTPMessageStore.MessageStoreState state = 
+    SFTPMessageStore.MessageStoreState.OPEN;
     private System.Threading.AutoResetEvent messageEvent = 
     new System.Threading.AutoResetEvent(false);
     private System.Collections.Hashtable messages = 
     new System.Collections.Hashtable();
     private int timeout = 120000;
-    private SftpConnection.DisconnectInfo disconnectInfo = null;
-    internal MessageStore(int timeout){
+    private DisconnectInfo disconnectInfo = null;
+    internal SFTPMessageStore(int timeout){
      this.timeout = timeout;
     }
-    internal MessageStore.MessageStoreState GetState(){
+    internal SFTPMessageStore.MessageStoreState GetState(){
      return state;
     }
     internal int Timeout {
@@ -31,9 +31,9 @@ namespace SftpMessageStore {
      lock(this){
       // Hashtable.Add throws on a duplicate key, so a second reply under the same key fails while
       // the first is unclaimed.
-      messages.Add(message.wKmj3hJ2bS(),message);
+      messages.Add(message.RequestID,message);
       log.Debug(
-       "AddMessage(" + message.wKmj3hJ2bS().ToString() + ") - added to store"
+       "AddMessage(" + message.RequestID.ToString() + ") - added to store"
       );
       // Wakes one caller blocked in WaitForMessage so it rechecks the store.
       messageEvent.Set();
@@ -45,13 +45,13 @@ namespace SftpMessageStore {
       messageEvent.Set();
      }
     }
-    internal void SetDisconnected(SftpConnection.DisconnectInfo info){
+    internal void SetDisconnected(DisconnectInfo info){
      lock(this){
       disconnectInfo=info;
       messageEvent.Set();
      }
     }
-    internal EnterpriseDT.Net.Ftp.Ssh.SFTPMessage TryGetMessage(uint requestId){
+    internal EnterpriseDT.Net.Ftp.Ssh.SFTPMessage GetMessageAsync(uint requestId){
      lock(this){
       CheckState();
 
@@ -86,13 +86,13 @@ namespace SftpMessageStore {
       throw ex;
      }
      if(state != 
-      MessageStore.MessageStoreState.OPEN){
+      SFTPMessageStore.MessageStoreState.OPEN){
       string msg = "Message store not open for retrieving messages";
       log.Debug(msg);
       throw new EnterpriseDT.Net.Ftp.Ssh.SFTPClosedException(msg);
      }
     }
-    internal EnterpriseDT.Net.Ftp.Ssh.SFTPMessage WaitForMessage(uint requestId){
+    internal EnterpriseDT.Net.Ftp.Ssh.SFTPMessage GetMessage(uint requestId){
      System.DateTime start = System.DateTime.Now;
      try{
       while(true){

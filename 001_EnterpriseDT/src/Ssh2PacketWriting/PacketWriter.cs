@@ -1,16 +1,16 @@
-using EnterpriseDT.Net.Ssh.Tallelio.SSHCV2;
+using EnterpriseDT.Net.Ssh.Tallelio.SSHC;
 using EnterpriseDT.Util;
 
-namespace Ssh2PacketWriting
+namespace EnterpriseDT.Net.Ssh.Tallelio.SSHCV2
 {
-	internal class PacketWriter : global::Ssh.Packets.PacketWriter
+	public class SSH2DataWriter : EnterpriseDT.Net.Ssh.Tallelio.SSHC.SSHDataWriter
 	{
-		public PacketWriter() 
+		public SSH2DataWriter() 
 			: base()
 		{
 		}
 
-		public PacketWriter(int capacity)
+		public SSH2DataWriter(int capacity)
 			: base(capacity + 10)
 		{
 		}
@@ -23,21 +23,21 @@ namespace Ssh2PacketWriting
 			if(bytes[0] > 0x7f) {
 				// A top byte above 0x7f would read as negative, so a zero byte is prepended and
 				// counted: 0x80 is written with length 2.
-				WriteInt(nTotal+1);
-				WriteByte((byte)0);
+				Write(nTotal+1);
+				Write((byte)0);
 			} else 
-				WriteInt(nTotal);
-			WriteBytes(bytes);
+				Write(nTotal);
+			Write(bytes);
 		}
 
 		public void WriteBigIntegerBits(BigInteger bi)
 		{
-			WriteInt(bi.bitCount());
-			WriteBytes(bi.getBytes());
+			Write(bi.bitCount());
+			Write(bi.getBytes());
 		}
 		public void WritePacketType(PacketType type)
 		{
-			WriteByte((byte)type);
+			Write((byte)type);
 		}
 	}
 }

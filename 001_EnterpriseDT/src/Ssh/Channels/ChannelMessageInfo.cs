@@ -1,10 +1,8 @@
 using System;
-using ChannelWindowing;
 using EnterpriseDT.Net.Ssh.Tallelio.SSHCV2;
 using EnterpriseDT.Util.Debug;
-using Ssh2PacketWriting;
 
-namespace Ssh.Channels
+namespace EnterpriseDT.Net.Ssh.Tallelio.SSHC
 {
 /**
  * A SSH channel. This is the basic component of SSH.
@@ -12,7 +10,7 @@ namespace Ssh.Channels
  * Most kind of SSH communication like terminal or shell, X11 forwarding and port forwarding 
  * are transmitted via this channel.
  */
-abstract class ChannelMessageInfo {
+internal abstract class SSHChannel {
   /**
    * This function writes the buffer to the data channel. 
    */
@@ -20,11 +18,11 @@ abstract class ChannelMessageInfo {
     // The layout is the message type, the recipient channel id, then len as a 4-byte big-endian
     // count followed by the bytes. The size passed in is only the starting capacity; the writer is
     // disposed when the block ends.
-    using (PacketWriter s=new PacketWriter(len)) {
+    using (SSH2DataWriter s=new SSH2DataWriter(len)) {
 	  s.WritePacketType(PacketType.SSH_MSG_CHANNEL_DATA);
-	  s.WriteInt(RemoteId);
-	  s.WriteLengthPrefixedRange(buffer,index,len);
-	  byte[] packet=s.ToArray();
+	  s.Write(RemoteId);
+	  s.WriteAsString(buffer,index,len);
+	  byte[] packet=s.ToByteArray();
 	  SendPacket(packet); 
 	  packet=null;
     }
@@ -32,10 +30,10 @@ abstract class ChannelMessageInfo {
   internal void SendEof() {
     // Once the channel is closed this returns without sending anything.
     if (IsClosed) return;
-    PacketWriter packet=new PacketWriter(); 
+    SSH2DataWriter packet=new SSH2DataWriter(); 
     packet.WritePacketType(PacketType.SSH_MSG_CHANNEL_EOF);
-    packet.WriteInt(RemoteId);
-    SendPacket(packet.ToArray()); 
+    packet.Write(RemoteId);
+    SendPacket(packet.ToByteArray()); 
     log.Debug("Channel "+ChannelId+": sent SSH_MSG_CHANNEL_EOF");
   }
   abstract internal bool IsClosed {
@@ -46,12 +44,12 @@ abstract class ChannelMessageInfo {
   {
   	if(IsClosed)
   	  log.Debug("Channel "+ChannelId+" already closed");
-  	else if(CloseSent)
+  	else if(closeSent)
   	  log.Debug("Closed already sent");
   	else {
-      // CloseSent is set before the message goes out, so any later call only logs, even if
+      // closeSent is set before the message goes out, so any later call only logs, even if
       // SendClose threw.
-      CloseSent=true;
+      closeSent=true;
 	  SendClose();
   	  // we have to wait response so that this channel can free all resources.
 
@@ -83,10 +81,10 @@ abstract class ChannelMessageInfo {
   internal void SendClose ()
   {
   	log.Debug("Closing channel " + ChannelId);
-  	PacketWriter packet=new PacketWriter(); 
+  	SSH2DataWriter packet=new SSH2DataWriter(); 
     packet.WritePacketType(PacketType.SSH_MSG_CHANNEL_CLOSE);   
-    packet.WriteInt(RemoteId);
-	SendPacket(packet.ToArray());
+    packet.Write(RemoteId);
+	SendPacket(packet.ToByteArray());
 	log.Debug("Channel "+ChannelId+": sent SSH_MSG_CHANNEL_CLOSE");
   }
   /**
@@ -94,9 +92,9 @@ abstract class ChannelMessageInfo {
    */
   internal void SendRequestFailure() {
     // This is a global message with no recipient channel id, so only the type byte is written.
-    PacketWriter packet=new PacketWriter(); 
-    packet.WriteByte((byte)PacketType.SSH_MSG_REQUEST_FAILURE);    
-    SendPacket(packet.ToArray());
+    SSH2DataWriter packet=new SSH2DataWriter(); 
+    packet.Write((byte)PacketType.SSH_MSG_REQUEST_FAILURE);    
+    SendPacket(packet.ToByteArray());
 	log.Debug("Channel "+ChannelId+": sent SSH_MSG_REQUEST_FAILURE");	
   } 
   /** 
@@ -104,11 +102,11 @@ abstract class ChannelMessageInfo {
    */
   internal void SendWindowAdjust(int width)
   {
-  	PacketWriter packet=new PacketWriter(); 
+  	SSH2DataWriter packet=new SSH2DataWriter(); 
     packet.WritePacketType(PacketType.SSH_MSG_CHANNEL_WINDOW_ADJUST);    	
-    packet.WriteInt(RemoteId);
-    packet.WriteInt(width);
-	SendPacket(packet.ToArray());
+    packet.Write(RemoteId);
+    packet.Write(width);
+	SendPacket(packet.ToByteArray());
 	log.Debug("Channel "+ChannelId+": sent SSH_MSG_CHANNEL_WINDOW_ADJUST");		
   }
   /**
@@ -117,17 +115,17 @@ abstract class ChannelMessageInfo {
    */
   internal void SendEnv(string name, string value)
   {
-  	PacketWriter packet=new PacketWriter(); 
+  	SSH2DataWriter packet=new SSH2DataWriter(); 
   	
     packet.WritePacketType(PacketType.SSH_MSG_CHANNEL_REQUEST);
-    packet.WriteInt(RemoteId);
-    packet.WriteString("env");
+    packet.Write(RemoteId);
+    packet.Write("env");
     // want-reply is false, so the peer sends no success or failure for env.
-    packet.WriteBool(false);	
+    packet.Write(false);	
 
-    packet.WriteString(name);
-    packet.WriteString(value);
-    SendPacket(packet.ToArray());
+    packet.Write(name);
+    packet.Write(value);
+    SendPacket(packet.ToByteArray());
 	log.Debug("Channel "+ChannelId+": sent SSH_MSG_CHANNEL_REQUEST (env)");
   }
   /**
@@ -136,15 +134,15 @@ abstract class ChannelMessageInfo {
    */
   internal void SendBreak(int length)
   {
-  	PacketWriter packet=new PacketWriter(); 
+  	SSH2DataWriter packet=new SSH2DataWriter(); 
   	
     packet.WritePacketType(PacketType.SSH_MSG_CHANNEL_REQUEST);
-    packet.WriteInt(RemoteId);
-    packet.WriteString("break");
+    packet.Write(RemoteId);
+    packet.Write("break");
     // want-reply is true, so the peer answers with success or failure.
-    packet.WriteBool(true);
-    packet.WriteInt(length);
-    SendPacket(packet.ToArray());
+    packet.Write(true);
+    packet.Write(length);
+    SendPacket(packet.ToByteArray());
 	log.Debug("Channel "+ChannelId+": sent SSH_MSG_CHANNEL_REQUEST (break)");	
   }
 
@@ -169,14 +167,14 @@ abstract class ChannelMessageInfo {
   protected uint RemoteWindow;
   protected uint MaxPacketSize;
   protected int PacketLimit;
-  protected ConnectionOptions options;
+  protected SSHConnectionParameter options;
   /// <summary>
   /// 131072 bytes is 128 KiB.
   /// </summary>
   protected uint DefaultWindowSize=131072;
-  protected bool EofSent=false, CloseSent=false, IsOpenConfirmed=false;
+  protected bool EofSent=false, closeSent=false, IsOpenConfirmed=false;
    
-  protected ChannelMessageInfo (int id, ConnectionOptions connectionOptions) {
+  protected SSHChannel (int id, SSHConnectionParameter connectionOptions) {
 	ChannelId = id;
 	options = connectionOptions;
   }
@@ -191,7 +189,7 @@ abstract class ChannelMessageInfo {
 	return RemoteWindow;
   }
   internal uint GetWindowSize() {
-	return window.GetRemoteWindowSize();
+	return window.WindowSpace;
   }
   internal int GetPacketLimit() {
 	return PacketLimit;

@@ -3,21 +3,20 @@ using System.IO;
 using System.Text;
 using EnterpriseDT.Util.Debug;
 using Ssh.Exceptions;
-using Ssh.Receivers;
 
-namespace Ssh.Negotiation
+namespace EnterpriseDT.Net.Ssh.Tallelio.SSHC
 {
-class ProtocolNegotiationHandler : ReceiverBase,IIncrementalHasher,IChannelBase {
+class ProtocolNegotiationHandler : ReceiverBase,IDataHandler {
   private static Logger log=Logger.GetLogger("ProtocolNegotiationHandler");
 
   private static string MAGIC="SSH-";
   private static int MAX_VERSION_STRING_SIZE=255;
   protected string serverVersion;
-  protected ConnectionOptions options;
+  protected SSHConnectionParameter options;
   protected string lineTerminator;
   protected object syncRoot=new object();
 
-  public ProtocolNegotiationHandler(ConnectionOptions a) {
+  public ProtocolNegotiationHandler(SSHConnectionParameter a) {
 	options = a;
   }
   public string GetServerVersion() {

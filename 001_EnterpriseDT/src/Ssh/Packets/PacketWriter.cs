@@ -2,13 +2,13 @@ using System;
 using System.IO;
 using System.Text;
 
-namespace Ssh.Packets
+namespace EnterpriseDT.Net.Ssh.Tallelio.SSHC
 {
 /// <summary>
 /// A Stream-based class that knows all about types to be written in SSH v2 protocols
 /// similar to .NETs BinaryWriter, only it's big-endian and knows about strings and blocks
 /// </summary>
-abstract class PacketWriter : ISshDataWriter,IDisposable {
+public abstract class SSHDataWriter : IDisposable {
 
 	protected MemoryStream buffer;
 
@@ -17,7 +17,7 @@ abstract class PacketWriter : ISshDataWriter,IDisposable {
 	/// <summary>
 	/// Initializes a new instance of the <see cref="T:PacketWriter"/> class.
 	/// </summary>
-	public PacketWriter() {
+	public SSHDataWriter() {
 		// The default starting capacity is 512 bytes; the stream grows as needed.
 		buffer=new MemoryStream(512);
 	}
@@ -25,7 +25,7 @@ abstract class PacketWriter : ISshDataWriter,IDisposable {
 	/// Initializes a new instance of the <see cref="T:PacketWriter"/> class.
 	/// </summary>
 	/// <param name="size">Estimated initial archive size in bytes.</param>
-	public PacketWriter(int size) {
+	public SSHDataWriter(int size) {
 		buffer=new MemoryStream(size);
 	}
 	/// <summary>
@@ -49,30 +49,30 @@ abstract class PacketWriter : ISshDataWriter,IDisposable {
 	/// <summary>
 	/// Gets the contents so far as a byte array. You can continue to write after calling this.
 	/// </summary>
-	public byte[] ToArray() { return buffer.ToArray(); }
+	public byte[] ToByteArray() { return buffer.ToArray(); }
 	/// <summary>
 	/// The current archive size in bytes.
 	/// </summary>
     public long GetLength() { return buffer.Length; }
 
-	public void WriteBytes(byte[] bytes) {
+	public void Write(byte[] bytes) {
 		buffer.Write(bytes,0,bytes.Length);	
 	}
-	public void WriteBytes(byte[] bytes,int index,int len) {
+	public void Write(byte[] bytes,int index,int len) {
 		buffer.Write(bytes,index,len);		
 	}
-	public void WriteByte(byte value) {
+	public void Write(byte value) {
 		buffer.WriteByte(value);
 	}
-	public void WriteBool(bool value) { 
+	public void Write(bool value) { 
 		buffer.WriteByte((byte)(value ? 1 : 0));
 	}
-	public void WriteInt(int value) {
+	public void Write(int value) {
 		// Negative values go out as two's complement, e.g. -1 becomes FF FF FF FF.
-		WriteUInt((uint)value);
+		Write((uint)value);
 	}
 	
-	public void WriteUInt(uint value) {
+	public void Write(uint value) {
 		// The most significant byte goes first: 0x12345678 is written as 12 34 56 78.
 		uint tmp=value & 0xFF000000;
 		tmp >>=24;
@@ -87,37 +87,37 @@ abstract class PacketWriter : ISshDataWriter,IDisposable {
 		buffer.WriteByte((byte)tmp);
 	}
 
-	public void WriteInt64(long value) {
+	public void Write(long value) {
 		byte [] ba=new byte[8];
 		// The BigInteger bytes are right-aligned in an 8-byte zeroed block, so unused leading
 		// bytes stay 0.
 		byte [] bn=new EnterpriseDT.Util.BigInteger(value).getBytes();
 		//move into place
 		Buffer.BlockCopy(bn,0,ba,ba.Length-bn.Length,bn.Length);
-		WriteBytes(ba);		
+		Write(ba);		
 	}
 	/// <summary>
 	/// Writes a string (as UTF8)
 	/// </summary>
 	/// <param name="s">The string</param>
-	public void WriteString(string s) {
-		WriteLengthPrefixed(Encoding.UTF8.GetBytes(s));
+	public void Write(string s) {
+		WriteAsString(Encoding.UTF8.GetBytes(s));
 	}
 	/// <summary>
 	/// Writes a string (as a byte block)
 	/// </summary>
 	/// <param name="bytes">The bytes</param>
-	public void WriteLengthPrefixed(byte[] bytes) {
+	public void WriteAsString(byte[] bytes) {
 		// An empty array writes only the 4-byte length 0.
-		WriteInt(bytes.Length);
+		Write(bytes.Length);
 		if (bytes.Length!=0)
-			WriteBytes(bytes);
+			Write(bytes);
 	}
-	public void WriteLengthPrefixedRange(byte[] bytes,int index, int len) {
+	public void WriteAsString(byte[] bytes,int index, int len) {
 		// index and len are not checked here, and len is written even when it is 0.
-		WriteInt(len);
+		Write(len);
 		if (len>0)
-			WriteBytes(bytes,index,len);		
+			Write(bytes,index,len);		
 	}
 }
 }

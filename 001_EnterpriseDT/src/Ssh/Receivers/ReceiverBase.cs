@@ -2,7 +2,7 @@ using System;
 using System.Threading;
 using EnterpriseDT.Net.Ssh.Tallelio.SSHC;
 
-namespace Ssh.Receivers
+namespace EnterpriseDT.Net.Ssh.Tallelio.SSHC
 {
 /// <summary>
 /// Encapsulates a SSH2 connection channel waiter - including last received result

@@ -2,9 +2,8 @@ using System;
 using System.Net.Sockets;
 using EnterpriseDT.Net.Ssh.Tallelio.SSHC;
 using EnterpriseDT.Util.Debug;
-using Ssh.Transport;
 
-namespace Ssh.Transport
+namespace EnterpriseDT.Net.Ssh.Tallelio.SSHC
 {
 /// <summary>
 /// This is the base for outgoing byte transports. Incoming bytes, close and error go to handler.
@@ -16,29 +15,29 @@ abstract class TransportStream {
 	internal abstract void Close();
 	internal abstract bool HasPendingData();
 
-	protected TransportStream(IIncrementalHasher r, ILogTag tag) {
+	protected TransportStream(IDataHandler r, ILogTag tag) {
 		handler = r;
 	    logTag = tag;
   }
   /// <summary>
   /// This replaces the receiver of data arriving after the call.
   /// </summary>
-  public void SetHandler(IIncrementalHasher r) {
+  public void SetHandler(IDataHandler r) {
     handler = r; 
   }
-  protected IIncrementalHasher handler;
+  protected IDataHandler handler;
   protected ILogTag logTag;
 }
 }
 
-namespace Ssh.Sockets
+namespace EnterpriseDT.Net.Ssh.Tallelio.SSHC
 {
 class PlainSocketStream : TransportStream {
 	private Socket _socket;
     private byte[] _buffer;
 	private bool _stopped;
 
-  internal PlainSocketStream(Socket socket,IIncrementalHasher r, int timeout,ILogTag tag) : base(r,tag) {
+  internal PlainSocketStream(Socket socket,IDataHandler r, int timeout,ILogTag tag) : base(r,tag) {
     _socket = socket;
     // NoDelay turns off Nagle batching, so small SSH packets go out at once.
     _socket.NoDelay = true;
@@ -110,11 +109,14 @@ class PlainSocketStream : TransportStream {
 }
 }
 
+// Channel used as a transport: nothing uses it yet, and it needs the channel receiver interface
+// it was written against (kept out, README)
+#if SSH_CHANNEL_STREAM
 namespace Ssh.Tcp
 {
 class SshChannelStream : TransportStream ,ChannelReceiver {
 
-  internal SshChannelStream(IIncrementalHasher r, ILogTag tag) : base(r,tag) {
+  internal SshChannelStream(IDataHandler r, ILogTag tag) : base(r,tag) {
 	_opened=false;
   }
   public string GetTransportName() {
@@ -179,3 +181,4 @@ class SshChannelStream : TransportStream ,ChannelReceiver {
   private ScpChannelBase _channel;
 }
 }
+#endif

@@ -1,7 +1,6 @@
 using System;
 using System.Text;
 
-using EnterpriseDT.Net.Ftp.Util;
 using EnterpriseDT.Net.Ssh.Tallelio.SSHC;
 using EnterpriseDT.Net.Ssh.Tallelio.SSHCV2;
 using EnterpriseDT.Util;

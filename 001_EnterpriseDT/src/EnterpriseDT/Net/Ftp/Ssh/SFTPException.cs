@@ -7,6 +7,12 @@ namespace EnterpriseDT.Net.Ftp.Ssh
     [Serializable]
     public class SFTPException : FileTransferException
     {
+        /// <summary> Status code: success </summary>
+        public const int SSH_FX_OK = SshFxpStatus.SSH_FX_OK;
+
+        /// <summary> Status code: end of file or of a directory listing </summary>
+        public const int SSH_FX_EOF = SshFxpStatus.SSH_FX_EOF;
+
         /// <summary> Constructor can take a string.</summary>
         public SFTPException(String msg) : base(msg) { }
 

@@ -73,16 +73,16 @@ namespace EnterpriseDT.Net.Ftp.Ssh
 		/// <summary>
 		/// The error code
 		/// </summary>
-		internal int GetErrorCode() {
+		internal int ErrorCode { get {
 			return errorCode;
-		}
+		} }
 
 		/// <summary>
 		/// The message, which is meant to be human-readable
 		/// </summary>
-		internal String GetErrorMessage() {
+		internal String ErrorMessage { get {
 			return errorMessage;
-		}
+		} }
 
 		/// <summary>
 		///  Language tag as defined in [RFC-1766]
@@ -106,7 +106,7 @@ namespace EnterpriseDT.Net.Ftp.Ssh
         /// <param name="errorCode">Status code from server</param>
         /// <param name="msg">Error message from server</param>
         public SshFxpStatus(uint requestId, int errorCode, string msg, System.Text.Encoding encoding) : base(101) {
-			SetRequestId(requestId);
+			RequestID = requestId;
 			this.errorCode = errorCode;
 			errorMessage = msg;
 			language = "";
@@ -147,7 +147,7 @@ namespace EnterpriseDT.Net.Ftp.Ssh
 			// The type byte is written literally as 101, the same value passed to the base
 			// constructor.
 			buffer[offset++] = 101;
-			ByteWriter.WriteUInt32(buffer, offset, GetRequestId());
+			ByteWriter.WriteUInt32(buffer, offset, RequestID);
 			offset += 4;
 			ByteWriter.WriteInt32(buffer, offset, errorCode);
 			offset += 4;
@@ -175,7 +175,7 @@ namespace EnterpriseDT.Net.Ftp.Ssh
 		/// <param name="reader">the data stream as a SSHDataReader</param>
 		/// <param name="length">the data length of the message just read</param>
         internal SshFxpStatus(SSHDataReader reader, int length, System.Text.Encoding encoding) : base(101, length) {
-            SetRequestId(reader.ReadUInt32());
+            RequestID = reader.ReadUInt32();
             errorCode = reader.ReadInt32();
             this.encoding = encoding;
             // The code is logged before any optional fields, so it is recorded even if later

@@ -89,10 +89,10 @@ namespace EnterpriseDT.Net.Ssh.Tallelio.PKI
 		public byte[] Sign(byte[] data) 
 		{
 			// A fresh random k is drawn for every signature, in the range 1 to q-1.
-			BigInteger k = GenerateK(_publicKey.K3FCVue7c3);
-			BigInteger r = (_publicKey.aYgClvvayT.modPow(k, _publicKey.elNCPxYgFO)) % _publicKey.K3FCVue7c3;
-			BigInteger s = ((k.modInverse(_publicKey.K3FCVue7c3) * 
-				(new BigInteger(data) + _x*r))) % _publicKey.K3FCVue7c3;
+			BigInteger k = GenerateK(_publicKey.Q);
+			BigInteger r = (_publicKey.G.modPow(k, _publicKey.P)) % _publicKey.Q;
+			BigInteger s = ((k.modInverse(_publicKey.Q) * 
+				(new BigInteger(data) + _x*r))) % _publicKey.Q;
 			// The output is twice the input length: r fills the first half and s the second, each
 			// right-aligned so shorter values get leading zero bytes. For 20-byte data, r goes in
 			// bytes 0-19 and s in bytes 20-39.

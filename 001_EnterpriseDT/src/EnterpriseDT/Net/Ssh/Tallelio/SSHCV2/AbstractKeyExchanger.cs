@@ -235,7 +235,7 @@ namespace EnterpriseDT.Net.Ssh.Tallelio.SSHCV2
 			// Reads the 1-byte message type and the 16-byte cookie in one step. The cookie is not
 			// used afterwards.
 			byte[] type = re.Read(17);	//type:1 Cookie:16
-			if(type[0] != PacketType.SSH_MSG_KEXINIT)
+			if(type[0] != (byte)PacketType.SSH_MSG_KEXINIT)
 				throw new SSHException(string.Format("Expecting SSH_MSG_KEXINIT but got {0}", type[0]));
 			Encoding ASCII = Encoding.ASCII;
             byte[] bH = re.ReadString();
@@ -265,7 +265,7 @@ namespace EnterpriseDT.Net.Ssh.Tallelio.SSHCV2
 			try
 			{
 				byte[] data = packet.Data;
-				if(data[0] != PacketType.SSH_MSG_NEWKEYS)
+				if(data[0] != (byte)PacketType.SSH_MSG_NEWKEYS)
 					throw new SSHException(string.Format("Expecting SSH_MSG_NEWKEYS but got {0}", data[0]));
 				// Keys may only switch after our own NEWKEYS has gone out, so this blocks until
 				// the sending side signals the event. Once closed, the event cannot be waited on
@@ -322,11 +322,11 @@ namespace EnterpriseDT.Net.Ssh.Tallelio.SSHCV2
         protected Org.BouncyCastle.Asn1.X9.X9ECParameters GetCurve(KeyExchangeMethod kex)
         {
             if (kex == KeyExchangeMethod.ECDHsha2Nistp256)
-                return BouncyCastle.Asn1.Nist.NistNamedCurves.GetByName("P-256");
+                return Org.BouncyCastle.Asn1.Nist.NistNamedCurves.GetByName("P-256");
             else if (kex == KeyExchangeMethod.ECDHsha2Nistp384)
-                return BouncyCastle.Asn1.Nist.NistNamedCurves.GetByName("P-384");
+                return Org.BouncyCastle.Asn1.Nist.NistNamedCurves.GetByName("P-384");
             else if (kex == KeyExchangeMethod.ECDHsha2Nistp521)
-                return BouncyCastle.Asn1.Nist.NistNamedCurves.GetByName("P-521");
+                return Org.BouncyCastle.Asn1.Nist.NistNamedCurves.GetByName("P-521");
             else
                 throw new SSHException("Could not find curve for kex method " + kex.ToString());
         }
