@@ -113,10 +113,9 @@ namespace EnterpriseDT.Net.Ssh.Tallelio.SSHCV2
 			// later, so the builder holds new bytes until it has them.
 			_packetBuilder = new SSH2PacketBuilder(this);
 			_stream.SetHandler(_packetBuilder);
-			_packetBuilder.Start(negotiation.GetSurplusBytes());
-
 			_kex = new KeyExchanger(this, _param, _cInfo);
 			_kex.StartExchange();
+			_packetBuilder.Start(negotiation.GetSurplusBytes());
 			WaitForKeyExchange();
 			log.Debug("Key exchange complete: kex={0}, hostkey={1}, cipher={2}, mac={3}",
 				_cInfo.MethodForKeyExchange, _cInfo.AlgorithmForHostKeyVerification,
