@@ -81,5 +81,22 @@ namespace FtpShell.Tests
 				con.Close();
 			}
 		}
+
+		[Fact]
+		public void WrongPasswordIsRefused()
+		{
+			SSHConnectionParameter p = Parameters();
+			p.Password = "not-" + TestServers.Password;
+			Assert.Throws<SSHAuthenticationException>(() => Connect(p, new SSHConnectionReceiver()));
+		}
+
+		[Fact]
+		public void UnknownHostKeyIsRefused()
+		{
+			SSHConnectionParameter p = Parameters();
+			p.KeyCheck = delegate(string host, int port, PublicKey key) { return false; };
+			SSHException e = Assert.Throws<SSHException>(() => Connect(p, new SSHConnectionReceiver()));
+			Assert.Contains("host key", e.Message);
+		}
 	}
 }
