@@ -46,7 +46,7 @@ namespace CertificateValidation
                                  SecureSocket socket,
                                  SslConfiguration.ConnectionInfo info, bool clientAuth)
         {
-            FlagUtilities.BooleanFlag result = new FlagUtilities.BooleanFlag();
+            FlagUtilities.EnabledFlag result = new FlagUtilities.EnabledFlag();
             string errorMessage = null;
 
             X509VerificationFlags flags =

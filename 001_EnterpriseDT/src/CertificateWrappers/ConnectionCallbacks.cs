@@ -3,6 +3,8 @@ using Org.BouncyCastle.Crypto.Parameters;
 using Org.BouncyCastle.OpenSsl;
 using Org.BouncyCastle.Security;
 using EnterpriseDT.Util.Debug;
+using EnterpriseDT.Mentalis.Security.Ssl;
+using EnterpriseDT.Mentalis.Security.Tools;
 using System;
 using System.Diagnostics;
 using System.IO;
@@ -110,9 +112,9 @@ namespace CertificateWrappers {
 
             return chainValidator;
         }
-        public DistinguishedName GetSubjectName()
+        public X509DistinguishedName GetSubjectName()
         {
-            return new DistinguishedName(certificate.SubjectName.Name);
+            return new X509DistinguishedName(certificate.SubjectName.Name);
         }
         public DateTime GetNotBefore()
         {

@@ -8,6 +8,8 @@ using EnterpriseDT.Net;
 using EnterpriseDT.Util.Debug;
 using EnterpriseDT.Net.Ftp;
 using EnterpriseDT.Net.Ftp.Ssl;
+using EnterpriseDT.Mentalis.Security.Ssl;
+using SslConfiguration;
 
 namespace SecureSockets
 {
@@ -70,16 +72,12 @@ namespace SecureSockets
 
         public override IAsyncResult BeginAccept(AsyncCallback callback, object state)
         {
-#if NETSTANDARD2_0
             return InnerSocket.BeginAccept(callback, state);
-#endif
         }
 
         public override BaseSocket EndAccept(IAsyncResult asyncResult)
         {
-#if NETSTANDARD2_0
 		    return new SslSocket((SecureSocket) InnerSocket.EndAccept(asyncResult));
-#endif
         }
 
         #endregion
@@ -91,7 +89,7 @@ namespace SecureSockets
 
         public void ResetSecureState()
         {
-            InnerSocket.B2NwwErxEJ();
+            InnerSocket.ResetSecureState();
         }
 
 		public override bool Poll(int microseconds, SelectMode mode) 

@@ -1,5 +1,6 @@
 using System;
 using System.Buffers;
+using EnterpriseDT.Mentalis.Security.Ssl;
 
 namespace SslConfiguration
 {
@@ -17,7 +18,7 @@ namespace SslConfiguration
         private CertificateWrappers.ConnectionCallbacks clientCertificates = null;
         private EnterpriseDT.Mentalis.Security.Ssl.ConnectionEnd connectionEnd;
         private EnterpriseDT.Mentalis.Security.Ssl.CredentialVerification credentialVerification;
-        private ClientCertificateList clientCertificateList;
+        private CertVerifyHandler clientCertificateList;
         private ProtocolOptions protocolOptions;
         private string serverName;
         private string applicationProtocol = null;
@@ -41,7 +42,7 @@ namespace SslConfiguration
         /// Every value goes through its setter, so setter rules apply here too; for example, the
         /// algorithms always gain NULL_COMPRESSION. Handshake state always starts null.
         /// </summary>
-        public ConnectionInfo(EnterpriseDT.Mentalis.Security.Ssl.SecureProtocol protocol, CertificateWrappers.ConnectionCallbacks certificate, EnterpriseDT.Mentalis.Security.Ssl.ConnectionEnd connectionEnd, EnterpriseDT.Mentalis.Security.Ssl.CredentialVerification verification, ClientCertificateList clientCertificateList, string serverName, EnterpriseDT.Mentalis.Security.Ssl.SecurityFlags securityFlags, EnterpriseDT.Mentalis.Security.Ssl.SslAlgorithms algorithms, ProtocolOptions protocolOptions, bool sessionResumption)
+        public ConnectionInfo(EnterpriseDT.Mentalis.Security.Ssl.SecureProtocol protocol, CertificateWrappers.ConnectionCallbacks certificate, EnterpriseDT.Mentalis.Security.Ssl.ConnectionEnd connectionEnd, EnterpriseDT.Mentalis.Security.Ssl.CredentialVerification verification, CertVerifyHandler clientCertificateList, string serverName, EnterpriseDT.Mentalis.Security.Ssl.SecurityFlags securityFlags, EnterpriseDT.Mentalis.Security.Ssl.SslAlgorithms algorithms, ProtocolOptions protocolOptions, bool sessionResumption)
         {
             this.Protocol = protocol;
             this.Certificate = certificate;
@@ -134,13 +135,13 @@ namespace SslConfiguration
         }
 
         [System.Runtime.CompilerServices.SpecialName]
-        public ClientCertificateList GetClientCertificateList()
+        public CertVerifyHandler GetClientCertificateList()
         {
             return this.clientCertificateList;
         }
 
         [System.Runtime.CompilerServices.SpecialName]
-        public void SetClientCertificateList(ClientCertificateList value)
+        public void SetClientCertificateList(CertVerifyHandler value)
         {
             clientCertificateList = value;
         }

@@ -1,5 +1,5 @@
 using System;
-using AKkcm5w6qj8ALLMEGGO;
+using EnterpriseDT.Mentalis.Security.Ssl;
 
 namespace TlsAsyncResults {
     internal class TypedAsyncResult : Async.SslAsyncResult {

@@ -14,11 +14,11 @@ using System.Collections.Generic;
 using System.Reflection;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
-using N8Vm0Y8LLZ5Tt2H5GWV;
-using TloCEdtz8xl32y5LqrU;
-using bPvLd981d3pRctsJbQ8;
-using jbqNkuTgrG6dnn0rBse;
-using ugphhNdCSmbAsfEcqny;
+using CertificateWrappers;
+using CipherSuiteLookup;
+using CertificateValidation;
+using CipherSuiteNames;
+using SessionStore;
 using Tls.Sockets;
 
 namespace TlsServers
@@ -115,8 +115,8 @@ namespace TlsServers
 
 		protected override int[] GetSupportedCipherSuites()
 		{
-			int[] array = CipherSuiteConverter.UogTrwLlh3(socketController.ConnectionInfo().rF0YIhTUWp());
-			log.Debug("Server cipher suites: {0}", CipherSuiteFormatter.xE8WpNopxb(array));
+			int[] array = CipherSuiteConverter.ToCipherSuiteCodes(socketController.ConnectionInfo().GetSslAlgorithms());
+			log.Debug("Server cipher suites: {0}", CipherSuiteFormatter.Format(array));
 			// The configured suites are narrowed to those the crypto provider can actually
 			// perform.
 			return TlsUtilities.GetSupportedCipherSuites(base.Crypto, array);
@@ -143,11 +143,11 @@ namespace TlsServers
 
 		private Certificate BuildCertificateChain(ConnectionCallbacks certificate)
 		{
-			ConnectionCallbacks[] array = certificate.nG28v6kBbf().C5V8zlkppb();
+			ConnectionCallbacks[] array = certificate.GetChainValidator().GetChainCertificates();
 			CertificateEntry[] array2 = new CertificateEntry[array.Length];
 			for (int i = 0; i < array.Length; i++)
 			{
-				BcTlsCertificate tlsCertificate = new BcTlsCertificate(crypto, array[i].AAo8bgp3kZ());
+				BcTlsCertificate tlsCertificate = new BcTlsCertificate(crypto, array[i].GetRawData());
 				array2[i] = new CertificateEntry(tlsCertificate, null);
 			}
 			// TLS 1.3 certificate messages carry a request context, which is empty in the server's
@@ -160,9 +160,9 @@ namespace TlsServers
 		{
 			ConnectionCallbacks certificate = socketController.ConnectionInfo().Certificate;
 			Certificate tlsCertificate = BuildCertificateChain(certificate);
-			if (certificate.AIo8clFDYv())
+			if (certificate.HasPrivateKey())
 			{
-				AsymmetricCipherKeyPair rsaKeyPair = DotNetUtilities.GetRsaKeyPair(certificate.zqQ8OLsF6u());
+				AsymmetricCipherKeyPair rsaKeyPair = DotNetUtilities.GetRsaKeyPair(certificate.GetRsaPrivateKey());
 				return new BcDefaultTlsCredentialedDecryptor(crypto, tlsCertificate, rsaKeyPair.Private);
 			}
 			// The configured certificate is unusable here, so the handshake fails with alert 42
@@ -204,10 +204,10 @@ namespace TlsServers
 			}
 			ConnectionCallbacks certificate = socketController.ConnectionInfo().Certificate;
 			Certificate tlsCertificate = BuildCertificateChain(certificate);
-			if (certificate.AIo8clFDYv())
+			if (certificate.HasPrivateKey())
 			{
 				TlsCryptoParameters tlsCryptoParameters = new TlsCryptoParameters(m_context);
-				AsymmetricCipherKeyPair rsaKeyPair = DotNetUtilities.GetRsaKeyPair(certificate.zqQ8OLsF6u());
+				AsymmetricCipherKeyPair rsaKeyPair = DotNetUtilities.GetRsaKeyPair(certificate.GetRsaPrivateKey());
 				return new BcDefaultTlsCredentialedSigner(tlsCryptoParameters, crypto, rsaKeyPair.Private, tlsCertificate, signatureAndHashAlgorithm);
 			}
 			throw new TlsFatalAlert(42);
@@ -248,15 +248,15 @@ namespace TlsServers
 
 		public override TlsSession GetSessionToResume(byte[] sessionID)
 		{
-			if ((socketController.ConnectionInfo().VXiYvEgRSH() & SecurityFlags.DisableSessionResumption) == 0)
+			if ((socketController.ConnectionInfo().GetSecurityFlags() & SecurityFlags.DisableSessionResumption) == 0)
 			{
 				// The cache lookup is skipped entirely when DisableSessionResumption is set. A
 				// cache miss yields null, so a full handshake follows.
-				CachedSession session = socketController.ConnectionInfo().BQiYU3oT7Z().C8xd6Jt6uY(sessionID);
+				CachedSession session = socketController.ConnectionInfo().GetSessionCache().GetBySessionId(sessionID);
 				if (session != null)
 				{
 					log.Debug("Resuming session based on session ID");
-					return session.y7AdmJrYdw();
+					return session.GetSession();
 				}
 			}
 			return null;
@@ -293,7 +293,7 @@ namespace TlsServers
 		public override void NotifyOfferedCipherSuites(int[] offeredCipherSuites)
 		{
 			base.NotifyOfferedCipherSuites(offeredCipherSuites);
-			log.Debug("Offered client cipher suites: {0}", CipherSuiteFormatter.xE8WpNopxb(offeredCipherSuites));
+			log.Debug("Offered client cipher suites: {0}", CipherSuiteFormatter.Format(offeredCipherSuites));
 		}
 
 		public override void NotifyHandshakeComplete()
@@ -303,13 +303,13 @@ namespace TlsServers
 			base.NotifyHandshakeComplete();
 			handshakeCompleted = true;
 			int[] array = new int[1] { m_selectedCipherSuite };
-			log.Debug("Handshake complete. Selected cipher suite: {0}", CipherSuiteFormatter.xE8WpNopxb(array));
+			log.Debug("Handshake complete. Selected cipher suite: {0}", CipherSuiteFormatter.Format(array));
 			// Only a resumable session is cached, under the controller's session cache key.
 			if (m_context.ResumableSession != null)
 			{
 				string sessionKey = socketController.GetSessionCacheKey();
 				CachedSession session = new CachedSession(m_context.ResumableSession, sessionKey);
-				socketController.ConnectionInfo().BQiYU3oT7Z().IrhY17Liwd(session);
+				socketController.ConnectionInfo().GetSessionCache().AddSession(session);
 				if (m_context.ServerVersion.Equals(ProtocolVersion.TLSv13))
 				{
 					log.Debug("Saved TLS 1.3 session for resumption");
@@ -319,17 +319,17 @@ namespace TlsServers
 					log.Debug("Saved TLS 1.2 session for resumption");
 				}
 			}
-			if (socketController.ConnectionInfo().VOgYLrXM6r() != null)
+			if (socketController.ConnectionInfo().GetHandshakeState() != null)
 			{
 				// The completion callback is optional and receives true with no error.
-				socketController.ConnectionInfo().VOgYLrXM6r()(true, null);
+				socketController.ConnectionInfo().GetHandshakeState()(true, null);
 			}
 		}
 
-		public override CertificateRequest GetCertificateRequest()
+		public override Org.BouncyCastle.Tls.CertificateRequest GetCertificateRequest()
 		{
 			log.Debug("GetCertificateRequest()");
-			if ((socketController.ConnectionInfo().VXiYvEgRSH() & SecurityFlags.MutualAuthentication) != 0)
+			if ((socketController.ConnectionInfo().GetSecurityFlags() & SecurityFlags.MutualAuthentication) != 0)
 			{
 				// Client certificate type 1 is rsa_sign, which is the only type asked for.
 				short[] array = new short[1] { 1 };
@@ -376,11 +376,11 @@ namespace TlsServers
 						certificateRequestContext = TlsUtilities.EmptyBytes;
 					}
 					IList<SignatureAndHashAlgorithm> list3 = null;
-					return new CertificateRequest(certificateRequestContext, list, list3, list2);
+					return new Org.BouncyCastle.Tls.CertificateRequest(certificateRequestContext, list, list3, list2);
 				}
 				// This is the pre-1.3 form of the request, with certificate types and no request
 				// context.
-				return new CertificateRequest(array, list, list2);
+				return new Org.BouncyCastle.Tls.CertificateRequest(array, list, list2);
 			}
 			return null;
 		}
@@ -408,7 +408,7 @@ namespace TlsServers
 			// Description 0 is close_notify, the peer's orderly shutdown.
 			if (alertDescription == 0)
 			{
-				socketController.aaptsSoHFO(false);
+				socketController.SetConnected(false);
 			}
 		}
 
@@ -431,9 +431,9 @@ namespace TlsServers
 				TlsCertificate certificateAt = clientCertificate.GetCertificateAt(0);
 				// Only the leaf, entry 0, is handed to the verifier, which checks it against this
 				// connection's transport and settings.
-				ConnectionCallbacks serverCertificate = ConnectionCallbacks.UPJ80UTHxo(certificateAt.GetEncoded());
+				ConnectionCallbacks serverCertificate = ConnectionCallbacks.FromBytes(certificateAt.GetEncoded());
 				CertificateVerifier verifier = new CertificateVerifier(serverCertificate, null);
-				verifier.s1kfawBfuQ(serverCertificate, socketController.Transport(), socketController.ConnectionInfo(), true);
+				verifier.ValidateServerCertificate(serverCertificate, socketController.Transport(), socketController.ConnectionInfo(), true);
 				log.Info("Client certificate verified successfully");
 			}
 			catch (EnterpriseDT.Mentalis.Security.Certificates.CertificateException ex)

@@ -15,12 +15,12 @@ using System.Collections;
 using Org.BouncyCastle.Crypto.Agreement;
 using EnterpriseDT.Mentalis.Security;
 using EnterpriseDT.Mentalis.Security.Ssl;
-using EnterpriseDT.Mentalis.Net.Sockets;
+using SslConfiguration;
 using Tls.Sockets;
-using ugphhNdCSmbAsfEcqny;
-using NomxmsSgjBUr15UmmTA7;
-using TloCEdtz8xl32y5LqrU;
-using jbqNkuTgrG6dnn0rBse;
+using SessionStore;
+using CertificateWrappers;
+using CipherSuiteLookup;
+using CipherSuiteNames;
 
 namespace TlsSessionClient
 {
@@ -33,8 +33,8 @@ namespace TlsSessionClient
 
 		protected override int[] GetSupportedCipherSuites()
         {
-            int[] suites = CipherSuiteConverter.GetCipherSuites(mConnection.ConnectionInfo().CipherSuites);
-            log.Debug("Supported client cipher suites: {0}", CipherSuiteFormatter.CipherSuiteToString(suites));
+            int[] suites = CipherSuiteConverter.ToCipherSuiteCodes(mConnection.ConnectionInfo().GetSslAlgorithms());
+            log.Debug("Supported client cipher suites: {0}", CipherSuiteFormatter.Format(suites));
             // The configured suites are filtered down to those the crypto provider can perform, so
             // the offer may be shorter than the configured list.
             return TlsUtilities.GetSupportedCipherSuites(Crypto, suites);
@@ -93,6 +93,7 @@ namespace TlsSessionClient
             // The context is handed to the authentication object after base.Init, so it holds the
             // same context the client uses for this handshake.
             mNorremexTlsAuthentication.Context = context;
+            mConnection.SetContext(context);
         }
 
 		public override void NotifyAlertReceived(short alertLevel, short alertDescription)
@@ -100,7 +101,7 @@ namespace TlsSessionClient
             log.Debug("NotifyAlertReceived(level={0},desc={1})", alertLevel, alertDescription);
             // Only close_notify marks the connection as disconnected; other alerts are just
             // logged.
-            if (alertDescription == AlertDescription.close_notify)
+            if (alertDescription == Org.BouncyCastle.Tls.AlertDescription.close_notify)
             {
                 mConnection.SetConnected(false);
             }
@@ -113,7 +114,7 @@ namespace TlsSessionClient
 
 		public override void NotifySelectedCipherSuite(int selectedCipherSuite)
         {
-			log.Debug("Selected cipher suite: {0}", CipherSuiteFormatter.GetCipherSuiteName(selectedCipherSuite));
+			log.Debug("Selected cipher suite: {0}", CipherSuiteFormatter.GetName(selectedCipherSuite));
 
 			base.NotifySelectedCipherSuite(selectedCipherSuite);
 		}
@@ -132,7 +133,7 @@ namespace TlsSessionClient
                 var session = new CachedSession(m_context.ResumableSession, hostname);
                 // TLS 1.2 and earlier are cached right after the handshake because no ticket
                 // message follows; a later handshake to the same cache key replaces the entry.
-                mConnection.ConnectionInfo().GetSslSessionCache().CacheSession(session);
+                mConnection.ConnectionInfo().GetSessionCache().AddSession(session);
                 log.Debug("Cached TLS 1.2 session for hostname: {0}", hostname);
             }
             // Check if this is TLS 1.3 (can use PSK from session parameters since we're client)
@@ -142,15 +143,15 @@ namespace TlsSessionClient
                 {
                     // Cache TLS 1.3 session as resumable (client can access PSK)
                     var session = new CachedSession(m_context.ResumableSession, hostname, true, -1);
-                    mConnection.ConnectionInfo().GetSslSessionCache().CacheSession(session);
+                    mConnection.ConnectionInfo().GetSessionCache().AddSession(session);
                     log.Debug("Cached TLS 1.3 session for hostname: {0}", hostname);
                 }
             }
 
             // The completion callback fires only after the session is cached, so a listener that
             // reconnects at once can already find it.
-            if(mConnection.ConnectionInfo().HandshakeCompleted != null)
-                mConnection.ConnectionInfo().HandshakeCompleted(true, null);
+            if(mConnection.ConnectionInfo().GetHandshakeState() != null)
+                mConnection.ConnectionInfo().GetHandshakeState()(true, null);
         }
 
         public override IList<TlsPskExternal> GetExternalPsks()
@@ -158,19 +159,19 @@ namespace TlsSessionClient
             try
             {
                 // Check if session resumption is disabled
-                if ((mConnection.ConnectionInfo().SecurityFlags & SecurityFlags.DisableSessionResumption) != 0)
+                if ((mConnection.ConnectionInfo().GetSecurityFlags() & SecurityFlags.DisableSessionResumption) != 0)
                     return null;
 
                 var hostname = mConnection.GetSessionCacheKey();
-                var cachedSession = mConnection.ConnectionInfo().GetSslSessionCache().GetSession(hostname);
+                var cachedSession = mConnection.ConnectionInfo().GetSessionCache().GetByHostName(hostname);
                 
                 // A missing entry, a missing session or a session no longer marked resumable all
                 // mean a full handshake; returning null offers no PSK.
-                if (cachedSession == null || cachedSession.GetResumableSession() == null || !cachedSession.GetResumableSession().IsResumable)
+                if (cachedSession == null || cachedSession.GetSession() == null || !cachedSession.GetSession().IsResumable)
                     return null;
                     
                 // Extract PSK from cached session since we're the client
-                var sessionParams = cachedSession.GetResumableSession().ExportSessionParameters();
+                var sessionParams = cachedSession.GetSession().ExportSessionParameters();
                 if (sessionParams == null)
                     return null;
                     
@@ -192,27 +193,8 @@ namespace TlsSessionClient
                 var crypto = new BcTlsCrypto(new SecureRandom());
                 masterSecret = crypto.CreateSecret(masterSecretBytes);
                     
-                // Get the full cipher suite value from session parameters
-                var cipherSuite = sessionParams.CipherSuite;
-                    
-                // Map to hash algorithm for compatibility checking
-                var prfAlgorithm = TlsUtilities.GetHashAlgorithmForTls13CipherSuite(cipherSuite);
-                    
-                long ticketAgeAdd = sessionParams.TicketAgeAdd;
-                long ticketReceivedTimeMs = sessionParams.TicketReceivedTimeMs;
-                    
-                log.Debug("Offering TLS 1.3 resumption PSK for " + hostname);
-                var resumptionPsk = new ResumptionPsk(
-                    pskIdentity,
-                    masterSecret,
-                    prfAlgorithm,
-                    ticketAgeAdd,
-                    ticketReceivedTimeMs
-                );
-                    
-                var psks = new System.Collections.Generic.List<TlsPskExternal>();
-                psks.Add(resumptionPsk);
-                return psks;
+                // BouncyCastle's TLS 1.3 client does not resume, so no resumption PSK is offered
+                return null;
             }
             catch (Exception e)
             {
@@ -248,7 +230,7 @@ namespace TlsSessionClient
                     var hostname = mConnection.GetSessionCacheKey();
                     // Cache as resumable TLS 1.3 session
                     var session = new CachedSession(m_context.ResumableSession, hostname, true, newSessionTicket.TicketLifetimeHint);
-                    mConnection.ConnectionInfo().GetSslSessionCache().CacheSession(session);
+                    mConnection.ConnectionInfo().GetSessionCache().AddSession(session);
                     log.Debug("Saved session for hostname: {0}", hostname);
                 }
             }
@@ -260,15 +242,15 @@ namespace TlsSessionClient
         public override TlsSession GetSessionToResume()
         {
             // Check if session resumption is disabled
-            if ((mConnection.ConnectionInfo().SecurityFlags & SecurityFlags.DisableSessionResumption) == 0)
+            if ((mConnection.ConnectionInfo().GetSecurityFlags() & SecurityFlags.DisableSessionResumption) == 0)
             {
                 var hostname = mConnection.GetSessionCacheKey();
-            var cachedSession = mConnection.ConnectionInfo().GetSslSessionCache().GetSession(hostname);
+            var cachedSession = mConnection.ConnectionInfo().GetSessionCache().GetByHostName(hostname);
                 
                 if (cachedSession != null)
                 {
                     log.Debug("Resuming TLS session for hostname: {0}", hostname);
-                    return cachedSession.GetResumableSession();
+                    return cachedSession.GetSession();
                 }
             }
             return null;
@@ -277,7 +259,7 @@ namespace TlsSessionClient
         public override bool AllowLegacyResumption()
         {
             // Support session resumption if not disabled (for TLS 1.2 and lower)
-            if ((mConnection.ConnectionInfo().SecurityFlags & SecurityFlags.DisableSessionResumption) != 0)
+            if ((mConnection.ConnectionInfo().GetSecurityFlags() & SecurityFlags.DisableSessionResumption) != 0)
             {
                 log.Debug("Session resumption disabled for TLS 1.2 and lower (not supported for TLS 1.3)");
                 return false;
@@ -290,7 +272,7 @@ namespace TlsSessionClient
         {
             // Custom DH groups are accepted only when the flag is set and the negotiated version
             // is TLS 1.2 or earlier; otherwise the library's default verifier applies.
-            if ((mConnection.ConnectionInfo().SecurityFlags & SecurityFlags.AllowCustomDHGroups) != 0
+            if ((mConnection.ConnectionInfo().GetSecurityFlags() & SecurityFlags.AllowCustomDHGroups) != 0
                 && m_context.ServerVersion.IsEqualOrEarlierVersionOf(ProtocolVersion.TLSv12))
             {
                 log.Debug("Allowing custom DH groups to be accepted");
@@ -303,7 +285,7 @@ namespace TlsSessionClient
         public override bool RequiresExtendedMasterSecret()
         {
             // Return false if SecurityFlags indicate that extended master secret should not be required
-            if ((mConnection.ConnectionInfo().SecurityFlags & SecurityFlags.DisableExtendedMasterSecretSessionResumption) != 0)
+            if ((mConnection.ConnectionInfo().GetSecurityFlags() & SecurityFlags.DisableExtendedMasterSecretSessionResumption) != 0)
             {
                 log.Debug("Extended master secret not required for TLS 1.2 and lower session resumption");
                 return false;

@@ -8,6 +8,12 @@ using Org.BouncyCastle.Security;
 using Org.BouncyCastle.Tls;
 using Org.BouncyCastle.Tls.Crypto.Impl.BC;
 using EnterpriseDT.Mentalis.Security.Ssl;
+using Async;
+using CertificateWrappers;
+using HandshakeRecords;
+using OutgoingRecords;
+using RecordModel;
+using SslConfiguration;
 
 namespace Tls.Sockets;
 
@@ -39,6 +45,8 @@ internal class SocketController2 : IDisposable
         private ArrayList pendingReads;  // => contains the read results waiting for data to become available in the read buffer
         private ConnectionInfo connectionInfo;
         private int timeout;
+        private TlsContext context;
+        private bool connected = true;
 
         public SocketController2(SecureSocket secureSocket, Socket socket,
             ConnectionInfo info)
@@ -63,7 +71,7 @@ internal class SocketController2 : IDisposable
 
         public void Start()
         {
-            if (connectionInfo.li6Y8GWJbf() == EnterpriseDT.Mentalis.Security.Ssl.ConnectionEnd.Client)
+            if (connectionInfo.GetConnectionEnd() == EnterpriseDT.Mentalis.Security.Ssl.ConnectionEnd.Client)
             {
                 log.Debug("Starting TLS client");
                 TlsSessionClient.SessionAwareTlsClient client =
@@ -93,7 +101,7 @@ internal class SocketController2 : IDisposable
             {
                 // The receive loop starts for both roles. Each completion of OnReceive posts the
                 // next receive itself.
-                secureSocket.FwWdOoVf4m(receiveBytes, 0, 8192, SocketFlags.None,
+                secureSocket.BeginRawReceive(receiveBytes, 0, 8192, SocketFlags.None,
                     new AsyncCallback(OnReceive), null);
             }
             catch (Exception ex)
@@ -107,7 +115,7 @@ internal class SocketController2 : IDisposable
         {
             // The tag is set before the lock is taken and cleared in the finally block, so log
             // lines from this callback carry the connection's tag.
-            EnterpriseDT.Util.Debug.Logger.SetTag(secureSocket.o5awNAZkyY());
+            EnterpriseDT.Util.Debug.Logger.SetTag(secureSocket.GetLogTag());
             lock (this)
             {
                 try
@@ -118,7 +126,7 @@ internal class SocketController2 : IDisposable
                         {
                             log.Debug("OnReceive closing (socket not connected)");
                             CloseConnection2(null);
-                            if (!secureSocket.mn4wW6l1re())
+                            if (!secureSocket.IsHandshakeComplete())
                             {
                                 throw new IOException("Socket closed before handshake is complete (1)");
                             }
@@ -144,7 +152,7 @@ internal class SocketController2 : IDisposable
                             CloseConnection2(null);
                             // A close before the handshake has finished is reported as an error
                             // rather than as a normal end of stream.
-                            if (!secureSocket.mn4wW6l1re())
+                            if (!secureSocket.IsHandshakeComplete())
                             {
                                 throw new IOException("Socket closed before handshake is complete (2)");
                             }
@@ -153,7 +161,7 @@ internal class SocketController2 : IDisposable
                                 SslAsyncResult pending = TakePendingRead();
                                 if (pending != null)
                                 {
-                                    pending.DYcTYaEKOB();
+                                    pending.Finish();
                                 }
                             }
                             return;
@@ -169,12 +177,12 @@ internal class SocketController2 : IDisposable
                         {
                             input = new byte[inputCount];
                             protocol.ReadInput(input, 0, input.Length);
-                            readBuffer.u8sW0qnBJg(input); // => add decrypted bytes to the buffer
+                            readBuffer.Write(input); // => add decrypted bytes to the buffer
                             {
                                 SslAsyncResult pending = TakePendingRead();
                                 if (pending != null)
                                 {
-                                    pending.DYcTYaEKOB();
+                                    pending.Finish();
                                 }
                             }
                         }
@@ -222,9 +230,9 @@ internal class SocketController2 : IDisposable
                         {
                             // Fix to ensure that the application doesn't receive too much data
                             // If we have enough data in the buffer, don't receive.
-                            if (readBuffer.bndWqou7lD() < maxBufferedBytes)
+                            if (readBuffer.GetAvailable() < maxBufferedBytes)
                             {
-                                secureSocket.FwWdOoVf4m(
+                                secureSocket.BeginRawReceive(
                                     receiveBytes, 0, 8192, SocketFlags.None,
                                     new AsyncCallback(OnReceive),
                                     null);
@@ -241,7 +249,7 @@ internal class SocketController2 : IDisposable
                                 SslAsyncResult pending = TakePendingRead();
                                 if (pending != null)
                                 {
-                                    pending.DYcTYaEKOB();
+                                    pending.Finish();
                                 }
                             }
                         }
@@ -262,7 +270,7 @@ internal class SocketController2 : IDisposable
                             SslAsyncResult pending = TakePendingRead();
                             if (pending != null)
                             {
-                                pending.DYcTYaEKOB();
+                                pending.Finish();
                             }
                         }
                         catch (Exception inner)
@@ -292,9 +300,9 @@ internal class SocketController2 : IDisposable
             }
 
             CloseConnection2(ex);
-            if (connectionInfo.VOgYLrXM6r() != null)
+            if (connectionInfo.GetHandshakeState() != null)
             {
-                connectionInfo.VOgYLrXM6r().Invoke(false, ex);
+                connectionInfo.GetHandshakeState().Invoke(false, ex);
             }
         }
 
@@ -306,15 +314,15 @@ internal class SocketController2 : IDisposable
             }
 
             CloseConnection2(ex);
-            if (connectionInfo.VOgYLrXM6r() != null)
+            if (connectionInfo.GetHandshakeState() != null)
             {
-                connectionInfo.VOgYLrXM6r().Invoke(false, ex);
+                connectionInfo.GetHandshakeState().Invoke(false, ex);
             }
         }
 
         protected void OnSent(IAsyncResult ar)
         {
-            EnterpriseDT.Util.Debug.Logger.SetTag(secureSocket.o5awNAZkyY());
+            EnterpriseDT.Util.Debug.Logger.SetTag(secureSocket.GetLogTag());
             lock (this)
             {
                 try
@@ -328,15 +336,15 @@ internal class SocketController2 : IDisposable
                         // whether the rest must be sent again from offset plus bytes already sent.
                         // For example, with 16384 bytes queued and 10000 sent, the next send
                         // starts at offset plus 10000 and covers 6384 bytes.
-                        currentSendItem.H5MWwJMa8S += sent;
-                        if (currentSendItem.H5MWwJMa8S != currentSendItem.FuKWTwUd1h)
+                        currentSendItem.Position += sent;
+                        if (currentSendItem.Position != currentSendItem.Count)
                         {
                             // isSending stays true while the rest of an item is still going out,
                             // so ResumeSending cannot start another item in the middle of it.
                             isSending = true;
-                            secureSocket.GcBdQoXLar(
-                                currentSendItem.o5wW8joTI1, currentSendItem.M7VWf6vZCC + currentSendItem.H5MWwJMa8S,
-                                currentSendItem.FuKWTwUd1h - currentSendItem.H5MWwJMa8S, SocketFlags.None,
+                            secureSocket.BeginRawSend(
+                                currentSendItem.Buffer, currentSendItem.Offset + currentSendItem.Position,
+                                currentSendItem.Count - currentSendItem.Position, SocketFlags.None,
                                 new AsyncCallback(OnSent), null);
                         }
                         else
@@ -345,18 +353,18 @@ internal class SocketController2 : IDisposable
                             // Only items with a result are moved to the sent list. Protocol
                             // records queued without a result are simply dropped once they have
                             // been sent.
-                            if (currentSendItem.nNLWtOYNpe != null)
+                            if (currentSendItem.AsyncResult != null)
                             {
                                 LogSendItem("Adding SendItem {0} to sent list", currentSendItem);
                                 sentList.Add(currentSendItem);
-                                currentSendItem.nNLWtOYNpe.VHXTd05SOW(null);
+                                currentSendItem.AsyncResult.Complete(null);
                             }
 
                             // While shutting down, the connection closes once nothing but
                             // application data is left to send. Queued application data is then
                             // never sent, and CloseConnection2 fails it with an error.
                             if (isShuttingDown && (toSendList.Count == 0 ||
-                                                   toSendList[0].psAWdhq1qT == DataType.ApplicationData))
+                                                   toSendList[0].Kind == DataType.ApplicationData))
                             {
                                 log.Debug("OnSent - shutting down and tosend list size == 0 - closing");
                                 CloseConnection2(null);
@@ -418,14 +426,14 @@ internal class SocketController2 : IDisposable
             LogSendResult("Adding SendItem {0} to to-send list", result);
             toSendList.Insert(position, item);            // => add the data to the to-send list
             ResumeSending();
-            return item.nNLWtOYNpe;
+            return item.AsyncResult;
         }
 
         protected int IndexOfSendItem(IAsyncResult ar, List<SendItem> list)
         {
             for (int i = 0; i < list.Count; i++)
             {
-                if (list[i].nNLWtOYNpe == ar)
+                if (list[i].AsyncResult == ar)
                 {
                     return i;
                 }
@@ -445,7 +453,7 @@ internal class SocketController2 : IDisposable
                 int index = IndexOfSendItem(ar, sentList);
                 if (index < 0)
                 {
-                    if (currentSendItem != null && currentSendItem.nNLWtOYNpe == ar)
+                    if (currentSendItem != null && currentSendItem.AsyncResult == ar)
                     {
                         item = currentSendItem; // => the (async) sending is still in progress
                     }
@@ -456,7 +464,7 @@ internal class SocketController2 : IDisposable
                             throw new EnterpriseDT.Mentalis.Security.Ssl.Shared.SslException(
                                 EnterpriseDT.Mentalis.Security.Ssl.Shared.AlertDescription.InternalError,
                                 "Couldn't find SendItem " + (ar is SslAsyncResult
-                                    ? ((SslAsyncResult) ar).aH0TEAGUqp().ToString()
+                                    ? ((SslAsyncResult) ar).GetAsyncId().ToString()
                                     : "??"));
                         item = toSendList[index];
                     }
@@ -469,7 +477,7 @@ internal class SocketController2 : IDisposable
 
             // The wait runs outside the lock so that OnSent can take the lock and complete the
             // item. It throws an IOException after the timeout.
-            WaitUntilCompleted(item.nNLWtOYNpe, "EndSend");
+            WaitUntilCompleted(item.AsyncResult, "EndSend");
             lock (this)
             {
                 LogSendItem("Removing SendItem {0} from sent list", item);
@@ -485,7 +493,7 @@ internal class SocketController2 : IDisposable
         {
             lock (this)
             {
-                return (int) readBuffer.bndWqou7lD();
+                return (int) readBuffer.GetAvailable();
             }
         }
 
@@ -499,12 +507,12 @@ internal class SocketController2 : IDisposable
                 // Restarts the receive loop that OnReceive paused, but only once the buffered
                 // amount has fallen back below the limit. Otherwise the loop stays paused and the
                 // read is served from the buffer.
-                if (receiveSuspended && readBuffer.bndWqou7lD() < maxBufferedBytes)
+                if (receiveSuspended && readBuffer.GetAvailable() < maxBufferedBytes)
                 {
                     receiveSuspended = false;
                     try
                     {
-                        secureSocket.FwWdOoVf4m(
+                        secureSocket.BeginRawReceive(
                             receiveBytes, 0, 8192, SocketFlags.None,
                             new AsyncCallback(OnReceive), null);
                     }
@@ -520,7 +528,7 @@ internal class SocketController2 : IDisposable
                 else
                 {
                     log.Log(EnterpriseDT.Util.Debug.Level.ALL, "m_IsReceiving={0},m_ReadBuffer.Length={1}",
-                        new object[] { receiveSuspended, readBuffer.bndWqou7lD() });
+                        new object[] { receiveSuspended, readBuffer.GetAvailable() });
                 }
 
                 readState = new ApplicationDataItem(buffer, offset, size, DataType.ApplicationData, state);
@@ -528,9 +536,9 @@ internal class SocketController2 : IDisposable
                 // The read completes at once when data is already buffered or the connection is
                 // gone. When disposed with nothing buffered, EndReceive gets whatever the buffer
                 // yields after the close.
-                if (readBuffer.bndWqou7lD() > 0 || isDisposed)
+                if (readBuffer.GetAvailable() > 0 || isDisposed)
                 {
-                    result.DYcTYaEKOB();
+                    result.Finish();
                 }
                 else
                 {
@@ -548,7 +556,7 @@ internal class SocketController2 : IDisposable
             SendState readState = (SendState) ar.AsyncState;
             // Copies buffered plaintext into the caller's buffer. The return value is whatever
             // count the buffer reports.
-            return readBuffer.fjgWmCNAM5(readState.o5wW8joTI1, readState.M7VWf6vZCC, readState.FuKWTwUd1h);
+            return readBuffer.Read(readState.Buffer, readState.Offset, readState.Count);
         }
 
         private void AddPendingRead(SslAsyncResult result)
@@ -613,7 +621,7 @@ internal class SocketController2 : IDisposable
             // protocol cannot encrypt it yet. Protocol records queued at the front are still sent,
             // so the handshake can move on.
             if (protocol.IsHandshaking &&
-                toSendList[0].psAWdhq1qT == DataType.ApplicationData) return;
+                toSendList[0].Kind == DataType.ApplicationData) return;
             currentSendItem = toSendList[0];
             LogSendItem("Removing SendItem {0} from to-send list", toSendList[0]);
             toSendList.RemoveAt(0);
@@ -624,24 +632,24 @@ internal class SocketController2 : IDisposable
                 // when it is queued. The item's buffer, offset and size are then swapped for the
                 // ciphertext, so any later partial-send arithmetic in OnSent works on encrypted
                 // bytes.
-                if (currentSendItem.psAWdhq1qT == DataType.ApplicationData)
+                if (currentSendItem.Kind == DataType.ApplicationData)
                 {
-                    protocol.WriteApplicationData(currentSendItem.o5wW8joTI1, currentSendItem.M7VWf6vZCC,
-                        currentSendItem.FuKWTwUd1h);
+                    protocol.WriteApplicationData(currentSendItem.Buffer, currentSendItem.Offset,
+                        currentSendItem.Count);
                     int available = protocol.GetAvailableOutputBytes();
                     byte[] output = new byte[available];
                     protocol.ReadOutput(output, 0, output.Length);
-                    currentSendItem.o5wW8joTI1 = output;
-                    currentSendItem.M7VWf6vZCC = 0;
-                    currentSendItem.FuKWTwUd1h = output.Length;
+                    currentSendItem.Buffer = output;
+                    currentSendItem.Offset = 0;
+                    currentSendItem.Count = output.Length;
                 }
 
                 // Sending on a closed socket is turned into an IOException so that it takes the
                 // same close path as other send failures.
                 if (!socket.Connected)
                     throw new IOException("Socket already closed");
-                secureSocket.GcBdQoXLar(currentSendItem.o5wW8joTI1, currentSendItem.M7VWf6vZCC,
-                    currentSendItem.FuKWTwUd1h, SocketFlags.None,
+                secureSocket.BeginRawSend(currentSendItem.Buffer, currentSendItem.Offset,
+                    currentSendItem.Count, SocketFlags.None,
                     new AsyncCallback(OnSent), null);
             }
             catch (Exception ex)
@@ -694,13 +702,13 @@ internal class SocketController2 : IDisposable
                     log.Debug("Closed socket");
                     if (currentSendItem != null)
                     {
-                        if (currentSendItem.nNLWtOYNpe != null)
+                        if (currentSendItem.AsyncResult != null)
                         {
                             LogSendItem("Adding SendItem {0} to sent list", currentSendItem);
                             sentList.Add(currentSendItem);
-                            currentSendItem.nNLWtOYNpe.VHXTd05SOW(e);
+                            currentSendItem.AsyncResult.Complete(e);
                             log.Log(EnterpriseDT.Util.Debug.Level.ALL, "Notified active send result {0}",
-                                new object[] { currentSendItem.nNLWtOYNpe.aH0TEAGUqp() });
+                                new object[] { currentSendItem.AsyncResult.GetAsyncId() });
                         }
                     }
 
@@ -719,18 +727,18 @@ internal class SocketController2 : IDisposable
                         currentSendItem = toSendList[j];
                         LogSendItem("Adding SendItem {0} to sent list", currentSendItem);
                         sentList.Add(currentSendItem);
-                        if (currentSendItem.nNLWtOYNpe != null)
+                        if (currentSendItem.AsyncResult != null)
                         {
-                            currentSendItem.nNLWtOYNpe.VHXTd05SOW(error);
+                            currentSendItem.AsyncResult.Complete(error);
                             log.Log(EnterpriseDT.Util.Debug.Level.ALL, "Notified result {0} ({1} in send list)",
-                                new object[] { currentSendItem.nNLWtOYNpe.aH0TEAGUqp(), j });
+                                new object[] { currentSendItem.AsyncResult.GetAsyncId(), j });
                         }
                     }
 
                     toSendList.Clear();
                     if (shutdownResult != null)
                     {
-                        shutdownResult.VHXTd05SOW(e);
+                        shutdownResult.Complete(e);
                         log.Log(EnterpriseDT.Util.Debug.Level.ALL, "Notified shutdown callback");
                     }
 
@@ -739,7 +747,7 @@ internal class SocketController2 : IDisposable
 
                 // This runs on every call, even after disposal, so that readers blocked on the
                 // buffer get notified of the close.
-                readBuffer.x94W3anVcX();
+                readBuffer.Close();
             }
         }
 
@@ -748,7 +756,7 @@ internal class SocketController2 : IDisposable
             log.Debug("OnShutdownSent()");
             lock (this)
             {
-                EnterpriseDT.Util.Debug.Logger.SetTag(secureSocket.o5awNAZkyY());
+                EnterpriseDT.Util.Debug.Logger.SetTag(secureSocket.GetLogTag());
                 try
                 {
                     try
@@ -785,7 +793,7 @@ internal class SocketController2 : IDisposable
                             {
                                 SslAsyncResult result = shutdownResult;
                                 shutdownResult = null;
-                                result.VHXTd05SOW(null);
+                                result.Complete(null);
                             }
                         }
                     }
@@ -805,7 +813,7 @@ internal class SocketController2 : IDisposable
         {
             try
             {
-                EnterpriseDT.Util.Debug.Logger.SetTag(secureSocket.o5awNAZkyY());
+                EnterpriseDT.Util.Debug.Logger.SetTag(secureSocket.GetLogTag());
                 log.Debug("OnShutdownSSLSent - sent SSL shutdown");
                 lock (this)
                 {
@@ -820,7 +828,7 @@ internal class SocketController2 : IDisposable
                     {
                         SslAsyncResult result = shutdownResult;
                         shutdownResult = null;
-                        result.VHXTd05SOW(null);
+                        result.Complete(null);
                     }
                 }
             }
@@ -855,7 +863,7 @@ internal class SocketController2 : IDisposable
                     // send is attempted.
                     if (isDisposed)
                     {
-                        result.VHXTd05SOW(null);
+                        result.Complete(null);
                     }
                     else
                     {
@@ -907,7 +915,7 @@ internal class SocketController2 : IDisposable
                     shutdownResult = result;
                     if (isDisposed)
                     {
-                        result.VHXTd05SOW(null);
+                        result.Complete(null);
                     }
                     else
                     {
@@ -920,7 +928,7 @@ internal class SocketController2 : IDisposable
                 else
                 {
                     // Nothing left to send, so the shutdown is complete.
-                    result.VHXTd05SOW(null);
+                    result.Complete(null);
                 }
 
                 return result;
@@ -946,13 +954,13 @@ internal class SocketController2 : IDisposable
         private void WaitUntilCompleted(SslAsyncResult result, string operation)
         {
             log.Log(EnterpriseDT.Util.Debug.Level.ALL, "WaitUntilCompleted({0}, {1})",
-                new object[] { result.aH0TEAGUqp(), operation });
+                new object[] { result.GetAsyncId(), operation });
             int waited = 0;
             // Polls in 200 ms steps and checks the total against timeout. For example, with a 1000
             // ms timeout the IOException is thrown after the sixth wait, at 1200 ms.
             while (!result.IsCompleted)
             {
-                if (result.UInTxHJLVZ(200))
+                if (result.WaitForCompletion(200))
                     return;
                 waited += 200;
                 if (timeout > 0 && waited > timeout)
@@ -978,7 +986,7 @@ internal class SocketController2 : IDisposable
         /// <summary>
         /// Returns null until the protocol and its security parameters exist.
         /// </summary>
-        public ProtocolVersion NegotiatedVersion() => protocol?.XquZ0gBQMwH()?.SecurityParameters?.NegotiatedVersion;
+        public ProtocolVersion NegotiatedVersion() => context?.SecurityParameters?.NegotiatedVersion;
 
         public ConnectionCallbacks ConnectionCallbacks()
         {
@@ -988,6 +996,27 @@ internal class SocketController2 : IDisposable
         public void SetConnectionCallbacks(ConnectionCallbacks callbacks)
         {
             connectionCallbacks = callbacks;
+        }
+
+        /// <summary>
+        /// Keeps the TLS client's context, which holds the negotiated version (the protocol's own
+        /// Context is protected).
+        /// </summary>
+        public void SetContext(TlsContext context)
+        {
+            this.context = context;
+        }
+
+        /// <summary>
+        /// Set to false when the peer's close_notify arrives.
+        /// </summary>
+        public void SetConnected(bool value)
+        {
+            lock (this)
+            {
+                log.Debug("SetConnected({0})", value);
+                connected = value;
+            }
         }
 
         internal ConnectionInfo ConnectionInfo()
@@ -1013,9 +1042,9 @@ internal class SocketController2 : IDisposable
             // The name from the connection info is preferred as the session cache key. Otherwise
             // the remote IP is used, and "unknown-host" is shared by every connection that has
             // neither.
-            if (!string.IsNullOrEmpty(ConnectionInfo().IRCYepkjRg()))
+            if (!string.IsNullOrEmpty(ConnectionInfo().GetServerName()))
             {
-                return ConnectionInfo().IRCYepkjRg();
+                return ConnectionInfo().GetServerName();
             }
             else
             {
@@ -1051,13 +1080,13 @@ internal class SocketController2 : IDisposable
         {
             if (!log.IsEnabledFor(EnterpriseDT.Util.Debug.Level.ALL))
                 return;
-            LogSendResult(format, item.nNLWtOYNpe);
+            LogSendResult(format, item.AsyncResult);
         }
 
         private void LogSendResult(string format, SslAsyncResult result)
         {
             if (!log.IsEnabledFor(EnterpriseDT.Util.Debug.Level.ALL))
                 return;
-            log.UmoKpZdwT4(format, new object[] { result != null ? result.aH0TEAGUqp().ToString() : "??" });
+            log.Log(EnterpriseDT.Util.Debug.Level.ALL, format, new object[] { result != null ? result.GetAsyncId().ToString() : "??" });
         }
     }
