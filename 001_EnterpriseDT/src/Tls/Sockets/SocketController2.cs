@@ -167,6 +167,19 @@ internal class SocketController2 : IDisposable
                             return;
                         }
 
+                        // After CCC's close_notify the protocol takes no more input: what the peer
+                        // sends now (its close_notify) ends the secure session, and the TCP
+                        // connection stays open for plaintext.
+                        if (isShuttingDownSsl && protocol.IsClosed)
+                        {
+                            log.Debug("OnReceive - SSL shut down, keeping the connection");
+                            readBuffer.Close();
+                            SslAsyncResult pending = TakePendingRead();
+                            if (pending != null)
+                                pending.Finish();
+                            return;
+                        }
+
                         // Every received chunk is fed to the protocol before anything is read
                         // back. A single chunk can produce decrypted data, handshake replies, or
                         // both.
