@@ -196,7 +196,7 @@ namespace ConnectionPooling
 					conn = (ExFTPConnection)_freed[0];
 					_freed.RemoveAt(0);
 					_working.Add(conn);
-					_log.Log(Level.ALL, "Got slave connection {0} - {1}", conn.oJx72lKqJr(), GetTotalConnectionCount());
+					_log.Log(Level.ALL, "Got slave connection {0} - {1}", conn.GetInstanceNumber(), GetTotalConnectionCount());
 				}
 				else
 				{
@@ -205,13 +205,13 @@ namespace ConnectionPooling
 					if (GetTotalConnectionCount() < _size)
 					{
 						conn = (ExFTPConnection)_master.Clone();
-						_masterLock.mxwZCkTshMi(conn);
+						_masterLock.Attach(conn);
 						conn.ConcurrentTransferSettings.Enabled = false;
 						conn.UseGuiThreadIfAvailable = false;
 						conn.LicenseOwner = _master.LicenseOwner;
 						conn.LicenseKey = _master.LicenseKey;
 						_working.Add(conn);
-						_log.Log(Level.ALL, "Created slave {0} - {1}", conn.oJx72lKqJr(), GetTotalConnectionCount());
+						_log.Log(Level.ALL, "Created slave {0} - {1}", conn.GetInstanceNumber(), GetTotalConnectionCount());
 					}
 					else
 					{
@@ -219,7 +219,7 @@ namespace ConnectionPooling
 						{
 							_masterBusy = true;
 							conn = _master;
-							_log.Log(Level.ALL, "Got master (pool) connection {0} - {1}", conn.oJx72lKqJr(), GetTotalConnectionCount());
+							_log.Log(Level.ALL, "Got master (pool) connection {0} - {1}", conn.GetInstanceNumber(), GetTotalConnectionCount());
 						}
 						else
 						{
@@ -229,7 +229,7 @@ namespace ConnectionPooling
 							{
 								_masterBusy = true;
 								conn = _master;
-								_log.Log(Level.ALL, "Fell back to master {0} - {1}", conn.oJx72lKqJr(), GetTotalConnectionCount());
+								_log.Log(Level.ALL, "Fell back to master {0} - {1}", conn.GetInstanceNumber(), GetTotalConnectionCount());
 							}
 							else
 							{
@@ -262,7 +262,7 @@ namespace ConnectionPooling
 				else
 				{
 					_masterBusy = true;
-					_log.Log(Level.ALL, "Got master connection {0}", _master.oJx72lKqJr());
+					_log.Log(Level.ALL, "Got master connection {0}", _master.GetInstanceNumber());
 					return _master;
 				}
 			}
@@ -288,7 +288,7 @@ namespace ConnectionPooling
 					task = TryCancelTask(conn, taskID);
 					if (task != null) 
 					{
-						_log.Debug("Cancelled task {0} on slave {1}", taskID, conn.oJx72lKqJr());
+						_log.Debug("Cancelled task {0} on slave {1}", taskID, conn.GetInstanceNumber());
 						return task;
 					}
 				}
@@ -318,7 +318,7 @@ namespace ConnectionPooling
 				if (IsMasterConnection(conn))
 				{
 					_masterBusy = false;
-					_log.Log(Level.ALL, "Freed master connection {0} - {1}", conn.oJx72lKqJr(), GetTotalConnectionCount());
+					_log.Log(Level.ALL, "Freed master connection {0} - {1}", conn.GetInstanceNumber(), GetTotalConnectionCount());
 				}
 				else					
 				{
@@ -337,8 +337,8 @@ namespace ConnectionPooling
 				if (IsMasterConnection(conn)) throw new FTPException("Cannot retire master connection");
 				_working.Remove(conn);
 				_dead.Add(conn);
-				_masterLock.zUIZCj1thOJ(conn);
-				_log.Log(Level.ALL, "Killed slave connection {0} - {1}", conn.oJx72lKqJr(), GetTotalConnectionCount());
+				_masterLock.Detach(conn);
+				_log.Log(Level.ALL, "Killed slave connection {0} - {1}", conn.GetInstanceNumber(), GetTotalConnectionCount());
 			}
 		}
 
@@ -365,7 +365,7 @@ namespace ConnectionPooling
 					try
 					{
 						conn.Close(quietly, e);
-						_masterLock.zUIZCj1thOJ(conn);
+						_masterLock.Detach(conn);
 					}
 					catch (Exception _e)
 					{

@@ -5,7 +5,7 @@ using System.Threading;
 using System.Collections;
 using EnterpriseDT.Util.Debug;
 using EnterpriseDT.Net.Ftp;
-using r3xQ339PsqSSKveNNTa;
+using ThreadingPrimitives;
 
 namespace FtpSynchronization;
 
@@ -26,14 +26,14 @@ internal class FtpSynchronizer
 		public Hashtable ListingCache = new Hashtable();
 
 		public SyncTask(object sender, ExFTPConnection connection, AsyncCallback callback, object state, MethodIdentifier method, params object[] arguments)
-			: base(sender, connection.NextTaskID(), addToHistory: false, null, callback, state, method, arguments)
+			: base(sender, connection.NextTaskID(), usePool: false, null, callback, state, method, arguments)
 		{
 			conn = connection;
 		}
 
 		internal override object GetResult()
 		{
-			rJJreHa3tj();
+			WaitForCompletion();
 			return Results;
 		}
 
@@ -139,7 +139,7 @@ internal class FtpSynchronizer
 
 	public ArrayList ActiveTransfers = new ArrayList();
 
-	private KZCxgT9UMqI8jIP9Ycg syncSemaphore = new KZCxgT9UMqI8jIP9Ycg(1);
+	private CountingSemaphore syncSemaphore = new CountingSemaphore(1);
 
 	public FtpSynchronizer(ExFTPConnection connection, ILogTag logTag)
 	{
@@ -186,7 +186,7 @@ internal class FtpSynchronizer
 			try
 			{
 				Logger.SetTag(LogTag);
-				syncSemaphore.dr79lb9PD6(0);
+				syncSemaphore.TryAcquire(0);
 				// An upload that always transfers does not need the server listing, so it starts
 				// with an empty remote set.
 				if (rules.Direction == TransferDirection.UPLOAD && rules.TransferAlways)
@@ -291,7 +291,7 @@ internal class FtpSynchronizer
 			try
 			{
 				Cancel();
-				taskConnection.TaskProcessor.JhPhMCI0NA(task, ex);
+				taskConnection.TaskProcessor.FailTask(task, ex);
 				CompleteTask(task, taskConnection);
 			}
 			catch (Exception ex2)
@@ -311,8 +311,8 @@ internal class FtpSynchronizer
 	/// </summary>
 	private void CompleteTask(SyncTask task, ExFTPConnection taskConnection)
 	{
-		taskConnection.TaskProcessor.kVQhJnVeOp(task, taskConnection);
-		syncSemaphore.GmM9VJ6sqA();
+		taskConnection.TaskProcessor.CompleteTask(task, taskConnection);
+		syncSemaphore.Release();
 	}
 
 	private void OnGetFileInfos(IAsyncResult result)
@@ -334,7 +334,7 @@ internal class FtpSynchronizer
 				try
 				{
 					Cancel();
-					taskConnection.TaskProcessor.JhPhMCI0NA(task, ex);
+					taskConnection.TaskProcessor.FailTask(task, ex);
 					CompleteTask(task, taskConnection);
 				}
 				catch (Exception ex2)
@@ -387,7 +387,7 @@ internal class FtpSynchronizer
 			// cancelled sync and no directories are created.
 			if (!taskConnection.OnSynchronizing(task.LocalPath, task.ServerPath))
 			{
-				taskConnection.OnSynchronized(task.LocalPath, task.ServerPath, wasCancelled: true, task.KHrrMJj5Gl(), task.Results);
+				taskConnection.OnSynchronized(task.LocalPath, task.ServerPath, cancelled: true, task.GetException(), task.Results);
 				CompleteTask(task, taskConnection);
 				return;
 			}
@@ -400,7 +400,7 @@ internal class FtpSynchronizer
 			try
 			{
 				Cancel();
-				taskConnection.TaskProcessor.JhPhMCI0NA(task, ex);
+				taskConnection.TaskProcessor.FailTask(task, ex);
 				CompleteTask(task, taskConnection);
 			}
 			catch (Exception ex2)
@@ -429,9 +429,9 @@ internal class FtpSynchronizer
 			if (task.Results.FailureCount > 0)
 			{
 				string message = $"{task.Results.FailureCount} out of {task.Results.TotalCount} transfers failed";
-				task.YdBrvO3GVc(new FTPSyncException(message, task.Results));
+				task.SetException(new FTPSyncException(message, task.Results));
 			}
-			taskConnection.OnSynchronized(task.LocalPath, task.ServerPath, cancelled, task.KHrrMJj5Gl(), task.Results);
+			taskConnection.OnSynchronized(task.LocalPath, task.ServerPath, cancelled, task.GetException(), task.Results);
 			CompleteTask(task, taskConnection);
 		}
 		catch (Exception ex)
@@ -687,7 +687,7 @@ internal class FtpSynchronizer
 			if (failedParent != null)
 			{
 				log.Debug("Skipping {0} since creation of parent directory failed", pair.RelativePath);
-				task.Results.AddResult(pair, action, success: false, (Exception)failedDirectories[failedParent]);
+				task.Results.AddResult(pair, action, successOrFailure: false, (Exception)failedDirectories[failedParent]);
 				continue;
 			}
 			log.Debug("Applying action {0} to {1} <=> {2}", action, pair.LocalFile != null ? pair.LocalFile.Path : "null", pair.RemoteFile != null ? pair.RemoteFile.Path : "null");
@@ -701,7 +701,7 @@ internal class FtpSynchronizer
 					if (!pair.LocalFile.Dir)
 					{
 						File.Delete(pair.LocalFile.Path);
-						task.Results.AddResult(pair, action, success: true, null);
+						task.Results.AddResult(pair, action, successOrFailure: true, null);
 						log.Debug("DeleteLocalFile {0} {1}", task.LocalPath, pair);
 					}
 					break;
@@ -729,7 +729,7 @@ internal class FtpSynchronizer
 			{
 				// A failure to start an action is recorded; StopOnError rethrows it to cancel the
 				// whole run.
-				task.Results.AddResult(pair, action, success: false, ex);
+				task.Results.AddResult(pair, action, successOrFailure: false, ex);
 				if (task.Rules.StopOnError)
 				{
 					throw;
@@ -794,11 +794,11 @@ internal class FtpSynchronizer
 			try
 			{
 				connection.EndDownloadFile(result);
-				state.Task.Results.AddResult(state.Pair, state.Action, success: true, null);
+				state.Task.Results.AddResult(state.Pair, state.Action, successOrFailure: true, null);
 			}
 			catch (Exception ex)
 			{
-				state.Task.Results.AddResult(state.Pair, state.Action, success: false, ex);
+				state.Task.Results.AddResult(state.Pair, state.Action, successOrFailure: false, ex);
 				state.Task.Counter.RecordFailure(state.Pair.RemoteFile.Path, ex);
 				// With StopOnError the sync completes here without decrementing; a cancelled
 				// transfer neither decrements nor completes, as Cancel already ended the run.
@@ -857,11 +857,11 @@ internal class FtpSynchronizer
 			{
 				log.Log(Level.ALL, "OnUploaded {0}", state.Pair);
 				connection.EndUploadFile(result);
-				state.Task.Results.AddResult(state.Pair, state.Action, success: true, null);
+				state.Task.Results.AddResult(state.Pair, state.Action, successOrFailure: true, null);
 			}
 			catch (Exception ex)
 			{
-				state.Task.Results.AddResult(state.Pair, state.Action, success: false, ex);
+				state.Task.Results.AddResult(state.Pair, state.Action, successOrFailure: false, ex);
 				state.Task.Counter.RecordFailure(state.Pair.RelativePath, ex);
 				// Unlike downloads, upload and delete failures still decrement, so completion
 				// comes through the counter even under StopOnError.
@@ -896,11 +896,11 @@ internal class FtpSynchronizer
 			{
 				log.Log(Level.ALL, "OnDeleteFile {0}", state.Pair);
 				connection.EndDeleteFile(result);
-				state.Task.Results.AddResult(state.Pair, state.Action, success: true, null);
+				state.Task.Results.AddResult(state.Pair, state.Action, successOrFailure: true, null);
 			}
 			catch (Exception ex)
 			{
-				state.Task.Results.AddResult(state.Pair, state.Action, success: false, ex);
+				state.Task.Results.AddResult(state.Pair, state.Action, successOrFailure: false, ex);
 				state.Task.Counter.RecordFailure(state.Pair.RelativePath, ex);
 				if (!(ex is FTPTaskCancelledException) && state.Task.Rules.StopOnError)
 				{

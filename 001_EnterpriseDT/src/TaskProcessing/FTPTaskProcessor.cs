@@ -5,6 +5,9 @@ using System.Net.Sockets;
 using EnterpriseDT.Net.Ftp;
 using EnterpriseDT.Util.Debug;
 using System.Diagnostics.CodeAnalysis;
+using ConnectionPooling;
+using TaskBindings;
+using TaskContexts;
 
 namespace TaskProcessing
 {
@@ -88,14 +91,14 @@ namespace TaskProcessing
 					log.Debug ("Cancelling task {0}", cancel);
 					taskQueue.Remove (cancel);
 					theConnection.OnTaskCancelled (new FTPTaskEventArgs(cancel));
-					cancel.YdBrvO3GVc(new FTPTaskCancelledException ("Task cancelled."));
+					cancel.SetException(new FTPTaskCancelledException ("Task cancelled."));
 					CompleteTask(cancel, theConnection);
 					return true;
 				}
 			}
 			// if not there, look at the queue of active tasks
 			if (taskID < 0) return false;
-			FTPTask active = mainPool.nfohPjbJ4h (taskID);
+			FTPTask active = mainPool.CancelTask (taskID);
 			if (active != null) {
 				theConnection.OnTaskCancelled (new FTPTaskEventArgs(active));
 				return true;
@@ -110,8 +113,8 @@ namespace TaskProcessing
 			log.Debug ("BeginTask: {0}", task);
 			ExFTPConnection conn;
 			lock (taskQueue) {
-				if (task.UsePool && mainPool.Enabled) conn = mainPool.gVVhGc5Lxa();
-				else conn = mainPool.ghLhUGxwZS();
+				if (task.UsePool && mainPool.Enabled) conn = mainPool.AcquireConnection();
+				else conn = mainPool.AcquireMainConnection();
 				if (!priority) theConnection.OnTaskQueued (new FTPTaskEventArgs(task));
 				if (conn == null) {
 					log.Debug ("Queuing task: {0}", task);
@@ -119,7 +122,7 @@ namespace TaskProcessing
 				}
 			}
 			if (conn != null) {
-				log.Debug ("Invoking task on connection {0}: {1}", conn.oJx72lKqJr(), task);
+				log.Debug ("Invoking task on connection {0}: {1}", conn.GetInstanceNumber(), task);
 				ThreadPool.QueueUserWorkItem (new WaitCallback(RunTask), new TaskWorkItem (task, conn));
 			}
 			// The task itself is the IAsyncResult.
@@ -129,17 +132,17 @@ namespace TaskProcessing
 		private void RunTask (object stateInfo) {
 			try {			
 				TaskWorkItem state = (TaskWorkItem)stateInfo;
-				ExFTPConnection runConnection = state.akirQ4tKGE();
+				ExFTPConnection runConnection = state.GetConnection();
 				Logger.SetTag (runConnection.LogTag);
-				FTPTask task = state.hA5rbWdXQl ();
-				log.Log (Level.ALL, "Entered RunTask on connection {0}", runConnection.oJx72lKqJr());
+				FTPTask task = state.GetTask ();
+				log.Log (Level.ALL, "Entered RunTask on connection {0}", runConnection.GetInstanceNumber());
 				bool isMainConnection = runConnection == theConnection;
 				ConnectionLease pool = null;
 				try {
 					// The connection keeps taking tasks from the queue until none fits. It is
 					// released back to the pool only after that.
 					for (;;) {
-						log.Log (Level.ALL, "Preparing task on connection {0}: {1}", runConnection.oJx72lKqJr(), task);
+						log.Log (Level.ALL, "Preparing task on connection {0}: {1}", runConnection.GetInstanceNumber(), task);
 						runConnection.CurrentTask = task;
 						// Pooled connections connect lazily, while the main connection is expected
 						// to be connected already.
@@ -156,17 +159,17 @@ namespace TaskProcessing
 									pool = new ConnectionLease (theConnection);
 							}
 							if (task.MethodIdentifier != MethodIdentifier.Connect)
-								task.BvXrHZbs7F().JvdrFGs5jr (runConnection);
-							log.Debug ("Running task on connection {0}: {1}", runConnection.oJx72lKqJr(), task);
-							task.An2ZEEsZE1F (task.Method.Invoke (runConnection, task.Arguments));
-							log.Log (Level.ALL, "Task completed on connection {0}: {1}", runConnection.oJx72lKqJr(), task);
+								task.GetContext().ApplyTo (runConnection);
+							log.Debug ("Running task on connection {0}: {1}", runConnection.GetInstanceNumber(), task);
+							task.SetResult (task.Method.Invoke (runConnection, task.Arguments));
+							log.Log (Level.ALL, "Task completed on connection {0}: {1}", runConnection.GetInstanceNumber(), task);
 						} catch (Exception taskEx) {
-							log.Log (Level.ALL, "Task failed on connection {0}: {1}", runConnection.oJx72lKqJr(), task);
+							log.Log (Level.ALL, "Task failed on connection {0}: {1}", runConnection.GetInstanceNumber(), task);
 							FailTask (task, taskEx);
 						} finally {
 							if (isMainConnection) {
 								if (pool != null)
-									pool.JvdrFGs5jr (theConnection);
+									pool.ApplyTo (theConnection);
 								Monitor.Exit (theConnection);
 							}
 							CompleteTask (task, runConnection);
@@ -176,26 +179,26 @@ namespace TaskProcessing
 						task = GetNextTask (isMainConnection);
 						if (task == null) break;
 					}
-					mainPool.mTMhVX9RZ6 (runConnection);
+					mainPool.ReleaseConnection (runConnection);
 				} catch (Exception e) {
 					log.Error (e);
 					try {
-						if (!isMainConnection) mainPool.wnThNBxCfk (runConnection);
-						if (mainPool.AutoRequeue && mainPool.gasraFoToZ() > 0 
-							|| (mainPool.FallBackToMainConnection && mainPool.gasraFoToZ() == 0)) {
+						if (!isMainConnection) mainPool.RetireConnection (runConnection);
+						if (mainPool.AutoRequeue && mainPool._RealSize() > 0 
+							|| (mainPool.FallBackToMainConnection && mainPool._RealSize() == 0)) {
 							// requeue failed task
 							BeginTask (task, true);
 						} else FailTask (task, e);
 						// Losing the main connection, or the pool state tested here without
 						// fallback enabled, purges every queued task with the same error.
-						if (!theConnection.IsConnected || (mainPool.fRZrp8fMlq() && !mainPool.FallBackToMainConnection))
+						if (!theConnection.IsConnected || (mainPool.AllConnectionsRetired() && !mainPool.FallBackToMainConnection))
 							// lost connection, cancel all remaining tasks
 							PurgeQueue (e);
 					} catch (Exception ex) {
 						log.Error(ex);
 					}
 				}
-				log.Log (Level.ALL, "Exiting RunTask on connection {0}", runConnection.oJx72lKqJr());
+				log.Log (Level.ALL, "Exiting RunTask on connection {0}", runConnection.GetInstanceNumber());
 			} 
 			finally {
 				Logger.ClearTag();
@@ -203,7 +206,7 @@ namespace TaskProcessing
 		}
 
 		private FTPTask GetNextTask (bool mainConnection) {
-			log.Debug ("Next task: {0}, {1}, {2}, {3}", mainConnection, mainPool.f5thixnU7O(), mainPool.FallBackToMainConnection,mainPool.fRZrp8fMlq());
+			log.Debug ("Next task: {0}, {1}, {2}, {3}", mainConnection, mainPool._IsMainConnectionIncludedInPool(), mainPool.FallBackToMainConnection,mainPool.AllConnectionsRetired());
 			lock (taskQueue) {
 				log.Debug ("Task queue size = {0}", taskQueue.Count);
 				foreach (FTPTask task in taskQueue) {
@@ -213,8 +216,8 @@ namespace TaskProcessing
 					// tasks under the pool states tested here.
 					if (!mainPool.Enabled 
 						|| task.UsePool != mainConnection 
-						|| (mainConnection && task.UsePool && mainPool.f5thixnU7O())
-						|| mainConnection && mainPool.fRZrp8fMlq() && mainPool.FallBackToMainConnection) {
+						|| (mainConnection && task.UsePool && mainPool._IsMainConnectionIncludedInPool())
+						|| mainConnection && mainPool.AllConnectionsRetired() && mainPool.FallBackToMainConnection) {
 						log.Debug ("Next task = {0}", task);
 						// Returning right after Remove keeps the enumeration valid.
 						taskQueue.Remove(task);
@@ -232,10 +235,10 @@ namespace TaskProcessing
 		/// last.
 		/// </summary>
 		internal void CompleteTask (FTPTask task, ExFTPConnection slaveConnection) {
-			task.J4gr03w07y (slaveConnection);
-			if (task.JIirmnxk9Y() != null) {
+			task.MarkCompleted (slaveConnection);
+			if (task.GetCallback() != null) {
 				try {
-					theConnection.InvokeDelegate (true, true, task.JIirmnxk9Y(), new object[] { task });
+					theConnection.InvokeDelegate (true, true, task.GetCallback(), new object[] { task });
 					log.Log (Level.ALL, "Callback complete: {0}", task);
 				} catch (Exception e) {
 					log.Error ("Exception thrown while invoking callback", e);
@@ -259,7 +262,7 @@ namespace TaskProcessing
 		internal void FailTask (FTPTask task, Exception ex) {
 			// dig for innermost exception
 			for (; ex.InnerException != null; ex = ex.InnerException);
-			task.YdBrvO3GVc (ex);
+			task.SetException (ex);
 			theConnection.OnError (new FTPErrorEventArgs(ex, task.Method.Name, task.Arguments));
 		}
 
