@@ -26,10 +26,10 @@ using EnterpriseDT.Net.Ftp.Http;
 
 using FtpSynchronization;
 using TaskProcessing;
-using g2XKUbhhCoM79UUGmTU;
-using LEIkRMXuD73CwLJmvqC;
-using H8Zi00rAw78C5JKAi6A;
-using zSa30jqH4IOYULW8jPp;
+using ConnectionPooling;
+using TaskContexts;
+using FtpCaching;
+using RecursiveOperations;
 
 namespace EnterpriseDT.Net.Ftp
 {
@@ -602,7 +602,7 @@ namespace EnterpriseDT.Net.Ftp
 			{
 				// Transfers running on pooled connections count as transferring too, so the
 				// keep-alive thread does not probe while any of them is active.
-				return base.IsTransferring || pool.IsTransferring();
+				return base.IsTransferring || pool.HasActiveTransfers();
 			}
 		}
 
@@ -980,7 +980,7 @@ namespace EnterpriseDT.Net.Ftp
 					// clear cache and get rid of it
 					if (dirCache != null)
 					{
-						dirCache.Dispose();
+						dirCache.Detach();
 						dirCache = null;
 					}
 				}
@@ -1080,7 +1080,7 @@ namespace EnterpriseDT.Net.Ftp
 			ExActiveClient.Unlock(owner, key);
 
 			// Open the connections in the connection pool
-			pool.OpenAll();
+			pool.ResetPool();
 
 			// Open the main connection
 			base.Connect();
@@ -1130,7 +1130,7 @@ namespace EnterpriseDT.Net.Ftp
 			if(interruptCurrentTransfer && base.IsTransferring)
 				CancelTransfer();
 			taskProcessor.PurgeQueue(null);
-			pool.CancelTransfers();
+			pool.CancelSlaveTransfers();
 		}
 
 		/// <summary>
@@ -1153,7 +1153,7 @@ namespace EnterpriseDT.Net.Ftp
 			
 			// Close the connections in the connection pool
 			if (pool.Enabled)
-				pool.CloseAll(abruptClose, ex);
+				pool.CloseAllConnections(abruptClose, ex);
 		
 			// Close the main connection
 			base.Close(abruptClose, ex);
@@ -1193,7 +1193,7 @@ namespace EnterpriseDT.Net.Ftp
 		public virtual void EndConnect(IAsyncResult asyncResult)
 		{
 			CheckAsyncResult(asyncResult, MethodIdentifier.Connect);
-			((FTPTask)asyncResult).Wait();
+			((FTPTask)asyncResult).WaitForCompletion();
 		}
 
 		/// <summary>
@@ -1226,7 +1226,7 @@ namespace EnterpriseDT.Net.Ftp
 		public virtual void EndClose(IAsyncResult asyncResult)
 		{
 			CheckAsyncResult(asyncResult, MethodIdentifier.Close);
-			((FTPTask)asyncResult).Wait();
+			((FTPTask)asyncResult).WaitForCompletion();
 		}
 
 
@@ -1261,7 +1261,7 @@ namespace EnterpriseDT.Net.Ftp
 		{
 			CheckFTPType(true);
 			CheckAsyncResult(asyncResult, MethodIdentifier.Login);
-			((FTPTask)asyncResult).Wait();
+			((FTPTask)asyncResult).WaitForCompletion();
 		}
 
 
@@ -1289,7 +1289,7 @@ namespace EnterpriseDT.Net.Ftp
 		{
 			CheckFTPType(true);
 			CheckAsyncResult(asyncResult, MethodIdentifier.SendUserName);
-			((FTPTask)asyncResult).Wait();
+			((FTPTask)asyncResult).WaitForCompletion();
 		}
 
 
@@ -1317,7 +1317,7 @@ namespace EnterpriseDT.Net.Ftp
 		{
 			CheckFTPType(true);
 			CheckAsyncResult(asyncResult, MethodIdentifier.SendPassword);
-			((FTPTask)asyncResult).Wait();
+			((FTPTask)asyncResult).WaitForCompletion();
 		}
 
 
@@ -1374,7 +1374,7 @@ namespace EnterpriseDT.Net.Ftp
 			// current one and the pool transfers are being cancelled.
 			synchronizer.Cancel();
 			base.CancelTransfer();
-			pool.CancelTransfers();
+			pool.CancelSlaveTransfers();
 		}
 
 		public bool CancelTask(IAsyncResult task)
@@ -1420,7 +1420,7 @@ namespace EnterpriseDT.Net.Ftp
 		public virtual void EndResumeTransfer(IAsyncResult asyncResult)
 		{
 			CheckAsyncResult(asyncResult, MethodIdentifier.ResumeTransfer);
-			((FTPTask)asyncResult).Wait();
+			((FTPTask)asyncResult).WaitForCompletion();
 		}
 
 		[MethodIdentifier(MethodIdentifier.TransferFileFXP, typeof(ExFTPConnection), typeof(string), typeof(string))]
@@ -1520,11 +1520,11 @@ namespace EnterpriseDT.Net.Ftp
 			if(!poolSettings.Enabled) 
 				SyncUploadFile(localPath, remoteFile, writeMode);
 			else 
-				((FTPTask)BeginUploadFile(localPath, remoteFile, writeMode, null, null)).Wait();
+				((FTPTask)BeginUploadFile(localPath, remoteFile, writeMode, null, null)).WaitForCompletion();
 		}
 		
 		[MethodIdentifier(MethodIdentifier.UploadFile, typeof(string), typeof(string), typeof(WriteMode))]
-		protected void SyncUploadFile(string localPath, string remoteFile, WriteMode writeMode)
+		protected internal void SyncUploadFile(string localPath, string remoteFile, WriteMode writeMode)
 		{
 			// can only resume if binary!
 			if ((WriteMode.Resume == writeMode) && !(TransferType == FTPTransferType.BINARY)) {
@@ -1716,7 +1716,7 @@ namespace EnterpriseDT.Net.Ftp
 			if(!poolSettings.Enabled) 
 				SyncUploadMultiple(localDirectory, wildcard);
 			else 
-				((FTPTask)BeginUploadMultiple(localDirectory, wildcard, null, null)).Wait();
+				((FTPTask)BeginUploadMultiple(localDirectory, wildcard, null, null)).WaitForCompletion();
 		}
 		
 		[MethodIdentifier(MethodIdentifier.UploadMultiple, typeof(string), typeof(string))]
@@ -1740,7 +1740,7 @@ namespace EnterpriseDT.Net.Ftp
 			if(!poolSettings.Enabled) 
 				SyncUploadMultiple(localDirectory, filter);
 			else 
-				((FTPTask)BeginUploadMultiple(localDirectory, filter, null, null)).Wait();
+				((FTPTask)BeginUploadMultiple(localDirectory, filter, null, null)).WaitForCompletion();
 		}
 		
 		[MethodIdentifier(MethodIdentifier.UploadMultiple, typeof(string), typeof(FileFilter))]
@@ -1761,7 +1761,7 @@ namespace EnterpriseDT.Net.Ftp
 			if(!poolSettings.Enabled) 
 				SyncUploadMultiple(localDirectory, remoteDirectory, wildcard, includeSubDirs);
 			else 
-				((FTPTask)BeginUploadMultiple(localDirectory, remoteDirectory, wildcard, includeSubDirs, null, null)).Wait();
+				((FTPTask)BeginUploadMultiple(localDirectory, remoteDirectory, wildcard, includeSubDirs, null, null)).WaitForCompletion();
 		}
 		
 		[MethodIdentifier(MethodIdentifier.UploadMultiple, typeof(string), typeof(string), typeof(string), typeof(bool))]
@@ -1781,7 +1781,7 @@ namespace EnterpriseDT.Net.Ftp
 			if(!poolSettings.Enabled) 
 				SyncUploadMultiple(localDirectory, remoteDirectory, filter, includeSubDirs);
 			else 
-				((FTPTask)BeginUploadMultiple(localDirectory, remoteDirectory, filter, includeSubDirs, null, null)).Wait();
+				((FTPTask)BeginUploadMultiple(localDirectory, remoteDirectory, filter, includeSubDirs, null, null)).WaitForCompletion();
 		}
 		
 		[MethodIdentifier(MethodIdentifier.UploadMultiple, typeof(string), typeof(string), typeof(FileFilter), typeof(bool))]
@@ -1817,7 +1817,7 @@ namespace EnterpriseDT.Net.Ftp
 		public virtual void EndTransferFileFXP(IAsyncResult asyncResult)
 		{
 			CheckAsyncResult(asyncResult, MethodIdentifier.TransferFileFXP);
-			((FTPTask)asyncResult).Wait();
+			((FTPTask)asyncResult).WaitForCompletion();
 		}
 
 		/// <summary>
@@ -1885,7 +1885,7 @@ namespace EnterpriseDT.Net.Ftp
 		{
 			CheckAsyncResult(asyncResult, 
 				MethodIdentifier.UploadDirectory, MethodIdentifier.Synchronize);
-			((FTPTask)asyncResult).Wait();
+			((FTPTask)asyncResult).WaitForCompletion();
 		}
 		
 		/// <summary>
@@ -1976,7 +1976,7 @@ namespace EnterpriseDT.Net.Ftp
 		public virtual void EndUploadFile(IAsyncResult asyncResult)
 		{
 			CheckAsyncResult(asyncResult, MethodIdentifier.UploadFile);
-			((FTPTask)asyncResult).Wait();
+			((FTPTask)asyncResult).WaitForCompletion();
 		}
 
 		/// <summary>
@@ -1987,7 +1987,7 @@ namespace EnterpriseDT.Net.Ftp
 		{
 			CheckAsyncResult(asyncResult, 
 				MethodIdentifier.UploadMultiple, MethodIdentifier.Synchronize);
-			((FTPTask)asyncResult).Wait();
+			((FTPTask)asyncResult).WaitForCompletion();
 		}
 
 		/// <summary>
@@ -2024,7 +2024,7 @@ namespace EnterpriseDT.Net.Ftp
 		public virtual void EndUploadStream(IAsyncResult asyncResult)
 		{
 			CheckAsyncResult(asyncResult, MethodIdentifier.UploadStream);
-			((FTPTask)asyncResult).Wait();
+			((FTPTask)asyncResult).WaitForCompletion();
 		}
 
 		/// <summary>
@@ -2061,7 +2061,7 @@ namespace EnterpriseDT.Net.Ftp
 		public virtual void EndUploadByteArray(IAsyncResult asyncResult)
 		{
 			CheckAsyncResult(asyncResult, MethodIdentifier.UploadByteArray);
-			((FTPTask)asyncResult).Wait();
+			((FTPTask)asyncResult).WaitForCompletion();
 		}
 
 		#endregion
@@ -2085,7 +2085,7 @@ namespace EnterpriseDT.Net.Ftp
 			if(!poolSettings.Enabled) 
 				SyncDownloadFile(localPath, remoteFile, WriteMode.Overwrite, new TransferParameters());
 			else 
-				((FTPTask)BeginDownloadFile(localPath, remoteFile, null, null)).Wait();
+				((FTPTask)BeginDownloadFile(localPath, remoteFile, null, null)).WaitForCompletion();
 		}
 
 		public void DownloadFile(string localPath, string remoteFile, TransferParameters transferParams)
@@ -2093,11 +2093,11 @@ namespace EnterpriseDT.Net.Ftp
 			if(!poolSettings.Enabled) 
 				SyncDownloadFile(localPath, remoteFile, WriteMode.Overwrite, transferParams);
 			else 
-				((FTPTask)BeginDownloadFile(localPath, remoteFile, transferParams, null, null)).Wait();
+				((FTPTask)BeginDownloadFile(localPath, remoteFile, transferParams, null, null)).WaitForCompletion();
 		}
 		
 		[MethodIdentifier(MethodIdentifier.DownloadFile, typeof(string), typeof(string), typeof(WriteMode), typeof(TransferParameters))]
-		protected void SyncDownloadFile(string localPath, string remoteFile, WriteMode writeMode, TransferParameters transferParams)
+		protected internal void SyncDownloadFile(string localPath, string remoteFile, WriteMode writeMode, TransferParameters transferParams)
 		{
 			lock (clientLock)
 			{
@@ -2174,7 +2174,7 @@ namespace EnterpriseDT.Net.Ftp
 			if(!poolSettings.Enabled) 
 				SyncDownloadMultiple(localDirectory, wildcard);
 			else 
-				((FTPTask)BeginDownloadMultiple(localDirectory, wildcard, null, null)).Wait();
+				((FTPTask)BeginDownloadMultiple(localDirectory, wildcard, null, null)).WaitForCompletion();
 		}
 		
 		[MethodIdentifier(MethodIdentifier.DownloadMultiple, typeof(string), typeof(string))]
@@ -2194,7 +2194,7 @@ namespace EnterpriseDT.Net.Ftp
 			if(!poolSettings.Enabled) 
 				SyncDownloadMultiple(localDirectory, filter);
 			else 
-				((FTPTask)BeginDownloadMultiple(localDirectory, filter, null, null)).Wait();
+				((FTPTask)BeginDownloadMultiple(localDirectory, filter, null, null)).WaitForCompletion();
 		}
 		
 		[MethodIdentifier(MethodIdentifier.DownloadMultiple, typeof(string), typeof(FileFilter))]
@@ -2214,7 +2214,7 @@ namespace EnterpriseDT.Net.Ftp
 			if(!poolSettings.Enabled) 
 				SyncDownloadMultiple(localDirectory, remoteDirectory, wildcard, includeSubDirs);
 			else 
-				((FTPTask)BeginDownloadMultiple(localDirectory, remoteDirectory, wildcard, includeSubDirs, null, null)).Wait();
+				((FTPTask)BeginDownloadMultiple(localDirectory, remoteDirectory, wildcard, includeSubDirs, null, null)).WaitForCompletion();
 		}
 		
 		[MethodIdentifier(MethodIdentifier.DownloadMultiple, typeof(string), typeof(string), typeof(string), typeof(bool))]
@@ -2234,7 +2234,7 @@ namespace EnterpriseDT.Net.Ftp
 			if(!poolSettings.Enabled) 
 				SyncDownloadMultiple(localDirectory, remoteDirectory, filter, includeSubDirs);
 			else 
-				((FTPTask)BeginDownloadMultiple(localDirectory, remoteDirectory, filter, includeSubDirs, null, null)).Wait();
+				((FTPTask)BeginDownloadMultiple(localDirectory, remoteDirectory, filter, includeSubDirs, null, null)).WaitForCompletion();
 		}
 		
 		[MethodIdentifier(MethodIdentifier.DownloadMultiple, typeof(string), typeof(string), typeof(FileFilter), typeof(bool))]
@@ -2377,7 +2377,7 @@ namespace EnterpriseDT.Net.Ftp
 		public virtual void EndDownloadFile(IAsyncResult asyncResult)
 		{
 			CheckAsyncResult(asyncResult, MethodIdentifier.DownloadFile);
-			((FTPTask)asyncResult).Wait();
+			((FTPTask)asyncResult).WaitForCompletion();
 		}
 
 		/// <summary>
@@ -2388,7 +2388,7 @@ namespace EnterpriseDT.Net.Ftp
 		{
 			CheckAsyncResult(asyncResult, 
 				MethodIdentifier.DownloadDirectory, MethodIdentifier.Synchronize);
-			((FTPTask)asyncResult).Wait();
+			((FTPTask)asyncResult).WaitForCompletion();
 		}
 
 		/// <summary>
@@ -2399,7 +2399,7 @@ namespace EnterpriseDT.Net.Ftp
 		{
 			CheckAsyncResult(asyncResult, 
 				MethodIdentifier.DownloadMultiple, MethodIdentifier.Synchronize);
-			((FTPTask)asyncResult).Wait();
+			((FTPTask)asyncResult).WaitForCompletion();
 		}
 
 		/// <summary>
@@ -2421,7 +2421,7 @@ namespace EnterpriseDT.Net.Ftp
 		public virtual void EndDownloadStream(IAsyncResult asyncResult)
 		{
 			CheckAsyncResult(asyncResult, MethodIdentifier.DownloadStream);
-			((FTPTask)asyncResult).Wait();
+			((FTPTask)asyncResult).WaitForCompletion();
 		}
 
 		/// <summary>
@@ -2592,7 +2592,7 @@ namespace EnterpriseDT.Net.Ftp
 		public virtual void EndDeleteMultipleFiles(IAsyncResult asyncResult)
 		{
 			CheckAsyncResult(asyncResult, MethodIdentifier.DeleteMultipleFiles);
-			((FTPTask)asyncResult).Wait();
+			((FTPTask)asyncResult).WaitForCompletion();
 		}
 
 		/// <summary>
@@ -2614,7 +2614,7 @@ namespace EnterpriseDT.Net.Ftp
 		public virtual void EndDeleteDirectory(IAsyncResult asyncResult)
 		{
 			CheckAsyncResult(asyncResult, MethodIdentifier.DeleteDirectory);
-			((FTPTask)asyncResult).Wait();
+			((FTPTask)asyncResult).WaitForCompletion();
 		}
 
 		#endregion
@@ -2739,7 +2739,7 @@ namespace EnterpriseDT.Net.Ftp
 		{
 			CheckFTPType(true);
 			CheckAsyncResult(asyncResult, MethodIdentifier.InvokeFTPCommand);
-			((FTPTask)asyncResult).Wait();
+			((FTPTask)asyncResult).WaitForCompletion();
 			return (FTPReply)((FTPTask)asyncResult).GetResult();
 		}
 
@@ -2794,7 +2794,7 @@ namespace EnterpriseDT.Net.Ftp
 		{
 			CheckFTPType(true);
 			CheckAsyncResult(asyncResult, MethodIdentifier.GetFeatures);
-			((FTPTask)asyncResult).Wait();
+			((FTPTask)asyncResult).WaitForCompletion();
 			return (String[])((FTPTask)asyncResult).GetResult();
 		}
 
@@ -2821,7 +2821,7 @@ namespace EnterpriseDT.Net.Ftp
 		{
 			CheckFTPType(true);
 			CheckAsyncResult(asyncResult, MethodIdentifier.GetSystemType);
-			((FTPTask)asyncResult).Wait();
+			((FTPTask)asyncResult).WaitForCompletion();
 			return (String)((FTPTask)asyncResult).GetResult();
 		}
 
@@ -2849,7 +2849,7 @@ namespace EnterpriseDT.Net.Ftp
 		{
 			CheckFTPType(true);
 			CheckAsyncResult(asyncResult, MethodIdentifier.GetCommandHelp);
-			((FTPTask)asyncResult).Wait();
+			((FTPTask)asyncResult).WaitForCompletion();
 			return (String)((FTPTask)asyncResult).GetResult();			
 		}
 
@@ -2905,7 +2905,7 @@ namespace EnterpriseDT.Net.Ftp
 			// if the requested directory is in the cache, return it immediately
 			FTPFile[] list;
 			if(isDirCached && !hasWildcards && dirCache != null)
-				if((list = dirCache.Get(dir)) != null)
+				if((list = dirCache.GetFiles(dir)) != null)
 					return list;
 
 			return null;
@@ -3044,7 +3044,7 @@ namespace EnterpriseDT.Net.Ftp
 		public void ClearDirectoryCache()
 		{
 			if (dirCache != null)
-				dirCache.Clear();
+				dirCache.ClearCache();
 		}
 
 		/// <summary>
@@ -3058,7 +3058,7 @@ namespace EnterpriseDT.Net.Ftp
 			string dir = EnterpriseDT.Util.PathUtil.IsAbsolute(directory)
 				? directory : EnterpriseDT.Util.PathUtil.Combine(remoteDir, directory);		
 			if (dirCache != null)
-				dirCache.Remove(dir);		
+				dirCache.RemoveDirectoryTree(dir);		
 		}
 		#endregion
 
@@ -3201,7 +3201,7 @@ namespace EnterpriseDT.Net.Ftp
 		public virtual void EndDeleteDirectoryTree(IAsyncResult asyncResult)
 		{
 			CheckAsyncResult(asyncResult, MethodIdentifier.DeleteDirectoryTree);
-			((FTPTask)asyncResult).Wait();
+			((FTPTask)asyncResult).WaitForCompletion();
 		}
 
 		/// <summary>
@@ -3223,7 +3223,7 @@ namespace EnterpriseDT.Net.Ftp
 		public virtual void EndCreateDirectory(IAsyncResult asyncResult)
 		{
 			CheckAsyncResult(asyncResult, MethodIdentifier.CreateDirectory);
-			((FTPTask)asyncResult).Wait();
+			((FTPTask)asyncResult).WaitForCompletion();
 		}
 
 		[EditorBrowsable(EditorBrowsableState.Never)]
@@ -3355,7 +3355,7 @@ namespace EnterpriseDT.Net.Ftp
 		{
 			CheckAsyncResult(asyncResult, MethodIdentifier.DeleteFile);
 			FTPTask task = (FTPTask)asyncResult;
-			task.Wait();
+			task.WaitForCompletion();
 			return (bool)task.GetResult();
 		}
 	
