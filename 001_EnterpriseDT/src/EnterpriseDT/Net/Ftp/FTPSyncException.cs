@@ -2,7 +2,6 @@ using System;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using EnterpriseDT.Util.Debug;
-using EnterpriseDT.Net.Ftp.Util;
 using System.Diagnostics.CodeAnalysis;
 using EnterpriseDT.Util;
 
