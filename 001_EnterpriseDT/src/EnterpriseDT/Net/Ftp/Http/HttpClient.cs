@@ -11,6 +11,7 @@ using System.Collections.Specialized;
 using EnterpriseDT.Util.Socks;
 using EnterpriseDT.Util.License;
 using EnterpriseDT.Net.Proxy;
+using EnterpriseDT.Net.Ftp.Ssl;
 
 namespace EnterpriseDT.Net.Ftp.Http 
 {
@@ -207,6 +208,12 @@ namespace EnterpriseDT.Net.Ftp.Http
 	    protected string owner = null;
 
 	    #endregion
+
+		static HttpClient()
+		{
+			// Windows-1252 (dataEncoding) needs the code-page provider on .NET
+			Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+		}
 
 		public HttpClient()
 		{
