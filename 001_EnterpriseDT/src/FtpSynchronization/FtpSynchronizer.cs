@@ -476,11 +476,11 @@ internal class FtpSynchronizer
 	{
 		Hashtable localTable = new Hashtable();
 		ArrayList localDirectories = new ArrayList();
-		// Local paths are made to end in a backslash so the root prefix is stripped cleanly when
+		// Local paths are made to end in a separator so the root prefix is stripped cleanly when
 		// building relative keys.
-		if (!localDir.EndsWith("\\"))
+		if (!localDir.EndsWith(Path.DirectorySeparatorChar.ToString()))
 		{
-			localDir += "\\";
+			localDir += Path.DirectorySeparatorChar;
 		}
 		IndexFiles(localDir, localFiles, localTable, localDirectories);
 		Hashtable remoteTable = new Hashtable();
@@ -556,7 +556,7 @@ internal class FtpSynchronizer
 					k = key.RelativePath;
 					try
 					{
-						k = CombineLocalPath(task.LocalPath, key.RelativePath.Replace("/", "\\"));
+						k = CombineLocalPath(task.LocalPath, key.RelativePath.Replace('/', Path.DirectorySeparatorChar));
 						CreateLocalDirectory(Path.GetDirectoryName(k));
 					}
 					catch (Exception ex)
