@@ -94,6 +94,13 @@ namespace EnterpriseDT.Net.Ftp {
             // The licence is checked before any socket is opened, so an invalid owner or key stops
             // the connect before the server is contacted.
             CheckLicense();
+            ConnectAfterLicenseCheck();
+        } // Connect
+
+        /// <summary>
+        /// The part of Connect after the licence check: builds the control socket and connects.
+        /// </summary>
+        internal void ConnectAfterLicenseCheck() {
             // Connecting twice on the same client is refused here, before a second control socket
             // could replace the live one in c.
             ControlConnectionAssert(false);
@@ -108,14 +115,14 @@ namespace EnterpriseDT.Net.Ftp {
                 new ControlSocketBase(socks, 
                     proxySettings,
                     RemoteHost, RemotePort,
-                    BandwidthThrottler, ControlEncoding, logTag);
+                    Timeout, ControlEncoding, logTag);
             // The setting is copied onto the new socket because the ForceConnectModeExtensions
             // setter can only push it to a socket that already exists.
             tmp_c.ForceConnectModeExtensions = forceConnectModeExtensions;
             // The socket is built locally and stored in c only once it is fully set up.
             c = tmp_c;
             InternalConnect();
-        } // Connect
+        } // ConnectAfterLicenseCheck
 
         /// <summary>
         /// A length of -1 is passed straight to CRC32.CalculateCRC, so what it covers follows that
