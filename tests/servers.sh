@@ -2,7 +2,10 @@
 # Installs (apt-get), configures and starts the loopback test servers the tests use, or stops them.
 #   bash tests/servers.sh [start|stop]
 # vsftpd: plain FTP and explicit FTPS on 127.0.0.1:$FTP_PORT, implicit FTPS on $FTPS_IMPLICIT_PORT;
-# OpenSSH sshd: SFTP and SCP on $SSH_PORT. One throwaway local account serves both. Everything made
+# OpenSSH sshd: SFTP and SCP on $SSH_PORT. One throwaway local account serves both.
+# For the HTTP and proxy jobs: nginx serving $RUN/www (listings, PUT and DELETE) on $HTTP_PORT,
+# tinyproxy (HTTP CONNECT proxy) on $HTTP_PROXY_PORT, and a SOCKS5 proxy on $SOCKS_PORT
+# (OpenSSH's dynamic forwarding through the sshd above). Everything made
 # at start (certificate, host and client keys, known_hosts, configs, logs) goes to tests/servers/run.
 # The settings are those of tests/FtpShell.Tests/TestServers.cs, with the same overrides.
 set -euo pipefail
@@ -10,6 +13,9 @@ HOST=${FTPSHELL_TEST_HOST:-127.0.0.1}
 FTP_PORT=${FTPSHELL_TEST_FTP_PORT:-2121}
 FTPS_IMPLICIT_PORT=${FTPSHELL_TEST_FTPS_IMPLICIT_PORT:-2990}
 SSH_PORT=${FTPSHELL_TEST_SSH_PORT:-2222}
+HTTP_PORT=${FTPSHELL_TEST_HTTP_PORT:-8080}
+HTTP_PROXY_PORT=${FTPSHELL_TEST_HTTP_PROXY_PORT:-8888}
+SOCKS_PORT=${FTPSHELL_TEST_SOCKS_PORT:-1080}
 USER_NAME=${FTPSHELL_TEST_USER:-ftpshelltest}
 PASSWORD=${FTPSHELL_TEST_PASSWORD:-Shell-test-pw1}
 KEY_PASSPHRASE=key-pass-1
@@ -22,16 +28,18 @@ stop() {
 		done
 	fi
 	pkill -f "vsftpd $RUN/" 2>/dev/null || true
+	pkill -f "ssh -f -N -D $HOST:$SOCKS_PORT" 2>/dev/null || true
 	sleep 0.5
 }
 
 install() {
-	if ! command -v vsftpd >/dev/null || ! [ -x /usr/sbin/sshd ] || ! command -v puttygen >/dev/null; then
+	if ! command -v vsftpd >/dev/null || ! [ -x /usr/sbin/sshd ] || ! command -v puttygen >/dev/null \
+		|| ! [ -x /usr/sbin/nginx ] || ! command -v tinyproxy >/dev/null; then
 		# keep the packages' own services from starting on their default ports
 		local policy=/usr/sbin/policy-rc.d made=""
 		if [ ! -e $policy ]; then printf '#!/bin/sh\nexit 101\n' > $policy; chmod +x $policy; made=1; fi
 		apt-get update -qq
-		DEBIAN_FRONTEND=noninteractive apt-get install -y -qq vsftpd openssh-server openssh-client putty-tools openssl >/dev/null
+		DEBIAN_FRONTEND=noninteractive apt-get install -y -qq vsftpd openssh-server openssh-client putty-tools openssl nginx tinyproxy >/dev/null
 		[ -n "$made" ] && rm -f $policy
 	fi
 }
@@ -119,6 +127,40 @@ Subsystem sftp internal-sftp
 CONF
 }
 
+nginx_conf() {
+	cat <<CONF
+daemon on;
+user root;
+pid $RUN/nginx.pid;
+error_log $RUN/nginx-error.log;
+events {}
+http {
+	access_log off;
+	client_body_temp_path $RUN/nginx-body;
+	server {
+		listen $HOST:$HTTP_PORT;
+		root $RUN/www;
+		autoindex on;
+		dav_methods PUT DELETE;
+	}
+}
+CONF
+}
+
+tinyproxy_conf() {
+	cat <<CONF
+User root
+Group root
+Listen $HOST
+Port $HTTP_PROXY_PORT
+Timeout 600
+Allow $HOST
+MaxClients 20
+PidFile "$RUN/tinyproxy.pid"
+LogFile "$RUN/tinyproxy.log"
+CONF
+}
+
 wait_port() {
 	for _ in $(seq 1 50); do
 		(exec 3<>"/dev/tcp/$HOST/$1") 2>/dev/null && return 0
@@ -139,8 +181,15 @@ start() {
 	vsftpd "$RUN/vsftpd-explicit.conf"
 	vsftpd "$RUN/vsftpd-implicit.conf"
 	/usr/sbin/sshd -f "$RUN/sshd_config" -E "$RUN/sshd.log"
+	mkdir -p "$RUN/www/dir"; echo "hello over http" > "$RUN/www/hello.txt"; echo "inner" > "$RUN/www/dir/inner.txt"
+	nginx_conf > "$RUN/nginx.conf"; /usr/sbin/nginx -c "$RUN/nginx.conf"
+	tinyproxy_conf > "$RUN/tinyproxy.conf"; tinyproxy -c "$RUN/tinyproxy.conf"
 	wait_port "$FTP_PORT"; wait_port "$FTPS_IMPLICIT_PORT"; wait_port "$SSH_PORT"
-	echo "test servers up on $HOST: ftp/ftps $FTP_PORT, implicit ftps $FTPS_IMPLICIT_PORT, ssh $SSH_PORT"
+	ssh -f -N -D "$HOST:$SOCKS_PORT" -o BatchMode=yes -o UserKnownHostsFile="$RUN/known_hosts" \
+		-i "$RUN/id_rsa" -p "$SSH_PORT" "$USER_NAME@$HOST"
+	wait_port "$HTTP_PORT"; wait_port "$HTTP_PROXY_PORT"; wait_port "$SOCKS_PORT"
+	echo "test servers up on $HOST: ftp/ftps $FTP_PORT, implicit ftps $FTPS_IMPLICIT_PORT, ssh $SSH_PORT," \
+		"http $HTTP_PORT, http proxy $HTTP_PROXY_PORT, socks5 $SOCKS_PORT"
 }
 
 case "${1:-start}" in

@@ -22,6 +22,12 @@ namespace FtpShell.Tests
 		public static int ImplicitFtpsPort => int.Parse(Setting("FTPSHELL_TEST_FTPS_IMPLICIT_PORT", "2990"));
 		/// <summary>OpenSSH sshd: SFTP and SCP</summary>
 		public static int SshPort => int.Parse(Setting("FTPSHELL_TEST_SSH_PORT", "2222"));
+		/// <summary>nginx serving RunDir/www (listings, PUT and DELETE)</summary>
+		public static int HttpPort => int.Parse(Setting("FTPSHELL_TEST_HTTP_PORT", "8080"));
+		/// <summary>tinyproxy: an HTTP CONNECT proxy</summary>
+		public static int HttpProxyPort => int.Parse(Setting("FTPSHELL_TEST_HTTP_PROXY_PORT", "8888"));
+		/// <summary>A SOCKS5 proxy (OpenSSH's dynamic forwarding)</summary>
+		public static int SocksPort => int.Parse(Setting("FTPSHELL_TEST_SOCKS_PORT", "1080"));
 		public static string User => Setting("FTPSHELL_TEST_USER", "ftpshelltest");
 		public static string Password => Setting("FTPSHELL_TEST_PASSWORD", "Shell-test-pw1");
 		/// <summary>The account's home, the servers' starting directory</summary>
@@ -30,7 +36,8 @@ namespace FtpShell.Tests
 		/// Files made at start: vsftpd.pem (the FTPS servers' self-signed certificate), known_hosts
 		/// (sshd's host keys for 127.0.0.1:port), ssh_host_*_key.pub, client keys id_rsa (OpenSSH PEM),
 		/// id_ed25519 (OpenSSH), id_rsa.ppk (PuTTY v2), id_rsa3.ppk (PuTTY v3),
-		/// id_rsa_pass.ppk (PuTTY v3 with the passphrase KeyPassphrase), all authorised for User.
+		/// id_rsa_pass.ppk (PuTTY v3 with the passphrase KeyPassphrase), all authorised for User;
+		/// www/ (hello.txt, dir/inner.txt), the folder nginx serves.
 		/// </summary>
 		public static string RunDir => Setting("FTPSHELL_TEST_RUN_DIR", FindRunDir());
 		public static string KeyPassphrase => "key-pass-1";
