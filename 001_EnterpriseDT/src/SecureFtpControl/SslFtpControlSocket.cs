@@ -11,6 +11,9 @@ using EnterpriseDT.Net.Ftp;
 using EnterpriseDT.Net.Ftp.Ssl;
 using SecureSockets;
 using SecureFtpPassive;
+using EnterpriseDT.Mentalis.Security.Ssl;
+using SslConfiguration;
+using CertificateWrappers;
 
 namespace SecureFtpControl
 {
@@ -46,9 +49,7 @@ namespace SecureFtpControl
                                      ConnectionInfo secureProtocolFlags,
                                      String host, int port, int timeout,
                                      SecureFTPCompatibilityFlags flags,
-            #if NETSTANDARD2_0
                                      Encoding enc,
-            #endif
                                      ILogTag logTag) :
             base(logTag)
         {
@@ -61,15 +62,13 @@ namespace SecureFtpControl
                 SecureFTPCompatibilityFlags.SSLDisableControlWaitOnShutdownSSL) == 0);
             log.Debug("waitOnShutdownSSL=" + waitOnShutdownSSL);
 
-            EiNqzrcPFQ(new SslSocket(AddressFamily.InterNetwork,
+            Initialize(new SslSocket(AddressFamily.InterNetwork,
                                                         SocketType.Stream,
                                                         ProtocolType.Tcp, 
                                                         new ConnectionInfo(EnterpriseDT.Mentalis.Security.Ssl.SecureProtocol.None),
                                                         flags, logTag), // open up with no security
                                                         ctx, pps, host, port, timeout
-            #if NETSTANDARD2_0
                                                         , enc
-            #endif
             );
         }
 
@@ -108,7 +107,7 @@ namespace SecureFtpControl
                 if (log.DebugEnabled)
                     log.Debug("Beginning " + secureProtocolFlags.Protocol.ToString() + " handshake.");
 
-                ((SslSocket) s).SecureSocket.DFIwZMKIwB(
+                ((SslSocket) s).SecureSocket.ChangeSecurityProtocol(
                     secureProtocolFlags);
 
                 if (log.DebugEnabled)
@@ -118,7 +117,7 @@ namespace SecureFtpControl
             }
             catch (EnterpriseDT.Mentalis.Security.Ssl.Shared.SslHandshakeException e)
             {
-                ConnectionCallbacks [] certchain = e.CertificateChain.C5V8zlkppb();
+                ConnectionCallbacks [] certchain = e.CertificateChain.GetChainCertificates();
                 EnterpriseDT.Net.Ftp.Ssl.SSLFTPCertificate [] certificateChain = 
                     new EnterpriseDT.Net.Ftp.Ssl.SSLFTPCertificate[certchain.Length];
                 for (int i = 0; i < certificateChain.Length; i++)
@@ -130,12 +129,12 @@ namespace SecureFtpControl
 
         internal void SetSecureMode(bool waitOnShutdownSSL)
         {
-            ((SslSocket) controlSock).SecureSocket.pRdwSF4k5F(waitOnShutdownSSL);
+            ((SslSocket) controlSock).SecureSocket.ShutdownSsl(waitOnShutdownSSL);
         }
 
         internal void ResetSecureSession()
         {
-            ((SslSocket) controlSock).SecureSocket.BCswpdDeIN(
+            ((SslSocket) controlSock).SecureSocket.ChangeSecurityProtocol(
                 EnterpriseDT.Mentalis.Security.Ssl.SecureProtocol.None);
             this.done = false;
             return;
@@ -157,11 +156,11 @@ namespace SecureFtpControl
                 AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp,
                 secureProtocolDisabled, this.sslFlags, logTag);
 
-            sLKIaYjjsU(port, DataSocket);
+            ListenOnActivePort(port, DataSocket);
 
             return new App.Ftp.Secure.SslActiveDataSocket(
                 (EnterpriseDT.Mentalis.Security.Ssl.SecureProtocol) (GetControlSecured() ? this.secureProtocolFlags.Protocol : EnterpriseDT.Mentalis.Security.Ssl.SecureProtocol.None),
-                U4eIKlF0TW, DataSocket, this.sslFlags);
+                proxyConnector, DataSocket, this.sslFlags);
         }
 
         // passive
@@ -180,11 +179,11 @@ namespace SecureFtpControl
                 AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp,
                     secureProtocolDisabled, this.sslFlags, logTag);
 
-            gUoI61YIrE(address, port, DataSocket);
+            ConnectPassiveDataSocket(address, port, DataSocket);
 
             return new SslPassiveDataSocket(
                 (EnterpriseDT.Mentalis.Security.Ssl.SecureProtocol) (GetControlSecured() ? this.secureProtocolFlags.Protocol : EnterpriseDT.Mentalis.Security.Ssl.SecureProtocol.None),
-                U4eIKlF0TW, DataSocket, this.sslFlags);
+                proxyConnector, DataSocket, this.sslFlags);
         }
 
         /// <summary>
@@ -233,7 +232,7 @@ namespace SecureFtpControl
         [System.Runtime.CompilerServices.SpecialName]
         public SSLFTPCertificate GetServerCertificate()
         {
-            return new SSLFTPCertificate(GetSslControlSocket().SecureSocket.NZFwLiiYya());
+            return new SSLFTPCertificate(GetSslControlSocket().SecureSocket.GetRemoteCertificate());
         }
     } 
 }

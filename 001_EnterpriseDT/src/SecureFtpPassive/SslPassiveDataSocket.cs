@@ -5,10 +5,12 @@ using EnterpriseDT.Util.Debug;
 using EnterpriseDT.Net.Ftp;
 using SecureSockets;
 using ProxyConnectors;
+using EnterpriseDT.Mentalis.Security.Ssl;
+using EnterpriseDT.Net.Ftp.Ssl;
 
 namespace SecureFtpPassive
 {
-    internal class SslPassiveDataSocket : PassiveDataSocketBase
+    internal class SslPassiveDataSocket : FTPPassiveDataSocket
     {
         private EnterpriseDT.Mentalis.Security.Ssl.SecureProtocol protocol = 
             EnterpriseDT.Mentalis.Security.Ssl.SecureProtocol.None;
@@ -49,7 +51,7 @@ namespace SecureFtpPassive
         [System.Runtime.CompilerServices.SpecialName]
         private SecureSocket GetSecureSocket()
         {
-            return ((SslSocket) nkkX4mGGIJ).SecureSocket;
+            return ((SslSocket) sock).SecureSocket;
         }
 
 		/// <summary>
@@ -65,12 +67,12 @@ namespace SecureFtpPassive
             if (protocol != EnterpriseDT.Mentalis.Security.Ssl.SecureProtocol.None && !didHandshake)
             {
                 log.Debug("Beginning " + protocol.ToString() + " handshake on passive data-channel");
-                GetSecureSocket().BCswpdDeIN(protocol);
+                GetSecureSocket().ChangeSecurityProtocol(protocol);
                 didHandshake = true;
                 log.Debug("Handshake complete");
             }
             
-            return nkkX4mGGIJ.GetStream();
+            return sock.GetStream();
         }
 
         /// <summary>
@@ -103,7 +105,7 @@ namespace SecureFtpPassive
                 {
                     // The SSL closure is started only when this call returns nonzero; otherwise
                     // the socket is closed without one.
-                    if (this.GetSecureSocket().R1Aw0XudPF() != 0)
+                    if (this.GetSecureSocket().GetActiveProtocol() != 0)
                     {
                         log.Debug("Starting BeginShutdownSSL on passive data socket");
                         System.IAsyncResult iar = this.GetSecureSocket().BeginShutdownSSL(null, null);

@@ -55,7 +55,7 @@ namespace SecureSockets
 		{
 		    if (timeoutSecs == 0)
                 timeoutSecs = -1;
-			bool readyRead = InnerSocket.Poll(timeoutSecs*1000, SelectMode.SelectRead);
+			bool readyRead = InnerSocket.Poll(timeoutSecs*1000000, SelectMode.SelectRead);
 
 		    if (InnerSocket == null)
 		        throw new IOException("Failed to accept connection");

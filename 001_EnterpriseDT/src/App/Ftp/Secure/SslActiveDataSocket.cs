@@ -3,14 +3,13 @@ using EnterpriseDT.Net;
 using EnterpriseDT.Net.Ftp;
 using EnterpriseDT.Mentalis.Security.Ssl;
 using System.IO;
-using AKkcm5w6qj8ALLMEGGO;
+using EnterpriseDT.Net.Ftp.Ssl;
 using SecureSockets;
 using ProxyConnectors;
-using cyR76Dqb815WIVDTBiN;
 
 namespace App.Ftp.Secure {
 
-internal class SslActiveDataSocket : DataSocket
+internal class SslActiveDataSocket : FTPActiveDataSocket
 {
     private SecureProtocol protocol;
     private bool closeSslOnClose, waitForSslShutdown;
@@ -31,27 +30,27 @@ internal class SslActiveDataSocket : DataSocket
     }
     
     private SecureSocket GetListeningSecureSocket() {
-        return ((SslSocket)nkkX4mGGIJ).SecureSocket;
+        return ((SslSocket)sock).SecureSocket;
     }
     
     private SecureSocket GetAcceptedSecureSocket() {
-        return wJjIClrTbK != null ? ((SslSocket)wJjIClrTbK).SecureSocket : null;
+        return acceptedSock != null ? ((SslSocket)acceptedSock).SecureSocket : null;
     }
 
     /// <summary>
     /// The handshake runs lazily on the first stream request, after the connection is accepted, and
     /// only once per socket.
     /// </summary>
-    internal override Stream GetDataStream()
+    internal override Stream GetStream()
     {
-	    FNdZCiHw4dR();
+	    AcceptConnection();
 	    if(protocol != SecureProtocol.None && !handshakeDone) {	    
             log.Debug("Beginning " + protocol.ToString() + " handshake on active data-channel");
-            GetAcceptedSecureSocket().BCswpdDeIN(protocol);
+            GetAcceptedSecureSocket().ChangeSecurityProtocol(protocol);
             handshakeDone = true;
 		    log.Debug("Handshake complete");
         }
-	    return wJjIClrTbK.GetStream();	               
+	    return acceptedSock.GetStream();	               
     }
 
     /// <summary>
@@ -80,7 +79,7 @@ internal class SslActiveDataSocket : DataSocket
             log.Debug("Closing active data-channel.");		
             // Sends the SSL shutdown only when enabled and the secure socket reports a nonzero
             // state.
-            if(closeSslOnClose && (int)GetAcceptedSecureSocket().R1Aw0XudPF() != 0) {
+            if(closeSslOnClose && (int)GetAcceptedSecureSocket().GetActiveProtocol() != 0) {
                 log.Debug("Starting BeginShutdownSSL on active data socket");
                 System.IAsyncResult ar = GetAcceptedSecureSocket().BeginShutdownSSL(null, null);
                 // When not waiting, the socket is closed straight after starting the shutdown, so
@@ -100,7 +99,7 @@ internal class SslActiveDataSocket : DataSocket
         else {
             log.Debug("Attempt to close unconnected active data-channel.");
         }             		    
-        nkkX4mGGIJ.Close();
+        sock.Close();
     }
 }
 }
