@@ -100,7 +100,7 @@ namespace EnterpriseDT.Net.Ftp {
         /// <summary>
         /// The part of Connect after the licence check: builds the control socket and connects.
         /// </summary>
-        internal void ConnectAfterLicenseCheck() {
+        internal virtual void ConnectAfterLicenseCheck() {
             // Connecting twice on the same client is refused here, before a second control socket
             // could replace the live one in c.
             ControlConnectionAssert(false);
