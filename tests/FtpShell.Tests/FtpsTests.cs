@@ -60,6 +60,23 @@ namespace FtpShell.Tests
 		}
 
 		[Fact]
+		public void ConnectIsRefusedByTheLicenceCheckBeforeAnySocketOpens()
+		{
+			var listener = new TcpListener(IPAddress.Parse(TestServers.Host), 0);
+			listener.Start();
+			try
+			{
+				var client = NewClient(((IPEndPoint) listener.LocalEndpoint).Port, true);
+				Assert.Throws<EnterpriseDT.Util.License.NORREMEXLicenseException>(() => client.Connect());
+				Assert.False(listener.Pending());
+			}
+			finally
+			{
+				listener.Stop();
+			}
+		}
+
+		[Fact]
 		public void ExplicitPutGetAndListingWithProtectedData()
 		{
 			var client = ConnectExplicit(NewClient(TestServers.FtpPort, false), true);
@@ -174,8 +191,6 @@ namespace FtpShell.Tests
 		[Fact]
 		public void CccThenCommandInPlaintext()
 		{
-			var pem = X509Certificate2.CreateFromPemFile(ServerCertFile);
-			var cert = new X509Certificate2(pem.Export(X509ContentType.Pkcs12));
 			var listener = new TcpListener(IPAddress.Parse(TestServers.Host), 0);
 			listener.Start();
 			var server = Task.Run(() =>
@@ -183,11 +198,7 @@ namespace FtpShell.Tests
 				using (TcpClient tcp = listener.AcceptTcpClient())
 				{
 					NetworkStream plain = tcp.GetStream();
-					WriteLine(plain, "220 scripted");
-					Assert.Equal("AUTH TLS", ReadLine(plain));
-					WriteLine(plain, "234 go ahead");
-					var tls = new SslStream(plain, true);
-					tls.AuthenticateAsServer(cert);
+					SslStream tls = AcceptAuthTls(plain, false);
 					Assert.Equal("CCC", ReadLine(tls));
 					WriteLine(tls, "200 CCC ok");
 					while (tls.Read(new byte[64], 0, 64) > 0)
@@ -211,6 +222,69 @@ namespace FtpShell.Tests
 			{
 				listener.Stop();
 			}
+		}
+
+		/// <summary>
+		/// A scripted server presenting the given client certificate (PKCS#12) sees it in the
+		/// handshake that AUTH TLS starts.
+		/// </summary>
+		[Fact]
+		public void ClientCertificateIsPresented()
+		{
+			string pfx = Path.Combine(Path.GetTempPath(), "ftps-client-" + Guid.NewGuid().ToString("N") + ".pfx");
+			using (RSA key = RSA.Create(2048))
+			{
+				var request = new CertificateRequest("CN=ftps-test-client", key, HashAlgorithmName.SHA256,
+					RSASignaturePadding.Pkcs1);
+				using (var cert = request.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(1)))
+					File.WriteAllBytes(pfx, cert.Export(X509ContentType.Pkcs12, "pfx-pass"));
+			}
+			var listener = new TcpListener(IPAddress.Parse(TestServers.Host), 0);
+			listener.Start();
+			var server = Task.Run(() =>
+			{
+				using (TcpClient tcp = listener.AcceptTcpClient())
+				{
+					SslStream tls = AcceptAuthTls(tcp.GetStream(), true);
+					string subject = tls.RemoteCertificate == null ? "none" : tls.RemoteCertificate.Subject;
+					Assert.Equal("PBSZ 0", ReadLine(tls));
+					WriteLine(tls, "200 client " + subject);
+				}
+			});
+			var client = NewClient(((IPEndPoint) listener.LocalEndpoint).Port, false);
+			client.ClientCertificate = SSLFTPCertificate.CreateFromFile(pfx, "pfx-pass");
+			try
+			{
+				client.ConnectAfterLicenseCheck();
+				client.Auth(SSLFTPSSLVersion.TLS12, SSLFTPSSLVersion.TLS13, false);
+				client.Pbsz(0);
+				Assert.Equal("client CN=ftps-test-client", client.LastValidReply.ReplyText);
+				server.Wait();
+			}
+			finally
+			{
+				listener.Stop();
+				File.Delete(pfx);
+			}
+		}
+
+		/// <summary>
+		/// The scripted server's side of the greeting and AUTH TLS, with vsftpd's certificate.
+		/// </summary>
+		private static SslStream AcceptAuthTls(NetworkStream plain, bool askClientCertificate)
+		{
+			var pem = X509Certificate2.CreateFromPemFile(ServerCertFile);
+			var cert = new X509Certificate2(pem.Export(X509ContentType.Pkcs12));
+			WriteLine(plain, "220 scripted");
+			Assert.Equal("AUTH TLS", ReadLine(plain));
+			WriteLine(plain, "234 go ahead");
+			var tls = new SslStream(plain, true, (sender, c, chain, errors) => true);
+			tls.AuthenticateAsServer(new SslServerAuthenticationOptions
+			{
+				ServerCertificate = cert,
+				ClientCertificateRequired = askClientCertificate
+			});
+			return tls;
 		}
 
 		private static void WriteLine(Stream s, string line)
