@@ -261,7 +261,15 @@ namespace EnterpriseDT.Mentalis.Security.Ssl
 			SocketController2 c = controller;
 			if (c == null)
 				return socket.Send(buffer, offset, size, socketFlags);
-			SendItem item = (SendItem) c.EndSend(c.BeginSend(buffer, offset, size, null, null));
+			SendItem item;
+			try
+			{
+				item = (SendItem) c.EndSend(c.BeginSend(buffer, offset, size, null, null));
+			}
+			catch (ObjectDisposedException e)
+			{
+				throw new IOException("The connection has been closed", e);
+			}
 			if (item.AsyncResult.GetAsyncException() != null)
 				throw new IOException("Failed to send: " + item.AsyncResult.GetAsyncException().Message,
 					item.AsyncResult.GetAsyncException());
