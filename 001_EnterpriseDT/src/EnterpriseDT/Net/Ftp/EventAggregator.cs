@@ -29,10 +29,8 @@ namespace EnterpriseDT.Net.Ftp
 		/// </summary>
 		private static string[] connectionEvents = {
 			"CommandSent", "ReplyReceived", "BytesTransferred", "Error",
-			"Uploading", "Uploaded", "Downloading", "Downloaded", "Deleting", "Deleted",
-			"RenamingFile", "RenamedFile", "CreatingDirectory", "CreatedDirectory",
-			"DeletingDirectory", "DeletedDirectory", "DirectoryListing", "DirectoryListed",
-			"LoggingIn", "LoggedIn", "Connecting", "Connected", "Closing", "Closed"
+			"Uploaded", "Downloaded", "Deleted", "RenamedFile", "CreatedDirectory",
+			"DeletingDirectory", "DeletedDirectory", "DirectoryListed"
 		};
 
 		internal EventAggregator(ExFTPConnection master)
@@ -64,7 +62,7 @@ namespace EnterpriseDT.Net.Ftp
 					if (eventInfo == null)
 						continue;
 					Forwarder forwarder = new Forwarder(master, name);
-					Delegate handler = Delegate.CreateDelegate(eventInfo.EventHandlerType, forwarder, "Forward");
+					Delegate handler = Delegate.CreateDelegate(eventInfo.EventHandlerType, forwarder, typeof(Forwarder).GetMethod("Forward"));
 					eventInfo.AddEventHandler(clone, handler);
 					handlers.Add(new object[] { eventInfo, handler });
 				}
