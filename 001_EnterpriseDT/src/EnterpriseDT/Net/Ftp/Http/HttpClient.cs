@@ -649,6 +649,15 @@ namespace EnterpriseDT.Net.Ftp.Http
 		 */
 		public virtual void Connect()
 		{
+			CheckLicense();
+			ConnectAfterLicenseCheck();
+		}
+
+		/// <summary>
+		/// The part of Connect after the licence check.
+		/// </summary>
+		internal void ConnectAfterLicenseCheck()
+		{
 			// No connection is opened. This only resets cookies and the connected flag, and each
 			// request connects on its own.
 			cookies = null;
@@ -808,9 +817,10 @@ namespace EnterpriseDT.Net.Ftp.Http
 
 		internal virtual HttpRequest CreateRequest(string remoteFile) 
 		{
-			// The licence is checked on every request this client builds, so every transfer and
-			// HEAD or DELETE call fails if the check throws.
-			CheckLicense();
+			// The licence is checked on every request this client builds until Connect has checked
+			// it, so every transfer and HEAD or DELETE call fails if the check throws.
+			if (!connected)
+				CheckLicense();
 			string url = "";
 
 			// Absolute http and https URLs bypass the host, port and current directory entirely.
@@ -2055,7 +2065,7 @@ namespace EnterpriseDT.Net.Ftp.Http
 				// "/a/b/" becomes "/a".
 				currentDirectory = currentDirectory.TrimEnd(new char[] { '/' });
 				int i = currentDirectory.LastIndexOf('/');
-				if (i > 0) currentDirectory = currentDirectory.Substring(0, i);
+				if (i >= 0) currentDirectory = i > 0 ? currentDirectory.Substring(0, i) : "/";
 			}
 
 		}
@@ -2358,9 +2368,10 @@ namespace EnterpriseDT.Net.Ftp.Http
 			}
 			catch (WebException ex)
 			{
-				// The WebException response is cast without a null check. A failure with no HTTP
-				// response, such as a DNS or connection error, throws here, and that exception is
-				// not caught by the handler below.
+				// A failure with no HTTP response, such as a DNS or connection error, is raised as
+				// an FTPException.
+				if (ex.Response == null)
+					throw new FTPException(ex.Message, ex);
 				response = new FtpHttpResponses.HttpWebResponseAdapter((HttpWebResponse)ex.Response);
 
 				LogResponse(response);
@@ -2412,9 +2423,9 @@ namespace EnterpriseDT.Net.Ftp.Http
 
 				LogResponse(response);
 
-				// Only 200 counts as a successful delete. A 202 or 204 reply is raised as an
-				// error.
-				if (response.GetStatusCode() != HttpStatusCode.OK)
+				// 200, 202 and 204 count as a successful delete.
+				if (response.GetStatusCode() != HttpStatusCode.OK && response.GetStatusCode() != HttpStatusCode.Accepted
+					&& response.GetStatusCode() != HttpStatusCode.NoContent)
 					throw new FTPException("Failed to delete file");
 			}
 			catch (WebException ex)
