@@ -4,13 +4,17 @@ using System.Linq;
 using System.Text;
 using EnterpriseDT.Net.Ftp;
 using EnterpriseDT.Net.Ftp.Http;
+using EnterpriseDT.Net.Proxy;
 using EnterpriseDT.Util.License;
+using EnterpriseDT.Util.Socks;
 using Xunit;
 
 namespace FtpShell.Tests
 {
 	/// <summary>
-	/// HttpClient against the loopback nginx, past its licence check.
+	/// HttpClient against the loopback nginx, and FTP through FTPConnection over an ExFTPClient
+	/// that reaches the loopback vsftpd through the SOCKS proxy (SOCKS5 and SOCKS4) and the HTTP
+	/// CONNECT proxy, passive data connections included; each client past its licence check.
 	/// </summary>
 	public class HttpProxyTests
 	{
@@ -22,6 +26,35 @@ namespace FtpShell.Tests
 			http.Timeout = 10000;
 			http.ConnectAfterLicenseCheck();
 			return http;
+		}
+
+		private static FTPConnection OpenThrough(ProxySettings proxy)
+		{
+			var client = new ExFTPClient();
+			client.RemoteHost = TestServers.Host;
+			client.RemotePort = TestServers.FtpPort;
+			client.Timeout = 10000;
+			client.ProxySettings = proxy;
+			client.ConnectAfterLicenseCheck();
+			var ftp = new FTPConnection(client);
+			ftp.UserName = TestServers.User;
+			ftp.Password = TestServers.Password;
+			ftp.ConnectMode = FTPConnectMode.PASV;
+			ftp.Login();
+			ftp.PostLogin();
+			return ftp;
+		}
+
+		private static void PutListGetDelete(FTPConnection ftp)
+		{
+			string name = "p-" + Guid.NewGuid().ToString("N").Substring(0, 12) + ".bin";
+			var bytes = new byte[70000];
+			new Random(2).NextBytes(bytes);
+			ftp.UploadByteArray(bytes, name);
+			Assert.Contains(name, ftp.GetFiles());
+			Assert.Equal(bytes, ftp.DownloadByteArray(name));
+			ftp.DeleteFile(name);
+			ftp.Close();
 		}
 
 		[Fact]
@@ -73,6 +106,46 @@ namespace FtpShell.Tests
 		{
 			var http = ConnectHttp(1);
 			Assert.Throws<FTPException>(() => http.Exists("hello.txt"));
+		}
+
+		[Fact]
+		public void FtpThroughSocks5Proxy()
+		{
+			var proxy = new ProxySettings(TestServers.Host, TestServers.SocksPort);
+			proxy.ProxyType = ProxyType.Socks5;
+			proxy.NullAuthenticationEnabled = true;
+			PutListGetDelete(OpenThrough(proxy));
+		}
+
+		[Fact]
+		public void FtpThroughSocks4Proxy()
+		{
+			var proxy = new ProxySettings(TestServers.Host, TestServers.SocksPort);
+			proxy.ProxyType = ProxyType.Socks4;
+			PutListGetDelete(OpenThrough(proxy));
+		}
+
+		[Fact]
+		public void FtpThroughHttpConnectProxy()
+		{
+			var proxy = new ProxySettings(TestServers.Host, TestServers.HttpProxyPort);
+			proxy.ProxyType = ProxyType.Http;
+			PutListGetDelete(OpenThrough(proxy));
+		}
+
+		[Fact]
+		public void Socks5ProxyRefusingTheConnectionGivesException()
+		{
+			var client = new ExFTPClient();
+			client.RemoteHost = TestServers.Host;
+			client.RemotePort = 1;
+			client.Timeout = 10000;
+			var proxy = new ProxySettings(TestServers.Host, TestServers.SocksPort);
+			proxy.ProxyType = ProxyType.Socks5;
+			proxy.NullAuthenticationEnabled = true;
+			client.ProxySettings = proxy;
+			// OpenSSH's SOCKS5 closes the connection when the target refuses it
+			Assert.Throws<SocksException>(() => client.ConnectAfterLicenseCheck());
 		}
 	}
 }
