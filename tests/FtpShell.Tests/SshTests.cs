@@ -82,6 +82,24 @@ namespace FtpShell.Tests
 			}
 		}
 
+		[Theory]
+		[InlineData("id_rsa", null)]
+		[InlineData("id_ed25519", null)]
+		[InlineData("id_rsa.ppk", null)]
+		[InlineData("id_rsa3.ppk", null)]
+		[InlineData("id_rsa_pass.ppk", "pass")]
+		public void PublicKeyLogin(string keyFile, string passphrase)
+		{
+			SSHConnectionParameter p = Parameters();
+			p.Password = null;
+			p.AuthenticationType = AuthenticationType.PublicKey;
+			p.IdentityKey = new PrivateKeyFactory().GetKeyPair(Path.Combine(TestServers.RunDir, keyFile), passphrase == null ? null : TestServers.KeyPassphrase);
+			KnownHostsManager known = new KnownHostsManager();
+			known.LoadKnownHosts(Path.Combine(TestServers.RunDir, "known_hosts"));
+			p.KeyCheck = known.IsKnownHost;
+			Connect(p, new SSHConnectionReceiver()).Close();
+		}
+
 		[Fact]
 		public void WrongPasswordIsRefused()
 		{

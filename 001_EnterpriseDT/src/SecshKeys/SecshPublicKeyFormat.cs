@@ -2,14 +2,15 @@ using System;
 using System.IO;
 using System.Text;
 using EnterpriseDT.Net.Ftp.Ssh;
+using EnterpriseDT.Util;
 using EnterpriseDT.Util.Debug;
 
-namespace SecshKeys
+namespace EnterpriseDT.Net.Ftp.Ssh
 {
     /// <summary>
     /// Reads public keys held in the SSH2 public key file format.
     /// </summary>
-    class SecshPublicKeyFormat : KeyAlgorithmBase
+    internal class SECSHPublicKeyFormat : IPublicKeyFormat
     {
         private static Logger log = Logger.GetLogger("SECSHPublicKeyFormat");
 
@@ -19,7 +20,7 @@ namespace SecshKeys
         private const string BEGIN_MARKER = "---- BEGIN SSH2 PUBLIC KEY ----";
         private const string END_MARKER = "---- END SSH2 PUBLIC KEY ----";
 
-        public bool IsSecshPublicKey(byte[] bytes)
+        public bool IsFormatted(byte[] bytes)
         {
             string str = Encoding.ASCII.GetString(bytes);
             // Both markers must appear somewhere in the text; their order and placement are only
@@ -28,7 +29,7 @@ namespace SecshKeys
             return false;
         }
 
-        public byte[] ParsePublicKey(byte[] bytes)
+        public byte[] GetKeyBlob(byte[] bytes)
         {
             StreamReader reader = new StreamReader(new MemoryStream(bytes));
             try
@@ -97,12 +98,20 @@ namespace SecshKeys
 
                 // The base64 lines are joined without separators, so the decoder receives a single
                 // unbroken string.
-                return Base64Codec.npMp7h8cJL(Encoding.ASCII.GetBytes(data));
+                return Base64.Decode(Encoding.ASCII.GetBytes(data));
             }
             finally
             {
                 reader.Close();
             }
+        }
+
+        /// <summary>
+        /// The algorithm name at the start of the key blob
+        /// </summary>
+        public string GetAlgorithm(byte[] bytes)
+        {
+            return Encoding.ASCII.GetString(new EnterpriseDT.Net.Ssh.Tallelio.SSHC.SSHDataReader(GetKeyBlob(bytes)).ReadString());
         }
 
         /// <summary>

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Security.Cryptography;
 using System.Text;
+using EnterpriseDT.Net.Ssh.Tallelio.PKI;
 using EnterpriseDT.Net.Ssh.Tallelio.SSHC;
 using EnterpriseDT.Util;
 using EnterpriseDT.Util.Debug;

@@ -3,11 +3,6 @@ using System.IO;
 using System.Text;
 using EnterpriseDT.Util.Debug;
 
-using PuttyKeyV2;
-using PemKeyReading;
-using PemKeyWriting;
-using PemKeys;
-using PuttyKeyFormat;
 using EnterpriseDT.Net.Ssh.Tallelio.PKI;
 
 
@@ -22,7 +17,7 @@ namespace EnterpriseDT.Net.Ftp.Ssh
 
 		public KeyPair GetKeyPair(byte[] formattedKey, string passphrase)
 		{
-			IKeyPairSource keyFormat = GetKeyFormat(formattedKey);
+			IPrivateKeyFormat keyFormat = GetKeyFormat(formattedKey);
 			return keyFormat.GetKeyPair(formattedKey, passphrase);
 		}
 
@@ -90,7 +85,7 @@ namespace EnterpriseDT.Net.Ftp.Ssh
 			}
 		}
 
-		private IKeyPairSource GetKeyFormat(byte[] key)
+		private IPrivateKeyFormat GetKeyFormat(byte[] key)
 		{
 			if (OpenSSHPrivateKeyFormat.IsFormatted(key))
 				return new OpenSSHPrivateKeyFormat();
@@ -101,11 +96,11 @@ namespace EnterpriseDT.Net.Ftp.Ssh
 			if (SshComPrivateKeyFormat.IsFormatted(key))
 				return new SshComPrivateKeyFormat();
 
-			if (PuttyPrivateKeyFormat3.IsPuttyKey(key))
-				return new PuttyPrivateKeyFormat3();
+			if (PuTTYPrivateKeyFormat3.IsFormatted(key))
+				return new PuTTYPrivateKeyFormat3();
 
-			if (PuttyKeyFormat2.IsPuttyKey(key))
-				return new PuttyKeyFormat2();
+			if (PuTTYPrivateKeyFormat2.IsFormatted(key))
+				return new PuTTYPrivateKeyFormat2();
 
 			String message = "Failed to recognize key format. Supported formats are OpenSSH, New OpenSSH, SSH.com and PuTTY.";
 			Log.Error( message );
