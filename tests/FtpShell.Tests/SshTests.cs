@@ -1,84 +1,81 @@
 using System;
-using System.Collections;
 using System.IO;
-using System.Net.Sockets;
 using System.Text;
+using EnterpriseDT.Net.Ftp;
 using EnterpriseDT.Net.Ftp.Ssh;
 using EnterpriseDT.Net.Ssh;
-using EnterpriseDT.Net.Ssh.Tallelio.PKI;
 using EnterpriseDT.Net.Ssh.Tallelio.SSHC;
-using EnterpriseDT.Net.Ssh.Tallelio.SSHCV2;
 using Xunit;
 
 namespace FtpShell.Tests
 {
 	/// <summary>
-	/// SSH and SFTP against the loopback sshd, through SSH2Connection and SFTPSubsystem
+	/// SFTP and SCP against the loopback sshd, through SSHFTPClient and SSHSCPClient, connected
+	/// past their licence check
 	/// </summary>
 	public class SshTests
 	{
-		private static SSHConnectionParameter Parameters()
+		private static T Settings<T>(T client) where T : SSHClientBase
 		{
-			SSHConnectionParameter p = new SSHConnectionParameter();
-			p.Host = TestServers.Host;
-			p.Port = TestServers.SshPort;
-			p.UserName = TestServers.User;
-			p.Password = TestServers.Password;
-			return p;
+			client.RemoteHost = TestServers.Host;
+			client.ControlPort = TestServers.SshPort;
+			client.UserName = TestServers.User;
+			client.Password = TestServers.Password;
+			client.KnownHosts.LoadKnownHosts(Path.Combine(TestServers.RunDir, "known_hosts"));
+			return client;
 		}
 
-		private static SSH2Connection Connect(SSHConnectionParameter p, ISSHConnectionEventReceiver receiver)
+		private static string NewName()
 		{
-			Socket s = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-			s.Connect(p.Host, p.Port);
-			return SSH2Connection.Connect(p, receiver, s);
-		}
-
-		private static SFTPSubsystem OpenSftp(SSH2Connection con, SFTPChannelReceiver receiver, SFTPMessageStore store)
-		{
-			SFTPSubsystem sftp = new SFTPSubsystem(con, con.NextChannelId());
-			receiver.SFTP = sftp;
-			sftp.MessageStore = store;
-			con.OpenSessionChannel(sftp, receiver, "subsystem", "sftp");
-			sftp.Initialize();
-			return sftp;
+			return "ssh-" + Guid.NewGuid().ToString("N");
 		}
 
 		[Fact]
-		public void SftpOverPassword()
+		public void SftpFileOperations()
 		{
-			SFTPMessageStore store = new SFTPMessageStore(30000);
-			SFTPChannelReceiver receiver = new SFTPChannelReceiver(store);
-			SSH2Connection con = Connect(Parameters(), receiver);
+			SSHFTPClient ftp = Settings(new SSHFTPClient());
+			ftp.ConnectPastLicenseCheck();
 			try
 			{
-				SFTPSubsystem sftp = OpenSftp(con, receiver, store);
-				string home = sftp.GetDefaultDirectory();
-				Assert.Equal(TestServers.Home, home);
-				string dir = home + "/ssh-" + Guid.NewGuid().ToString("N");
-				sftp.MakeDirectory(dir);
-				SFTPFile f = sftp.OpenFile(dir + "/a.txt", 0x1A, null); // WRITE|CREAT|TRUNC
-				byte[] data = Encoding.ASCII.GetBytes("hello sftp");
-				sftp.WriteFile(f.Handle, 0, data, 0, data.Length);
-				sftp.CloseFile(f);
-				Assert.Equal(data.Length, sftp.GetAttributes(dir + "/a.txt").Size);
-				ArrayList children = new ArrayList();
-				SFTPFile d = sftp.OpenDirectory(dir);
-				while (sftp.ListChildren(d, children) != -1) { }
-				sftp.CloseHandle(d.Handle);
-				Assert.Contains(children.ToArray(), o => ((SFTPFile)o).Name == "a.txt");
-				f = sftp.OpenFile(dir + "/a.txt", 0x01, null); // READ
-				byte[] buf = new byte[100];
-				int n = sftp.ReadFile(f.Handle, 0, buf, 0, buf.Length);
-				sftp.CloseFile(f);
-				Assert.Equal("hello sftp", Encoding.ASCII.GetString(buf, 0, n));
-				sftp.RemoveFile(dir + "/a.txt");
-				sftp.RemoveDirectory(dir);
-				sftp.Close();
+				Assert.Equal(TestServers.Home, ftp.Pwd());
+				string dir = NewName();
+				ftp.MkDir(dir);
+				ftp.ChDir(dir);
+				Assert.Equal(TestServers.Home + "/" + dir, ftp.Pwd());
+
+				ftp.Put(Encoding.ASCII.GetBytes("hello "), "a.txt");
+				ftp.Put(Encoding.ASCII.GetBytes("sftp"), "a.txt", true);
+				Assert.Equal(10, ftp.Size("a.txt"));
+				ftp.Rename("a.txt", "b.txt");
+				Assert.Equal("hello sftp", Encoding.ASCII.GetString(ftp.Get("b.txt")));
+
+				DateTime mtime = new DateTime(2020, 5, 6, 7, 8, 9, DateTimeKind.Utc);
+				ftp.SetModTime("b.txt", mtime);
+				Assert.Equal(mtime, ftp.ModTime("b.txt").ToUniversalTime());
+				ftp.ChMod(Convert.ToInt32("600", 8), "b.txt");
+				ftp.CreateSymbolicLink("link.txt", "b.txt");
+				Assert.Equal("hello sftp", Encoding.ASCII.GetString(ftp.Get("link.txt")));
+				ftp.MkDir("sub");
+
+				FTPFile[] files = ftp.DirDetails();
+				Assert.Equal(3, files.Length);
+				FTPFile b = Array.Find(files, f => f.Name == "b.txt");
+				Assert.Equal(10, b.Size);
+				Assert.False(b.Dir);
+				Assert.Equal(mtime, b.LastModified.ToUniversalTime());
+				Assert.True(Array.Find(files, f => f.Name == "sub").Dir);
+				Assert.StartsWith("-rw-------", Array.Find(ftp.Dir(".", true), l => l.EndsWith(" b.txt")));
+
+				ftp.RmDir("sub");
+				ftp.Delete("link.txt");
+				ftp.Delete("b.txt");
+				Assert.False(ftp.Exists("b.txt"));
+				ftp.CdUp();
+				ftp.RmDir(dir);
 			}
 			finally
 			{
-				con.Close();
+				ftp.Quit();
 			}
 		}
 
@@ -90,30 +87,72 @@ namespace FtpShell.Tests
 		[InlineData("id_rsa_pass.ppk", "pass")]
 		public void PublicKeyLogin(string keyFile, string passphrase)
 		{
-			SSHConnectionParameter p = Parameters();
-			p.Password = null;
-			p.AuthenticationType = AuthenticationType.PublicKey;
-			p.IdentityKey = new PrivateKeyFactory().GetKeyPair(Path.Combine(TestServers.RunDir, keyFile), passphrase == null ? null : TestServers.KeyPassphrase);
-			KnownHostsManager known = new KnownHostsManager();
-			known.LoadKnownHosts(Path.Combine(TestServers.RunDir, "known_hosts"));
-			p.KeyCheck = known.IsKnownHost;
-			Connect(p, new SSHConnectionReceiver()).Close();
+			SSHFTPClient ftp = Settings(new SSHFTPClient());
+			ftp.Password = null;
+			ftp.AuthenticationMethod = AuthenticationType.PublicKey;
+			ftp.ClientPrivateKeyFile = Path.Combine(TestServers.RunDir, keyFile);
+			ftp.ClientPrivateKeyPassphrase = passphrase == null ? null : TestServers.KeyPassphrase;
+			ftp.ConnectPastLicenseCheck();
+			Assert.Equal(TestServers.Home, ftp.Pwd());
+			ftp.Quit();
+		}
+
+		[Fact]
+		public void ScpPutGetAndCommand()
+		{
+			SSHSCPClient scp = Settings(new SSHSCPClient());
+			scp.ConnectPastLicenseCheck();
+			try
+			{
+				string name = NewName() + ".txt";
+				byte[] data = new byte[100000];
+				new Random(1).NextBytes(data);
+				scp.Put(data, name);
+				Assert.Equal(data, scp.Get(name));
+				Assert.Equal("100000", scp.ExecuteCommand("stat -c %s " + name).Trim());
+				scp.ExecuteCommand("rm " + name);
+			}
+			finally
+			{
+				scp.Quit();
+			}
+		}
+
+		[Fact]
+		public void MissingRemoteFile()
+		{
+			SSHFTPClient ftp = Settings(new SSHFTPClient());
+			ftp.ConnectPastLicenseCheck();
+			try
+			{
+				string local = Path.GetTempFileName();
+				Assert.Throws<SFTPException>(() => ftp.Get(local, NewName()));
+				Assert.False(File.Exists(local));
+			}
+			finally
+			{
+				ftp.Quit();
+			}
 		}
 
 		[Fact]
 		public void WrongPasswordIsRefused()
 		{
-			SSHConnectionParameter p = Parameters();
-			p.Password = "not-" + TestServers.Password;
-			Assert.Throws<SSHAuthenticationException>(() => Connect(p, new SSHConnectionReceiver()));
+			SSHFTPClient ftp = Settings(new SSHFTPClient());
+			ftp.Password = "not-" + TestServers.Password;
+			ftp.RetryAuth = false;
+			Assert.Throws<SSHAuthenticationException>(() => ftp.ConnectPastLicenseCheck());
+			Assert.False(ftp.IsConnected);
 		}
 
 		[Fact]
 		public void UnknownHostKeyIsRefused()
 		{
-			SSHConnectionParameter p = Parameters();
-			p.KeyCheck = delegate(string host, int port, PublicKey key) { return false; };
-			SSHException e = Assert.Throws<SSHException>(() => Connect(p, new SSHConnectionReceiver()));
+			SSHFTPClient ftp = Settings(new SSHFTPClient());
+			ftp.KnownHosts = new KnownHostsManager();
+			// a key that is not the server's
+			ftp.KnownHosts.AddKnownHost(TestServers.Host, Path.Combine(TestServers.RunDir, "id_ed25519.pub"));
+			SSHException e = Assert.Throws<SSHException>(() => ftp.ConnectPastLicenseCheck());
 			Assert.Contains("host key", e.Message);
 		}
 	}

@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using EnterpriseDT.Net.Ssh;
 using CipherAlgorithm = EnterpriseDT.Net.Ssh.Tallelio.SSHC.CipherAlgorithm;
 
-namespace CipherAlgorithmMapping
+namespace EnterpriseDT.Net.Ssh
 {
 	internal class CipherAlgorithmConverter
 	{
@@ -10,7 +10,7 @@ namespace CipherAlgorithmMapping
 		/// Folds internal cipher values into one flag set. Values with no case add nothing, and an
 		/// empty array gives 0.
 		/// </summary>
-		internal static SSHCipherAlgorithm CombineCipherAlgorithms(CipherAlgorithm[] algorithms)
+		internal static SSHCipherAlgorithm Convert(CipherAlgorithm[] algorithms)
 		{
 			SSHCipherAlgorithm result = 0;
 			foreach (CipherAlgorithm algorithm in algorithms)
@@ -57,7 +57,7 @@ namespace CipherAlgorithmMapping
 		/// CTR, then GCM. Blowfish comes before TripleDES here, the reverse of the switch in
 		/// CombineCipherAlgorithms.
 		/// </summary>
-		internal static CipherAlgorithm[] SplitCipherAlgorithms(SSHCipherAlgorithm algorithms)
+		internal static CipherAlgorithm[] Convert(SSHCipherAlgorithm algorithms)
 		{
 			List<CipherAlgorithm> list = new List<CipherAlgorithm>();
 			if ((algorithms & SSHCipherAlgorithm.Blowfish) != 0)

@@ -1,18 +1,18 @@
 using System;
 using EnterpriseDT.Util.Debug;
-using SshConnectionReceivers;
+using EnterpriseDT.Net.Ssh.Tallelio.SSHC;
 
-namespace ScpChannelReceiving
+namespace EnterpriseDT.Net.Ftp.Ssh
 {
-    class ScpChannelReceiver : ChannelReceiver
+    internal class SCPChannelReceiver : ISSHChannelEventReceiver
     {
         private static Logger log = Logger.GetLogger("SCPChannelReceiver");
 
-        private SshConnectionReceiver zTerminal;
+        private SSHConnectionReceiver zTerminal;
         private ReceiveBuffer zReadBuffer = null;
         private bool zClosed=false;
 
-        public ScpChannelReceiver(SshConnectionReceiver a)
+        public SCPChannelReceiver(SSHConnectionReceiver a)
         {
             zTerminal = a;
         }
@@ -35,7 +35,7 @@ namespace ScpChannelReceiving
             {
                 // A closed connection takes priority over the flag, so callers get an exception
                 // instead of waiting for data that will never come.
-                if (zTerminal.IsConnectionClosed()) throw new EnterpriseDT.Net.Ftp.Ssh.SFTPException("Connection closed unexpectedly");  
+                if (zTerminal.Closed) throw new EnterpriseDT.Net.Ftp.Ssh.SFTPException("Connection closed unexpectedly");  
                 return zClosed; 
             }
         }
@@ -45,12 +45,12 @@ namespace ScpChannelReceiving
             return "SCP";
         }
 
-        public void OnData2(byte[] buffer, int offset, int length)
+        public void OnData(byte[] buffer, int offset, int length)
         {
             log.Debug("OnData(len=" + length + ")");
             // Data arriving before a buffer is attached, or after close, is dropped with only a
             // warning.
-            if (zReadBuffer != null) zReadBuffer.D8fWJnrcT7(buffer, offset, length);
+            if (zReadBuffer != null) zReadBuffer.Write(buffer, offset, length);
             else log.Warn("Null buffer!");
         }
         public void OnChannelClosed()
@@ -59,11 +59,11 @@ namespace ScpChannelReceiving
             if (zReadBuffer != null)
             {
                 // The buffer is released and then detached, so later data and errors are dropped.
-                zReadBuffer.x94W3anVcX();
+                zReadBuffer.Close();
                 zReadBuffer = null;
             }
         }
-        public void OnEof()
+        public void OnChannelEOF()
         {
             log.Debug("Channel EOF");
         }
@@ -82,9 +82,12 @@ namespace ScpChannelReceiving
         {
             log.Error("Received channel error: " + msg);
             // The error is passed to the buffer so that a reader waiting on it sees the failure.
-            if (zReadBuffer != null) zReadBuffer.iUWWvSIiJM(exception);
+            if (zReadBuffer != null) zReadBuffer.SetError(exception);
         }
-        public void OnUnhandledMessage(byte messageId, byte[] buffer, int start, int len)
+        public void OnMiscPacket(byte messageId, byte[] buffer, int start, int len)
+        {
+        }
+        public void OnChannelReady()
         {
         }
     }

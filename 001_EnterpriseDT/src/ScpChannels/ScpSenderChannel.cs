@@ -1,12 +1,13 @@
 using System;
 using System.Text;
 using System.IO;
+using EnterpriseDT.Net.Ssh.Tallelio.SSHC;
 using EnterpriseDT.Net.Ssh.Tallelio.SSHCV2;
 using EnterpriseDT.Util.Debug;
 
-namespace ScpChannels
+namespace EnterpriseDT.Net.Ftp.Ssh
 {
-    class ScpSenderChannel : ScpChannelBase
+    internal class SCPChannel : SSH2Channel
     {
         private static Logger log = Logger.GetLogger("SCPChannel");
 
@@ -14,7 +15,7 @@ namespace ScpChannels
         private ReceiveBuffer zReadBuffer;
         private byte[] cmd = new byte[16384];
 
-        public ScpSenderChannel(ChannelHost conn, int localChannel) : base(conn, ChannelType.SCP, localChannel)
+        public SCPChannel(SSHConnection conn, int localChannel) : base(conn, ChannelType.SCP, localChannel)
         {
 
         }
@@ -23,13 +24,13 @@ namespace ScpChannels
         {
             if (IsClosed)
             {
-                log.Debug("Channel " + MuTvwSwb7S + " already closed");
+                log.Debug("Channel " + LocalChannelID + " already closed");
                 return;
             }
             // Closing only once keeps the underlying close from being sent twice for the same
             // channel.
-            wNJM5QjQvT();
-            log.Debug("SCP Channel " + MuTvwSwb7S + "  closed");
+            base.Close();
+            log.Debug("SCP Channel " + LocalChannelID + "  closed");
         }
         internal ReceiveBuffer TransferBuffer
         {
@@ -55,7 +56,7 @@ namespace ScpChannels
 
         internal void WriteData(byte[] buf, int offset, int len)
         {
-            lsUZCWfcIYy(buf, offset, len);
+            Transmit(buf, offset, len);
         }
 
 
@@ -166,7 +167,7 @@ namespace ScpChannels
 
         internal int ReadData(byte[] dst, int offset, int len)
         {
-            return zReadBuffer.fjgWmCNAM5(dst, offset, len);
+            return zReadBuffer.Read(dst, offset, len);
         }
 
 
@@ -180,12 +181,12 @@ namespace ScpChannels
             // A single zero byte is the SCP OK signal.
             byte[] buf = new byte[1];
 
-            lsUZCWfcIYy(buf);
+            Transmit(buf);
         }
 
         internal void WriteAscii(string str)
         {
-            lsUZCWfcIYy(Encoding.ASCII.GetBytes(str));
+            Transmit(Encoding.ASCII.GetBytes(str));
         }
 
         internal void SendErrorMessage(string str)
@@ -194,8 +195,8 @@ namespace ScpChannels
             // A leading byte of 1 marks a non-fatal SCP error, and the message text follows it.
             buf[0] = (byte)1;
 
-            lsUZCWfcIYy(buf);
-            lsUZCWfcIYy(Encoding.ASCII.GetBytes(str));
+            Transmit(buf);
+            Transmit(Encoding.ASCII.GetBytes(str));
         }
 
         /// <summary>
@@ -225,7 +226,7 @@ namespace ScpChannels
 
             // Reads bytes up to the newline, and the newline is not stored; the limit is the
             // 16384-byte shared buffer.
-            while ((b = zReadBuffer.JNRWeS3aMx()) != 10 && b >= 0)
+            while ((b = zReadBuffer.ReadByte()) != 10 && b >= 0)
             {
                 if (readLength >= cmd.Length)
                     throw new System.IO.IOException("SCP response line too long");
@@ -255,7 +256,7 @@ namespace ScpChannels
             {
                 // Each read asks for at most the remaining byte count or the buffer size,
                 // whichever is smaller, so the cast to int cannot overflow.
-                int readbytes = zReadBuffer.fjgWmCNAM5(cmd, 0, (int)(((length - pos) < (long)cmd.Length) ? (length - pos) : (long)cmd.Length));
+                int readbytes = zReadBuffer.Read(cmd, 0, (int)(((length - pos) < (long)cmd.Length) ? (length - pos) : (long)cmd.Length));
 
                 if (readbytes == -1)
                     throw new System.IO.IOException("SCP received an unexpected EOF");
@@ -276,7 +277,7 @@ namespace ScpChannels
                     throw new System.IO.IOException("SCP received an unexpected EOF");
 
                 pos += readbytes;
-                lsUZCWfcIYy(cmd, 0, readbytes);
+                Transmit(cmd, 0, readbytes);
             }
         }
 
@@ -286,7 +287,7 @@ namespace ScpChannels
         /// </summary>
         internal void ReadAck()
         {
-            int readbytes = zReadBuffer.JNRWeS3aMx();
+            int readbytes = zReadBuffer.ReadByte();
 
             if (readbytes == 0)
             {

@@ -19,6 +19,14 @@ namespace EnterpriseDT.Net
 			socket = new Socket(addressFamily, socketType, protocolType);
 		}
 
+		/// <summary>
+		/// The socket itself, for a protocol layer that reads and writes it directly (SSH)
+		/// </summary>
+		internal Socket Socket
+		{
+			get { return socket; }
+		}
+
 		private StandardSocket(Socket socket)
 		{
 			this.socket = socket;
