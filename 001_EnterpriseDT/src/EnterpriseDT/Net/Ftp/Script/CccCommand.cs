@@ -12,7 +12,7 @@ namespace EnterpriseDT.Net.Ftp.Script
 		
 		public override CommandResult Execute(ScriptEngine engine, ExFTPConnection ftp, System.String command, System.String args)
 		{
-			if (!engine.SecureSupport)
+			if (!engine.SupportsSSL())
 			{
 				System.String msg = "ccc is not supported in this product";
 				return new CommandResult(true, msg, msg);

@@ -33,7 +33,7 @@ namespace EnterpriseDT.Net.Ftp.Script
 			{
 				System.String expires = license.ExpiryDate.ToString();
 				System.String tline1 = "Production licence";
-				if (license.Trial)
+				if (license.IsTrial())
 				{
 					tline1 = "Trial licence";
 				}

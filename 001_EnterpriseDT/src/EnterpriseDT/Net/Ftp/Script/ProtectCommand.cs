@@ -20,7 +20,7 @@ namespace EnterpriseDT.Net.Ftp.Script
 
 			// Without secure support every protect variant fails before the protocol or the
 			// argument is looked at.
-			if(!engine.SecureSupport){
+			if(!engine.SupportsSSL()){
 				string m = "protect is not supported in this product";
 				return new CommandResult(true, m, m);
 			}

@@ -112,7 +112,7 @@ namespace EnterpriseDT.Net.Ftp.Script
 					|| value.Equals("scp")) {
 					// All protocols except plain FTP need the SSL extensions. Without them the
 					// value is rejected before any setting changes.
-					if (!engine.sslExtsAvailable()) {
+					if (!engine.SupportsSSL()) {
 						msg = "Protocol '" + value + "' not supported by this product";									
 						return new CommandResult(true, msg, msg, new ScriptException(msg));
                     }
@@ -195,7 +195,7 @@ namespace EnterpriseDT.Net.Ftp.Script
 				
 			} else if (key.Equals("maxsslversion") || key.Equals("maxtlsversion")) {
 				
-				if (!engine.sslExtsAvailable()) {
+				if (!engine.SupportsSSL()) {
 					msg = key + "' not supported by this product";
 					return new CommandResult(true, msg, msg,
 						new ScriptException(msg));
@@ -209,7 +209,7 @@ namespace EnterpriseDT.Net.Ftp.Script
 			}
 			else if (key.Equals("clientcert") || key.Equals("clientcertificate")) {
 				
-				if (!engine.sslExtsAvailable()){
+				if (!engine.SupportsSSL()){
 					msg = key + "' not supported by this product";
 					return new CommandResult(true, msg, msg,
 						new ScriptException(msg));
@@ -222,7 +222,7 @@ namespace EnterpriseDT.Net.Ftp.Script
 			}
 			else if (key.Equals("certpassword") || key.Equals("certpwd")) {
 
-				if (!engine.sslExtsAvailable()){
+				if (!engine.SupportsSSL()){
 					msg = key + "' not supported by this product";
 					return new CommandResult(true, msg, msg,
 						new ScriptException(msg));
@@ -236,7 +236,7 @@ namespace EnterpriseDT.Net.Ftp.Script
 			}			
 			else if (key.Equals("servervalidation")) {		
 
-				if (!engine.sslExtsAvailable()) {
+				if (!engine.SupportsSSL()) {
 					msg = key + "' not supported by this product";
 					return new CommandResult(true, msg, msg,
 						new ScriptException(msg));
@@ -263,7 +263,7 @@ namespace EnterpriseDT.Net.Ftp.Script
 				
 			} else if (key.Equals("cn") || key.Equals("commonname")) {
 				
-				if (!engine.sslExtsAvailable()) {
+				if (!engine.SupportsSSL()) {
 					msg = key + "' not supported by this product";
 					return new CommandResult(true, msg, msg,
 						new ScriptException(msg));
@@ -276,7 +276,7 @@ namespace EnterpriseDT.Net.Ftp.Script
 				
 			} else if (key.Equals("ignorecn") || key.Equals("ignorecommonname")) { 
 				
-				if (!engine.sslExtsAvailable()) {
+				if (!engine.SupportsSSL()) {
 					msg = key + "' not supported by this product";
 					return new CommandResult(true, msg, msg,
 						new ScriptException(msg));
@@ -300,7 +300,7 @@ namespace EnterpriseDT.Net.Ftp.Script
 				
 			} else if (key.Equals("knownhosts")) { 
 				
-				if (!engine.sslExtsAvailable()) {
+				if (!engine.SupportsSSL()) {
 					msg = key + "' not supported by this product";
 					return new CommandResult(true, msg, msg,
 						new ScriptException(msg));
@@ -313,7 +313,7 @@ namespace EnterpriseDT.Net.Ftp.Script
 				
 			} else if (key.Equals("serverkey") || key.Equals("serverpublickey")) { 
 				
-				if (!engine.sslExtsAvailable()) {
+				if (!engine.SupportsSSL()) {
 					msg = key + "' not supported by this product";
 					return new CommandResult(true, msg, msg,
 						new ScriptException(msg));
@@ -326,7 +326,7 @@ namespace EnterpriseDT.Net.Ftp.Script
 				
 			} else if (key.Equals("clientkey") || key.Equals("clientprivatekey")) { 
 				
-				if (!engine.sslExtsAvailable()) {
+				if (!engine.SupportsSSL()) {
 					msg = key + "' not supported by this product";
 					return new CommandResult(true, msg, msg,
 						new ScriptException(msg));
@@ -339,7 +339,7 @@ namespace EnterpriseDT.Net.Ftp.Script
 				
 			} else if (key.Equals("clientkeypass") || key.Equals("clientprivatekeypass")) { 
 				
-				if (!engine.sslExtsAvailable()){
+				if (!engine.SupportsSSL()){
 					msg = key + "' not supported by this product";
 					return new CommandResult(true, msg, msg,
 						new ScriptException(msg));
