@@ -31,8 +31,9 @@ namespace FtpShell.Tests
 			ftp.ServerPort = TestServers.FtpPort;
 			ftp.UserName = TestServers.User;
 			ftp.Password = TestServers.Password;
-			((ExFTPClient) ftp.ActiveClient).ConnectPastLicenseCheck();
+			((ExFTPClient) ftp.ActiveClient).ConnectAfterLicenseCheck();
 			ftp.Login();
+			ftp.PostLogin();
 		}
 
 		public void Dispose()
