@@ -227,7 +227,7 @@ get{return sshFTPClient.ClientPrivateKeyFile;}set{bool propChanged=ClientPrivate
 }
 [DefaultValue(null)][Category("SFTP")][Description("Bytes of the private key file used to authenticate the client.")]public byte[] ClientPrivateKeyBytes{
 #pragma warning disable.
-get{return sshFTPClient.ClientPrivateKeyBytes;}set{bool propChanged=!Util.Arrays.equals(ClientPrivateKeyBytes,value);sshFTPClient.ClientPrivateKeyBytes=value;sshSCPClient.ClientPrivateKeyBytes=value;if (propChanged)OnPropertyChanged("ClientPrivateKeyBytes");}
+get{return sshFTPClient.ClientPrivateKeyBytes;}set{bool propChanged=!new EnterpriseDT.Mentalis.Security.Ssl.ByteArrayComparer().Equals(ClientPrivateKeyBytes,value);sshFTPClient.ClientPrivateKeyBytes=value;sshSCPClient.ClientPrivateKeyBytes=value;if (propChanged)OnPropertyChanged("ClientPrivateKeyBytes");}
 #pragma warning restore.
 }
 [Description("Passphrase of the private key file used to authenticate the client.")][DefaultValue(null)][Category("SFTP")]public string ClientPrivateKeyPassphrase{
@@ -540,7 +540,7 @@ Util.License.NorremexProduct[] products=new Util.License.NorremexProduct[1];lice
 #pragma warning restore.
 }public override void WriteXml(XmlWriter writer){
 #pragma warning disable.
-base.WriteXml(writer);foreach(String propName in simpleXmlProperties)SerializeProperty(writer,propName);if (ClientCertificate!=null){writer.WriteStartElement("ClientCertificate");SerializeProperty(writer,"CertFile",ClientCertificate);SerializeProperty(writer,"CertFilePassword",ClientCertificate);SerializeProperty(writer,"KeyFile",ClientCertificate);SerializeProperty(writer,"KeyFilePassword",ClientCertificate);writer.WriteEndElement();}if (ServerValidationCertificate!=null){writer.WriteStartElement("ServerValidationCertificate");SerializeProperty(writer,"CertFile",ServerValidationCertificate);writer.WriteEndElement();}if (ClientPrivateKeyBytes!=null){writer.WriteElementString("ClientPrivateKeyBytes",Encoding.ASCII.GetString(Base64Codec.Encode(ClientPrivateKeyBytes)));}if (KBIPrompts!=null){writer.WriteStartElement("KBIPrompts");foreach (SSHAuthPrompt prompt in KBIPrompts){writer.WriteStartElement("SSHAuthPrompt");writer.WriteElementString("Prompt",prompt.Prompt);writer.WriteElementString("Response",prompt.Response);writer.WriteEndElement();}writer.WriteEndElement();}SerializeProperty(writer,"KnownHostsFile",KnownHosts);
+base.WriteXml(writer);foreach(String propName in simpleXmlProperties)SerializeProperty(writer,propName);if (ClientCertificate!=null){writer.WriteStartElement("ClientCertificate");SerializeProperty(writer,"CertFile",ClientCertificate);SerializeProperty(writer,"CertFilePassword",ClientCertificate);SerializeProperty(writer,"KeyFile",ClientCertificate);SerializeProperty(writer,"KeyFilePassword",ClientCertificate);writer.WriteEndElement();}if (ServerValidationCertificate!=null){writer.WriteStartElement("ServerValidationCertificate");SerializeProperty(writer,"CertFile",ServerValidationCertificate);writer.WriteEndElement();}if (ClientPrivateKeyBytes!=null){writer.WriteElementString("ClientPrivateKeyBytes",Encoding.ASCII.GetString(EnterpriseDT.Util.Base64.Encode(ClientPrivateKeyBytes)));}if (KBIPrompts!=null){writer.WriteStartElement("KBIPrompts");foreach (SSHAuthPrompt prompt in KBIPrompts){writer.WriteStartElement("SSHAuthPrompt");writer.WriteElementString("Prompt",prompt.Prompt);writer.WriteElementString("Response",prompt.Response);writer.WriteEndElement();}writer.WriteEndElement();}SerializeProperty(writer,"KnownHostsFile",KnownHosts);
 #pragma warning restore.
 }protected override void ParseXml(XmlElement element){
 #pragma warning disable.
@@ -559,7 +559,7 @@ XmlElement certElem=(XmlElement)element.SelectSingleNode("ServerValidationCertif
 }
 private void DeserializeClientPrivateKeyBytes(XmlElement element){
 #pragma warning disable.
-XmlElement keyElem=(XmlElement)element.SelectSingleNode("ClientPrivateKeyBytes");if (keyElem!=null){String keyStr=keyElem.InnerText;ClientPrivateKeyBytes=Base64Codec.Decode(Encoding.ASCII.GetBytes(keyStr));}else ClientPrivateKeyBytes=null;
+XmlElement keyElem=(XmlElement)element.SelectSingleNode("ClientPrivateKeyBytes");if (keyElem!=null){String keyStr=keyElem.InnerText;ClientPrivateKeyBytes=EnterpriseDT.Util.Base64.Decode(Encoding.ASCII.GetBytes(keyStr));}else ClientPrivateKeyBytes=null;
 #pragma warning restore.
 }
 private void DeserializeKBIPrompts(XmlElement element){

@@ -3561,7 +3561,7 @@ namespace EnterpriseDT.Net.Ftp
 			CheckConnection(false);
 			// Clearing copies the defaults of a fresh instance, so every serialized property
 			// returns to its DefaultValue.
-			this.CopyProperties((ExFTPConnection)Activator.CreateInstance(GetType()));
+			this.CopyProperties(new SecureFTPConnection());
 			if(PropertiesCleared != null)
 				PropertiesCleared(this, new FTPLoadSaveEventArgs(FTPLoadSaveEventArgs.LoadSaveType.Clear, null));
 		}

@@ -7,7 +7,6 @@ namespace EnterpriseDT.Net.Ftp.Script
 	using EnterpriseDT.Net.Ftp;
 	using EnterpriseDT.Net.Ftp.Ssl;
 	using EnterpriseDT.Util.Debug;
-	using SiteCommands;
 
 
 	/// <summary>
