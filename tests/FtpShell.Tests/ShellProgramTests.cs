@@ -71,19 +71,36 @@ namespace FtpShell.Tests
 		}
 
 		[Fact]
-		public void ScriptOfLocalCommandsRunsWithoutTheShell()
+		public void LicenceInTheConfigFileIsReadAtStart()
+		{
+			string dir = TempDir();
+			File.WriteAllText(Path.Combine(dir, "FtpShell.dll.config"), "<?xml version=\"1.0\" encoding=\"utf-8\" ?>"
+				+ "<configuration><appSettings><add key=\"license.owner\" value=\"Test-Owner-Ltd\"/>"
+				+ "<add key=\"license.key\" value=\"000000000007000\"/></appSettings></configuration>");
+			File.WriteAllLines(Path.Combine(dir, "script.txt"), new[] { "license", "open 127.0.0.1:1" });
+			var (exit, output) = Start(dir, "-f", "script.txt");
+			Assert.Contains("Production licence has expired", output);
+			Assert.Contains("The license has expired", output);
+			Assert.Equal(1, exit);
+		}
+
+		[Fact]
+		public void ConfigThenScriptOfLocalCommandsRunWithoutTheShell()
 		{
 			string dir = TempDir();
 			File.WriteAllText(Path.Combine(dir, "a.txt"), "x");
-			File.WriteAllLines(Path.Combine(dir, "script.txt"), new[] { "set localdir=" + dir, "lrename a.txt b.txt", "echo $localdir" });
-			var (exit, output) = Start(dir, "-f", "script.txt");
+			File.WriteAllLines(Path.Combine(dir, "config.txt"), new[] { "set localdir=" + dir });
+			File.WriteAllLines(Path.Combine(dir, "script.txt"), new[] { "lrename a.txt b.txt", "echo $user", "echo $host", "echo $port" });
+			var (exit, output) = Start(dir, "bob@example.test:2121", "-c", "config.txt", "-f", "script.txt");
 			Assert.Equal(0, exit);
+			Assert.Contains("Processing configuration file config.txt", output);
 			Assert.True(File.Exists(Path.Combine(dir, "b.txt")));
-			Assert.Contains(dir, output);
+			Assert.Contains("bob\nexample.test\n2121", output.Replace("\r", ""));
 			File.WriteAllLines(Path.Combine(dir, "bad.txt"), new[] { "lrename nosuch.txt c.txt", "echo never" });
 			(exit, output) = Start(dir, "-f", "bad.txt");
 			Assert.Equal(1, exit);
 			Assert.Contains("Failed to run script bad.txt", output);
+			Assert.DoesNotContain("never", output);
 		}
 	}
 }
