@@ -53,7 +53,7 @@ namespace FtpShell.Tests
 		}
 
 		[Fact]
-		public void DebugTogglesAndShowsTheServerLog()
+		public void DebugToggles()
 		{
 			var engine = NewEngine();
 			Assert.Contains("Debugging on", Run(engine, "debug"));

@@ -90,12 +90,12 @@ namespace FtpShell.Tests
 			string dir = TempDir();
 			File.WriteAllText(Path.Combine(dir, "a.txt"), "x");
 			File.WriteAllLines(Path.Combine(dir, "config.txt"), new[] { "set localdir=" + dir });
-			File.WriteAllLines(Path.Combine(dir, "script.txt"), new[] { "lrename a.txt b.txt", "echo $user", "echo $host", "echo $port" });
-			var (exit, output) = Start(dir, "bob@example.test:2121", "-c", "config.txt", "-f", "script.txt");
+			File.WriteAllLines(Path.Combine(dir, "script.txt"), new[] { "lrename a.txt b.txt", "echo $user", "echo $host", "echo $port", "echo $password", "debug" });
+			var (exit, output) = Start(dir, "bob@example.test:2121", "-d", "-p", "secret", "-c", "config.txt", "-f", "script.txt");
 			Assert.Equal(0, exit);
 			Assert.Contains("Processing configuration file config.txt", output);
 			Assert.True(File.Exists(Path.Combine(dir, "b.txt")));
-			Assert.Contains("bob\nexample.test\n2121", output.Replace("\r", ""));
+			Assert.Contains("bob\nexample.test\n2121\n********\nDebugging off", output.Replace("\r", ""));
 			File.WriteAllLines(Path.Combine(dir, "bad.txt"), new[] { "lrename nosuch.txt c.txt", "echo never" });
 			(exit, output) = Start(dir, "-f", "bad.txt");
 			Assert.Equal(1, exit);
