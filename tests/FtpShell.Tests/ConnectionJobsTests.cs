@@ -10,7 +10,7 @@ using Xunit;
 namespace FtpShell.Tests
 {
 	/// <summary>
-	/// ExFTPConnection's jobs (asynchronous calls, the pool, synchronisation, directory trees, XML
+	/// SecureFTPConnection's (ExFTPConnection's) jobs (asynchronous calls, the pool, synchronisation, directory trees, XML
 	/// settings) against the loopback vsftpd, each connection begun behind the licence check.
 	/// </summary>
 	public class ConnectionJobsTests : IDisposable
@@ -43,7 +43,7 @@ namespace FtpShell.Tests
 
 		private ExFTPConnection NewConnection()
 		{
-			ExFTPConnection conn = new ExFTPConnection();
+			ExFTPConnection conn = new SecureFTPConnection();
 			conn.Protocol = FileTransferProtocol.FTP;
 			conn.ServerAddress = TestServers.Host;
 			conn.ServerPort = TestServers.FtpPort;
@@ -210,7 +210,7 @@ namespace FtpShell.Tests
 			string file = Path.Combine(localRoot, "settings.xml");
 			saved.Save(file);
 
-			ExFTPConnection loaded = new ExFTPConnection();
+			ExFTPConnection loaded = new SecureFTPConnection();
 			connections.Add(loaded);
 			loaded.Load(file);
 			Assert.Equal(TestServers.Host, loaded.ServerAddress);
