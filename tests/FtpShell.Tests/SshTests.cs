@@ -2,16 +2,14 @@ using System;
 using System.IO;
 using System.Text;
 using EnterpriseDT.Net.Ftp;
-using EnterpriseDT.Net.Ftp.Ssh;
 using EnterpriseDT.Net.Ssh;
-using EnterpriseDT.Net.Ssh.Tallelio.SSHC;
 using Xunit;
 
 namespace FtpShell.Tests
 {
 	/// <summary>
-	/// SFTP and SCP against the loopback sshd, through SSHFTPClient and SSHSCPClient, connected
-	/// past their licence check
+	/// SFTP against the loopback sshd through SSHFTPClient, connected past its licence check:
+	/// what SecureFTPConnection's tests (SshConnectionTests) don't reach
 	/// </summary>
 	public class SshTests
 	{
@@ -30,29 +28,27 @@ namespace FtpShell.Tests
 			return "ssh-" + Guid.NewGuid().ToString("N");
 		}
 
+		/// <summary>
+		/// What the connection-level tests (SshConnectionTests) and the shell's (ShellSshTests)
+		/// don't reach: appending, sizes, modification times, links and the listing's details
+		/// </summary>
 		[Fact]
-		public void SftpFileOperations()
+		public void SftpAppendTimesLinksAndDetails()
 		{
 			SSHFTPClient ftp = Settings(new SSHFTPClient());
 			ftp.ConnectAfterLicenseCheck();
+			string dir = NewName();
+			ftp.MkDir(dir);
+			ftp.ChDir(dir);
 			try
 			{
-				Assert.Equal(TestServers.Home, ftp.Pwd());
-				string dir = NewName();
-				ftp.MkDir(dir);
-				ftp.ChDir(dir);
-				Assert.Equal(TestServers.Home + "/" + dir, ftp.Pwd());
-
-				ftp.Put(Encoding.ASCII.GetBytes("hello "), "a.txt");
-				ftp.Put(Encoding.ASCII.GetBytes("sftp"), "a.txt", true);
-				Assert.Equal(10, ftp.Size("a.txt"));
-				ftp.Rename("a.txt", "b.txt");
-				Assert.Equal("hello sftp", Encoding.ASCII.GetString(ftp.Get("b.txt")));
+				ftp.Put(Encoding.ASCII.GetBytes("hello "), "b.txt");
+				ftp.Put(Encoding.ASCII.GetBytes("sftp"), "b.txt", true);
+				Assert.Equal(10, ftp.Size("b.txt"));
 
 				DateTime mtime = new DateTime(2020, 5, 6, 7, 8, 9, DateTimeKind.Utc);
 				ftp.SetModTime("b.txt", mtime);
 				Assert.Equal(mtime, ftp.ModTime("b.txt").ToUniversalTime());
-				ftp.ChMod(Convert.ToInt32("600", 8), "b.txt");
 				ftp.CreateSymbolicLink("link.txt", "b.txt");
 				Assert.Equal("hello sftp", Encoding.ASCII.GetString(ftp.Get("link.txt")));
 				ftp.MkDir("sub");
@@ -64,23 +60,17 @@ namespace FtpShell.Tests
 				Assert.False(b.Dir);
 				Assert.Equal(mtime, b.LastModified.ToUniversalTime());
 				Assert.True(Array.Find(files, f => f.Name == "sub").Dir);
-				Assert.StartsWith("-rw-------", Array.Find(ftp.Dir(".", true), l => l.EndsWith(" b.txt")));
-
-				ftp.RmDir("sub");
-				ftp.Delete("link.txt");
-				ftp.Delete("b.txt");
-				Assert.False(ftp.Exists("b.txt"));
-				ftp.CdUp();
-				ftp.RmDir(dir);
+				Assert.True(ftp.Exists("b.txt"));
+				Assert.False(ftp.Exists("nosuch.txt"));
 			}
 			finally
 			{
+				Directory.Delete(Path.Combine(TestServers.Home, dir), true);
 				ftp.Quit();
 			}
 		}
 
 		[Theory]
-		[InlineData("id_rsa", null)]
 		[InlineData("id_ed25519", null)]
 		[InlineData("id_rsa.ppk", null)]
 		[InlineData("id_rsa3.ppk", null)]
@@ -95,65 +85,6 @@ namespace FtpShell.Tests
 			ftp.ConnectAfterLicenseCheck();
 			Assert.Equal(TestServers.Home, ftp.Pwd());
 			ftp.Quit();
-		}
-
-		[Fact]
-		public void ScpPutGetAndCommand()
-		{
-			SSHSCPClient scp = Settings(new SSHSCPClient());
-			scp.ConnectAfterLicenseCheck();
-			try
-			{
-				string name = NewName() + ".txt";
-				byte[] data = new byte[100000];
-				new Random(1).NextBytes(data);
-				scp.Put(data, name);
-				Assert.Equal(data, scp.Get(name));
-				Assert.Equal("100000", scp.ExecuteCommand("stat -c %s " + name).Trim());
-				scp.ExecuteCommand("rm " + name);
-			}
-			finally
-			{
-				scp.Quit();
-			}
-		}
-
-		[Fact]
-		public void MissingRemoteFile()
-		{
-			SSHFTPClient ftp = Settings(new SSHFTPClient());
-			ftp.ConnectAfterLicenseCheck();
-			try
-			{
-				string local = Path.GetTempFileName();
-				Assert.Throws<SFTPException>(() => ftp.Get(local, NewName()));
-				Assert.False(File.Exists(local));
-			}
-			finally
-			{
-				ftp.Quit();
-			}
-		}
-
-		[Fact]
-		public void WrongPasswordIsRefused()
-		{
-			SSHFTPClient ftp = Settings(new SSHFTPClient());
-			ftp.Password = "not-" + TestServers.Password;
-			ftp.RetryAuth = false;
-			Assert.Throws<SSHAuthenticationException>(() => ftp.ConnectAfterLicenseCheck());
-			Assert.False(ftp.IsConnected);
-		}
-
-		[Fact]
-		public void UnknownHostKeyIsRefused()
-		{
-			SSHFTPClient ftp = Settings(new SSHFTPClient());
-			ftp.KnownHosts = new KnownHostsManager();
-			// a key that is not the server's
-			ftp.KnownHosts.AddKnownHost(TestServers.Host, Path.Combine(TestServers.RunDir, "id_ed25519.pub"));
-			SSHException e = Assert.Throws<SSHException>(() => ftp.ConnectAfterLicenseCheck());
-			Assert.Contains("host key", e.Message);
 		}
 	}
 }
