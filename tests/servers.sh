@@ -58,7 +58,7 @@ account() {
 keys() {
 	openssl req -x509 -newkey rsa:2048 -nodes -days 30 -subj "/CN=$HOST" \
 		-addext "subjectAltName=IP:$HOST" -keyout "$RUN/vsftpd.pem" -out "$RUN/vsftpd.pem" 2>/dev/null
-	for t in rsa ecdsa ed25519; do ssh-keygen -q -t $t -N "" -f "$RUN/ssh_host_${t}_key"; done
+	for t in rsa ecdsa ed25519 dsa; do ssh-keygen -q -t $t -N "" -f "$RUN/ssh_host_${t}_key"; done
 	ssh-keygen -q -t rsa -b 2048 -m PEM -N "" -C test -f "$RUN/id_rsa"
 	ssh-keygen -q -t ed25519 -N "" -C test -f "$RUN/id_ed25519"
 	puttygen "$RUN/id_rsa" -O private -o "$RUN/id_rsa.ppk" --ppk-param version=2
@@ -67,7 +67,7 @@ keys() {
 	puttygen "$RUN/id_rsa" -O private -o "$RUN/id_rsa_pass.ppk" --ppk-param version=3 --new-passphrase "$RUN/passphrase"
 	cat "$RUN/id_rsa.pub" "$RUN/id_ed25519.pub" > "$RUN/authorized_keys"
 	: > "$RUN/known_hosts"
-	for t in rsa ecdsa ed25519; do
+	for t in rsa ecdsa ed25519 dsa; do
 		echo "[$HOST]:$SSH_PORT $(cut -d' ' -f1,2 "$RUN/ssh_host_${t}_key.pub")" >> "$RUN/known_hosts"
 	done
 }
@@ -116,6 +116,12 @@ Port $SSH_PORT
 HostKey $RUN/ssh_host_rsa_key
 HostKey $RUN/ssh_host_ecdsa_key
 HostKey $RUN/ssh_host_ed25519_key
+HostKey $RUN/ssh_host_dsa_key
+# beside OpenSSH's defaults, the older algorithms the client offers
+HostKeyAlgorithms +ssh-dss
+Ciphers +aes128-cbc,aes192-cbc,aes256-cbc,3des-cbc
+MACs +hmac-md5,hmac-md5-96,hmac-sha1-96
+KexAlgorithms +diffie-hellman-group14-sha1,diffie-hellman-group-exchange-sha1,diffie-hellman-group1-sha1
 PidFile $RUN/sshd.pid
 PasswordAuthentication yes
 KbdInteractiveAuthentication yes
