@@ -87,9 +87,12 @@ namespace EnterpriseDT.Mentalis.Security.Ssl
 					if ((flags & SecureFTPCompatibilityFlags.SSLDisableDataClosure) == 0 &&
 						socket.GetActiveProtocol() != SecureProtocol.None)
 					{
-						IAsyncResult ar = socket.BeginShutdownSSL(null, null);
+						// When waiting, the peer's closure is read before the socket closes: closing with
+						// its bytes unread resets the connection, and the peer can lose the last data
 						if ((flags & SecureFTPCompatibilityFlags.SSLDisableDataWaitOnClose) == 0)
-							socket.EndShutdownSSL(ar);
+							socket.ShutdownSsl(true);
+						else
+							socket.BeginShutdownSSL(null, null);
 					}
 					socket.Close();
 				}
