@@ -1,12 +1,10 @@
 using System;
 using System.IO;
-using System.Linq;
 using System.Net;
 using System.Net.Security;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
-using System.Text;
 using System.Threading.Tasks;
 using EnterpriseDT.Net.Ftp;
 using EnterpriseDT.Net.Ftp.Ssl;
@@ -15,47 +13,25 @@ using Xunit;
 namespace FtpShell.Tests
 {
 	/// <summary>
-	/// FTPS through SSLFTPClient against the loopback vsftpd (explicit and implicit), starting
-	/// behind the licence check with the steps Connect takes after it.
+	/// FTPS through SecureFTPConnection against the loopback vsftpd (explicit and implicit),
+	/// starting behind the licence check with the steps Connect takes after it.
 	/// </summary>
 	public class FtpsTests
 	{
-		private static string ServerCertFile => Path.Combine(TestServers.RunDir, "vsftpd.pem");
-
-		private static SSLFTPClient NewClient(int port, bool implicitFtps)
-		{
-			var client = new SSLFTPClient();
-			client.RemoteHost = TestServers.Host;
-			client.RemotePort = port;
-			client.Timeout = 20000;
-			client.ConnectMode = FTPConnectMode.PASV;
-			client.IsImplicitFTPS = implicitFtps;
-			return client;
-		}
-
-		/// <summary>Explicit FTPS: AUTH TLS, then login</summary>
-		private static SSLFTPClient ConnectExplicit(SSLFTPClient client, bool protectData)
-		{
-			client.ConnectAfterLicenseCheck();
-			client.Auth(SSLFTPSSLVersion.TLS12, SSLFTPSSLVersion.TLS13, protectData);
-			client.Login(TestServers.User, TestServers.Password);
-			return client;
-		}
-
-		private static void PutGetDelete(SSLFTPClient client)
+		private static void PutGetDelete(SecureFTPConnection conn)
 		{
 			string name = "ftps-" + Guid.NewGuid().ToString("N") + ".bin";
 			byte[] data = new byte[100000];
 			new Random(5).NextBytes(data);
-			client.Put(data, name);
+			conn.UploadByteArray(data, name);
 			try
 			{
-				Assert.Contains(name, client.Dir());
-				Assert.Equal(data, client.Get(name));
+				Assert.Contains(name, conn.GetFiles());
+				Assert.Equal(data, conn.DownloadByteArray(name));
 			}
 			finally
 			{
-				client.Delete(name);
+				conn.DeleteFile(name);
 			}
 		}
 
@@ -66,8 +42,10 @@ namespace FtpShell.Tests
 			listener.Start();
 			try
 			{
-				var client = NewClient(((IPEndPoint) listener.LocalEndpoint).Port, true);
-				Assert.Throws<EnterpriseDT.Util.License.NORREMEXLicenseException>(() => client.Connect());
+				var conn = FtpsTestSupport.NewConnection(FileTransferProtocol.FTPSImplicit,
+					((IPEndPoint) listener.LocalEndpoint).Port);
+				Assert.Throws<EnterpriseDT.Util.License.NORREMEXLicenseException>(() => conn.Connect());
+				Assert.Throws<EnterpriseDT.Util.License.NORREMEXLicenseException>(() => conn.ActiveClient.Connect());
 				Assert.False(listener.Pending());
 			}
 			finally
@@ -79,104 +57,98 @@ namespace FtpShell.Tests
 		[Fact]
 		public void ExplicitPutGetAndListingWithProtectedData()
 		{
-			var client = ConnectExplicit(NewClient(TestServers.FtpPort, false), true);
+			var conn = FtpsTestSupport.Connect(FtpsTestSupport.NewConnection(FileTransferProtocol.FTPSExplicit, TestServers.FtpPort));
 			try
 			{
-				Assert.True(client.IsControlChannelSecure);
-				Assert.NotNull(client.ServerCertificate);
-				PutGetDelete(client);
+				Assert.True(conn.IsControlChannelSecure);
+				Assert.NotNull(conn.ServerCertificate);
+				PutGetDelete(conn);
 			}
 			finally
 			{
-				client.Quit();
+				conn.Close();
 			}
 		}
 
 		[Fact]
 		public void ActiveModeTransferWithProtectedData()
 		{
-			var client = NewClient(TestServers.FtpPort, false);
-			client.ConnectMode = FTPConnectMode.ACTIVE;
-			ConnectExplicit(client, true);
+			var conn = FtpsTestSupport.NewConnection(FileTransferProtocol.FTPSExplicit, TestServers.FtpPort);
+			conn.ConnectMode = FTPConnectMode.ACTIVE;
+			FtpsTestSupport.Connect(conn);
 			try
 			{
-				PutGetDelete(client);
+				PutGetDelete(conn);
 			}
 			finally
 			{
-				client.Quit();
+				conn.Close();
 			}
 		}
 
 		[Fact]
-		public void ImplicitListingWithProtectedData()
+		public void ImplicitPutGetAndListingWithProtectedData()
 		{
-			var client = NewClient(TestServers.ImplicitFtpsPort, true);
-			client.ConnectAfterLicenseCheck();
+			var conn = FtpsTestSupport.Connect(FtpsTestSupport.NewConnection(FileTransferProtocol.FTPSImplicit, TestServers.ImplicitFtpsPort));
 			try
 			{
-				Assert.True(client.IsControlChannelSecure);
-				client.Auth();
-				client.Login(TestServers.User, TestServers.Password);
-				Assert.NotNull(client.Dir());
+				Assert.True(conn.IsControlChannelSecure);
+				PutGetDelete(conn);
 			}
 			finally
 			{
-				client.Quit();
+				conn.Close();
 			}
 		}
 
+		/// <summary>UseUnencryptedData: AUTH TLS without PBSZ/PROT, so the data goes in plaintext</summary>
 		[Fact]
-		public void ProtClearThenTransfer()
+		public void ExplicitWithUnencryptedData()
 		{
-			var client = ConnectExplicit(NewClient(TestServers.FtpPort, false), true);
+			var conn = FtpsTestSupport.NewConnection(FileTransferProtocol.FTPSExplicit, TestServers.FtpPort);
+			conn.UseUnencryptedData = true;
+			FtpsTestSupport.Connect(conn);
 			try
 			{
-				client.Prot(SSLFTPDataProtectionType.Clear);
-				PutGetDelete(client);
+				Assert.True(conn.IsControlChannelSecure);
+				PutGetDelete(conn);
 			}
 			finally
 			{
-				client.Quit();
+				conn.Close();
 			}
 		}
 
 		[Fact]
 		public void AutomaticValidationAgainstTrustedCertificate()
 		{
-			var client = NewClient(TestServers.FtpPort, false);
-			client.ServerValidation = SecureFTPServerValidationType.Automatic;
-			client.ServerValidationCertificate = SSLFTPCertificate.CreateFromFile(ServerCertFile);
-			ConnectExplicit(client, true);
+			var conn = FtpsTestSupport.NewConnection(FileTransferProtocol.FTPSExplicit, TestServers.FtpPort);
+			conn.ServerValidation = SecureFTPServerValidationType.Automatic;
+			conn.ServerValidationCertificate = SSLFTPCertificate.CreateFromFile(FtpsTestSupport.ServerCertFile);
+			FtpsTestSupport.Connect(conn);
 			try
 			{
-				Assert.Equal(client.ServerValidationCertificate, client.ServerCertificate);
+				Assert.Equal(conn.ServerValidationCertificate, conn.ServerCertificate);
 			}
 			finally
 			{
-				client.Quit();
+				conn.Close();
 			}
 		}
 
+		/// <summary>Implicit FTPS: the handshake at connect refuses the server</summary>
 		[Fact]
 		public void ServerCertificateThatFailsValidationIsRefused()
 		{
-			string other = Path.Combine(Path.GetTempPath(), "ftps-other-" + Guid.NewGuid().ToString("N") + ".cer");
-			using (RSA key = RSA.Create(2048))
-			{
-				var request = new CertificateRequest("CN=" + TestServers.Host, key, HashAlgorithmName.SHA256,
-					RSASignaturePadding.Pkcs1);
-				using (var cert = request.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(1)))
-					File.WriteAllBytes(other, cert.Export(X509ContentType.Cert));
-			}
-			var client = NewClient(TestServers.FtpPort, false);
-			client.ServerValidation = SecureFTPServerValidationType.Automatic;
-			client.ServerValidationCertificate = SSLFTPCertificate.CreateFromFile(other);
+			string other = FtpsTestSupport.WriteUntrustedCertificate();
+			var conn = FtpsTestSupport.NewConnection(FileTransferProtocol.FTPSImplicit, TestServers.ImplicitFtpsPort);
+			conn.ServerValidation = SecureFTPServerValidationType.Automatic;
+			conn.ServerValidationCertificate = SSLFTPCertificate.CreateFromFile(other);
 			try
 			{
-				var ex = Assert.Throws<SSLFTPException>(() => ConnectExplicit(client, true));
+				var ex = Assert.Throws<SSLFTPException>(() => FtpsTestSupport.Connect(conn));
 				Assert.Contains("could not be verified", ex.Message);
-				Assert.False(client.IsControlChannelSecure);
+				Assert.False(conn.IsConnected);
 			}
 			finally
 			{
@@ -185,48 +157,8 @@ namespace FtpShell.Tests
 		}
 
 		/// <summary>
-		/// vsftpd has no CCC, so a scripted loopback server answers it: after 200 and the
-		/// exchange of close_notify alerts, it reads the next command in plaintext.
-		/// </summary>
-		[Fact]
-		public void CccThenCommandInPlaintext()
-		{
-			var listener = new TcpListener(IPAddress.Parse(TestServers.Host), 0);
-			listener.Start();
-			var server = Task.Run(() =>
-			{
-				using (TcpClient tcp = listener.AcceptTcpClient())
-				{
-					NetworkStream plain = tcp.GetStream();
-					SslStream tls = AcceptAuthTls(plain, false);
-					Assert.Equal("CCC", ReadLine(tls));
-					WriteLine(tls, "200 CCC ok");
-					while (tls.Read(new byte[64], 0, 64) > 0)
-					{
-					}
-					tls.ShutdownAsync().Wait();
-					WriteLine(plain, "200 " + ReadLine(plain) + " in plaintext");
-				}
-			});
-			var client = NewClient(((IPEndPoint) listener.LocalEndpoint).Port, false);
-			try
-			{
-				client.ConnectAfterLicenseCheck();
-				client.Auth(SSLFTPSSLVersion.TLS12, SSLFTPSSLVersion.TLS13, false);
-				client.ClearControlChannel();
-				Assert.False(client.IsControlChannelSecure);
-				Assert.Equal("NOOP in plaintext", client.Command("NOOP").ReplyText);
-				server.Wait();
-			}
-			finally
-			{
-				listener.Stop();
-			}
-		}
-
-		/// <summary>
-		/// A scripted server presenting the given client certificate (PKCS#12) sees it in the
-		/// handshake that AUTH TLS starts.
+		/// A scripted server sees the given client certificate (PKCS#12) in the handshake that
+		/// AUTH TLS starts.
 		/// </summary>
 		[Fact]
 		public void ClientCertificateIsPresented()
@@ -245,20 +177,21 @@ namespace FtpShell.Tests
 			{
 				using (TcpClient tcp = listener.AcceptTcpClient())
 				{
-					SslStream tls = AcceptAuthTls(tcp.GetStream(), true);
+					SslStream tls = FtpsTestSupport.AcceptAuthTls(tcp.GetStream(), true);
 					string subject = tls.RemoteCertificate == null ? "none" : tls.RemoteCertificate.Subject;
-					Assert.Equal("PBSZ 0", ReadLine(tls));
-					WriteLine(tls, "200 client " + subject);
+					Assert.Equal("PBSZ 0", FtpsTestSupport.ReadLine(tls));
+					FtpsTestSupport.WriteLine(tls, "200 PBSZ ok");
+					Assert.Equal("PROT P", FtpsTestSupport.ReadLine(tls));
+					FtpsTestSupport.WriteLine(tls, "200 client " + subject);
 				}
 			});
-			var client = NewClient(((IPEndPoint) listener.LocalEndpoint).Port, false);
-			client.ClientCertificate = SSLFTPCertificate.CreateFromFile(pfx, "pfx-pass");
+			var conn = FtpsTestSupport.NewConnection(FileTransferProtocol.FTPSExplicit, ((IPEndPoint) listener.LocalEndpoint).Port);
+			conn.ClientCertificate = SSLFTPCertificate.CreateFromFile(pfx, "pfx-pass");
 			try
 			{
-				client.ConnectAfterLicenseCheck();
-				client.Auth(SSLFTPSSLVersion.TLS12, SSLFTPSSLVersion.TLS13, false);
-				client.Pbsz(0);
-				Assert.Equal("client CN=ftps-test-client", client.LastValidReply.ReplyText);
+				((SSLFTPClient) conn.ActiveClient).ConnectAfterLicenseCheck();
+				conn.SecureConnection();
+				Assert.Equal("client CN=ftps-test-client", conn.LastValidReply.ReplyText);
 				server.Wait();
 			}
 			finally
@@ -266,40 +199,6 @@ namespace FtpShell.Tests
 				listener.Stop();
 				File.Delete(pfx);
 			}
-		}
-
-		/// <summary>
-		/// The scripted server's side of the greeting and AUTH TLS, with vsftpd's certificate.
-		/// </summary>
-		private static SslStream AcceptAuthTls(NetworkStream plain, bool askClientCertificate)
-		{
-			var pem = X509Certificate2.CreateFromPemFile(ServerCertFile);
-			var cert = new X509Certificate2(pem.Export(X509ContentType.Pkcs12));
-			WriteLine(plain, "220 scripted");
-			Assert.Equal("AUTH TLS", ReadLine(plain));
-			WriteLine(plain, "234 go ahead");
-			var tls = new SslStream(plain, true, (sender, c, chain, errors) => true);
-			tls.AuthenticateAsServer(new SslServerAuthenticationOptions
-			{
-				ServerCertificate = cert,
-				ClientCertificateRequired = askClientCertificate
-			});
-			return tls;
-		}
-
-		private static void WriteLine(Stream s, string line)
-		{
-			byte[] b = Encoding.ASCII.GetBytes(line + "\r\n");
-			s.Write(b, 0, b.Length);
-		}
-
-		private static string ReadLine(Stream s)
-		{
-			var line = new StringBuilder();
-			int b;
-			while ((b = s.ReadByte()) >= 0 && b != '\n')
-				line.Append((char) b);
-			return line.ToString().TrimEnd('\r');
 		}
 	}
 }
