@@ -27,7 +27,8 @@ stop() {
 			[ -f "$pidfile" ] && kill "$(cat "$pidfile")" 2>/dev/null || true
 		done
 	fi
-	pkill -f "vsftpd $RUN/" 2>/dev/null || true
+	# servers that an earlier start from another checkout left on the ports
+	pkill -f "(vsftpd|sshd -f|nginx -c|tinyproxy -c) [^ ]*/servers/run/" 2>/dev/null || true
 	pkill -f "ssh -f -N -D $HOST:$SOCKS_PORT" 2>/dev/null || true
 	sleep 0.5
 }
