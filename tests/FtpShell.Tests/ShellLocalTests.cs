@@ -17,7 +17,8 @@ namespace FtpShell.Tests
 			Directory.Delete(dir, true);
 		}
 
-		private string Run(ScriptEngine engine, params string[] lines)
+		/// <summary>Feeds the lines to the shell's command loop and returns what it printed</summary>
+		internal static string Run(ScriptEngine engine, params string[] lines)
 		{
 			var output = new StringWriter();
 			global::FtpShell.ShellProgram.RunCommandLoop(engine,

@@ -43,12 +43,7 @@ namespace FtpShell.Tests
 			Directory.Delete(localDir, true);
 		}
 
-		private string Run(params string[] lines)
-		{
-			var output = new StringWriter();
-			global::FtpShell.ShellProgram.RunCommandLoop(engine, new StringReader(string.Join("\n", lines) + "\n"), output);
-			return output.ToString();
-		}
+		private string Run(params string[] lines) => ShellLocalTests.Run(engine, lines);
 
 		private string Remote(string name) => Path.Combine(TestServers.Home, remoteDir, name);
 
