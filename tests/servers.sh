@@ -41,7 +41,7 @@ install() {
 		if [ ! -e $policy ]; then printf '#!/bin/sh\nexit 101\n' > $policy; chmod +x $policy; made=1; fi
 		apt-get update -qq
 		DEBIAN_FRONTEND=noninteractive apt-get install -y -qq vsftpd openssh-server openssh-client putty-tools openssl nginx tinyproxy >/dev/null
-		[ -n "$made" ] && rm -f $policy
+		if [ -n "$made" ]; then rm -f $policy; fi
 	fi
 }
 
