@@ -86,6 +86,9 @@ namespace FtpShell.Tests
 			http.Put(bytes, name);
 			Assert.Equal(bytes, File.ReadAllBytes(Path.Combine(TestServers.RunDir, "www", name)));
 			Assert.Equal(bytes, http.Get(name));
+			new Random(4).NextBytes(bytes);
+			http.Put(bytes, name); // an overwrite: nginx answers 204 No Content
+			Assert.Equal(bytes, File.ReadAllBytes(Path.Combine(TestServers.RunDir, "www", name)));
 			http.Delete(name);
 			Assert.False(http.Exists(name));
 		}

@@ -1857,9 +1857,9 @@ namespace EnterpriseDT.Net.Ftp.Http
 
 				LogResponse(response);
 
-				// Upload success means status 201 Created only. A 200 or 204 reply is reported as
-				// a failure.
-				if (response.GetStatusCode() != HttpStatusCode.Created)
+				// 201 (a new file), 200 and 204 (a replaced file) count as a successful upload.
+				if (response.GetStatusCode() != HttpStatusCode.Created && response.GetStatusCode() != HttpStatusCode.OK
+					&& response.GetStatusCode() != HttpStatusCode.NoContent)
 				{
 					throw new FTPException("Failed to upload file '" + remoteFile + "': "
 						+ response.GetStatusDescription());
@@ -2031,8 +2031,9 @@ namespace EnterpriseDT.Net.Ftp.Http
 
 				LogResponse(response);
 
-				// As with the ASCII upload, only 201 Created counts as success.
-				if (response.GetStatusCode() != HttpStatusCode.Created)
+				// As with the ASCII upload, 201, 200 and 204 count as success.
+				if (response.GetStatusCode() != HttpStatusCode.Created && response.GetStatusCode() != HttpStatusCode.OK
+					&& response.GetStatusCode() != HttpStatusCode.NoContent)
 				{
 					throw new FTPException("Failed to upload file '" + remoteFile + "': "
 						+ response.GetStatusDescription());
