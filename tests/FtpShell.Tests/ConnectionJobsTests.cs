@@ -103,6 +103,20 @@ namespace FtpShell.Tests
 		}
 
 		[Fact]
+		public void TwoArgumentUploadRunsTheConnectionsIntegrityCheck()
+		{
+			ExFTPConnection conn = Connect(NewConnection());
+			conn.CreateDirectory(remoteDir);
+			conn.IntegrityCheckTransfers = true;
+			var sent = new List<string>();
+			conn.CommandSent += delegate(object sender, FTPMessageEventArgs e) { sent.Add(e.Message); };
+			conn.UploadFile(LocalFile("checked.txt", "checked upload"), remoteDir + "/checked.txt");
+			int stor = sent.FindIndex(c => c.StartsWith("STOR"));
+			Assert.True(stor >= 0);
+			Assert.Contains(sent.GetRange(stor, sent.Count - stor), c => c.StartsWith("SIZE"));
+		}
+
+		[Fact]
 		public void AsynchronousCallWhoseTaskFailsReportsItToItsCallback()
 		{
 			ExFTPConnection conn = Connect(NewConnection());

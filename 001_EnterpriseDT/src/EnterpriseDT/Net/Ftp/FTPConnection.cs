@@ -1004,7 +1004,7 @@ namespace EnterpriseDT.Net.Ftp
 
 		public void UploadFile(string localPath, string remoteFile)
 		{
-			UploadFile(localPath, remoteFile, WriteMode.Overwrite);
+			UploadFile(localPath, remoteFile, false);
 		}
 
 		/// <summary>
