@@ -176,10 +176,14 @@ namespace TaskProcessing
 						}
 						// GetNextTask runs after CompleteTask, so callbacks have fired before the
 						// next task starts.
-						task = GetNextTask (isMainConnection);
+						// Finding no task and releasing the connection happen under one lock, so a
+						// BeginTask in between can't queue a task that nothing then runs.
+						lock (taskQueue) {
+							task = GetNextTask (isMainConnection);
+							if (task == null) mainPool.ReleaseConnection (runConnection);
+						}
 						if (task == null) break;
 					}
-					mainPool.ReleaseConnection (runConnection);
 				} catch (Exception e) {
 					log.Error (e);
 					try {
