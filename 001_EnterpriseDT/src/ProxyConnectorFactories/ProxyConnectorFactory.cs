@@ -55,6 +55,19 @@ namespace ProxyConnectorFactories
 			// create a SOCKS connector
 			return new SocksProxyConnector(ctx);
         }
+
+		/// <summary>
+		/// The connector for the SOCKS context if set, else for the proxy settings unless they
+		/// say NoProxy; null for a direct connection
+		/// </summary>
+		internal static ProxyConnector Create(EnterpriseDT.Util.Socks.SocksContext ctx, ProxySettings pps)
+		{
+			if (ctx != null)
+				return CreateSocksConnector(ctx);
+			if (pps != null && pps.ProxyType != ProxyType.NoProxy)
+				return CreateProxyConnector(pps);
+			return null;
+		}
 	}
 
 }

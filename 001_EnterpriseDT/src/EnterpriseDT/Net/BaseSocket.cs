@@ -73,6 +73,13 @@ namespace EnterpriseDT.Net
 
 		public abstract void SetSocketOption(SocketOptionLevel level, SocketOptionName optname, int optval);
 
+		/// <summary>Sets the timeout (milliseconds; 0 means none) of the socket's reads and writes</summary>
+		public void SetTimeout(int timeout)
+		{
+			SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReceiveTimeout, timeout);
+			SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.SendTimeout, timeout);
+		}
+
 		public abstract EndPoint LocalEndPoint { get; }
 
 		public abstract EndPoint RemoteEndPoint { get; }

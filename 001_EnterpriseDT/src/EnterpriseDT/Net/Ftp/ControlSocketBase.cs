@@ -100,14 +100,6 @@ namespace EnterpriseDT.Net.Ftp
 		}
 
 		/// <summary>
-		/// Connects the socket to the server with ASCII commands.
-		/// </summary>
-		internal void Initialize(BaseSocket sock, SocksContext ctx, ProxySettings pps, string host, int port, int timeout)
-		{
-			Initialize(sock, ctx, pps, host, port, timeout, null);
-		}
-
-		/// <summary>
 		/// Connects the socket to the server (through the SOCKS context or the proxy, if
 		/// set), calls <see cref="OnControlPortConnected"/>, and opens the streams. The
 		/// greeting is left for the client to read with <see cref="ReadReply"/>.
@@ -119,10 +111,7 @@ namespace EnterpriseDT.Net.Ftp
 			this.controlPort = port;
 			this.timeout = timeout;
 			this.encoding = encoding != null ? encoding : Encoding.ASCII;
-			if (ctx != null)
-				proxyConnector = ProxyConnectorFactory.CreateSocksConnector(ctx);
-			else if (pps != null && pps.ProxyType != ProxyType.NoProxy)
-				proxyConnector = ProxyConnectorFactory.CreateProxyConnector(pps);
+			proxyConnector = ProxyConnectorFactory.Create(ctx, pps);
 
 			if (proxyConnector != null)
 				log.Debug("Connecting to " + host + ":" + port + " through " + proxyConnector.GetType().Name);
@@ -130,7 +119,7 @@ namespace EnterpriseDT.Net.Ftp
 				log.Debug("Connecting to " + host + ":" + port);
 			controlSock = sock;
 			Connect(sock, host, port);
-			SetSocketTimeout(sock, timeout);
+			sock.SetTimeout(timeout);
 			OnControlPortConnected(sock, host, port);
 			InitStreams();
 		}
@@ -144,12 +133,6 @@ namespace EnterpriseDT.Net.Ftp
 				proxyConnector.Connect(sock, host, port);
 			else
 				sock.Connect(new IPEndPoint(Resolver.GetHostIpAddress(host), port), timeout);
-		}
-
-		private static void SetSocketTimeout(BaseSocket sock, int timeout)
-		{
-			sock.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReceiveTimeout, timeout);
-			sock.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.SendTimeout, timeout);
 		}
 
 		/// <summary>
@@ -191,7 +174,7 @@ namespace EnterpriseDT.Net.Ftp
 			{
 				timeout = value;
 				if (controlSock != null)
-					SetSocketTimeout(controlSock, value);
+					controlSock.SetTimeout(value);
 			}
 		}
 

@@ -50,10 +50,7 @@ namespace EnterpriseDT.Net.Ftp
 			{
 				acceptedSock = sock.Accept((timeout + 999) / 1000);
 				if (timeout > 0)
-				{
-					acceptedSock.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReceiveTimeout, timeout);
-					acceptedSock.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.SendTimeout, timeout);
-				}
+					acceptedSock.SetTimeout(timeout);
 			}
 			log.Debug("Accepted data connection from " + acceptedSock.RemoteEndPoint);
 		}

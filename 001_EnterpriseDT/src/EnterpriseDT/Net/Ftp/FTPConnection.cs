@@ -1065,32 +1065,28 @@ namespace EnterpriseDT.Net.Ftp
 
 		private delegate void Transfer();
 
+		private delegate void TransferDone(Exception failure);
+
 		private void RunUpload(string localPath, string remoteFile, Transfer transfer)
 		{
-			Exception failure = null;
-			lock (clientLock)
-			{
-				CheckConnection(true);
-				isTransferringData = true;
-				try
-				{
-					transfer();
-				}
-				catch (Exception ex)
-				{
-					failure = ex;
-					throw;
-				}
-				finally
-				{
-					isTransferringData = false;
-					OnUploaded(localPath, remoteFile, failure);
-				}
-			}
+			RunTransfer(transfer, delegate(Exception failure) { OnUploaded(localPath, remoteFile, failure); });
 		}
 
 		private void RunDownload(string localPath, string remoteFile, Transfer transfer)
 		{
+			RunTransfer(transfer, delegate(Exception failure)
+			{
+				if (areEventsEnabled && Downloaded != null)
+					InvokeEventHandler(Downloaded, this, new FTPFileTransferEventArgs(localPath, remoteFile, 0,
+						DateTime.MinValue, false, false, failure));
+			});
+		}
+
+		/// <summary>
+		/// Runs a transfer on the connected client, then reports it (with its failure, if any).
+		/// </summary>
+		private void RunTransfer(Transfer transfer, TransferDone done)
+		{
 			Exception failure = null;
 			lock (clientLock)
 			{
@@ -1108,9 +1104,7 @@ namespace EnterpriseDT.Net.Ftp
 				finally
 				{
 					isTransferringData = false;
-					if (areEventsEnabled && Downloaded != null)
-						InvokeEventHandler(Downloaded, this, new FTPFileTransferEventArgs(localPath, remoteFile, 0,
-							DateTime.MinValue, false, false, failure));
+					done(failure);
 				}
 			}
 		}

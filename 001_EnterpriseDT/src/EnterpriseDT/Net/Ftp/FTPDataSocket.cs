@@ -55,8 +55,7 @@ namespace EnterpriseDT.Net.Ftp
 			set
 			{
 				timeout = value;
-				sock.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReceiveTimeout, value);
-				sock.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.SendTimeout, value);
+				sock.SetTimeout(value);
 			}
 		}
 	}

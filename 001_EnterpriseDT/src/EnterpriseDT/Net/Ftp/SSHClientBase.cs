@@ -288,11 +288,7 @@ namespace EnterpriseDT.Net.Ftp
 		{
 			log.Debug("Connecting to " + remoteHost + ":" + controlPort);
 			StandardSocket sock = new StandardSocket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp, logTag);
-			ProxyConnector proxy = null;
-			if (socks != null)
-				proxy = ProxyConnectorFactory.CreateSocksConnector(socks);
-			else if (proxySettings != null && proxySettings.ProxyType != ProxyType.NoProxy)
-				proxy = ProxyConnectorFactory.CreateProxyConnector(proxySettings);
+			ProxyConnector proxy = ProxyConnectorFactory.Create(socks, proxySettings);
 			if (proxy != null)
 				proxy.Connect(sock, remoteHost, controlPort);
 			else

@@ -5,6 +5,7 @@ using System.IO;
 using System.Text;
 using EnterpriseDT.Net.Ftp.Ssh;
 using EnterpriseDT.Net.Ssh;
+using EnterpriseDT.Util;
 using EnterpriseDT.Util.Debug;
 
 namespace EnterpriseDT.Net.Ftp
@@ -15,13 +16,6 @@ namespace EnterpriseDT.Net.Ftp
 	public class SSHFTPClient : SSHClientBase
 	{
 		private static Logger log = Logger.GetLogger("SSHFTPClient");
-
-		/// <summary>SSH_FXF_* open flags</summary>
-		private const int SSH_FXF_READ = 0x01;
-		private const int SSH_FXF_WRITE = 0x02;
-		private const int SSH_FXF_APPEND = 0x04;
-		private const int SSH_FXF_CREAT = 0x08;
-		private const int SSH_FXF_TRUNC = 0x10;
 
 		private Encoding filenameEncoding = Encoding.UTF8;
 		private string umask = "0022";
@@ -107,11 +101,7 @@ namespace EnterpriseDT.Net.Ftp
 		/// </summary>
 		private string Resolve(string path)
 		{
-			if (path == null || path.Length == 0 || path == ".")
-				return cwd;
-			if (path.StartsWith("/"))
-				return path;
-			return (cwd.EndsWith("/") ? cwd : cwd + "/") + path;
+			return path == "." ? cwd : PathUtil.GetAbsolutePath(cwd, path);
 		}
 
 		private int NewPermissions()
@@ -188,7 +178,7 @@ namespace EnterpriseDT.Net.Ftp
 					List<FTPFile> infos = new List<FTPFile>();
 					foreach (SFTPFile f in batch)
 					{
-						if (f.Name == "." || f.Name == ".." || (!ShowHiddenFiles && f.Name.StartsWith(".")))
+						if (f.Name == "." || f.Name == ".." || (!ShowHiddenFiles && f.IsHidden()))
 							continue;
 						result.Add(f);
 						infos.Add(ToFTPFile(f));
@@ -324,7 +314,7 @@ namespace EnterpriseDT.Net.Ftp
 			string path = Resolve(remoteFile);
 			int chunk = Math.Min(TransferBufferSize, MaxPacketSize - SFTPSubsystem.MSG_OVERHEAD);
 			long offset = resumeOffset, next = resumeOffset, lastNotified = 0;
-			SFTPFile file = sftp.OpenFile(path, SSH_FXF_READ, null);
+			SFTPFile file = sftp.OpenFile(path, SshFxpOpen.FXF_READ, null);
 			Queue<uint> pending = new Queue<uint>();
 			byte[] buf = new byte[chunk];
 			bool shortRead = false;
@@ -374,7 +364,7 @@ namespace EnterpriseDT.Net.Ftp
 				offset = sftp.GetAttributes(path).Size;
 			SFTPFileAttributes attrs = new SFTPFileAttributes();
 			attrs.Permissions = NewPermissions();
-			SFTPFile file = sftp.OpenFile(path, SSH_FXF_WRITE | SSH_FXF_CREAT | (append ? SSH_FXF_APPEND : SSH_FXF_TRUNC), attrs);
+			SFTPFile file = sftp.OpenFile(path, SshFxpOpen.FXF_WRITE | SshFxpOpen.FXF_CREAT | (append ? SshFxpOpen.FXF_APPEND : SshFxpOpen.FXF_TRUNC), attrs);
 			long start = offset;
 			int chunk = Math.Min(TransferBufferSize, MaxPacketSize - SFTPSubsystem.MSG_OVERHEAD);
 			byte[] buf = new byte[chunk];

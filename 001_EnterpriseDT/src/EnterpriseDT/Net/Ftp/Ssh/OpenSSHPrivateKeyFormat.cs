@@ -44,7 +44,7 @@ namespace EnterpriseDT.Net.Ftp.Ssh
 				if (pem.Type == PEM.EC_PRIVATE_KEY)
 				{
 					ECDSAKeyInfo info = ECDSAKeyInfo.GetECDSAKeyInfo(asn);
-					PublicKeyAlgorithm alg = OpenSSHNewPrivateKeyFormat.ECDSAAlgorithm(info.X9EC.Curve.FieldSize);
+					PublicKeyAlgorithm alg = SSH2Util.GetAlgorithmFromOID(info.NamedCurveOID);
 					ECDSAPublicKey key = new ECDSAPublicKey(alg, info.QSPoint.GetEncoded());
 					return new ECDSAKeyPair(key.PublicKeyParameters, alg, info.D);
 				}
@@ -74,15 +74,6 @@ namespace EnterpriseDT.Net.Ftp.Ssh
 		public static bool IsFormatted(byte[] formattedKey)
 		{
 			return Encoding.ASCII.GetString(formattedKey).IndexOf(PEM.PEM_BEGIN + PEM.OPENSSH_PRIVATE_KEY) >= 0;
-		}
-
-		internal static PublicKeyAlgorithm ECDSAAlgorithm(int fieldSize)
-		{
-			if (fieldSize <= 256)
-				return PublicKeyAlgorithm.ECDSAsha2Nistp256;
-			if (fieldSize <= 384)
-				return PublicKeyAlgorithm.ECDSAsha2Nistp384;
-			return PublicKeyAlgorithm.ECDSAsha2Nistp521;
 		}
 
 		public KeyPair GetKeyPair(byte[] formattedKey, string passphrase)

@@ -8,11 +8,6 @@ namespace EnterpriseDT.Net.Ssh.Tallelio.SSHC
 	{
 		private static string serverVersion;
 
-		internal static string ServerVersion
-		{
-			get { return serverVersion; }
-		}
-
 		internal static void SetServerVersion(string version)
 		{
 			serverVersion = version;
@@ -20,15 +15,12 @@ namespace EnterpriseDT.Net.Ssh.Tallelio.SSHC
 
 		internal static void WriteInt32(byte[] buffer, int offset, int value)
 		{
-			WriteUInt32(buffer, offset, (uint)value);
+			SSHUtil.WriteIntToByteArray(buffer, offset, value);
 		}
 
 		internal static void WriteUInt32(byte[] buffer, int offset, uint value)
 		{
-			buffer[offset] = (byte)(value >> 24);
-			buffer[offset + 1] = (byte)(value >> 16);
-			buffer[offset + 2] = (byte)(value >> 8);
-			buffer[offset + 3] = (byte)value;
+			SSHUtil.WriteIntToByteArray(buffer, offset, value);
 		}
 	}
 }

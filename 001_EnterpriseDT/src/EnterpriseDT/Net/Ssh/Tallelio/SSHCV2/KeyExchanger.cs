@@ -63,7 +63,6 @@ namespace EnterpriseDT.Net.Ssh.Tallelio.SSHCV2
 		/// </summary>
 		internal override void RefreshKeys()
 		{
-			KeyExchangeMethod m = _cInfo._keyExchangeMethod;
 			CipherAlgorithm rc = _cInfo._algorithmForReception;
 			MACAlgorithm rm = _cInfo._macForReception;
 			Cipher cipher = CipherFactory.CreateCipher(rc, DeriveKey(_k, _hash, 'D', CipherFactory.GetKeySize(rc)),
@@ -82,10 +81,7 @@ namespace EnterpriseDT.Net.Ssh.Tallelio.SSHCV2
 					if (_status == Status.FINISHED || _status == Status.INITIAL)
 					{
 						// The server starts a new exchange: answer with our KEXINIT first.
-						_newKeyEvent = new ManualResetEvent(false);
-						_con.BeginKeyExchange();
-						_startedByRemote = false;
-						SendKEXINIT();
+						StartExchange();
 					}
 					ProcessKEXINIT(packet);
 					if (firstKexPacketFollows && !kexGuessCorrect)
