@@ -46,8 +46,6 @@ internal class SocketController2 : IDisposable
         private ConnectionInfo connectionInfo;
         private int timeout;
         private TlsContext context;
-        private bool connected = true;
-
         public SocketController2(SecureSocket secureSocket, Socket socket,
             ConnectionInfo info)
         {
@@ -1021,15 +1019,11 @@ internal class SocketController2 : IDisposable
         }
 
         /// <summary>
-        /// Set to false when the peer's close_notify arrives.
+        /// Called with false when the peer's close_notify arrives; only logged.
         /// </summary>
         public void SetConnected(bool value)
         {
-            lock (this)
-            {
-                log.Debug("SetConnected({0})", value);
-                connected = value;
-            }
+            log.Debug("SetConnected({0})", value);
         }
 
         internal ConnectionInfo ConnectionInfo()

@@ -416,19 +416,27 @@ namespace EnterpriseDT.Net.Ftp
 		/// </summary>
 		private static int[] ParsePasvReply(string text)
 		{
-			int start = 0;
-			while (start < text.Length && !char.IsDigit(text[start]))
-				start++;
-			int end = start;
-			while (end < text.Length && (char.IsDigit(text[end]) || text[end] == ','))
-				end++;
-			string[] fields = text.Substring(start, end - start).Split(',');
+			string[] fields = PasvNumbers(text).Split(',');
 			if (fields.Length != 6)
 				throw new MalformedReplyException("Malformed PASV reply: " + text);
 			int[] parts = new int[6];
 			for (int i = 0; i < 6; i++)
 				parts[i] = int.Parse(fields[i]);
 			return parts;
+		}
+
+		/// <summary>
+		/// The first run of digits and commas in a PASV reply ("h1,h2,h3,h4,p1,p2").
+		/// </summary>
+		internal static string PasvNumbers(string text)
+		{
+			int start = 0;
+			while (start < text.Length && !char.IsDigit(text[start]))
+				start++;
+			int end = start;
+			while (end < text.Length && (char.IsDigit(text[end]) || text[end] == ','))
+				end++;
+			return text.Substring(start, end - start);
 		}
 
 		/// <summary>

@@ -667,21 +667,8 @@ namespace EnterpriseDT.Net.Ftp
 		{
 			int start = pasvReply.IndexOf('(');
 			int end = pasvReply.IndexOf(')', start + 1);
-			string address;
-			if (start >= 0 && end > start)
-			{
-				address = pasvReply.Substring(start + 1, end - start - 1);
-			}
-			else
-			{
-				int first = 0;
-				while (first < pasvReply.Length && !char.IsDigit(pasvReply[first]))
-					first++;
-				int last = first;
-				while (last < pasvReply.Length && (char.IsDigit(pasvReply[last]) || pasvReply[last] == ','))
-					last++;
-				address = pasvReply.Substring(first, last - first);
-			}
+			string address = start >= 0 && end > start ? pasvReply.Substring(start + 1, end - start - 1)
+				: ControlSocketBase.PasvNumbers(pasvReply);
 			return address.Split(',').Length == 6 ? address : null;
 		}
 

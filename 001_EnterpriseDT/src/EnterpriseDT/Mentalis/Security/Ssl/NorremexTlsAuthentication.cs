@@ -57,8 +57,7 @@ namespace EnterpriseDT.Mentalis.Security.Ssl
 			ConnectionCallbacks certificate = ConnectionCallbacks.FromBytes(chain.GetCertificateAt(0).GetEncoded());
 			controller.SetConnectionCallbacks(certificate);
 			log.Debug("Server certificate: {0}", certificate.GetSubject());
-			CertificateVerifier verifier = new CertificateVerifier(certificate);
-			verifier.ValidateServerCertificate(certificate, controller.Transport(), controller.ConnectionInfo(), false);
+			certificate.GetChainValidator().ValidateServerCertificate(certificate, controller.Transport(), controller.ConnectionInfo(), false);
 		}
 
 		/// <summary>

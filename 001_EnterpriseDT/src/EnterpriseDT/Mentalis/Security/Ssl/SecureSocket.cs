@@ -173,7 +173,7 @@ namespace EnterpriseDT.Mentalis.Security.Ssl
 			if (waitForPeer)
 			{
 				byte[] buffer = new byte[1024];
-				while (controller.EndReceive(controller.BeginReceive2(buffer, 0, buffer.Length, null, null)) > 0)
+				while (Receive(buffer) > 0)
 				{
 				}
 				log.Debug("Received the peer's SSL shutdown");

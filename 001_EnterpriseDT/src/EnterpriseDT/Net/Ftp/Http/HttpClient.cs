@@ -1715,6 +1715,14 @@ namespace EnterpriseDT.Net.Ftp.Http
 			return lastBytesTransferred;
 		}
 
+		/// <summary>
+		/// 201 (a new file), 200 and 204 (a replaced file) count as a successful upload.
+		/// </summary>
+		private static bool UploadAccepted(HttpStatusCode status)
+		{
+			return status == HttpStatusCode.Created || status == HttpStatusCode.OK || status == HttpStatusCode.NoContent;
+		}
+
 		/**
 		 * Send the local file to the remote file, in ASCII.
 		 * 
@@ -1857,9 +1865,7 @@ namespace EnterpriseDT.Net.Ftp.Http
 
 				LogResponse(response);
 
-				// 201 (a new file), 200 and 204 (a replaced file) count as a successful upload.
-				if (response.GetStatusCode() != HttpStatusCode.Created && response.GetStatusCode() != HttpStatusCode.OK
-					&& response.GetStatusCode() != HttpStatusCode.NoContent)
+				if (!UploadAccepted(response.GetStatusCode()))
 				{
 					throw new FTPException("Failed to upload file '" + remoteFile + "': "
 						+ response.GetStatusDescription());
@@ -2031,9 +2037,7 @@ namespace EnterpriseDT.Net.Ftp.Http
 
 				LogResponse(response);
 
-				// As with the ASCII upload, 201, 200 and 204 count as success.
-				if (response.GetStatusCode() != HttpStatusCode.Created && response.GetStatusCode() != HttpStatusCode.OK
-					&& response.GetStatusCode() != HttpStatusCode.NoContent)
+				if (!UploadAccepted(response.GetStatusCode()))
 				{
 					throw new FTPException("Failed to upload file '" + remoteFile + "': "
 						+ response.GetStatusDescription());

@@ -167,10 +167,7 @@ namespace EnterpriseDT.Net.Ftp.Ssl
 			SslControl.StartControlHandshake();
 			sslLog.Debug("Control channel secured");
 			if (protectData)
-			{
-				Pbsz(0);
-				Prot(SSLFTPDataProtectionType.Private);
-			}
+				Auth();
 		}
 
 		/// <summary>
