@@ -69,6 +69,12 @@ namespace CertificateWrappers {
             X509Certificate2 cert = new X509Certificate2(data, password, flags);
             return new ConnectionCallbacks(cert, false);
         }
+        private class PasswordFinder : IPasswordFinder
+        {
+            readonly string password;
+            public PasswordFinder(string password) { this.password = password; }
+            public char[] GetPassword() { return password?.ToCharArray(); }
+        }
         internal void LoadPrivateKey(string keyFile, string password)
         {
             LoadPemPrivateKey(keyFile, password, false);
@@ -77,7 +83,7 @@ namespace CertificateWrappers {
         {
             using (StreamReader reader = File.OpenText(keyFile))
             {
-                PemReader pemReader = new PemReader(reader);
+                PemReader pemReader = new PemReader(reader, new PasswordFinder(password));
                 AsymmetricCipherKeyPair keyPair = (AsymmetricCipherKeyPair)pemReader.ReadObject();
                 if (!(keyPair.Private is RsaPrivateCrtKeyParameters))
                     throw new Exception("Private key must be an RSA key");
