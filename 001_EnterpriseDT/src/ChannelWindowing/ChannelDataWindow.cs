@@ -84,6 +84,12 @@ namespace ChannelWindowing
 							log.Error(msg);
 							throw new SFTPException(msg);
 						}
+					if(chandataWindowStop)
+					{
+						string emsg = "ChannelDataWindow is stopped";
+						log.Log(Level.WARN, emsg);
+						throw new SFTPException(emsg, chandataStopReason);
+					}
 				}
 				_windowSpace -= (uint)count;
 				log.Debug("Remote window size decreased to " + _windowSpace);
