@@ -174,13 +174,16 @@ namespace ConnectionPooling
 
 		internal bool HasActiveTransfers()
 		{
-			foreach (ExFTPConnection conn in _working)
+			lock (_lock)
 			{
-				if (!IsMasterConnection(conn))
-					if (conn.IsTransferring)
-						return true;
+				foreach (ExFTPConnection conn in _working)
+				{
+					if (!IsMasterConnection(conn))
+						if (conn.IsTransferring)
+							return true;
+				}
+				return false;
 			}
-			return false;
 		}
 
 		internal ExFTPConnection AcquireConnection()
@@ -344,9 +347,11 @@ namespace ConnectionPooling
 
 		internal void CancelSlaveTransfers()
 		{
-			// Iterates over a copy so the loop is not broken if _working changes while transfers
-			// are cancelled.
-			foreach (ExFTPConnection conn in (ArrayList)_working.Clone())
+			// The copy is taken under the lock; the transfers are cancelled outside it.
+			ArrayList working;
+			lock (_lock)
+				working = (ArrayList)_working.Clone();
+			foreach (ExFTPConnection conn in working)
 				if (!IsMasterConnection(conn)) conn.CancelTransfer();
 		}
 
