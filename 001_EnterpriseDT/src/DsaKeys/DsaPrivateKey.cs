@@ -92,8 +92,8 @@ namespace DsaKeys
                 new BigInteger(p),
                 new BigInteger(q),
                 new BigInteger(g),
-                new BigInteger(priv_key),
-                new BigInteger(pub_key));
+                new BigInteger(pub_key),
+                new BigInteger(priv_key));
         }
 
         /// <summary>
@@ -121,10 +121,10 @@ namespace DsaKeys
             writer_BER.QyN4e0WCMx(keys.GetGenerator().getBytes(true));
 
             writer_BER.FTB4034iyt(0x02);
-            writer_BER.QyN4e0WCMx(keys.GetPrivateValue().getBytes(true));
+            writer_BER.QyN4e0WCMx(keys.PublicValue.getBytes(true));
 
             writer_BER.FTB4034iyt(0x02);
-            writer_BER.QyN4e0WCMx(keys.PublicValue.getBytes(true));
+            writer_BER.QyN4e0WCMx(keys.GetPrivateValue().getBytes(true));
 
             byte[] data = writer_BER.LlP4mTrslc();
 
