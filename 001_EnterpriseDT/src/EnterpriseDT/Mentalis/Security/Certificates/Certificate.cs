@@ -131,7 +131,7 @@ namespace EnterpriseDT.Mentalis.Security.Certificates
 		{
 			using (StreamReader sr = File.OpenText(pemFileName))
 			{
-				PemReader r = new PemReader(sr);
+				PemReader r = new PemReader(sr, new PasswordFinder(password));
 
 				// The PEM must hold a key pair; a file whose first object is some other type makes
 				// this cast throw.
@@ -170,6 +170,21 @@ namespace EnterpriseDT.Mentalis.Security.Certificates
 				// already holds the new certificate without a key.
 				if (!certificate.HasPrivateKey)
 					throw new Exception("Private key was not successfully associated with the certificate");
+			}
+		}
+
+		private class PasswordFinder : IPasswordFinder
+		{
+			private readonly string password;
+
+			public PasswordFinder(string password)
+			{
+				this.password = password;
+			}
+
+			public char[] GetPassword()
+			{
+				return password == null ? null : password.ToCharArray();
 			}
 		}
 
