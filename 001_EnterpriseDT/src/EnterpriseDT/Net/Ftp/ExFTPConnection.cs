@@ -252,6 +252,7 @@ namespace EnterpriseDT.Net.Ftp
 		/// <param name="information">Deserialized data.</param>
 		/// <param name="context">Context.</param>
 		public ExFTPConnection( SerializationInfo information, StreamingContext context )
+			: this()
 		{
 			// Deserialization rebuilds the state from the XML string stored by GetObjectData, not
 			// from separate fields.
