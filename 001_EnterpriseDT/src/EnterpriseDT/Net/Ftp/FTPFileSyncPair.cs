@@ -81,8 +81,9 @@ namespace EnterpriseDT.Net.Ftp
     /// <returns>True if they are equal, otherwise false.</returns>
     public override bool Equals(object obj)
     {
-      // This throws InvalidCastException for other types and NullReferenceException for null.
-      return this.relativePath == ((FTPFileSyncPair)obj).relativePath;
+      // Objects of other types, and null, are never equal to a pair.
+      FTPFileSyncPair fsp = obj as FTPFileSyncPair;
+      return fsp != null && this.relativePath == fsp.relativePath;
     }
 
 
