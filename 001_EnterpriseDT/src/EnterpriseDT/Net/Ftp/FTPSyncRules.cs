@@ -172,9 +172,9 @@ namespace EnterpriseDT.Net.Ftp
 						char specialChar = specialChars [j];
 						regex = regex.Replace (specialChar.ToString(), @"\"+specialChar.ToString());
 					}
-					// Example: "a.b*" becomes "a\.b.*". The result is not anchored with ^ or $, so
-					// it can match anywhere inside a name.
-					regex = regex.Replace ("*",".*").Replace ("?",".");
+					// Example: "a.b*" becomes "^a\.b.*$". The result is anchored with ^ and $, so
+					// it must match the whole name.
+					regex = "^" + regex.Replace ("*",".*").Replace ("?",".") + "$";
 				}
 				// In regular-expression mode the pattern is used exactly as given, and an invalid
 				// expression throws here, from the FileNameFilter, FilterType or IgnoreCase
