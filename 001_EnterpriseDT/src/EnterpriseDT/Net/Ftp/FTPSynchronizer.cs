@@ -115,6 +115,12 @@ namespace EnterpriseDT.Net.Ftp
 				catch (Exception ex)
 				{
 					log.Error(ex);
+					try
+					{
+						syncTask.Connection.TaskProcessor.HandleTaskException(syncTask, ex);
+						Complete(syncTask, syncTask.Connection);
+					}
+					catch (Exception ex2) { log.Error(ex2); }
 				}
 				finally
 				{
@@ -644,6 +650,7 @@ namespace EnterpriseDT.Net.Ftp
 			log.Debug("SynchronizeFiles() - entry");
 
 			// Send upload/download/delete events
+			syncTask.transferCounter.Increment();
 			foreach (FTPFileSyncPair pair in syncPairs)
 			{
 				FTPSyncFileAction action = (FTPSyncFileAction) actions[pair];
@@ -699,10 +706,9 @@ namespace EnterpriseDT.Net.Ftp
 				}
 			}
 
-			// If no operations were initiated, invoke the callback now - otherwise it'll be called by the last ending
+			// Release the count held during the loop. If no operations are outstanding, this invokes the callback now - otherwise it'll be called by the last ending
 			// operation
-			if (syncTask.transferCounter.AttemptCount == 0)
-				OnAllTransfersComplete(syncTask);
+			syncTask.transferCounter.Decrement();
 
 			log.Debug("SynchronizeFiles() - exit");
 		}     
@@ -1052,14 +1058,13 @@ namespace EnterpriseDT.Net.Ftp
 			}
 			else
 			{
-				includeFile = false;
+				includeFile = !syncRules.IncludeFilesInFilter;
 				foreach (System.Text.RegularExpressions.Regex r in syncRules.FileRegEx)
 				{
 					// With IncludeFilesInFilter true, a file is kept if any pattern matches its
-					// name. With it false, the file is kept if any pattern fails to match, so with
-					// two or more patterns a name is dropped only when every pattern matches it.
-					if (syncRules.IncludeFilesInFilter == r.IsMatch(file.Name))
-						includeFile = true;
+					// name. With it false, the file is dropped if any pattern matches its name.
+					if (r.IsMatch(file.Name))
+						includeFile = syncRules.IncludeFilesInFilter;
 				}
 			}
 
