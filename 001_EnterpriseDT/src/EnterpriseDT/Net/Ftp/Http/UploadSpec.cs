@@ -64,7 +64,7 @@ namespace EnterpriseDT.Net.Ftp.Http
         {
             // FileMode.Open throws if the file does not exist. The whole file is loaded into one
             // array, so it must fit in memory.
-            using (FileStream fs = new FileStream(pathname, FileMode.Open))
+            using (FileStream fs = new FileStream(pathname, FileMode.Open, FileAccess.Read))
             {
                 byte[] buf = new byte[fs.Length];
                 fs.Read(buf, 0, buf.Length);
