@@ -417,7 +417,12 @@ namespace EnterpriseDT.Net.Ftp.Script
 			{
 				for (int i = 0; i < args.Length; i++)
 				{
-					log.Debug("args[" + i + "]=" + args[i]);
+					System.String arg = args[i];
+					if (i > 0 && args[i - 1] == "-p")
+						arg = "********";
+					else if (arg.StartsWith("-p") && arg.Length > 2)
+						arg = "-p********";
+					log.Debug("args[" + i + "]=" + arg);
 				}
 			}
 		}
