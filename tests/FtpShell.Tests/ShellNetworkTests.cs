@@ -66,9 +66,10 @@ namespace FtpShell.Tests
 			byte[] data = new byte[70000];
 			new Random(1).NextBytes(data);
 			File.WriteAllBytes(Path.Combine(localDir, "data.bin"), data);
-			File.WriteAllText(Path.Combine(localDir, "text.txt"), "one\ntwo\n");
+			Directory.CreateDirectory(Path.Combine(localDir, "in"));
+			File.WriteAllText(Path.Combine(localDir, "in", "text.txt"), "one\ntwo\n");
 			string output = Run("binary", "put data.bin", "append data.bin", "get data.bin back.bin",
-				"ascii", "put text.txt", "get text.txt back.txt", "binary", "rename data.bin moved.bin", "delete text.txt");
+				"ascii", "put in/text.txt", "get text.txt back.txt", "binary", "rename data.bin moved.bin", "delete text.txt");
 			Assert.Contains("Successfully uploaded file", output);
 			Assert.Equal(140000, new FileInfo(Remote("moved.bin")).Length);
 			Assert.Equal(data, File.ReadAllBytes(Path.Combine(localDir, "back.bin"))[70000..]);

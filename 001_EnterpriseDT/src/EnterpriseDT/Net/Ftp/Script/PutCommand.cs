@@ -29,7 +29,7 @@ namespace EnterpriseDT.Net.Ftp.Script
 				localFileName = Path.Combine(engine.LocalDir, localFileName);
 			
 			// second argument is remote filename
-			string remoteFileName = arguments[0];
+			string remoteFileName = Path.GetFileName(arguments[0]);
 			// Any arguments after the second are ignored.
 			if (arguments.Length > 1)
 				remoteFileName = arguments[1];
