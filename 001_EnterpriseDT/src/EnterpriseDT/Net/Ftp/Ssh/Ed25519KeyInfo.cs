@@ -48,6 +48,7 @@ namespace EnterpriseDT.Net.Ftp.Ssh
             // private key.
             if (asn.HasMoreData() && asn.PeekByte() == 0x04)
             {
+                asn.AssertByte(0x04);
                 byte[] pubData = asn.GetData();
                 return new Ed25519KeyInfo(data, pubData);
             }
@@ -62,18 +63,20 @@ namespace EnterpriseDT.Net.Ftp.Ssh
 		/// </summary>
 		public static void WriteEd25519KeyInfo(SimpleASNWriter asn, Ed25519KeyInfo keyInfo)
         {
-            asn.WriteByte(0x30);
-            // No sequence length is written here, while GetEd25519KeyInfo reads one after the 0x30
-            // tag.
-            asn.WriteByte(0x04);
-            asn.WriteData(keyInfo.PrivateKey);
+            // The fields are gathered first, so the sequence length that GetEd25519KeyInfo reads
+            // after the 0x30 tag is written ahead of them.
+            SimpleASNWriter sequence = new SimpleASNWriter();
+            sequence.WriteByte(0x04);
+            sequence.WriteData(keyInfo.PrivateKey);
 
             // A null or empty public key is left out, so reading it back gives a null PublicKey.
             if (keyInfo.PublicKey != null && keyInfo.PublicKey.Length != 0)
             {
-                asn.WriteByte(0x04);
-                asn.WriteData(keyInfo.PublicKey);
+                sequence.WriteByte(0x04);
+                sequence.WriteData(keyInfo.PublicKey);
             }
+            asn.WriteByte(0x30);
+            asn.WriteData(sequence.ToByteArray());
         }
     }
 }
