@@ -392,7 +392,7 @@ namespace EnterpriseDT.Net.Ftp.Ssh {
 				byte[] key=GetKeyFromPassphrase(passphrase, DES, ivSalt, 24);
 				
 				TripleDES des=TripleDES.Create();
-				int blockSize=des.BlockSize;
+				int blockSize=des.BlockSize/8;
 				des.Key=key;
 				des.IV=ivSalt;
 				des.Padding=PaddingMode.None;
