@@ -50,6 +50,9 @@ namespace EnterpriseDT.Net.Ftp.Ssh
 								continue;
 							}
 						}
+						string lastLine = Encoding.ASCII.GetString(bufferLine.ToArray());
+						if (lastLine.IndexOf("-----END ") >= 0)
+							keys.Add(GetKeyPair(buffer.ToArray(), passphrase));
 					}
 				}
 			}
