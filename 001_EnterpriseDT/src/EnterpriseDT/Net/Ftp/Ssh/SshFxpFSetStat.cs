@@ -86,7 +86,7 @@ namespace EnterpriseDT.Net.Ftp.Ssh
             byte[] attrBuf = attrs.ToByteArray();
 			SSH2DataWriter writer = new SSH2DataWriter();
 			
-			writer.Write(1 + 4 + 4 /* msg len + type field + request id*/
+			writer.Write(1 + 4 /* type field + request id*/
 					+ 4 + handle.Length /* handle len + handle */
 					+ attrBuf.Length /* attributes */
 					);
