@@ -81,14 +81,15 @@ namespace FtpShell.Tests
 		[Fact]
 		public void MultipleFilesByWildcard()
 		{
-			foreach (string name in new[] { "a.dat", "b.dat", "c.txt" })
+			foreach (string name in new[] { "a.dat", "b.dat", "c.txt", "d.dat.dat" })
 				File.WriteAllText(Path.Combine(localDir, name), name);
 			Run("mput *.dat");
 			Assert.True(File.Exists(Remote("a.dat")) && File.Exists(Remote("b.dat")) && !File.Exists(Remote("c.txt")));
-			foreach (string name in new[] { "a.dat", "b.dat" })
+			foreach (string name in new[] { "a.dat", "b.dat", "d.dat.dat" })
 				File.Delete(Path.Combine(localDir, name));
 			Assert.Contains("Successfully downloaded files", Run("mget *.dat"));
 			Assert.Equal("b.dat", File.ReadAllText(Path.Combine(localDir, "b.dat")));
+			Assert.Equal("d.dat.dat", File.ReadAllText(Path.Combine(localDir, "d.dat.dat")));
 			Assert.Contains("Successfully deleted files", Run("mdelete *.dat"));
 			Assert.Empty(Directory.GetFiles(Path.Combine(TestServers.Home, remoteDir)));
 		}

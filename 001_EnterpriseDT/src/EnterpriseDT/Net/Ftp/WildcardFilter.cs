@@ -92,63 +92,39 @@ namespace EnterpriseDT.Net.Ftp
 				// the name must be upper-cased too or literals would never match.
 				name = name.ToUpper();
 			}
-			// ci walks the parsed components and ni the name; after a '*', ignoreToNext lets the
-			// next literal be found further along and lets leftover name characters pass at the
-			// end.
+			// ci walks the parsed components and ni the name. On a mismatch the last '*' takes one
+			// more character and matching resumes after it, so "*.TXT" accepts "A.TXT.TXT" and
+			// "*A?" accepts "AAB".
 			int ci = 0;
 			int ni = 0;
-			bool ignoreToNext = false;
-			while (ci < _components.Length && ni < name.Length)
+			int starCi = -1;
+			int starNi = 0;
+			while (ci < _components.Length || ni < name.Length)
 			{
-				if (_components[ci].Equals(WILDCARD_S))
+				if (ci < _components.Length && _components[ci].Equals(WILDCARD_S))
 				{
-					// ignoring characters
-					ignoreToNext = true;
+					starCi = ci++;
+					starNi = ni;
 				}
-				else if (_components[ci].Equals(WILDCARD_Q_S))
+				else if (ci < _components.Length && _components[ci].Equals(WILDCARD_Q_S) && ni < name.Length)
 				{
-					// ignoring single character
+					ci++;
 					ni++;
-					// '?' consumes exactly one character and cancels any preceding '*'.
-					ignoreToNext = false;
+				}
+				else if (ci < _components.Length && !_components[ci].Equals(WILDCARD_Q_S)
+					&& name.Substring(ni).StartsWith(_components[ci], System.StringComparison.Ordinal))
+				{
+					ni += _components[ci].Length;
+					ci++;
+				}
+				else if (starCi >= 0 && starNi < name.Length)
+				{
+					ci = starCi + 1;
+					ni = ++starNi;
 				}
 				else
-				{
-					// find matching string
-					if (!ignoreToNext)
-					{
-						if (!name.Substring(ni).StartsWith(_components[ci]))
-							return false;
-					}
-					else
-					{
-						// After a '*' the first later occurrence of the literal is taken, e.g.
-						// "*.TXT" against "A.TXT" finds it at 1, and ni then moves to 5.
-						if ((ni = name.IndexOf(_components[ci], ni)) < 0)
-						{
-							return false; // no match
-						}
-					}
-					ni += _components[ci].Length;
-					ignoreToNext = false;
-				}
-				ci++;
+					return false; // no match
 			}
-			// check remainder of components is single trailing *
-			if (ci < _components.Length)
-			{
-				// The name is used up but components remain; only one trailing '*' can still
-				// match, e.g. "A*" against "A".
-				if (ci + 1 != _components.Length)
-					return false;
-				if (!_components[ci].Equals(WILDCARD_S))
-					return false;
-			}
-			// comparisons are now exhausted
-			// check remainder of name
-			if ((ni < name.Length) && (!ignoreToNext))
-				return false;
-
 			return true;
 		}
 
