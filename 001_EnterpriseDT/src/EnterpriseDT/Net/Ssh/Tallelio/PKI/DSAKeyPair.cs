@@ -106,11 +106,11 @@ namespace EnterpriseDT.Net.Ssh.Tallelio.PKI
 		private BigInteger GenerateK(BigInteger q) {
 			// The buffer has as many bytes as q, so a candidate can exceed q and is then redrawn.
 			byte[] randomBytes = new byte[q.getBytes().Length];
-			_rng.GetNonZeroBytes(randomBytes);
+			_rng.GetBytes(randomBytes);
 			BigInteger random = new BigInteger(randomBytes);
 			// Values below 1 or not below q are rejected and redrawn until one is in range.
 			while(random < 1 || random >= q) {
-				_rng.GetNonZeroBytes(randomBytes);
+				_rng.GetBytes(randomBytes);
 				random = new BigInteger(randomBytes);
 			}
 			return random;
