@@ -79,7 +79,7 @@ namespace EnterpriseDT.Net.Ssh.Tallelio.SSHCV2 {
 		internal void IncreaseWindowSpace(int count) {
 			lock (lockObject) {
 				this.windowSpace += (uint)count;
-		        Monitor.Pulse(lockObject);
+		        Monitor.PulseAll(lockObject);
 		        log.Debug("Increased window space by " + count
 		        	+ " to " + windowSpace);
 			}
