@@ -49,7 +49,7 @@ namespace FtpCaching
       {
         // This first drops cached listings whose key starts with the directory's path, then
         // removes the directory's own entry from its parent folder's listing.
-        RemoveDirectoryTree(e.OldDirectoryPath);
+        RemoveDirectoryTree(EnterpriseDT.Util.PathUtil.GetAbsolutePath(connection.ServerDirectory, e.OldDirectoryPath));
         RemoveFile(e.OldDirectoryPath);
       }
     }
