@@ -75,9 +75,9 @@ internal class FtpSynchronizer
 		}
 
 		/// <summary>
-		/// Every Increment must be matched by exactly one Decrement; the callback fires each time
-		/// the active count returns to zero, so a transfer that finishes before the next one is
-		/// queued can trigger completion early.
+		/// Every Increment must be matched by exactly one Decrement; the callback fires when the
+		/// active count returns to zero. SynchronizeFiles holds one count while it queues, so a
+		/// transfer that finishes before the next one is queued does not complete the run.
 		/// </summary>
 		public void Increment()
 		{
@@ -201,6 +201,16 @@ internal class FtpSynchronizer
 			catch (Exception ex)
 			{
 				log.Error(ex);
+				try
+				{
+					Cancel();
+					connection.TaskProcessor.FailTask(task, ex);
+					CompleteTask(task, connection);
+				}
+				catch (Exception ex2)
+				{
+					log.Error(ex2);
+				}
 			}
 			finally
 			{
@@ -415,7 +425,7 @@ internal class FtpSynchronizer
 	}
 
 	/// <summary>
-	/// Runs once the transfer counter drops to zero, or directly when nothing was queued; any
+	/// Runs once the transfer counter drops to zero, at once when nothing was queued; any
 	/// recorded failure turns the task result into an FTPSyncException before completion is
 	/// signalled.
 	/// </summary>
@@ -678,6 +688,7 @@ internal class FtpSynchronizer
 	private void SynchronizeFiles(SyncTask task, ArrayList pairs, Hashtable actions, Hashtable failedDirectories)
 	{
 		log.Debug("SynchronizeFiles() - entry");
+		task.Counter.Increment();
 		foreach (FTPFileSyncPair pair in pairs)
 		{
 			FTPSyncFileAction action = (FTPSyncFileAction)actions[pair];
@@ -736,12 +747,9 @@ internal class FtpSynchronizer
 				}
 			}
 		}
-		// With no transfers queued the counter never reaches zero, so completion has to be
-		// triggered here or the caller would wait forever.
-		if (task.Counter.TotalCount == 0)
-		{
-			OnSynchronizeComplete(task);
-		}
+		// The count taken before queuing is released here, so completion fires only once every
+		// transfer has been queued and finished, or at once when nothing was queued.
+		task.Counter.Decrement();
 		log.Debug("SynchronizeFiles() - exit");
 	}
 
