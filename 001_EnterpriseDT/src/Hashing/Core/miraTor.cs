@@ -569,27 +569,30 @@ namespace Hashing.Small
 			}
 			for (int j = 0; j < 12; j++)
 			{
-				*ptr = *ptr + ptr[4] + ptr2[HashTables.Constants.PxAN8F3wL[j][0]];
-				ptr[12] = (ptr[12] ^ *ptr) >> 16 ^ (ptr[12] ^ *ptr) << 16;
-				ptr[8] = ptr[8] + ptr[12];
-				ptr[4] = (ptr[4] ^ ptr[8]) >> 12 ^ (ptr[4] ^ ptr[8]) << 20;
-				*ptr = *ptr + ptr[4] + ptr2[HashTables.Constants.PxAN8F3wL[j][1]];
-				ptr[12] = (ptr[12] ^ *ptr) >> 8 ^ (ptr[12] ^ *ptr) << 24;
-				ptr[8] = ptr[8] + ptr[12];
-				ptr[4] = (ptr[4] ^ ptr[8]) >> 7 ^ (ptr[4] ^ ptr[8]) << 25;
-				ptr[1] = ptr[1] + ptr[5] + ptr2[HashTables.Constants.PxAN8F3wL[j][2]];
-				ptr[13] = (ptr[13] ^ ptr[1]) >> 16 ^ (ptr[13] ^ ptr[1]) << 16;
-				ptr[9] = ptr[9] + ptr[13];
-				ptr[5] = (ptr[5] ^ ptr[9]) >> 12 ^ (ptr[5] ^ ptr[9]) << 20;
-				ptr[1] = ptr[1] + ptr[5] + ptr2[HashTables.Constants.PxAN8F3wL[j][3]];
-				ptr[13] = (ptr[13] ^ ptr[1]) >> 8 ^ (ptr[13] ^ ptr[1]) << 24;
-				ptr[9] = ptr[9] + ptr[13];
-				ptr[5] = (ptr[5] ^ ptr[9]) >> 7 ^ (ptr[5] ^ ptr[9]) << 25;
+				Mix(ptr, 0, 4, 8, 12, ptr2[HashTables.Constants.PxAN8F3wL[j][0]], ptr2[HashTables.Constants.PxAN8F3wL[j][1]]);
+				Mix(ptr, 1, 5, 9, 13, ptr2[HashTables.Constants.PxAN8F3wL[j][2]], ptr2[HashTables.Constants.PxAN8F3wL[j][3]]);
+				Mix(ptr, 2, 6, 10, 14, ptr2[HashTables.Constants.PxAN8F3wL[j][4]], ptr2[HashTables.Constants.PxAN8F3wL[j][5]]);
+				Mix(ptr, 3, 7, 11, 15, ptr2[HashTables.Constants.PxAN8F3wL[j][6]], ptr2[HashTables.Constants.PxAN8F3wL[j][7]]);
+				Mix(ptr, 0, 5, 10, 15, ptr2[HashTables.Constants.PxAN8F3wL[j][8]], ptr2[HashTables.Constants.PxAN8F3wL[j][9]]);
+				Mix(ptr, 1, 6, 11, 12, ptr2[HashTables.Constants.PxAN8F3wL[j][10]], ptr2[HashTables.Constants.PxAN8F3wL[j][11]]);
+				Mix(ptr, 2, 7, 8, 13, ptr2[HashTables.Constants.PxAN8F3wL[j][12]], ptr2[HashTables.Constants.PxAN8F3wL[j][13]]);
+				Mix(ptr, 3, 4, 9, 14, ptr2[HashTables.Constants.PxAN8F3wL[j][14]], ptr2[HashTables.Constants.PxAN8F3wL[j][15]]);
 			}
 			for (int k = 0; k < 8; k++)
 			{
 				state[k] ^= ptr[k] ^ ptr[k + 8];
 			}
+		}
+		unsafe private static void Mix(ulong* v, int a, int b, int c, int d, ulong x, ulong y)
+		{
+			v[a] = v[a] + v[b] + x;
+			v[d] = (v[d] ^ v[a]) >> 32 ^ (v[d] ^ v[a]) << 32;
+			v[c] = v[c] + v[d];
+			v[b] = (v[b] ^ v[c]) >> 24 ^ (v[b] ^ v[c]) << 40;
+			v[a] = v[a] + v[b] + y;
+			v[d] = (v[d] ^ v[a]) >> 16 ^ (v[d] ^ v[a]) << 48;
+			v[c] = v[c] + v[d];
+			v[b] = (v[b] ^ v[c]) >> 63 ^ (v[b] ^ v[c]) << 1;
 		}
 	}
 }
