@@ -8,7 +8,7 @@ namespace KeyDerivation
         static int KeyLength = 20;
 
         /// <summary>
-        /// PBKDF2 over the UTF-8 salt. The same password and salt always give the same 20 bytes.
+        /// PBKDF2 over the UTF-8 salt. The same password and salt always give the same 20 bytes, returned as Base64.
         /// </summary>
         public static string DeriveKey(string password, string salt)
         {
@@ -16,7 +16,7 @@ namespace KeyDerivation
             byte[] keyBytes
                 = new System.Security.Cryptography.Rfc2898DeriveBytes(password, saltBytes, Iterations)
                 .GetBytes(KeyLength);
-            return Encoding.UTF8.GetString(keyBytes);
+            return System.Convert.ToBase64String(keyBytes);
         }
     }
 }
