@@ -36,7 +36,7 @@ namespace PemKeyWriting
 						}
 						else
 						{
-							bw.WriteLine(val.ToString().Substring(j, j + 64) + "\\");
+							bw.WriteLine(val.ToString().Substring(j, 64) + "\\");
 						}
 					}
 				}
