@@ -25,9 +25,9 @@ namespace PutScript
 			if (! Path.IsPathRooted(localFile))
 				localFile = Path.Combine(se.LocalDir, localFile);
 
-			// Taken from the unresolved name, so the remote default never carries the local
+			// Taken from the file name part only, so the remote default never carries the local
 			// directory prefix.
-			string remoteFile = localRemote[0];
+			string remoteFile = Path.GetFileName(localRemote[0]);
 			if(localRemote.Length > 1)
 				remoteFile = localRemote[1];
 
