@@ -43,9 +43,8 @@ namespace PuttyKeyFormat
          **/
         private Argon2 Argon2Flavour(string name, string passphrase)
         {
-            // The passphrase is ASCII-encoded, so non-ASCII characters become '?' and different
-            // passphrases can derive the same key.
-            byte[] passwordBytes = Encoding.ASCII.GetBytes(passphrase);
+            // The passphrase is UTF-8 encoded, so non-ASCII characters are kept as written.
+            byte[] passwordBytes = Encoding.UTF8.GetBytes(passphrase);
             switch (name)
             {
                 case "Argon2d":
