@@ -76,7 +76,7 @@ namespace EnterpriseDT.Net.Ftp.Ssh
 
         /// <summary>
         /// Keeps receiving 'C' records into dst until an 'E' arrives or the line read fails; an
-        /// IOException from reading the line ends the loop quietly.
+        /// IOException from reading the line is passed on to the caller.
         /// </summary>
         internal void ReceiveFile(Stream dst)
         {
@@ -85,16 +85,8 @@ namespace EnterpriseDT.Net.Ftp.Ssh
             SendOkResponse();
             while (true)
             {
-                try
-                {
-                    msg = ReadResponseLine();
-                }
-                catch (System.IO.IOException)
-                {
-                    // Any read error, including an error line from the peer, is treated here as a
-                    // normal end of the transfer.
-                    return;
-                }
+                // Any read error, including an error line from the peer, is passed on to the caller.
+                msg = ReadResponseLine();
                 // Only the first character of the line decides the record type.
                 char cmd = msg[0];
                 switch (cmd)
