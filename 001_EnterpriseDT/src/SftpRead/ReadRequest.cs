@@ -91,7 +91,7 @@ namespace SftpRead {
 				writer.Write(this.GetRequestId());
 				writer.Write(readHandle);
 				writer.Write(readOffset);
-				writer.Start(readLength);
+				writer.Write(readLength);
 				return writer.Finish();
 			}
 		}
