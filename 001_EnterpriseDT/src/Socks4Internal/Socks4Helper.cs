@@ -26,7 +26,7 @@ namespace Socks4Internal
 		internal override void Connect(SocksCommand command, BaseSocket socket,string host,int port)
 		{
 			// Resolve host if real name supplied - if done on client
-			if (!context.UseClientNameResolution || isDottedAddress(host))
+			if (context.UseClientNameResolution || isDottedAddress(host))
 			{
 				if(isDottedAddress(host))
 				{
