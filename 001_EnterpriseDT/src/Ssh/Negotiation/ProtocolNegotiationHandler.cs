@@ -47,13 +47,18 @@ class ProtocolNegotiationHandler : ReceiverBase,IDataHandler {
 
 		  	if(!headerParsed) {
 			  // Any text before "SSH-" is collected too. The byte read when the loop stops is
-			  // appended just below, so it is not lost.
-			  while((ch=ms.ReadByte())!=-1 && inputBuffer.ToString().IndexOf(MAGIC)<0 && inputBuffer.Length<MAX_VERSION_STRING_SIZE)
+			  // appended just below, so it is not lost, unless it is the '\n' that ends the line.
+			  while((ch=ms.ReadByte())!=-1 && inputBuffer.ToString().IndexOf(MAGIC)<0 && inputBuffer.Length<MAX_VERSION_STRING_SIZE) {
 				inputBuffer.Append((char)ch);
-			  if(ch!=-1)
+				// A whole line before the version is dropped (unless it is a BLOCK line), so the
+				// 255-char cap counts the version line alone.
+				if(ch=='\n' && !inputBuffer.ToString().ToUpper().Trim().StartsWith("BLOCK"))
+				  inputBuffer.Length=0;
+			  }
+			  if(ch!=-1 && ch!='\n')
 			    inputBuffer.Append((char)ch);
 			  // The '\n' ends the line but is not appended, and the line is capped at 255 chars.
-			  while((ch=ms.ReadByte())!='\n' && inputBuffer.Length<MAX_VERSION_STRING_SIZE && ch!=-1)
+			  while(ch!='\n' && (ch=ms.ReadByte())!='\n' && inputBuffer.Length<MAX_VERSION_STRING_SIZE && ch!=-1)
 				inputBuffer.Append((char)ch);
 
 			  // A line starting with BLOCK, ignoring case and outer spaces, aborts the
@@ -61,6 +66,11 @@ class ProtocolNegotiationHandler : ReceiverBase,IDataHandler {
 			  if(inputBuffer.ToString().ToUpper().Trim().StartsWith("BLOCK")) {
 				log.Error("Connection actively blocked by server. Read: '"+inputBuffer.ToString()+"'");			  
 		    	  throw new SshProtocolException("Connection actively blocked by server", inputBuffer.ToString());
+			  }
+			  // 255 chars with no newline is treated as a protocol error.
+			  if(inputBuffer.Length>=MAX_VERSION_STRING_SIZE && ch!='\n') {
+				log.Error("Failed to find end of line. Read: '"+inputBuffer.ToString()+"'");
+				throw new SshProtocolException("Missing line terminator", inputBuffer.ToString());
 			  }
 			  int startIndex=inputBuffer.ToString().IndexOf(MAGIC);
 			  if(startIndex<0) {
@@ -79,11 +89,6 @@ class ProtocolNegotiationHandler : ReceiverBase,IDataHandler {
 				ByteWriter.SetServerVersion(serverVersion);
 			  }
 		  	  else {
-				// 255 chars with no newline is treated as a protocol error.
-				if(inputBuffer.Length == MAX_VERSION_STRING_SIZE) {
-				  log.Error("Failed to find end of line. Read: '"+inputBuffer.ToString()+"'");			  
-		    	  throw new SshProtocolException("Missing line terminator", inputBuffer.ToString());
-				}
 				if(ch==-1) {
 				  log.Debug("Waiting for rest of version line. Read: '"+inputBuffer.ToString()+"'");			  
 		    	  return;
