@@ -54,13 +54,14 @@ namespace SshConnectionReceivers
             System.Collections.ArrayList responses = new System.Collections.ArrayList();
             for (int i = 0; i < prompt.Length; i++)
             {
+                responses.Add(null);
                 for (int j = 0; j < prompts.Length; j++)
                 {
-                    // A server prompt that matches nothing adds no entry. The result can therefore
-                    // be shorter than the prompt array and lose positional alignment.
+                    // A server prompt that matches nothing keeps a null entry (no answer), so the
+                    // result stays the same length as the prompt array and keeps positional alignment.
                     if (prompt[i].ToUpper().IndexOf(prompts[j].Prompt.ToUpper()) >= 0) 
                     {
-                        responses.Add(prompts[j].Response);
+                        responses[i] = prompts[j].Response;
                         break;
                     }
                 }
