@@ -77,12 +77,21 @@ namespace ThreadingPrimitives
             // returns false and no permit is taken.
             if (timeout <= 0)
             {
-              Monitor.Wait(syncLock);
+              while (available <= 0)
+                Monitor.Wait(syncLock);
               rval = true;
             }
             else
-              if (Monitor.Wait(syncLock, timeout))
-                rval = true;
+            {
+              int deadline = unchecked(Environment.TickCount + timeout);
+              int remaining = timeout;
+              while (available <= 0 && remaining > 0)
+              {
+                Monitor.Wait(syncLock, remaining);
+                remaining = unchecked(deadline - Environment.TickCount);
+              }
+              rval = available > 0;
+            }
           }
           finally
           {
