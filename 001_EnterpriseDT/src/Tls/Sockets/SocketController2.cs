@@ -129,6 +129,13 @@ internal class SocketController2 : IDisposable
                                 throw new IOException("Socket closed before handshake is complete (1)");
                             }
 
+                            {
+                                SslAsyncResult pending = TakePendingRead();
+                                if (pending != null)
+                                {
+                                    pending.Finish();
+                                }
+                            }
                             return;
                         }
 
@@ -428,11 +435,16 @@ internal class SocketController2 : IDisposable
             SslAsyncResult result, DataType type)
         {
             int position = toSendList.Count;
-            // Protocol records jump to the front of the queue so that handshake and close_notify
-            // bytes go out ahead of any queued application data. Insertion at zero means a later
-            // protocol record overtakes an earlier one that has not started sending.
+            // Protocol records go ahead of queued application data so that handshake and
+            // close_notify bytes go out first. They stay behind earlier protocol records, keeping
+            // their order.
             if (type == DataType.ProtocolData)
+            {
                 position = 0;
+                while (position < toSendList.Count &&
+                       toSendList[position].Kind == DataType.ProtocolData)
+                    position++;
+            }
             SendItem item = new SendItem(buffer, offset, size, type, result);
             LogSendResult("Adding SendItem {0} to to-send list", result);
             toSendList.Insert(position, item);            // => add the data to the to-send list
