@@ -42,9 +42,9 @@ namespace WaitableCounters
       lock (syncLock)
       {
         count = value;
-        // Only reaching exactly zero signals. A single Pulse wakes at most one waiting thread.
+        // Only reaching exactly zero signals. PulseAll wakes every waiting thread.
         if (count == 0)
-          Monitor.Pulse(syncLock);
+          Monitor.PulseAll(syncLock);
       }
     }
 
@@ -76,8 +76,11 @@ namespace WaitableCounters
       // The ++ and -- operators change this same instance and return it, so every reference to the
       // counter sees the new value.
       WaitableCounter sem2 = sem;
-      long value = sem2.GetValue();
-      sem2.SetValue(value - 1);
+      lock (sem2.syncLock)
+      {
+        long value = sem2.GetValue();
+        sem2.SetValue(value - 1);
+      }
       return sem;
     }
 
@@ -85,25 +88,30 @@ namespace WaitableCounters
     public static WaitableCounter operator ++(WaitableCounter sem)
     {
       WaitableCounter sem2 = sem;
-      long value = sem2.GetValue();
-      sem2.SetValue(value + 1);
+      lock (sem2.syncLock)
+      {
+        long value = sem2.GetValue();
+        sem2.SetValue(value + 1);
+      }
       return sem;
     }
 
 
     /// <summary>
-    /// For example, with count 3, subtracting 3 sets the count to 0 and signals a waiter.
+    /// For example, with count 3, subtracting 3 sets the count to 0 and signals every waiter.
     /// </summary>
     public static WaitableCounter operator +(WaitableCounter sem, int value)
     {
-      sem.SetValue(sem.GetValue() + value);
+      lock (sem.syncLock)
+        sem.SetValue(sem.GetValue() + value);
       return sem;
     }
 
 
     public static WaitableCounter operator -(WaitableCounter sem, int value)
     {
-      sem.SetValue(sem.GetValue() - value);
+      lock (sem.syncLock)
+        sem.SetValue(sem.GetValue() - value);
       return sem;
     }
 
