@@ -333,7 +333,7 @@ namespace EnterpriseDT.Net.Ftp.Ssh {
 						while(offset<val.Length)
 						{
 							if(offset+MAX_LINE_LENGTH<val.Length)
-								writer.WriteLine(val.Substring(offset, offset+MAX_LINE_LENGTH)+"\\");
+								writer.WriteLine(val.Substring(offset, MAX_LINE_LENGTH)+"\\");
 							else
 								writer.WriteLine(val.Substring(offset));
 
