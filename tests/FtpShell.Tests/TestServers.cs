@@ -40,7 +40,7 @@ namespace FtpShell.Tests
 		/// www/ (hello.txt, dir/inner.txt), the folder nginx serves.
 		/// </summary>
 		public static string RunDir => Setting("FTPSHELL_TEST_RUN_DIR", FindRunDir());
-		public static string KeyPassphrase => "key-pass-1";
+		public static string KeyPassphrase => "key-päss-1";
 
 		private static string FindRunDir()
 		{

@@ -81,7 +81,7 @@ namespace EnterpriseDT.Net.Ftp.Ssh {
 
 		protected byte[] GetKeyFromPassphrase(String passphrase, String algo, byte[] iv, int keySize)
 		{	
-			byte[] pass=Encoding.ASCII.GetBytes(passphrase);
+			byte[] pass=Encoding.UTF8.GetBytes(passphrase);
 			byte[] ret=new byte[keySize];
 			int dataLength=(int)(keySize&0xFFFFFFF0);
 			if((keySize&15)!=0)
@@ -746,7 +746,7 @@ namespace EnterpriseDT.Net.Ftp.Ssh {
 				byte[] temp1=new byte[4];
 				Array.Copy(temp, temp1, temp.Length);
 				cs.Write(temp, 0, temp.Length);
-				temp=Encoding.ASCII.GetBytes(passphrase);
+				temp=Encoding.UTF8.GetBytes(passphrase);
 				cs.Write(temp, 0, temp.Length);
 				cs.FlushFinalBlock();
 				cs.Close();
@@ -757,7 +757,7 @@ namespace EnterpriseDT.Net.Ftp.Ssh {
 				temp=temp1;
 				temp[temp.Length-1]=0x01;
 				cs.Write(temp, 0, temp.Length);
-				temp=Encoding.ASCII.GetBytes(passphrase);
+				temp=Encoding.UTF8.GetBytes(passphrase);
 				cs.Write(temp, 0, temp.Length);
 				cs.FlushFinalBlock();
 				cs.Close();
@@ -806,7 +806,7 @@ namespace EnterpriseDT.Net.Ftp.Ssh {
 			cs.Write(temp, 0, temp.Length);
 			if(isCipher)
 			{
-				temp=Encoding.ASCII.GetBytes(passphrase);
+				temp=Encoding.UTF8.GetBytes(passphrase);
 				cs.Write(temp, 0, temp.Length);
 			}
 			cs.FlushFinalBlock();
@@ -881,7 +881,7 @@ namespace EnterpriseDT.Net.Ftp.Ssh {
 		
 		private Konscious.Security.Cryptography.Argon2 GetArgon2(string type, String passphrase)
 		{
-			byte[] passphraseBytes=Encoding.ASCII.GetBytes(passphrase);
+			byte[] passphraseBytes=Encoding.UTF8.GetBytes(passphrase);
 			if(type==ARGON2D)
 				return new Konscious.Security.Cryptography.Argon2d(passphraseBytes);
 			else if(type==ARGON2I)
