@@ -51,8 +51,8 @@ namespace ChannelWindowing
 			lock(_syncLock)
 			{
 				_windowSpace = value;
-				// Wakes one blocked waiter so it rechecks the new size.
-				Monitor.Pulse(_syncLock);
+				// Wakes every blocked waiter so each rechecks the new size.
+				Monitor.PulseAll(_syncLock);
 				log.Debug("Remote window size set to " + _windowSpace);
 			}
 		}
@@ -101,7 +101,7 @@ namespace ChannelWindowing
 			lock(_syncLock)
 			{
 				_windowSpace += (uint)count;
-				Monitor.Pulse(_syncLock);
+				Monitor.PulseAll(_syncLock);
 				log.Debug("Increased window space by " + 
 					count + " to " + _windowSpace);
 			}		
