@@ -153,6 +153,11 @@ namespace FtpShell.Tests
 			ftp.ConnectAfterLicenseCheck();
 			Assert.Equal(TestServers.Home, ftp.Pwd());
 			ftp.Quit();
+
+			// A server prompt with no configured answer keeps its place, so each answer meets its own prompt.
+			string[] answers = new SSHConnectionReceiver { Prompts = new[] { new SSHAuthPrompt("code", "123456") } }
+				.OnAuthenticationPrompt(new[] { "Password: ", "Verification code: " });
+			Assert.Equal(new string[] { null, "123456" }, answers);
 		}
 	}
 }

@@ -52,14 +52,16 @@ namespace EnterpriseDT.Net.Ftp.Ssh
 			{
 				ArrayList responses = new ArrayList();
 				// Each server prompt takes the first configured prompt whose text it contains,
-				// ignoring case, e.g. "Password:" matches the prompt "password".
+				// ignoring case, e.g. "Password:" matches the prompt "password". A prompt that
+				// matches none keeps a null entry, so answers stay paired with prompts by position.
 				for (int j=0; j < msg.Length; j++)
 				{
+					responses.Add(null);
 					for (int i = 0; i < prompts.Length; i++)
 					{
 						if (msg[j].ToUpper().IndexOf(prompts[i].Prompt.ToUpper()) >= 0)
 						{
-							responses.Add(prompts[i].Response);
+							responses[j] = prompts[i].Response;
 							break;
 						}
 					}

@@ -212,7 +212,7 @@ namespace EnterpriseDT.Net.Ssh.Tallelio.SSHCV2
 				rw.Write(count);
 				for (int i = 0; i < count; i++)
 				{
-					string response = (responses != null && i < responses.Length) ? responses[i] : _param.Password;
+					string response = (responses != null && i < responses.Length && responses[i] != null) ? responses[i] : _param.Password;
 					rw.Write(response == null ? "" : response);
 				}
 				TransmitPacket(rw.ToByteArray());
