@@ -29,7 +29,7 @@ sshFTPClient.CommandSent+=new FTPMessageHandler(ftpClient_CommandSent);sshSCPCli
 #pragma warning restore.
 }
 #pragma warning disable.
-public SecureFTPConnection(SerializationInfo information,StreamingContext context):base(information,context){SetDotNETSSLVersion(minSslVersion,maxSslVersion);}
+public SecureFTPConnection(SerializationInfo information,StreamingContext context):this(new SSLFTPClient()){ReadXml(information.GetString("XML"));SetDotNETSSLVersion(minSslVersion,maxSslVersion);}
 #pragma warning restore.
 #endregion
 #region Public instance properties
