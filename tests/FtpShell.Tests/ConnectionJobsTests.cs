@@ -175,19 +175,23 @@ namespace FtpShell.Tests
 			string up = Path.Combine(localRoot, "up");
 			LocalFile("up/a.txt", "a");
 			LocalFile("up/skip.log", "log");
+			LocalFile("up/skip.tmp", "tmp");
+			LocalFile("up/kept.log.txt", "kept");
 			LocalFile("up/sub/c.txt", "c");
 
 			FTPSyncRules rules = new FTPSyncRules();
 			rules.Direction = TransferDirection.UPLOAD;
 			rules.IncludeSubdirectories = true;
 			rules.FilterType = FTPFilterType.Wildcard;
-			rules.FileNameFilter = "*.log";
+			rules.FileNameFilter = "*.log,*.tmp";
 			rules.IncludeFilesInFilter = false;
 			conn.Synchronize(up, remoteDir, rules);
 
 			Assert.True(conn.Exists(remoteDir + "/a.txt"));
 			Assert.True(conn.Exists(remoteDir + "/sub/c.txt"));
 			Assert.False(conn.Exists(remoteDir + "/skip.log"));
+			Assert.False(conn.Exists(remoteDir + "/skip.tmp"));
+			Assert.True(conn.Exists(remoteDir + "/kept.log.txt"));
 
 			string down = Path.Combine(localRoot, "down");
 			Directory.CreateDirectory(down);

@@ -1020,7 +1020,7 @@ internal class FtpSynchronizer
 
 	/// <summary>
 	/// Callback filtering takes precedence; with pattern filters a file passes if any pattern
-	/// matches when including, or fails to match when excluding.
+	/// matches when including, and fails if any pattern matches when excluding.
 	/// </summary>
 	private bool PassesFilter(FTPSyncRules rules, FTPFile file)
 	{
@@ -1035,12 +1035,12 @@ internal class FtpSynchronizer
 		}
 		else
 		{
-			result = false;
+			result = !rules.IncludeFilesInFilter;
 			foreach (Regex filter in rules.GetCompiledFilters())
 			{
-				if (rules.IncludeFilesInFilter == filter.IsMatch(file.Name))
+				if (filter.IsMatch(file.Name))
 				{
-					result = true;
+					result = rules.IncludeFilesInFilter;
 				}
 			}
 		}
