@@ -27,7 +27,7 @@ namespace TlsServers
 	{
 		private static Logger log;
 
-		private SocketController2 socketController;
+		private SocketController socketController;
 
 		private BcTlsCrypto crypto;
 
@@ -63,7 +63,7 @@ namespace TlsServers
 			random.Dispose();
 		}
 
-		public ManagedTlsServer(SocketController2 socketController, BcTlsCrypto crypto)
+		public ManagedTlsServer(SocketController socketController, BcTlsCrypto crypto)
 			: base(crypto)
 		{
 			this.socketController = socketController;

@@ -28,7 +28,7 @@ namespace TlsSessionClient
     {
         private static Logger log = Logger.GetLogger("NorremexTlsClient");
         private NorremexTlsAuthentication mNorremexTlsAuthentication;
-        private SocketController2 mConnection;
+        private SocketController mConnection;
         private NewSessionTicket mNewSessionTicket;
 
 		protected override int[] GetSupportedCipherSuites()
@@ -81,7 +81,7 @@ namespace TlsSessionClient
             return mNorremexTlsAuthentication;
         }
 
-        public SessionAwareTlsClient(SocketController2 connection, BcTlsCrypto crypto) : base(crypto)
+        public SessionAwareTlsClient(SocketController connection, BcTlsCrypto crypto) : base(crypto)
         {
             mConnection = connection;
             mNorremexTlsAuthentication = new NorremexTlsAuthentication(connection, crypto);

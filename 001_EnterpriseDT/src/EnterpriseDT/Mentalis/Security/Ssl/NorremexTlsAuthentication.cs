@@ -20,11 +20,11 @@ namespace EnterpriseDT.Mentalis.Security.Ssl
 	{
 		private static Logger log = Logger.GetLogger("NorremexTlsAuthentication");
 
-		private SocketController2 controller;
+		private SocketController controller;
 		private BcTlsCrypto crypto;
 		private TlsContext context;
 
-		public NorremexTlsAuthentication(SocketController2 controller, BcTlsCrypto crypto)
+		public NorremexTlsAuthentication(SocketController controller, BcTlsCrypto crypto)
 		{
 			this.controller = controller;
 			this.crypto = crypto;

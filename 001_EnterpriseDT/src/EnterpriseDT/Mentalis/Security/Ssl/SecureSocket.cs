@@ -16,7 +16,7 @@ namespace EnterpriseDT.Mentalis.Security.Ssl
 {
 	/// <summary>
 	/// A socket that talks plaintext until its security protocol is changed, then TLS through a
-	/// SocketController2, and plaintext again once the secure state is reset.
+	/// SocketController, and plaintext again once the secure state is reset.
 	/// </summary>
 	internal class SecureSocket
 	{
@@ -25,7 +25,7 @@ namespace EnterpriseDT.Mentalis.Security.Ssl
 		private Socket socket;
 		private ConnectionInfo options;
 		private ILogTag logTag;
-		private SocketController2 controller;
+		private SocketController controller;
 		private ConnectionCallbacks remoteCertificate;
 		private int timeout = 0;
 		private bool handshakeComplete = false;
@@ -111,7 +111,7 @@ namespace EnterpriseDT.Mentalis.Security.Ssl
 			handshakeError = null;
 			handshakeDone = new ManualResetEvent(false);
 			options.SetHandshakeState(new HandshakeState(OnHandshakeDone));
-			controller = new SocketController2(this, socket, options);
+			controller = new SocketController(this, socket, options);
 			if (timeout > 0)
 				controller.Timeout = timeout;
 			log.Debug("Starting {0} handshake", options.Protocol);
@@ -258,7 +258,7 @@ namespace EnterpriseDT.Mentalis.Security.Ssl
 
 		public int Send(byte[] buffer, int offset, int size, SocketFlags socketFlags)
 		{
-			SocketController2 c = controller;
+			SocketController c = controller;
 			if (c == null)
 				return socket.Send(buffer, offset, size, socketFlags);
 			SendItem item;
@@ -283,19 +283,19 @@ namespace EnterpriseDT.Mentalis.Security.Ssl
 
 		public int Receive(byte[] buffer, int offset, int size, SocketFlags socketFlags)
 		{
-			SocketController2 c = controller;
+			SocketController c = controller;
 			if (c == null)
 				return socket.Receive(buffer, offset, size, socketFlags);
-			return c.EndReceive(c.BeginReceive2(buffer, offset, size, null, null));
+			return c.EndReceive(c.BeginReceive(buffer, offset, size, null, null));
 		}
 
 		public IAsyncResult BeginReceive(byte[] buffer, int offset, int size, SocketFlags socketFlags,
 			AsyncCallback callback, object state)
 		{
-			SocketController2 c = controller;
+			SocketController c = controller;
 			if (c == null)
 				return socket.BeginReceive(buffer, offset, size, socketFlags, callback, state);
-			return c.BeginReceive2(buffer, offset, size, callback, state);
+			return c.BeginReceive(buffer, offset, size, callback, state);
 		}
 
 		public int EndReceive(IAsyncResult asyncResult)
@@ -317,7 +317,7 @@ namespace EnterpriseDT.Mentalis.Security.Ssl
 
 		public bool Poll(int microSeconds, SelectMode mode)
 		{
-			SocketController2 c = controller;
+			SocketController c = controller;
 			if (c != null && mode == SelectMode.SelectRead && c.BufferedCount() > 0)
 				return true;
 			return socket.Poll(microSeconds, mode);
@@ -327,7 +327,7 @@ namespace EnterpriseDT.Mentalis.Security.Ssl
 		{
 			get
 			{
-				SocketController2 c = controller;
+				SocketController c = controller;
 				return c == null ? socket.Available : c.BufferedCount();
 			}
 		}
@@ -337,9 +337,9 @@ namespace EnterpriseDT.Mentalis.Security.Ssl
 		/// </summary>
 		public void Shutdown(SocketShutdown how)
 		{
-			SocketController2 c = controller;
+			SocketController c = controller;
 			if (c != null && how != SocketShutdown.Receive)
-				c.EndClose(c.BeginClose2(null, null));
+				c.EndClose(c.BeginClose(null, null));
 			else
 				socket.Shutdown(how);
 		}
@@ -349,7 +349,7 @@ namespace EnterpriseDT.Mentalis.Security.Ssl
 		/// </summary>
 		public void Close()
 		{
-			SocketController2 c = controller;
+			SocketController c = controller;
 			if (c == null)
 			{
 				socket.Close();
@@ -357,7 +357,7 @@ namespace EnterpriseDT.Mentalis.Security.Ssl
 			}
 			try
 			{
-				c.EndClose(c.BeginClose2(null, null));
+				c.EndClose(c.BeginClose(null, null));
 			}
 			catch (Exception e)
 			{

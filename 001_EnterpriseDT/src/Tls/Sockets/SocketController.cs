@@ -20,7 +20,7 @@ namespace Tls.Sockets;
 /// <summary>
 /// Drives the TLS protocol for one SecureSocket, queueing outgoing data and buffering decrypted incoming data.
 /// </summary>
-internal class SocketController2 : IDisposable
+internal class SocketController : IDisposable
     {
         private ConnectionCallbacks connectionCallbacks;
         private TlsProtocol protocol;
@@ -46,7 +46,7 @@ internal class SocketController2 : IDisposable
         private ConnectionInfo connectionInfo;
         private int timeout;
         private TlsContext context;
-        public SocketController2(SecureSocket secureSocket, Socket socket,
+        public SocketController(SecureSocket secureSocket, Socket socket,
             ConnectionInfo info)
         {
             this.secureSocket = secureSocket;
@@ -105,7 +105,7 @@ internal class SocketController2 : IDisposable
             catch (Exception ex)
             {
                 log.Debug("BeginReceive() failed in SocketController(): " + ex.Message);
-                CloseConnection2(ex);
+                CloseConnection(ex);
             }
         }
 
@@ -123,7 +123,7 @@ internal class SocketController2 : IDisposable
                         if (!socket.Connected)
                         {
                             log.Debug("OnReceive closing (socket not connected)");
-                            CloseConnection2(null);
+                            CloseConnection(null);
                             if (!secureSocket.IsHandshakeComplete())
                             {
                                 throw new IOException("Socket closed before handshake is complete (1)");
@@ -154,7 +154,7 @@ internal class SocketController2 : IDisposable
                             {
                             }
 
-                            CloseConnection2(null);
+                            CloseConnection(null);
                             // A close before the handshake has finished is reported as an error
                             // rather than as a normal end of stream.
                             if (!secureSocket.IsHandshakeComplete())
@@ -228,7 +228,7 @@ internal class SocketController2 : IDisposable
                         if (protocol.IsClosed)
                         {
                             log.Debug("OnReceive - closing");
-                            CloseConnection2(null);
+                            CloseConnection(null);
                         }
                         else
                         {
@@ -317,7 +317,7 @@ internal class SocketController2 : IDisposable
                 log.Debug("OnReceive - (" + ex.Message + ") - closing");
             }
 
-            CloseConnection2(ex);
+            CloseConnection(ex);
             if (connectionInfo.GetHandshakeState() != null)
             {
                 connectionInfo.GetHandshakeState().Invoke(false, ex);
@@ -331,7 +331,7 @@ internal class SocketController2 : IDisposable
                 log.Error("OnReceive - caught exception - closing", ex);
             }
 
-            CloseConnection2(ex);
+            CloseConnection(ex);
             if (connectionInfo.GetHandshakeState() != null)
             {
                 connectionInfo.GetHandshakeState().Invoke(false, ex);
@@ -346,7 +346,7 @@ internal class SocketController2 : IDisposable
                 try
                 {
                     // A send that completes after the connection was closed is ignored.
-                    // CloseConnection2 has already failed its result.
+                    // CloseConnection has already failed its result.
                     if (!isDisposed)
                     {
                         int sent = socket.EndSend(ar);
@@ -380,12 +380,12 @@ internal class SocketController2 : IDisposable
 
                             // While shutting down, the connection closes once nothing but
                             // application data is left to send. Queued application data is then
-                            // never sent, and CloseConnection2 fails it with an error.
+                            // never sent, and CloseConnection fails it with an error.
                             if (isShuttingDown && (toSendList.Count == 0 ||
                                                    toSendList[0].Kind == DataType.ApplicationData))
                             {
                                 log.Debug("OnSent - shutting down and tosend list size == 0 - closing");
-                                CloseConnection2(null);
+                                CloseConnection(null);
                             }
                             else
                             {
@@ -399,7 +399,7 @@ internal class SocketController2 : IDisposable
                     try
                     {
                         log.Error("OnSent - caught exception - closing", ex);
-                        CloseConnection2(ex);
+                        CloseConnection(ex);
                     }
                     catch (Exception inner)
                     {
@@ -520,7 +520,7 @@ internal class SocketController2 : IDisposable
             }
         }
 
-        public SslAsyncResult BeginReceive2(byte[] buffer, int offset, int size, AsyncCallback callback,
+        public SslAsyncResult BeginReceive(byte[] buffer, int offset, int size, AsyncCallback callback,
             object state)
         {
             lock (this)
@@ -678,7 +678,7 @@ internal class SocketController2 : IDisposable
             catch (Exception ex)
             {
                 log.Error("ResumeSending - caught exception - closing", ex);
-                CloseConnection2(ex);
+                CloseConnection(ex);
             }
         }
 
@@ -687,7 +687,7 @@ internal class SocketController2 : IDisposable
             log.Debug("Dispose()");
             lock (this)
             {
-                CloseConnection2(null);
+                CloseConnection(null);
                 readBuffer.Dispose();
                 if (tlsServer != null)
                 {
@@ -697,7 +697,7 @@ internal class SocketController2 : IDisposable
             }
         }
 
-        protected void CloseConnection2(Exception e)
+        protected void CloseConnection(Exception e)
         {
             lock (this)
             {
@@ -865,7 +865,7 @@ internal class SocketController2 : IDisposable
             }
         }
 
-        public SslAsyncResult BeginClose2(AsyncCallback callback, object state)
+        public SslAsyncResult BeginClose(AsyncCallback callback, object state)
         {
             lock (this)
             {
