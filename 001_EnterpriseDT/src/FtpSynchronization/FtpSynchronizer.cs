@@ -227,7 +227,7 @@ internal class FtpSynchronizer
 	}
 
 	[MethodIdentifierAttribute(MethodIdentifier.Synchronize, typeof(FTPSyncRules), typeof(string), typeof(string))]
-	public FTPSyncResults Synchronize2(FTPSyncRules rules, string localDirectory, string serverDirectory)
+	public FTPSyncResults Synchronize(FTPSyncRules rules, string localDirectory, string serverDirectory)
 	{
 		return EndSynchronize(BeginSynchronize(rules, localDirectory, serverDirectory, null, null));
 	}

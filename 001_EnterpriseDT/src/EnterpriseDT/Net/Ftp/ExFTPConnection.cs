@@ -2644,7 +2644,7 @@ namespace EnterpriseDT.Net.Ftp
 			CheckConnection(true);
 			// Null arguments fall back to DefaultSyncRules and the current local and server
 			// directories.
-			return synchronizer.Synchronize2(syncRules != null ? syncRules : defaultSyncRules,
+			return synchronizer.Synchronize(syncRules != null ? syncRules : defaultSyncRules,
 				localDirectory != null ? localDirectory : this.LocalDirectory,
 				serverDirectory != null ? serverDirectory : this.ServerDirectory);
 		}

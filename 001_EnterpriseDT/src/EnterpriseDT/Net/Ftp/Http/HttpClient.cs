@@ -2267,14 +2267,14 @@ namespace EnterpriseDT.Net.Ftp.Http
 
 		private bool IsDirectory(string url)
 		{
-			// A trailing slash marks a directory. Any other URL is judged by IsDirectory2.
+			// A trailing slash marks a directory. Any other URL is judged by IsDirectoryByName.
 			if (url.EndsWith("/"))
 				return true;
 
-			return IsDirectory2(url);
+			return IsDirectoryByName(url);
 		}
 
-		private bool IsDirectory2(string url)
+		private bool IsDirectoryByName(string url)
 		{
 			url = url.ToLower();
 
