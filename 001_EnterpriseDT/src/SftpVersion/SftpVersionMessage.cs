@@ -4,7 +4,7 @@ using System.Text;
 using DtYKdELhPFssgnAYP6Y;
 using EnterpriseDT.Net.Ssh.Tallelio.SSHC;
 
-namespace EZawLZuoiul4a0qOH8V {
+namespace SftpVersion {
 internal class SftpVersionMessage : EnterpriseDT.Net.Ftp.Ssh.SFTPMessage {
     
     private int version;

@@ -4,7 +4,7 @@ using DtYKdELhPFssgnAYP6Y;
 using IBj1DLSrj6KQ9mqGDoZ;
 using EnterpriseDT.Net.Ssh.Tallelio.SSHC;
 
-namespace evMuYbuMiI1UOkgNy7s {
+namespace SftpWrite {
 
 internal class SftpWriteMessage : EnterpriseDT.Net.Ftp.Ssh.SFTPMessage {
     private byte[] handle;
