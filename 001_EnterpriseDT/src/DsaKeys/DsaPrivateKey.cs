@@ -69,22 +69,22 @@ namespace DsaKeys
         /// Expects a DER SEQUENCE (tag 48) of six INTEGERs (tag 2): version, p, q, g, then the two
         /// key values. The version and the sequence length are read but not checked.
         /// </summary>
-        public static DsaPrivateKey Decode(VZIqSj4fcWgNLCBpdwZ.DerReader reader)
+        public static DsaPrivateKey Decode(DerReader reader)
         {
-            reader.qqk4TiJU0Y(48);               // BER Structure
-            int len = reader.QK44tWOnFZ();       // BER Length
-            reader.qqk4TiJU0Y(2);                // BER Integer
-            byte[] version = reader.S4O4xeJpeu(); // BER Integer Data
-            reader.qqk4TiJU0Y(2);                // BER Integer
-            byte[] p = reader.S4O4xeJpeu();      // BER Integer Data
-            reader.qqk4TiJU0Y(2);                // BER Integer
-            byte[] q = reader.S4O4xeJpeu();       // BER Integer Data
-            reader.qqk4TiJU0Y(2);                // BER Integer
-            byte[] g = reader.S4O4xeJpeu();       // BER Integer Data
-            reader.qqk4TiJU0Y(2);                // BER Integer
-            byte[] pub_key = reader.S4O4xeJpeu(); // BER Integer Data
-            reader.qqk4TiJU0Y(2);                // BER Integer
-            byte[] priv_key = reader.S4O4xeJpeu();// BER Integer Data
+            reader.ExpectByte(48);               // BER Structure
+            int len = reader.ReadLength();       // BER Length
+            reader.ExpectByte(2);                // BER Integer
+            byte[] version = reader.ReadLengthPrefixed(); // BER Integer Data
+            reader.ExpectByte(2);                // BER Integer
+            byte[] p = reader.ReadLengthPrefixed();      // BER Integer Data
+            reader.ExpectByte(2);                // BER Integer
+            byte[] q = reader.ReadLengthPrefixed();       // BER Integer Data
+            reader.ExpectByte(2);                // BER Integer
+            byte[] g = reader.ReadLengthPrefixed();       // BER Integer Data
+            reader.ExpectByte(2);                // BER Integer
+            byte[] pub_key = reader.ReadLengthPrefixed(); // BER Integer Data
+            reader.ExpectByte(2);                // BER Integer
+            byte[] priv_key = reader.ReadLengthPrefixed();// BER Integer Data
 
             // The constructor is filled positionally, so the argument order here decides which
             // stored field each decoded integer lands in.
@@ -100,37 +100,37 @@ namespace DsaKeys
         /// Builds the INTEGER contents in a separate writer first, because the outer SEQUENCE needs
         /// its complete body before it can be written.
         /// </summary>
-        public static void Encode(t1e6O64oAHisTkIgmdd.DerWriter writer, DsaPrivateKey keys)
+        public static void Encode(DerWriter writer, DsaPrivateKey keys)
         {
-            t1e6O64oAHisTkIgmdd.DerWriter writer_BER = new t1e6O64oAHisTkIgmdd.DerWriter();
+            DerWriter writer_BER = new DerWriter();
 
-            writer_BER.FTB4034iyt(0x02);
+            writer_BER.WriteByte(0x02);
             // A single zero byte stands in as the version INTEGER.
             byte[] len = new byte[1];
-            writer_BER.QyN4e0WCMx(len);
+            writer_BER.WriteLengthPrefixed(len);
 
-            writer_BER.FTB4034iyt(0x02);
+            writer_BER.WriteByte(0x02);
             // getBytes(true) is passed for every integer, applying the same sign handling to each
             // field.
-            writer_BER.QyN4e0WCMx(keys.GetPrime().getBytes(true));
+            writer_BER.WriteLengthPrefixed(keys.GetPrime().getBytes(true));
 
-            writer_BER.FTB4034iyt(0x02);
-            writer_BER.QyN4e0WCMx(keys.GetSubprime().getBytes(true));
+            writer_BER.WriteByte(0x02);
+            writer_BER.WriteLengthPrefixed(keys.GetSubprime().getBytes(true));
 
-            writer_BER.FTB4034iyt(0x02);
-            writer_BER.QyN4e0WCMx(keys.GetGenerator().getBytes(true));
+            writer_BER.WriteByte(0x02);
+            writer_BER.WriteLengthPrefixed(keys.GetGenerator().getBytes(true));
 
-            writer_BER.FTB4034iyt(0x02);
-            writer_BER.QyN4e0WCMx(keys.PublicValue.getBytes(true));
+            writer_BER.WriteByte(0x02);
+            writer_BER.WriteLengthPrefixed(keys.PublicValue.getBytes(true));
 
-            writer_BER.FTB4034iyt(0x02);
-            writer_BER.QyN4e0WCMx(keys.GetPrivateValue().getBytes(true));
+            writer_BER.WriteByte(0x02);
+            writer_BER.WriteLengthPrefixed(keys.GetPrivateValue().getBytes(true));
 
-            byte[] data = writer_BER.LlP4mTrslc();
+            byte[] data = writer_BER.ToArray();
 
             // Tag 48 is a DER SEQUENCE, and this call writes the inner integers as its body.
-            writer.FTB4034iyt(48);
-            writer.QyN4e0WCMx(data);
+            writer.WriteByte(48);
+            writer.WriteLengthPrefixed(data);
         }
     }
 }

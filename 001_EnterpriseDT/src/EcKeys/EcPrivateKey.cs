@@ -59,9 +59,9 @@ namespace EcKeys
         /// This parses an ECPrivateKey structure. The parameters must be a named-curve OID, because
         /// the cast throws for any other form.
         /// </summary>
-        public static EcPrivateKey Decode(VZIqSj4fcWgNLCBpdwZ.DerReader reader)
+        public static EcPrivateKey Decode(DerReader reader)
         {
-            Asn1Sequence inc = Asn1Sequence.GetInstance(reader.uWW4wFP1NX());
+            Asn1Sequence inc = Asn1Sequence.GetInstance(reader.ReadRemaining());
             ECPrivateKeyStructure ec_keys = ECPrivateKeyStructure.GetInstance(inc);
 
             BigInteger prv = ec_keys.GetKey();
@@ -78,7 +78,7 @@ namespace EcKeys
             return new EcPrivateKey(parameters, eccCurveOid, q, prv);
         }
 
-        public static void Encode(t1e6O64oAHisTkIgmdd.DerWriter writer, EcPrivateKey keys)
+        public static void Encode(DerWriter writer, EcPrivateKey keys)
         {
             DerBitString pbkey = new DerBitString(keys.GetPublicPoint().GetEncoded());
             // The size of the private key field comes from the bit length of the curve order N.
@@ -86,7 +86,7 @@ namespace EcKeys
             Asn1Sequence outc = Asn1Sequence.GetInstance(ec_keys.ToAsn1Object());
 
             // The complete DER encoding is written as-is, with no extra tag or length added.
-            writer.ktc4HjoAuq(outc.GetEncoded());
+            writer.WriteBytes(outc.GetEncoded());
         }
     }
 }

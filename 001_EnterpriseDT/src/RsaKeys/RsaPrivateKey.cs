@@ -87,28 +87,28 @@ namespace RsaKeys
         /// exponent, prime1, prime2, exponent1, exponent2, coefficient. The version and the length
         /// are read but not checked.
         /// </summary>
-        public static RsaPrivateKey Decode(VZIqSj4fcWgNLCBpdwZ.DerReader reader)
+        public static RsaPrivateKey Decode(DerReader reader)
         {
-            reader.qqk4TiJU0Y(48);               // BER Structure
-            int len = reader.QK44tWOnFZ();       // BER Length
-            reader.qqk4TiJU0Y(2);                // BER Integer
-            byte[] version = reader.S4O4xeJpeu(); // BER Integer Data
-            reader.qqk4TiJU0Y(2);                // BER Integer
-            byte[] modulus = reader.S4O4xeJpeu(); // BER Integer Data
-            reader.qqk4TiJU0Y(2);                // BER Integer
-            byte[] public_exp = reader.S4O4xeJpeu(); // BER Integer Data
-            reader.qqk4TiJU0Y(2);                // BER Integer
-            byte[] private_exp = reader.S4O4xeJpeu(); // BER Integer Data
-            reader.qqk4TiJU0Y(2);                // BER Integer
-            byte[] prime1 = reader.S4O4xeJpeu(); // BER Integer Data
-            reader.qqk4TiJU0Y(2);                // BER Integer
-            byte[] prime2 = reader.S4O4xeJpeu(); // BER Integer Data
-            reader.qqk4TiJU0Y(2);                // BER Integer
-            byte[] exponent1 = reader.S4O4xeJpeu(); // BER Integer Data
-            reader.qqk4TiJU0Y(2);                // BER Integer
-            byte[] exponent2 = reader.S4O4xeJpeu(); // BER Integer Data
-            reader.qqk4TiJU0Y(2);                // BER Integer
-            byte[] coefficient = reader.S4O4xeJpeu(); // BER Integer Data
+            reader.ExpectByte(48);               // BER Structure
+            int len = reader.ReadLength();       // BER Length
+            reader.ExpectByte(2);                // BER Integer
+            byte[] version = reader.ReadLengthPrefixed(); // BER Integer Data
+            reader.ExpectByte(2);                // BER Integer
+            byte[] modulus = reader.ReadLengthPrefixed(); // BER Integer Data
+            reader.ExpectByte(2);                // BER Integer
+            byte[] public_exp = reader.ReadLengthPrefixed(); // BER Integer Data
+            reader.ExpectByte(2);                // BER Integer
+            byte[] private_exp = reader.ReadLengthPrefixed(); // BER Integer Data
+            reader.ExpectByte(2);                // BER Integer
+            byte[] prime1 = reader.ReadLengthPrefixed(); // BER Integer Data
+            reader.ExpectByte(2);                // BER Integer
+            byte[] prime2 = reader.ReadLengthPrefixed(); // BER Integer Data
+            reader.ExpectByte(2);                // BER Integer
+            byte[] exponent1 = reader.ReadLengthPrefixed(); // BER Integer Data
+            reader.ExpectByte(2);                // BER Integer
+            byte[] exponent2 = reader.ReadLengthPrefixed(); // BER Integer Data
+            reader.ExpectByte(2);                // BER Integer
+            byte[] coefficient = reader.ReadLengthPrefixed(); // BER Integer Data
 
             // The arguments are positional. prime2/prime1 and exponent2/exponent1 are passed in
             // that order, and each accessor returns the field it reads.
@@ -120,44 +120,44 @@ namespace RsaKeys
         /// with the prime2 position and GetPrime1 with prime1, so a decoded key encodes back in the
         /// same layout.
         /// </summary>
-        public static void Encode(t1e6O64oAHisTkIgmdd.DerWriter writer, RsaPrivateKey keys)
+        public static void Encode(DerWriter writer, RsaPrivateKey keys)
         {
-            t1e6O64oAHisTkIgmdd.DerWriter writer_BER = new t1e6O64oAHisTkIgmdd.DerWriter();
+            DerWriter writer_BER = new DerWriter();
 
-            writer_BER.FTB4034iyt(0x02);
+            writer_BER.WriteByte(0x02);
             // A single zero byte stands in as the version INTEGER.
             byte[] len = new byte[1];
-            writer_BER.QyN4e0WCMx(len);
+            writer_BER.WriteLengthPrefixed(len);
 
-            writer_BER.FTB4034iyt(0x02);
-            writer_BER.QyN4e0WCMx(keys.GetModulus().getBytes(true));
+            writer_BER.WriteByte(0x02);
+            writer_BER.WriteLengthPrefixed(keys.GetModulus().getBytes(true));
 
-            writer_BER.FTB4034iyt(0x02);
-            writer_BER.QyN4e0WCMx(keys.GetPublicExponent().getBytes(true));
+            writer_BER.WriteByte(0x02);
+            writer_BER.WriteLengthPrefixed(keys.GetPublicExponent().getBytes(true));
 
-            writer_BER.FTB4034iyt(0x02);
-            writer_BER.QyN4e0WCMx(keys.GetPrivateExponent().getBytes(true));
+            writer_BER.WriteByte(0x02);
+            writer_BER.WriteLengthPrefixed(keys.GetPrivateExponent().getBytes(true));
 
-            writer_BER.FTB4034iyt(0x02);
-            writer_BER.QyN4e0WCMx(keys.GetPrime2().getBytes(true));
+            writer_BER.WriteByte(0x02);
+            writer_BER.WriteLengthPrefixed(keys.GetPrime2().getBytes(true));
 
-            writer_BER.FTB4034iyt(0x02);
-            writer_BER.QyN4e0WCMx(keys.GetPrime1().getBytes(true));
+            writer_BER.WriteByte(0x02);
+            writer_BER.WriteLengthPrefixed(keys.GetPrime1().getBytes(true));
 
-            writer_BER.FTB4034iyt(0x02);
-            writer_BER.QyN4e0WCMx(keys.GetExponent2().getBytes(true));
+            writer_BER.WriteByte(0x02);
+            writer_BER.WriteLengthPrefixed(keys.GetExponent2().getBytes(true));
 
-            writer_BER.FTB4034iyt(0x02);
-            writer_BER.QyN4e0WCMx(keys.GetExponent1().getBytes(true));
+            writer_BER.WriteByte(0x02);
+            writer_BER.WriteLengthPrefixed(keys.GetExponent1().getBytes(true));
 
-            writer_BER.FTB4034iyt(0x02);
-            writer_BER.QyN4e0WCMx(keys.GetCoefficient().getBytes(true));
+            writer_BER.WriteByte(0x02);
+            writer_BER.WriteLengthPrefixed(keys.GetCoefficient().getBytes(true));
         
-            byte[] data = writer_BER.LlP4mTrslc();
+            byte[] data = writer_BER.ToArray();
 
             // This wraps the collected integers in a DER SEQUENCE (tag 48).
-            writer.FTB4034iyt(48);
-            writer.QyN4e0WCMx(data);
+            writer.WriteByte(48);
+            writer.WriteLengthPrefixed(data);
         }
     }
 }
