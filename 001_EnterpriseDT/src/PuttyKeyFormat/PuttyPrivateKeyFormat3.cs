@@ -124,9 +124,9 @@ namespace PuttyKeyFormat
             writer.iCMvRi6k3L(formatKey2);
             writer.iCMvRi6k3L(encAlgorithm2);
             writer.iCMvRi6k3L(comment);
-            writer.QwPZWQATW81(PublicBlob);
-            writer.QwPZWQATW81(key);
-            byte[] macPayLoad = writer.AfsvreS5VF();
+            writer.WriteAsString(PublicBlob);
+            writer.WriteAsString(key);
+            byte[] macPayLoad = writer.ToByteArray();
             byte[] mac = null;
             using (HMACSHA256 hmac = new HMACSHA256(enckey))
             {
@@ -134,7 +134,7 @@ namespace PuttyKeyFormat
             }
 
 
-            string computedMac = HandleFormatter.RfHSGZqULD(mac);
+            string computedMac = HandleFormatter.ToHex(mac);
             string expectedMac = Headers["Private-MAC"];
             // The hex comparison ignores case so that upper- and lower-case MAC strings both
             // match.

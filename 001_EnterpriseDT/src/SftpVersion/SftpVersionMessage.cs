@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Specialized;
 using System.Text;
-using DtYKdELhPFssgnAYP6Y;
+using EnterpriseDT.Net.Ssh.Tallelio.SSHCV2;
 using EnterpriseDT.Net.Ssh.Tallelio.SSHC;
 
 namespace SftpVersion {
@@ -44,10 +44,10 @@ internal class SftpVersionMessage : EnterpriseDT.Net.Ftp.Ssh.SFTPMessage {
         PacketWriter dataBuffer = new PacketWriter();
         // The length field covers the type byte plus the four-byte version: 1 + 4 = 5. Extensions
         // are never written.
-        dataBuffer.dsgvl1gB1j(5);
-        dataBuffer.UqvvUEaE1u(2);
-        dataBuffer.dsgvl1gB1j(version);            
-	    return dataBuffer.AfsvreS5VF();
+        dataBuffer.Write(5);
+        dataBuffer.WriteByte(2);
+        dataBuffer.Write(version);            
+	    return dataBuffer.ToByteArray();
     }
 
     public  override string ToString() {

@@ -1,7 +1,7 @@
 using System;
 using System.Text;
-using DtYKdELhPFssgnAYP6Y;
-using IBj1DLSrj6KQ9mqGDoZ;
+using EnterpriseDT.Net.Ssh.Tallelio.SSHCV2;
+using EnterpriseDT.Util;
 using EnterpriseDT.Net.Ssh.Tallelio.SSHC;
 
 namespace SftpWrite {
@@ -35,7 +35,7 @@ internal class SftpWriteMessage : EnterpriseDT.Net.Ftp.Ssh.SFTPMessage {
     /// </summary>
     public SftpWriteMessage(uint requestId, byte[] handle, long fileOffset, byte[] data, int offset, int length) : base(unchecked((byte)6))
     {
-        vdVjMoXjQb(requestId);
+        SetRequestId(requestId);
         this.handle = handle;
         this.offset = fileOffset;
         this.data = new byte[length];
@@ -44,7 +44,7 @@ internal class SftpWriteMessage : EnterpriseDT.Net.Ftp.Ssh.SFTPMessage {
 
     internal SftpWriteMessage(SSHDataReader reader, int length) : base(6, length)
     { 	
-        vdVjMoXjQb(reader.ReadUInt32());
+        SetRequestId(reader.ReadUInt32());
 	    handle = reader.ReadString();
 	    offset = reader.ReadInt64();
 	    data = reader.ReadString();
@@ -59,19 +59,19 @@ internal class SftpWriteMessage : EnterpriseDT.Net.Ftp.Ssh.SFTPMessage {
             // Length excludes itself: type(1) + request id(4) + handle length prefix(4) + handle +
             // offset(8) + data length prefix(4) + data. A 4-byte handle with 10 data bytes gives
             // 35.
-            dataBuffer.dsgvl1gB1j(1 + 4 + 4 + handle.Length + 8 + 4 + data.Length);	    
-            dataBuffer.UqvvUEaE1u(yngjJE3BuI());
-            dataBuffer.GE0vVsDObb(wKmj3hJ2bS());
-            dataBuffer.QwPZWQATW81(handle); 
-            dataBuffer.Gi5vN4LMyc(offset);
-            dataBuffer.QwPZWQATW81(data);
-            return dataBuffer.AfsvreS5VF();
+            dataBuffer.Write(1 + 4 + 4 + handle.Length + 8 + 4 + data.Length);	    
+            dataBuffer.WriteByte(GetMessageType());
+            dataBuffer.Write(GetRequestId());
+            dataBuffer.WriteAsString(handle); 
+            dataBuffer.Write(offset);
+            dataBuffer.WriteAsString(data);
+            return dataBuffer.ToByteArray();
         }
     }
 
     public override string ToString() {
         StringBuilder buff = new StringBuilder(base.ToString());
-        buff.Append(Environment.NewLine).Append("handle=").Append(HandleFormatter.RfHSGZqULD(handle));
+        buff.Append(Environment.NewLine).Append("handle=").Append(HandleFormatter.ToHex(handle));
         buff.Append(",offset=").Append(offset).Append(",datalen=").Append(data.Length);            
         return buff.ToString();
     }

@@ -39,7 +39,7 @@ namespace Sftp.ExtendedIdentity
         {
             // The request id must be set here because the base constructor used takes only the
             // type.
-            vdVjMoXjQb(id);
+            SetRequestId(id);
             SetIdentity(identity);
         }
 
@@ -49,7 +49,7 @@ namespace Sftp.ExtendedIdentity
         internal override byte[] ToBytes()
         {
             // A null error code is passed, since an extended reply carries no error code.
-            return GetIdentity().WorAYjtucb(null, yngjJE3BuI(), wKmj3hJ2bS());
+            return GetIdentity().ToByteArray(null, GetMessageType(), GetRequestId());
         }
     }
 }

@@ -29,7 +29,7 @@ namespace Sftp.ExtendedNumber
         public ExtendedNumberReply(uint id, uint number)
             : base(201)
         {
-            vdVjMoXjQb(id);
+            SetRequestId(id);
             this.number = number;
         }
 
@@ -42,12 +42,12 @@ namespace Sftp.ExtendedNumber
             PacketWriter buf = new PacketWriter();
             // Nine bytes follow the length: 1 type byte, 4 for the request id and 4 for the
             // number.
-            buf.dsgvl1gB1j(9);
-            buf.UqvvUEaE1u(yngjJE3BuI());
-            buf.GE0vVsDObb(wKmj3hJ2bS());
+            buf.Write(9);
+            buf.WriteByte(GetMessageType());
+            buf.Write(GetRequestId());
             // The number is written as a plain four-byte value with no length prefix.
-            buf.GE0vVsDObb(number);
-            return buf.AfsvreS5VF();
+            buf.Write(number);
+            return buf.ToByteArray();
         }
     }
 }

@@ -41,7 +41,7 @@ namespace Sftp.ExtendedReplies
 		public ExtendedReplyMessage(uint id) : base(201)
 		{
 			// A message built this way holds no reader, and the reader getter returns null.
-			vdVjMoXjQb(id);
+			SetRequestId(id);
 		}
 															  
 		/// <summary>
@@ -57,7 +57,7 @@ namespace Sftp.ExtendedReplies
 		{
             // The reader is kept after the request id is taken, so whatever follows stays unread
             // for the caller to parse from this point.
-            vdVjMoXjQb(reader.ReadUInt32());
+            SetRequestId(reader.ReadUInt32());
             this.reader = reader;
 		}
 	}

@@ -32,7 +32,7 @@ namespace Sftp.ExtendedText
 		public ExtendedTextReply(uint id, string name)
 			: base(201)
 		{
-			vdVjMoXjQb(id);
+			SetRequestId(id);
             // A null text would fail when the message is turned into bytes.
             this.name = name;
 		}
@@ -49,11 +49,11 @@ namespace Sftp.ExtendedText
             // The text is sent as a UTF-8 string; its byte count, not its character count, sets
             // the length, so 5 one-byte characters give 14.
             byte[] path = System.Text.Encoding.UTF8.GetBytes(name);
-            buf.dsgvl1gB1j(9 + path.Length);
-			buf.UqvvUEaE1u(yngjJE3BuI());
-			buf.GE0vVsDObb(wKmj3hJ2bS());
-			buf.QwPZWQATW81(path);
-			return buf.AfsvreS5VF();
+            buf.Write(9 + path.Length);
+			buf.WriteByte(GetMessageType());
+			buf.Write(GetRequestId());
+			buf.WriteAsString(path);
+			return buf.ToByteArray();
 		}
 	}
 }

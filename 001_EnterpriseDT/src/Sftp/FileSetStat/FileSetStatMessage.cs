@@ -61,7 +61,7 @@ namespace Sftp.FileSetStat
         public FileSetStatMessage(uint id, byte[] handle, FileAttributeSet attributes)
             : base(10)
         {
-            vdVjMoXjQb(id);
+            SetRequestId(id);
             this.handle = handle;
             this.attributes = attributes;
         }
@@ -74,7 +74,7 @@ namespace Sftp.FileSetStat
         internal FileSetStatMessage(SSHDataReader reader, int length)
             : base(10, length)
         {
-            vdVjMoXjQb(reader.ReadUInt32());
+            SetRequestId(reader.ReadUInt32());
             // The handle is read before the attributes to match the wire order shown above.
             handle = reader.ReadString();
             attributes = new FileAttributeSet(reader);
@@ -89,17 +89,17 @@ namespace Sftp.FileSetStat
             PacketWriter buf = new PacketWriter();
             // The attributes must not be null here, since no empty substitute is used as in the
             // open message.
-            byte[] a = attributes.I2dkfxhLum();
+            byte[] a = attributes.ToByteArray();
             // The length covers the type byte, the request id, the handle with its 4-byte length
             // and the attribute bytes; a 6-byte handle with 8 attribute bytes gives 9 + 6 + 8 =
             // 23.
-            buf.dsgvl1gB1j(9 + handle.Length + a.Length);
-            buf.UqvvUEaE1u(yngjJE3BuI());
-            buf.GE0vVsDObb(wKmj3hJ2bS());
-            buf.QwPZWQATW81(handle);
+            buf.Write(9 + handle.Length + a.Length);
+            buf.WriteByte(GetMessageType());
+            buf.Write(GetRequestId());
+            buf.WriteAsString(handle);
             // The attributes follow the handle, the same order the reader constructor reads them.
-            buf.Q45vGsVdPy(a);
-            return buf.AfsvreS5VF();
+            buf.Write(a);
+            return buf.ToByteArray();
         }
 
         /// <summary>
@@ -108,7 +108,7 @@ namespace Sftp.FileSetStat
         public override string ToString()
         {
             System.Text.StringBuilder sb = new System.Text.StringBuilder(base.ToString());
-            sb.Append(System.Environment.NewLine).Append("handle=").Append(HandleFormatter.RfHSGZqULD(handle));
+            sb.Append(System.Environment.NewLine).Append("handle=").Append(HandleFormatter.ToHex(handle));
             sb.Append(System.Environment.NewLine).Append("attributes=").Append(attributes.ToString());
             return sb.ToString();
         }

@@ -53,7 +53,7 @@ class FileStatMessage : SFTPMessage
     public FileStatMessage(uint id, byte[] handle)
     	: base(8)
    {
-		vdVjMoXjQb( id);
+		SetRequestId( id);
     	this.handle = handle;
   }
 
@@ -70,7 +70,7 @@ class FileStatMessage : SFTPMessage
     	: base(8, length)
     {
 		// The request id is read before the handle to match the wire order shown above.
-		vdVjMoXjQb(reader.ReadUInt32());
+		SetRequestId(reader.ReadUInt32());
     	handle = reader.ReadString();
   }
 
@@ -83,11 +83,11 @@ class FileStatMessage : SFTPMessage
         PacketWriter buf = new PacketWriter();
 		// Same layout as a handle reply: 1 type byte, 4 for the request id, 4 for the handle
 		// length, then the handle, so a null handle cannot be sent.
-		buf.dsgvl1gB1j(9 + handle.Length);
-		buf.UqvvUEaE1u(yngjJE3BuI());
-		buf.GE0vVsDObb(wKmj3hJ2bS());
-    	buf.QwPZWQATW81(handle);
-    	return buf.AfsvreS5VF();
+		buf.Write(9 + handle.Length);
+		buf.WriteByte(GetMessageType());
+		buf.Write(GetRequestId());
+    	buf.WriteAsString(handle);
+    	return buf.ToByteArray();
   }
 
   /// <summary>
@@ -96,7 +96,7 @@ class FileStatMessage : SFTPMessage
   public override string ToString()
   {
    	System.Text.StringBuilder sb = new System.Text.StringBuilder(base.ToString());
-   	sb.Append(System.Environment.NewLine).Append("handle=").Append(HandleFormatter.RfHSGZqULD(handle));
+   	sb.Append(System.Environment.NewLine).Append("handle=").Append(HandleFormatter.ToHex(handle));
 		return sb.ToString();
   }
 }

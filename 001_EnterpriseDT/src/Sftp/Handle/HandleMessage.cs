@@ -52,7 +52,7 @@ namespace Sftp.Handle
         /// </param>
         public HandleMessage(uint id, byte[] handle) : base(102)
         {
-            vdVjMoXjQb(id);
+            SetRequestId(id);
             this.handle = handle;
         }
 
@@ -68,7 +68,7 @@ namespace Sftp.Handle
         public HandleMessage(SSHDataReader reader, int length) : base(102, length)
         {
             // The request id comes first on the wire, so it must be read before the handle string.
-            vdVjMoXjQb(reader.ReadUInt32());
+            SetRequestId(reader.ReadUInt32());
             handle = reader.ReadString();
         }
 
@@ -81,13 +81,13 @@ namespace Sftp.Handle
             PacketWriter buf = new PacketWriter();
             // The length prefix counts the bytes after it: 1 type byte, 4 for the request id, 4
             // for the handle's length and the handle itself, so a 6-byte handle gives 15.
-            buf.dsgvl1gB1j(9 + handle.Length);
+            buf.Write(9 + handle.Length);
             // The type byte is written as a literal here rather than from the stored type, so it
             // must stay in step with the value passed to the base constructor.
-            buf.UqvvUEaE1u(102);
-            buf.GE0vVsDObb(wKmj3hJ2bS());
-            buf.QwPZWQATW81(handle);
-            return buf.AfsvreS5VF();
+            buf.WriteByte(102);
+            buf.Write(GetRequestId());
+            buf.WriteAsString(handle);
+            return buf.ToByteArray();
         }
 
         /// <summary>
@@ -97,7 +97,7 @@ namespace Sftp.Handle
         {
             System.Text.StringBuilder sb = new System.Text.StringBuilder(base.ToString());
             sb.Append(System.Environment.NewLine).Append("handle=").Append(HandleFormatter
-            .RfHSGZqULD(handle));
+            .ToHex(handle));
             return sb.ToString();
         }
     }

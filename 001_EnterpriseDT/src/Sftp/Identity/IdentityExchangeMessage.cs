@@ -34,7 +34,7 @@ namespace Sftp.Identity
         /// <param name="id">The correlation id.</param>
         /// <param name="identity">The software identity.</param>
         public IdentityExchangeMessage(uint id, SoftwareIdentity identity)
-            : base(id, ErrorCodePrefix + bCd4F5qnfp)
+            : base(id, ErrorCodePrefix + DomainSuffix)
         {
             SetIdentity(identity);
         }
@@ -46,7 +46,7 @@ namespace Sftp.Identity
         {
             // The identity writes the whole message itself, given the error code, the type and the
             // request id.
-            return GetIdentity().WorAYjtucb(hoo4426tCL(), yngjJE3BuI(), wKmj3hJ2bS());
+            return GetIdentity().ToByteArray(GetRequestName(), GetMessageType(), GetRequestId());
         }
 
         /// <summary>

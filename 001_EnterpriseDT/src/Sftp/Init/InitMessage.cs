@@ -51,12 +51,12 @@ namespace Sftp.Init {
         {
             PacketWriter buf = new PacketWriter();
             // Five bytes follow the length: the type byte and the four-byte version.
-            buf.dsgvl1gB1j(5);
-            buf.UqvvUEaE1u(1); // direct access to type
+            buf.Write(5);
+            buf.WriteByte(1); // direct access to type
             // The version goes out as the field given to the constructor; a message built from a
             // reader sends back what was read.
-            buf.dsgvl1gB1j(version);
-            return buf.AfsvreS5VF();
+            buf.Write(version);
+            return buf.ToByteArray();
         }
 
         /// <summary>

@@ -55,7 +55,7 @@ class LinkStatMessage : SFTPMessage
     internal LinkStatMessage(uint id, string path)
     	: base(7)
     {
-    	vdVjMoXjQb(id);
+    	SetRequestId(id);
     	this.path = path;
     }
 
@@ -71,7 +71,7 @@ class LinkStatMessage : SFTPMessage
     internal LinkStatMessage(SSHDataReader reader, int length)
     	: base(7, length)
     {
-    	vdVjMoXjQb(reader.ReadUInt32());
+    	SetRequestId(reader.ReadUInt32());
     	// This reader always decodes the path as UTF-8, with no encoding parameter like the other
     	// path messages.
     	path = System.Text.Encoding.UTF8.GetString(reader.ReadString());
@@ -87,11 +87,11 @@ class LinkStatMessage : SFTPMessage
         byte[] bPath = System.Text.Encoding.UTF8.GetBytes(path);
         // The length is taken from the UTF-8 byte count, not the string length, so a path with
         // multi-byte characters still gets a correct prefix; for a 4-byte path it is 17.
-        buf.dsgvl1gB1j(9 + bPath.Length);
-		buf.UqvvUEaE1u(yngjJE3BuI());
-		buf.GE0vVsDObb(wKmj3hJ2bS());
-		buf.QwPZWQATW81(bPath);
-		return buf.AfsvreS5VF();
+        buf.Write(9 + bPath.Length);
+		buf.WriteByte(GetMessageType());
+		buf.Write(GetRequestId());
+		buf.WriteAsString(bPath);
+		return buf.ToByteArray();
     }
 
     /// <summary>

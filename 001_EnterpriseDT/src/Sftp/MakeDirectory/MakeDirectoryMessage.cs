@@ -75,7 +75,7 @@ namespace Sftp.MakeDirectory
     )
       : base(14)
     {
-      vdVjMoXjQb(id);
+      SetRequestId(id);
       this.path = path;
       this.attributes = attributes;
       this.encoding = encoding;
@@ -99,7 +99,7 @@ namespace Sftp.MakeDirectory
     )
       : base(14, length)
     {
-      vdVjMoXjQb(reader.ReadUInt32());
+      SetRequestId(reader.ReadUInt32());
       this.encoding = encoding;
       // The path is decoded before the attributes because that is their order on the wire.
       path = encoding.GetString(reader.ReadString());
@@ -125,15 +125,15 @@ namespace Sftp.MakeDirectory
       byte[] path = encoding.GetBytes(this.path);
       // Unlike the open message, there is no null check here, so attributes must be given when
       // sending.
-      byte[] a = attributes.I2dkfxhLum();
+      byte[] a = attributes.ToByteArray();
       // No 4 is added for flags since mkdir carries only the path string and the attributes: 9 +
       // path bytes + attribute bytes.
-      buf.dsgvl1gB1j(9 + path.Length + a.Length);
-      buf.UqvvUEaE1u(yngjJE3BuI());
-      buf.GE0vVsDObb(wKmj3hJ2bS());
-      buf.QwPZWQATW81(path);
-      buf.Q45vGsVdPy(a);
-      return buf.AfsvreS5VF();
+      buf.Write(9 + path.Length + a.Length);
+      buf.WriteByte(GetMessageType());
+      buf.Write(GetRequestId());
+      buf.WriteAsString(path);
+      buf.Write(a);
+      return buf.ToByteArray();
     }
 
     /// <summary>

@@ -84,14 +84,14 @@ namespace Sftp.NameList
 		  : base(104, length)
 	  {
       this.encoding = encoding;
-		  vdVjMoXjQb(reader.ReadUInt32());
+		  SetRequestId(reader.ReadUInt32());
 		  int count = reader.ReadInt32();
 		  // A count below zero or above the bytes left cannot be real, since each entry takes at
 		  // least one byte; this check stops a huge array being made from a bad count.
 		  if (count < 0 || count > reader.Available)
 			  throw new System.IO.InvalidDataException("Invalid SSH_FXP_NAME entry count: " + count);
 		  entries = new SftpFiles.SftpFile[count];
-		  log.Debug("SSH_FXP_NAME: requestID={0}, {1} files",wKmj3hJ2bS(), count);
+		  log.Debug("SSH_FXP_NAME: requestID={0}, {1} files",GetRequestId(), count);
 		  // The loop also stops when the reader runs dry, so a short message leaves the remaining
 		  // slots null rather than throwing.
 		  for(int i=0; i<count && reader.Available>0; i++){
@@ -124,7 +124,7 @@ namespace Sftp.NameList
         entries, Encoding encoding)
       : base(104)
     {
-      vdVjMoXjQb(id);
+      SetRequestId(id);
       this.entries = entries;
       this.encoding = encoding;
     }
@@ -137,7 +137,7 @@ namespace Sftp.NameList
         string name, Encoding encoding)
       : base(104)
     {
-      vdVjMoXjQb(id);
+      SetRequestId(id);
       // A single-name reply holds one entry with empty attributes and no subsystem.
       entries = new
           SftpFiles.SftpFile[1];
@@ -157,11 +157,11 @@ namespace Sftp.NameList
       PacketWriter buf = new PacketWriter();
       // Five is the type byte and the request id; the entry count and the entries are already
       // inside the name bytes.
-      buf.dsgvl1gB1j(5 + nameBytes.Length);
-      buf.UqvvUEaE1u(104);
-      buf.GE0vVsDObb(wKmj3hJ2bS());
-      buf.Q45vGsVdPy(nameBytes);
-      return buf.AfsvreS5VF();
+      buf.Write(5 + nameBytes.Length);
+      buf.WriteByte(104);
+      buf.Write(GetRequestId());
+      buf.Write(nameBytes);
+      return buf.ToByteArray();
     }
 
     /// <summary>
@@ -173,19 +173,19 @@ namespace Sftp.NameList
       PacketWriter buf = new PacketWriter();
       // The count is the array length, so null slots left by a short read would fail in the loop
       // below.
-      buf.dsgvl1gB1j(entries.Length);
+      buf.Write(entries.Length);
       foreach (
           SftpFiles.SftpFile
           msg in entries)
       {
         byte[] n1f = encoding.GetBytes(msg.GetPath());
-        buf.QwPZWQATW81(n1f);
+        buf.WriteAsString(n1f);
         byte[] n2f = encoding.GetBytes(msg.GetLongName());
-        buf.QwPZWQATW81(n2f);
-        buf.Q45vGsVdPy(msg.GetAttributes().I2dkfxhLum());
+        buf.WriteAsString(n2f);
+        buf.Write(msg.GetAttributes().ToByteArray());
       }
 
-      return buf.AfsvreS5VF();
+      return buf.ToByteArray();
     }
 
     /// <summary>

@@ -63,7 +63,7 @@ namespace Sftp.OpenDirectory
     public OpenDirectoryMessage(uint id, string path, Encoding encoding) 
     	: base(11)
     {
-		  vdVjMoXjQb(id);
+		  SetRequestId(id);
 		  this.path = path;
 		  this.encoding = encoding;
 	}
@@ -85,7 +85,7 @@ namespace Sftp.OpenDirectory
                             Encoding encoding)
 		: base(11, length)
 	{
-		vdVjMoXjQb(reader.ReadUInt32());
+		SetRequestId(reader.ReadUInt32());
 		this.encoding = encoding;
 		// The path is decoded with the encoding given, which defaults to UTF-8 in the shorter
 		// constructor.
@@ -108,11 +108,11 @@ namespace Sftp.OpenDirectory
 		  byte[] path = encoding.GetBytes(this.path);
       // 1 type byte, 4 for the request id and 4 for the path length, then the encoded path; a
       // 12-byte path gives 21.
-      buf.dsgvl1gB1j(9 + path.Length);
-		  buf.UqvvUEaE1u(yngjJE3BuI());
-		  buf.GE0vVsDObb(wKmj3hJ2bS());
-		  buf.QwPZWQATW81(path);
-		  return buf.AfsvreS5VF();
+      buf.Write(9 + path.Length);
+		  buf.WriteByte(GetMessageType());
+		  buf.Write(GetRequestId());
+		  buf.WriteAsString(path);
+		  return buf.ToByteArray();
     }
     
     /// <summary>

@@ -99,7 +99,7 @@ namespace Sftp.OpenFile
 					 Encoding encoding)
 		: base(3)
 	{
-		  vdVjMoXjQb(id);
+		  SetRequestId(id);
 		  this.name = name;
 		  this.pflags = pflags;
 		  this.attrs = attrs;
@@ -121,7 +121,7 @@ namespace Sftp.OpenFile
 	public OpenFileMessage(SSHDataReader reader, int length, Encoding encoding)
 		: base(3, length)
 	{
-		vdVjMoXjQb(reader.ReadUInt32());
+		SetRequestId(reader.ReadUInt32());
 	  this.encoding = encoding;
 		// The name bytes are decoded with the given encoding, so both sides must agree on it for
 		// non-ASCII names.
@@ -151,18 +151,18 @@ namespace Sftp.OpenFile
 		PacketWriter buf = new PacketWriter();
 		  byte[] path = encoding.GetBytes(name);
       // A null attribute set is sent as no attribute bytes at all.
-      byte[] t = (attrs != null ? attrs.I2dkfxhLum() : new byte[0]);
+      byte[] t = (attrs != null ? attrs.ToByteArray() : new byte[0]);
       // The extra 4 counts the flags word between the file name and the attributes; with a 10-byte
       // name and 8 attribute bytes the prefix is 9 + 10 + 4 + 8 = 31.
-      buf.dsgvl1gB1j(9 + path.Length + 4 + t.Length);
-      buf.UqvvUEaE1u(yngjJE3BuI());
-      buf.GE0vVsDObb(wKmj3hJ2bS());
-      buf.QwPZWQATW81(path);
+      buf.Write(9 + path.Length + 4 + t.Length);
+      buf.WriteByte(GetMessageType());
+      buf.Write(GetRequestId());
+      buf.WriteAsString(path);
       // The flags must sit between the name and the attributes, in the order the reader
       // constructor reads them back.
-      buf.dsgvl1gB1j(pflags);
-      buf.Q45vGsVdPy(t);
-      return buf.AfsvreS5VF();
+      buf.Write(pflags);
+      buf.Write(t);
+      return buf.ToByteArray();
 	}
 
 	/// <summary>
