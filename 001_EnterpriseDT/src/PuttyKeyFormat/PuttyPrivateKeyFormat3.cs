@@ -89,7 +89,7 @@ namespace PuttyKeyFormat
                 Argon2 argon2 = Argon2Flavour(algorithm, passphrase);
                 argon2.Iterations = passes;
                 argon2.MemorySize = memory;
-                argon2.Salt = HandleFormatter.kFRSUmwVg3(salt);
+                argon2.Salt = HandleFormatter.FromHex(salt);
                 argon2.DegreeOfParallelism = parallelism;
                 // One 80-byte derivation is split in order: bytes 0-31 are the cipher key, 32-47
                 // the IV and 48-79 the MAC key.
@@ -101,8 +101,8 @@ namespace PuttyKeyFormat
                 enckey = new byte[32];
                 Array.Copy(keyiv, 48, enckey, 0, enckey.Length);
                 string formatKey = Headers["Encryption"];
-                CipherAlgorithm encAlgorithm = CipherFactory.F52J9Q8teT(formatKey);
-                IBlockCipher cipher = CipherFactory.KZ4JI7I9tR(encAlgorithm, keyival, ivval);
+                CipherAlgorithm encAlgorithm = CipherFactory.SSH2NameToAlgorithm(formatKey);
+                IBlockCipher cipher = CipherFactory.CreateCipher(encAlgorithm, keyival, ivval);
                 key = new byte[PrivateBlob.Length];
                 cipher.Decrypt(PrivateBlob, 0, PrivateBlob.Length, key, 0);
             }
@@ -121,9 +121,9 @@ namespace PuttyKeyFormat
             // comment, the public blob and the decrypted private blob; changing the order breaks
             // every valid file.
             PacketWriter writer = new PacketWriter();
-            writer.iCMvRi6k3L(formatKey2);
-            writer.iCMvRi6k3L(encAlgorithm2);
-            writer.iCMvRi6k3L(comment);
+            writer.Write(formatKey2);
+            writer.Write(encAlgorithm2);
+            writer.Write(comment);
             writer.WriteAsString(PublicBlob);
             writer.WriteAsString(key);
             byte[] macPayLoad = writer.ToByteArray();
