@@ -2,7 +2,7 @@ using System.IO;
 
 namespace Compression
 {
-    class ZlibCompressor : uhrWPINW62jAkiF3ekf.ICompressor
+    class ZlibCompressor : ICompressor
     {
         /// <summary>
         /// Size of one inflate/deflate output pass. It is shared by the scratch buffer and by the

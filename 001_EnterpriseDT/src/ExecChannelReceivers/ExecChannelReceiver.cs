@@ -8,7 +8,7 @@ using EnterpriseDT.Util.Debug;
 
 namespace ExecChannelReceivers
 {
-    class ExecChannelReceiver : mp4dSfv7kmrB90IjqYx.ChannelReceiver
+    class ExecChannelReceiver : ChannelReceiver
     {
         private Encoding encoding;
         /// <summary>
@@ -172,12 +172,12 @@ namespace ExecChannelReceivers
         /// by the server.  This method allows us to decide
         /// whether we will accept and handle the new connection
         /// </summary>
-        public oGkou5vJbD3LXDGgAs4.ConnectionParams CreateChannelInfo
+        public ConnectionParams CreateChannelInfo
             (string bind_address, int port,
              string remote_origin, int remport)
         {
             // Server-initiated forwarded connections are always declined.
-            return new oGkou5vJbD3LXDGgAs4.ConnectionParams
+            return new ConnectionParams
             {
                 IsEnabled = false,
                 Address = null,
@@ -193,7 +193,7 @@ namespace ExecChannelReceivers
         }
 
         public void OnChannelMessage
-           (mp4dSfv7kmrB90IjqYx.ChannelReceiver c, VsuyZDMjQ0YgqSnO0cV.ChannelMessageInfo cd)
+           (ChannelReceiver c, ChannelMessageInfo cd)
         {
             
         }

@@ -5,9 +5,9 @@ using EnterpriseDT.Util.Debug;
 
 namespace ExecChannels
 {
-    class ExecChannel : hjlZmao7Nh5cI4MhPVn.ScpChannelBase
+    class ExecChannel : ScpChannelBase
     {
-        public ExecChannel(GbVZTVMwo02uCbmtWl5.ChannelHost tunnel, int mtu)
+        public ExecChannel(ChannelHost tunnel, int mtu)
             : base(tunnel, ChannelType.Exec, mtu)
         {
 
@@ -16,7 +16,7 @@ namespace ExecChannels
         internal override bool IsClosed
         {
             // The channel counts as closed only when both flags are set.
-            get { return zjpvoFqvOP && CE1vLBD0Gg; }
+            get { return closeReceived && closeSent; }
         }
 
         private static Logger log = Logger.GetLogger("ExecChannel");

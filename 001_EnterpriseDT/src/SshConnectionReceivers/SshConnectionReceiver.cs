@@ -8,7 +8,7 @@ using EnterpriseDT.Util.Debug;
 
 namespace SshConnectionReceivers
 {
-    class SshConnectionReceiver : wu6Bu3vqFrlcFHYsQXJ.ITransferListener
+    class SshConnectionReceiver : ITransferListener
     {
         private EnterpriseDT.Net.Ftp.Ssh.SSHAuthPrompt[] prompts = null;
 
@@ -94,12 +94,12 @@ namespace SshConnectionReceivers
         /// by the server.  This method allows us to decide
         /// whether we will accept and handle the new connection
         /// </summary>
-        public oGkou5vJbD3LXDGgAs4.ConnectionParams ParseConnectionParams
+        public ConnectionParams ParseConnectionParams
              (string bind_address, int port,
               string remote_origin, int remport)
         {
             // Server-initiated forwarded connections are always declined.
-            return new oGkou5vJbD3LXDGgAs4.ConnectionParams
+            return new ConnectionParams
             {
                 IsEnabled = false,
                 Address = null,
@@ -109,7 +109,7 @@ namespace SshConnectionReceivers
         }
 
         public void ApplyOptions
-              (mp4dSfv7kmrB90IjqYx.ChannelReceiver c, VsuyZDMjQ0YgqSnO0cV.ChannelMessageInfo cd)
+              (ChannelReceiver c, ChannelMessageInfo cd)
         {
              
         }
