@@ -37,7 +37,7 @@ namespace Hashing.Core
 			}
 			// The state is reloaded from the table here, so this must run on a fresh instance
 			// before any Absorb call.
-			System.Array.Copy((System.Array)HashTables.Constants.eO8VCHKaR, (System.Array)state, 8);
+			System.Array.Copy((System.Array)HashTables.Constants.InitialState, (System.Array)state, 8);
 			// Parameter word: 0x01010000 combined with key length << 8 and output size. A 32-byte
 			// key with a 64-byte digest gives 0x01012040. A null key counts as length 0.
 			state[0] ^= (ulong)0x101 << 16 ^ (ulong)((key != null) ? key.Length : 0) << 8 ^ outputSize;
@@ -126,7 +126,7 @@ namespace Hashing.Core
 		}
 	}
 }
-namespace shI1iQXVniiyymsx5X
+namespace Hashing.Unrolled
 {
 	internal class UnrolledCompressor : Hashing.Core.DigestState
 	{
@@ -147,7 +147,7 @@ namespace shI1iQXVniiyymsx5X
 			}
 			for (int num = 0; num < 8; num++)
 			{
-				array[num + 8] = HashTables.Constants.eO8VCHKaR[num];
+				array[num + 8] = HashTables.Constants.InitialState[num];
 			}
 			array[12] ^= CounterLow();
 			array[13] ^= CounterHigh();
@@ -166,7 +166,7 @@ namespace shI1iQXVniiyymsx5X
 			}
 			for (int j = 0; j < 12; j++)
 			{
-				array[0] = array[0] + array[4] + array2[HashTables.Constants.PxAN8F3wL[j][0]];
+				array[0] = array[0] + array[4] + array2[HashTables.Constants.MessagePermutation[j][0]];
 				ulong num4 = array[12] ^ array[0];
 				// A 64-bit rotate built from two shifts. Shifting by 32 both ways is rotate by 32,
 				// and >> 63 with << 1 is rotate right by 63, which is rotate left by 1.
@@ -174,91 +174,91 @@ namespace shI1iQXVniiyymsx5X
 				array[8] = array[8] + array[12];
 				num4 = array[4] ^ array[8];
 				array[4] = (num4 >> 24) ^ (num4 << 40);
-				array[0] = array[0] + array[4] + array2[HashTables.Constants.PxAN8F3wL[j][1]];
+				array[0] = array[0] + array[4] + array2[HashTables.Constants.MessagePermutation[j][1]];
 				num4 = array[12] ^ array[0];
 				array[12] = (num4 >> 16) ^ (num4 << 48);
 				array[8] = array[8] + array[12];
 				num4 = array[4] ^ array[8];
 				array[4] = (num4 >> 63) ^ (num4 << 1);
-				array[1] = array[1] + array[5] + array2[HashTables.Constants.PxAN8F3wL[j][2]];
+				array[1] = array[1] + array[5] + array2[HashTables.Constants.MessagePermutation[j][2]];
 				num4 = array[13] ^ array[1];
 				array[13] = (num4 >> 32) ^ (num4 << 32);
 				array[9] = array[9] + array[13];
 				num4 = array[5] ^ array[9];
 				array[5] = (num4 >> 24) ^ (num4 << 40);
-				array[1] = array[1] + array[5] + array2[HashTables.Constants.PxAN8F3wL[j][3]];
+				array[1] = array[1] + array[5] + array2[HashTables.Constants.MessagePermutation[j][3]];
 				num4 = array[13] ^ array[1];
 				array[13] = (num4 >> 16) ^ (num4 << 48);
 				array[9] = array[9] + array[13];
 				num4 = array[5] ^ array[9];
 				array[5] = (num4 >> 63) ^ (num4 << 1);
-				array[2] = array[2] + array[6] + array2[HashTables.Constants.PxAN8F3wL[j][4]];
+				array[2] = array[2] + array[6] + array2[HashTables.Constants.MessagePermutation[j][4]];
 				num4 = array[14] ^ array[2];
 				array[14] = (num4 >> 32) ^ (num4 << 32);
 				array[10] = array[10] + array[14];
 				num4 = array[6] ^ array[10];
 				array[6] = (num4 >> 24) ^ (num4 << 40);
-				array[2] = array[2] + array[6] + array2[HashTables.Constants.PxAN8F3wL[j][5]];
+				array[2] = array[2] + array[6] + array2[HashTables.Constants.MessagePermutation[j][5]];
 				num4 = array[14] ^ array[2];
 				array[14] = (num4 >> 16) ^ (num4 << 48);
 				array[10] = array[10] + array[14];
 				num4 = array[6] ^ array[10];
 				array[6] = (num4 >> 63) ^ (num4 << 1);
-				array[3] = array[3] + array[7] + array2[HashTables.Constants.PxAN8F3wL[j][6]];
+				array[3] = array[3] + array[7] + array2[HashTables.Constants.MessagePermutation[j][6]];
 				num4 = array[15] ^ array[3];
 				array[15] = (num4 >> 32) ^ (num4 << 32);
 				array[11] = array[11] + array[15];
 				num4 = array[7] ^ array[11];
 				array[7] = (num4 >> 24) ^ (num4 << 40);
-				array[3] = array[3] + array[7] + array2[HashTables.Constants.PxAN8F3wL[j][7]];
+				array[3] = array[3] + array[7] + array2[HashTables.Constants.MessagePermutation[j][7]];
 				num4 = array[15] ^ array[3];
 				array[15] = (num4 >> 16) ^ (num4 << 48);
 				array[11] = array[11] + array[15];
 				num4 = array[7] ^ array[11];
 				array[7] = (num4 >> 63) ^ (num4 << 1);
-				array[0] = array[0] + array[5] + array2[HashTables.Constants.PxAN8F3wL[j][8]];
+				array[0] = array[0] + array[5] + array2[HashTables.Constants.MessagePermutation[j][8]];
 				num4 = array[15] ^ array[0];
 				array[15] = (num4 >> 32) ^ (num4 << 32);
 				array[10] = array[10] + array[15];
 				num4 = array[5] ^ array[10];
 				array[5] = (num4 >> 24) ^ (num4 << 40);
-				array[0] = array[0] + array[5] + array2[HashTables.Constants.PxAN8F3wL[j][9]];
+				array[0] = array[0] + array[5] + array2[HashTables.Constants.MessagePermutation[j][9]];
 				num4 = array[15] ^ array[0];
 				array[15] = (num4 >> 16) ^ (num4 << 48);
 				array[10] = array[10] + array[15];
 				num4 = array[5] ^ array[10];
 				array[5] = (num4 >> 63) ^ (num4 << 1);
-				array[1] = array[1] + array[6] + array2[HashTables.Constants.PxAN8F3wL[j][10]];
+				array[1] = array[1] + array[6] + array2[HashTables.Constants.MessagePermutation[j][10]];
 				num4 = array[12] ^ array[1];
 				array[12] = (num4 >> 32) ^ (num4 << 32);
 				array[11] = array[11] + array[12];
 				num4 = array[6] ^ array[11];
 				array[6] = (num4 >> 24) ^ (num4 << 40);
-				array[1] = array[1] + array[6] + array2[HashTables.Constants.PxAN8F3wL[j][11]];
+				array[1] = array[1] + array[6] + array2[HashTables.Constants.MessagePermutation[j][11]];
 				num4 = array[12] ^ array[1];
 				array[12] = (num4 >> 16) ^ (num4 << 48);
 				array[11] = array[11] + array[12];
 				num4 = array[6] ^ array[11];
 				array[6] = (num4 >> 63) ^ (num4 << 1);
-				array[2] = array[2] + array[7] + array2[HashTables.Constants.PxAN8F3wL[j][12]];
+				array[2] = array[2] + array[7] + array2[HashTables.Constants.MessagePermutation[j][12]];
 				num4 = array[13] ^ array[2];
 				array[13] = (num4 >> 32) ^ (num4 << 32);
 				array[8] = array[8] + array[13];
 				num4 = array[7] ^ array[8];
 				array[7] = (num4 >> 24) ^ (num4 << 40);
-				array[2] = array[2] + array[7] + array2[HashTables.Constants.PxAN8F3wL[j][13]];
+				array[2] = array[2] + array[7] + array2[HashTables.Constants.MessagePermutation[j][13]];
 				num4 = array[13] ^ array[2];
 				array[13] = (num4 >> 16) ^ (num4 << 48);
 				array[8] = array[8] + array[13];
 				num4 = array[7] ^ array[8];
 				array[7] = (num4 >> 63) ^ (num4 << 1);
-				array[3] = array[3] + array[4] + array2[HashTables.Constants.PxAN8F3wL[j][14]];
+				array[3] = array[3] + array[4] + array2[HashTables.Constants.MessagePermutation[j][14]];
 				num4 = array[14] ^ array[3];
 				array[14] = (num4 >> 32) ^ (num4 << 32);
 				array[9] = array[9] + array[14];
 				num4 = array[4] ^ array[9];
 				array[4] = (num4 >> 24) ^ (num4 << 40);
-				array[3] = array[3] + array[4] + array2[HashTables.Constants.PxAN8F3wL[j][15]];
+				array[3] = array[3] + array[4] + array2[HashTables.Constants.MessagePermutation[j][15]];
 				num4 = array[14] ^ array[3];
 				array[14] = (num4 >> 16) ^ (num4 << 48);
 				array[9] = array[9] + array[14];
@@ -296,7 +296,7 @@ namespace Hashing.Unsafe
 			}
 			for (int j = 0; j < 8; j++)
 			{
-				ptr[j + 8] = HashTables.Constants.eO8VCHKaR[j];
+				ptr[j + 8] = HashTables.Constants.InitialState[j];
 			}
 			ptr[12] ^= CounterLow();
 			ptr[13] ^= CounterHigh();
@@ -326,10 +326,10 @@ namespace Hashing.Unsafe
 			for (int l = 0; l < 12; l++)
 			{
 				ulong* ptr7 = stackalloc ulong[4];
-				*ptr7 = message[HashTables.Constants.PxAN8F3wL[l][0]];
-				ptr7[1] = message[HashTables.Constants.PxAN8F3wL[l][2]];
-				ptr7[2] = message[HashTables.Constants.PxAN8F3wL[l][4]];
-				ptr7[3] = message[HashTables.Constants.PxAN8F3wL[l][6]];
+				*ptr7 = message[HashTables.Constants.MessagePermutation[l][0]];
+				ptr7[1] = message[HashTables.Constants.MessagePermutation[l][2]];
+				ptr7[2] = message[HashTables.Constants.MessagePermutation[l][4]];
+				ptr7[3] = message[HashTables.Constants.MessagePermutation[l][6]];
 				ulong* ptr8 = ptr + 4;
 				for (int n = 0; n < 4; n++)
 				{
@@ -344,7 +344,7 @@ namespace Hashing.Unsafe
 				ptr[8] = ptr[8] + ptr[12];
 				num4 = ptr[4] ^ ptr[8];
 				ptr[4] = (num4 >> 24) ^ (num4 << 40);
-				*ptr = *ptr + ptr[4] + message[HashTables.Constants.PxAN8F3wL[l][1]];
+				*ptr = *ptr + ptr[4] + message[HashTables.Constants.MessagePermutation[l][1]];
 				num4 = ptr[12] ^ *ptr;
 				ptr[12] = (num4 >> 16) ^ (num4 << 48);
 				ptr[8] = ptr[8] + ptr[12];
@@ -355,7 +355,7 @@ namespace Hashing.Unsafe
 				ptr[9] = ptr[9] + ptr[13];
 				num4 = ptr[5] ^ ptr[9];
 				ptr[5] = (num4 >> 24) ^ (num4 << 40);
-				ptr[1] = ptr[1] + ptr[5] + message[HashTables.Constants.PxAN8F3wL[l][3]];
+				ptr[1] = ptr[1] + ptr[5] + message[HashTables.Constants.MessagePermutation[l][3]];
 				num4 = ptr[13] ^ ptr[1];
 				ptr[13] = (num4 >> 16) ^ (num4 << 48);
 				ptr[9] = ptr[9] + ptr[13];
@@ -366,7 +366,7 @@ namespace Hashing.Unsafe
 				ptr[10] = ptr[10] + ptr[14];
 				num4 = ptr[6] ^ ptr[10];
 				ptr[6] = (num4 >> 24) ^ (num4 << 40);
-				ptr[2] = ptr[2] + ptr[6] + message[HashTables.Constants.PxAN8F3wL[l][5]];
+				ptr[2] = ptr[2] + ptr[6] + message[HashTables.Constants.MessagePermutation[l][5]];
 				num4 = ptr[14] ^ ptr[2];
 				ptr[14] = (num4 >> 16) ^ (num4 << 48);
 				ptr[10] = ptr[10] + ptr[14];
@@ -377,15 +377,15 @@ namespace Hashing.Unsafe
 				ptr[11] = ptr[11] + ptr[15];
 				num4 = ptr[7] ^ ptr[11];
 				ptr[7] = (num4 >> 24) ^ (num4 << 40);
-				ptr[3] = ptr[3] + ptr[7] + message[HashTables.Constants.PxAN8F3wL[l][7]];
+				ptr[3] = ptr[3] + ptr[7] + message[HashTables.Constants.MessagePermutation[l][7]];
 				num4 = ptr[15] ^ ptr[3];
 				ptr[15] = (num4 >> 16) ^ (num4 << 48);
 				ptr[11] = ptr[11] + ptr[15];
 				num4 = ptr[7] ^ ptr[11];
 				ptr[7] = (num4 >> 63) ^ (num4 << 1);
-				*ptr7 = message[HashTables.Constants.PxAN8F3wL[l][8]];
-				ptr7[1] = message[HashTables.Constants.PxAN8F3wL[l][10]];
-				ptr7[2] = message[HashTables.Constants.PxAN8F3wL[l][12]];
+				*ptr7 = message[HashTables.Constants.MessagePermutation[l][8]];
+				ptr7[1] = message[HashTables.Constants.MessagePermutation[l][10]];
+				ptr7[2] = message[HashTables.Constants.MessagePermutation[l][12]];
 				ptr8 = ptr + 5;
 				for (int n = 0; n < 3; n++)
 				{
@@ -400,7 +400,7 @@ namespace Hashing.Unsafe
 				ptr[10] = ptr[10] + ptr[15];
 				num5 = ptr[5] ^ ptr[10];
 				ptr[5] = (num5 >> 24) ^ (num5 << 40);
-				*ptr = *ptr + ptr[5] + message[HashTables.Constants.PxAN8F3wL[l][9]];
+				*ptr = *ptr + ptr[5] + message[HashTables.Constants.MessagePermutation[l][9]];
 				num5 = ptr[15] ^ *ptr;
 				ptr[15] = (num5 >> 16) ^ (num5 << 48);
 				ptr[10] = ptr[10] + ptr[15];
@@ -411,7 +411,7 @@ namespace Hashing.Unsafe
 				ptr[11] = ptr[11] + ptr[12];
 				num5 = ptr[6] ^ ptr[11];
 				ptr[6] = (num5 >> 24) ^ (num5 << 40);
-				ptr[1] = ptr[1] + ptr[6] + message[HashTables.Constants.PxAN8F3wL[l][11]];
+				ptr[1] = ptr[1] + ptr[6] + message[HashTables.Constants.MessagePermutation[l][11]];
 				num5 = ptr[12] ^ ptr[1];
 				ptr[12] = (num5 >> 16) ^ (num5 << 48);
 				ptr[11] = ptr[11] + ptr[12];
@@ -422,19 +422,19 @@ namespace Hashing.Unsafe
 				ptr[8] = ptr[8] + ptr[13];
 				num5 = ptr[7] ^ ptr[8];
 				ptr[7] = (num5 >> 24) ^ (num5 << 40);
-				ptr[2] = ptr[2] + ptr[7] + message[HashTables.Constants.PxAN8F3wL[l][13]];
+				ptr[2] = ptr[2] + ptr[7] + message[HashTables.Constants.MessagePermutation[l][13]];
 				num5 = ptr[13] ^ ptr[2];
 				ptr[13] = (num5 >> 16) ^ (num5 << 48);
 				ptr[8] = ptr[8] + ptr[13];
 				num5 = ptr[7] ^ ptr[8];
 				ptr[7] = (num5 >> 63) ^ (num5 << 1);
-				ptr[3] = ptr[3] + ptr[4] + message[HashTables.Constants.PxAN8F3wL[l][14]];
+				ptr[3] = ptr[3] + ptr[4] + message[HashTables.Constants.MessagePermutation[l][14]];
 				num5 = ptr[14] ^ ptr[3];
 				ptr[14] = (num5 >> 32) ^ (num5 << 32);
 				ptr[9] = ptr[9] + ptr[14];
 				num5 = ptr[4] ^ ptr[9];
 				ptr[4] = (num5 >> 24) ^ (num5 << 40);
-				ptr[3] = ptr[3] + ptr[4] + message[HashTables.Constants.PxAN8F3wL[l][15]];
+				ptr[3] = ptr[3] + ptr[4] + message[HashTables.Constants.MessagePermutation[l][15]];
 				num5 = ptr[14] ^ ptr[3];
 				ptr[14] = (num5 >> 16) ^ (num5 << 48);
 				ptr[9] = ptr[9] + ptr[14];
@@ -469,7 +469,7 @@ namespace Hashing.Reference
 			}
 			for (int num = 0; num < 8; num++)
 			{
-				array[num + 8] = HashTables.Constants.eO8VCHKaR[num];
+				array[num + 8] = HashTables.Constants.InitialState[num];
 			}
 			array[12] ^= CounterLow();
 			array[13] ^= CounterHigh();
@@ -521,14 +521,14 @@ namespace Hashing.Reference
 		/// </summary>
 		private static void Round(ulong[] v, ulong[] m, int round)
 		{
-			Mix(v, 0, 4, 8, 12, m[HashTables.Constants.PxAN8F3wL[round][0]], m[HashTables.Constants.PxAN8F3wL[round][1]]);
-			Mix(v, 1, 5, 9, 13, m[HashTables.Constants.PxAN8F3wL[round][2]], m[HashTables.Constants.PxAN8F3wL[round][3]]);
-			Mix(v, 2, 6, 10, 14, m[HashTables.Constants.PxAN8F3wL[round][4]], m[HashTables.Constants.PxAN8F3wL[round][5]]);
-			Mix(v, 3, 7, 11, 15, m[HashTables.Constants.PxAN8F3wL[round][6]], m[HashTables.Constants.PxAN8F3wL[round][7]]);
-			Mix(v, 0, 5, 10, 15, m[HashTables.Constants.PxAN8F3wL[round][8]], m[HashTables.Constants.PxAN8F3wL[round][9]]);
-			Mix(v, 1, 6, 11, 12, m[HashTables.Constants.PxAN8F3wL[round][10]], m[HashTables.Constants.PxAN8F3wL[round][11]]);
-			Mix(v, 2, 7, 8, 13, m[HashTables.Constants.PxAN8F3wL[round][12]], m[HashTables.Constants.PxAN8F3wL[round][13]]);
-			Mix(v, 3, 4, 9, 14, m[HashTables.Constants.PxAN8F3wL[round][14]], m[HashTables.Constants.PxAN8F3wL[round][15]]);
+			Mix(v, 0, 4, 8, 12, m[HashTables.Constants.MessagePermutation[round][0]], m[HashTables.Constants.MessagePermutation[round][1]]);
+			Mix(v, 1, 5, 9, 13, m[HashTables.Constants.MessagePermutation[round][2]], m[HashTables.Constants.MessagePermutation[round][3]]);
+			Mix(v, 2, 6, 10, 14, m[HashTables.Constants.MessagePermutation[round][4]], m[HashTables.Constants.MessagePermutation[round][5]]);
+			Mix(v, 3, 7, 11, 15, m[HashTables.Constants.MessagePermutation[round][6]], m[HashTables.Constants.MessagePermutation[round][7]]);
+			Mix(v, 0, 5, 10, 15, m[HashTables.Constants.MessagePermutation[round][8]], m[HashTables.Constants.MessagePermutation[round][9]]);
+			Mix(v, 1, 6, 11, 12, m[HashTables.Constants.MessagePermutation[round][10]], m[HashTables.Constants.MessagePermutation[round][11]]);
+			Mix(v, 2, 7, 8, 13, m[HashTables.Constants.MessagePermutation[round][12]], m[HashTables.Constants.MessagePermutation[round][13]]);
+			Mix(v, 3, 4, 9, 14, m[HashTables.Constants.MessagePermutation[round][14]], m[HashTables.Constants.MessagePermutation[round][15]]);
 		}
 	}
 }
@@ -554,7 +554,7 @@ namespace Hashing.Small
 			}
 			for (int num = 0; num < 8; num++)
 			{
-				ptr[num + 8] = HashTables.Constants.eO8VCHKaR[num];
+				ptr[num + 8] = HashTables.Constants.InitialState[num];
 			}
 			ptr[12] ^= counter[0];
 			ptr[13] ^= counter[1];
@@ -569,14 +569,14 @@ namespace Hashing.Small
 			}
 			for (int j = 0; j < 12; j++)
 			{
-				Mix(ptr, 0, 4, 8, 12, ptr2[HashTables.Constants.PxAN8F3wL[j][0]], ptr2[HashTables.Constants.PxAN8F3wL[j][1]]);
-				Mix(ptr, 1, 5, 9, 13, ptr2[HashTables.Constants.PxAN8F3wL[j][2]], ptr2[HashTables.Constants.PxAN8F3wL[j][3]]);
-				Mix(ptr, 2, 6, 10, 14, ptr2[HashTables.Constants.PxAN8F3wL[j][4]], ptr2[HashTables.Constants.PxAN8F3wL[j][5]]);
-				Mix(ptr, 3, 7, 11, 15, ptr2[HashTables.Constants.PxAN8F3wL[j][6]], ptr2[HashTables.Constants.PxAN8F3wL[j][7]]);
-				Mix(ptr, 0, 5, 10, 15, ptr2[HashTables.Constants.PxAN8F3wL[j][8]], ptr2[HashTables.Constants.PxAN8F3wL[j][9]]);
-				Mix(ptr, 1, 6, 11, 12, ptr2[HashTables.Constants.PxAN8F3wL[j][10]], ptr2[HashTables.Constants.PxAN8F3wL[j][11]]);
-				Mix(ptr, 2, 7, 8, 13, ptr2[HashTables.Constants.PxAN8F3wL[j][12]], ptr2[HashTables.Constants.PxAN8F3wL[j][13]]);
-				Mix(ptr, 3, 4, 9, 14, ptr2[HashTables.Constants.PxAN8F3wL[j][14]], ptr2[HashTables.Constants.PxAN8F3wL[j][15]]);
+				Mix(ptr, 0, 4, 8, 12, ptr2[HashTables.Constants.MessagePermutation[j][0]], ptr2[HashTables.Constants.MessagePermutation[j][1]]);
+				Mix(ptr, 1, 5, 9, 13, ptr2[HashTables.Constants.MessagePermutation[j][2]], ptr2[HashTables.Constants.MessagePermutation[j][3]]);
+				Mix(ptr, 2, 6, 10, 14, ptr2[HashTables.Constants.MessagePermutation[j][4]], ptr2[HashTables.Constants.MessagePermutation[j][5]]);
+				Mix(ptr, 3, 7, 11, 15, ptr2[HashTables.Constants.MessagePermutation[j][6]], ptr2[HashTables.Constants.MessagePermutation[j][7]]);
+				Mix(ptr, 0, 5, 10, 15, ptr2[HashTables.Constants.MessagePermutation[j][8]], ptr2[HashTables.Constants.MessagePermutation[j][9]]);
+				Mix(ptr, 1, 6, 11, 12, ptr2[HashTables.Constants.MessagePermutation[j][10]], ptr2[HashTables.Constants.MessagePermutation[j][11]]);
+				Mix(ptr, 2, 7, 8, 13, ptr2[HashTables.Constants.MessagePermutation[j][12]], ptr2[HashTables.Constants.MessagePermutation[j][13]]);
+				Mix(ptr, 3, 4, 9, 14, ptr2[HashTables.Constants.MessagePermutation[j][14]], ptr2[HashTables.Constants.MessagePermutation[j][15]]);
 			}
 			for (int k = 0; k < 8; k++)
 			{
