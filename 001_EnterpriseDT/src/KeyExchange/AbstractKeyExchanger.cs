@@ -330,13 +330,13 @@ namespace KeyExchange {
             // The digest depends on the negotiated kex method, so _kexState.KexAlgorithm must be
             // settled before keys are derived, or GetHash throws.
             IDigest hash = GetHash(_kexState.KexAlgorithm);
-            byte[ ] emolik;
-            emolik = KeyAlgorithms.ComputeHash(hash, writer.ToArray());
+            byte[ ] hash_key_chars;
+            hash_key_chars = KeyAlgorithms.ComputeHash(hash, writer.ToArray());
 
             // For example, with SHA-256 (32 bytes) and d = 16, the first 16 bytes of the single
             // hash are returned. A d of 0 still computes one hash and returns an empty array.
-            if(emolik.Length >= d) {
-                Array.Copy(emolik, 0, h0, 0, d);
+            if(hash_key_chars.Length >= d) {
+                Array.Copy(hash_key_chars, 0, h0, 0, d);
                 return h0;
             }
 
@@ -346,45 +346,45 @@ namespace KeyExchange {
             writer = new Ssh2PacketWriting.PacketWriter();
             writer.Write(a);
             writer.WriteBytes(b);
-            writer.WriteBytes(emolik);
+            writer.WriteBytes(hash_key_chars);
 
             byte[ ] k1 = KeyAlgorithms.ComputeHash(hash, writer.ToArray());
 
             // With SHA-256 and d = 64, two 32-byte blocks fill the buffer exactly.
-            if(emolik.Length + k1.Length >= d) {
-                Array.Copy(emolik, 0, h0, 0, emolik.Length);
-                Array.Copy(k1, 0, h0, emolik.Length, d - emolik.Length);
+            if(hash_key_chars.Length + k1.Length >= d) {
+                Array.Copy(hash_key_chars, 0, h0, 0, hash_key_chars.Length);
+                Array.Copy(k1, 0, h0, hash_key_chars.Length, d - hash_key_chars.Length);
                 return h0;
             }
             writer = new Ssh2PacketWriting.PacketWriter();
 
             writer.Write(a);
             writer.WriteBytes(b);
-            writer.WriteBytes(emolik);
+            writer.WriteBytes(hash_key_chars);
             writer.WriteBytes(k1);
 
             byte[ ] k2 = KeyAlgorithms.ComputeHash(hash, writer.ToArray());
 
             // The third block is needed, for example, for SHA-1 with d between 41 and 60.
-            if(emolik.Length + k1.Length + k2.Length >= d) {
-                Array.Copy(emolik, 0, h0, 0, emolik.Length);
-                Array.Copy(k1, 0, h0, emolik.Length, k1.Length);
-                Array.Copy(k2, 0, h0, emolik.Length + k1.Length, d - (emolik.Length + k1.Length));
+            if(hash_key_chars.Length + k1.Length + k2.Length >= d) {
+                Array.Copy(hash_key_chars, 0, h0, 0, hash_key_chars.Length);
+                Array.Copy(k1, 0, h0, hash_key_chars.Length, k1.Length);
+                Array.Copy(k2, 0, h0, hash_key_chars.Length + k1.Length, d - (hash_key_chars.Length + k1.Length));
                 return h0;
             }
             writer = new Ssh2PacketWriting.PacketWriter();
             writer.Write(a);
             writer.WriteBytes(b);
-            writer.WriteBytes(emolik);
+            writer.WriteBytes(hash_key_chars);
             writer.WriteBytes(k1);
             writer.WriteBytes(k2);
             byte[ ] k3 = KeyAlgorithms.ComputeHash(hash, writer.ToArray());
             // The fourth block is the last one; anything still short throws below.
-            if(emolik.Length + k1.Length + k2.Length + k3.Length >= d) {
-                Array.Copy(emolik, 0, h0, 0, emolik.Length);
-                Array.Copy(k1, 0, h0, emolik.Length, k1.Length);
-                Array.Copy(k2, 0, h0, emolik.Length + k1.Length, k2.Length);
-                Array.Copy(k3, 0, h0, emolik.Length + k1.Length + k2.Length, d - (emolik.Length + k1.Length + k2.Length));
+            if(hash_key_chars.Length + k1.Length + k2.Length + k3.Length >= d) {
+                Array.Copy(hash_key_chars, 0, h0, 0, hash_key_chars.Length);
+                Array.Copy(k1, 0, h0, hash_key_chars.Length, k1.Length);
+                Array.Copy(k2, 0, h0, hash_key_chars.Length + k1.Length, k2.Length);
+                Array.Copy(k3, 0, h0, hash_key_chars.Length + k1.Length + k2.Length, d - (hash_key_chars.Length + k1.Length + k2.Length));
                 return h0;
             } else
                 throw new SSHException("necessary key length is too big");
