@@ -93,10 +93,10 @@ namespace TlsServers
 			{
 				list.Add(ProtocolVersion.TLSv13);
 			}
-			ProtocolVersion[] array = new ProtocolVersion[list.Count];
-			list.CopyTo(array, 0);
-			LogProtocolVersions(array);
-			return array;
+			ProtocolVersion[] versions = new ProtocolVersion[list.Count];
+			list.CopyTo(versions, 0);
+			LogProtocolVersions(versions);
+			return versions;
 		}
 
 		private void LogProtocolVersions(ProtocolVersion[] protocolVersions)
@@ -115,11 +115,11 @@ namespace TlsServers
 
 		protected override int[] GetSupportedCipherSuites()
 		{
-			int[] array = CipherSuiteConverter.ToCipherSuiteCodes(socketController.ConnectionInfo().GetSslAlgorithms());
-			log.Debug("Server cipher suites: {0}", CipherSuiteFormatter.Format(array));
+			int[] cipherSuites = CipherSuiteConverter.ToCipherSuiteCodes(socketController.ConnectionInfo().GetSslAlgorithms());
+			log.Debug("Server cipher suites: {0}", CipherSuiteFormatter.Format(cipherSuites));
 			// The configured suites are narrowed to those the crypto provider can actually
 			// perform.
-			return TlsUtilities.GetSupportedCipherSuites(base.Crypto, array);
+			return TlsUtilities.GetSupportedCipherSuites(base.Crypto, cipherSuites);
 		}
 
 		public override ProtocolVersion GetServerVersion()
@@ -143,17 +143,17 @@ namespace TlsServers
 
 		private Certificate BuildCertificateChain(ConnectionCallbacks certificate)
 		{
-			ConnectionCallbacks[] array = certificate.GetChainValidator().GetChainCertificates();
-			CertificateEntry[] array2 = new CertificateEntry[array.Length];
-			for (int i = 0; i < array.Length; i++)
+			ConnectionCallbacks[] chain = certificate.GetChainValidator().GetChainCertificates();
+			CertificateEntry[] certificateEntries = new CertificateEntry[chain.Length];
+			for (int i = 0; i < chain.Length; i++)
 			{
-				BcTlsCertificate tlsCertificate = new BcTlsCertificate(crypto, array[i].GetRawData());
-				array2[i] = new CertificateEntry(tlsCertificate, null);
+				BcTlsCertificate tlsCertificate = new BcTlsCertificate(crypto, chain[i].GetRawData());
+				certificateEntries[i] = new CertificateEntry(tlsCertificate, null);
 			}
 			// TLS 1.3 certificate messages carry a request context, which is empty in the server's
 			// own handshake certificate. Earlier versions have no such field, hence null.
 			byte[] requestContext = (TlsUtilities.IsTlsV13(m_context) ? TlsUtilities.EmptyBytes : null);
-			return new Certificate(requestContext, array2);
+			return new Certificate(requestContext, certificateEntries);
 		}
 
 		protected TlsCredentialedDecryptor CreateRsaDecryptorCredentials()
@@ -176,22 +176,22 @@ namespace TlsServers
 			SignatureAndHashAlgorithm signatureAndHashAlgorithm = null;
 			if (clientSigAlgs != null)
 			{
-				foreach (SignatureAndHashAlgorithm item in clientSigAlgs)
+				foreach (SignatureAndHashAlgorithm sigAlg in clientSigAlgs)
 				{
 					if (TlsUtilities.IsTlsV13(m_context))
 					{
 						// In TLS 1.3 only the RSA-PSS-RSAE schemes (signature codes 4 to 6) are
 						// usable with an RSA key. Legacy rsa (1) is accepted only below TLS 1.3.
-						if (item.Signature >= 4 && item.Signature <= 6)
+						if (sigAlg.Signature >= 4 && sigAlg.Signature <= 6)
 						{
-							signatureAndHashAlgorithm = item;
+							signatureAndHashAlgorithm = sigAlg;
 							break;
 						}
 						continue;
 					}
-					if (item.Signature == 1)
+					if (sigAlg.Signature == 1)
 					{
-						signatureAndHashAlgorithm = item;
+						signatureAndHashAlgorithm = sigAlg;
 						break;
 					}
 				}
@@ -266,9 +266,9 @@ namespace TlsServers
 		{
 			// Session IDs are 32 bytes, the maximum TLS allows, and they are filled from the
 			// cryptographic RNG.
-			byte[] array = new byte[32];
-			random.GetBytes(array);
-			return array;
+			byte[] sessionID = new byte[32];
+			random.GetBytes(sessionID);
+			return sessionID;
 		}
 
 		public override NewSessionTicket GetNewSessionTicket()
@@ -302,8 +302,8 @@ namespace TlsServers
 			// builds a post-handshake TLS 1.3 context.
 			base.NotifyHandshakeComplete();
 			handshakeCompleted = true;
-			int[] array = new int[1] { m_selectedCipherSuite };
-			log.Debug("Handshake complete. Selected cipher suite: {0}", CipherSuiteFormatter.Format(array));
+			int[] selectedCipherSuites = new int[1] { m_selectedCipherSuite };
+			log.Debug("Handshake complete. Selected cipher suite: {0}", CipherSuiteFormatter.Format(selectedCipherSuites));
 			// Only a resumable session is cached, under the controller's session cache key.
 			if (m_context.ResumableSession != null)
 			{
@@ -332,30 +332,30 @@ namespace TlsServers
 			if ((socketController.ConnectionInfo().GetSecurityFlags() & SecurityFlags.MutualAuthentication) != 0)
 			{
 				// Client certificate type 1 is rsa_sign, which is the only type asked for.
-				short[] array = new short[1] { 1 };
-				IList<SignatureAndHashAlgorithm> list = null;
-				if (TlsUtilities.IsSignatureAlgorithmsExtensionAllowed(m_context.ServerVersion) && list == null)
+				short[] certificateTypes = new short[1] { 1 };
+				IList<SignatureAndHashAlgorithm> supportedSignatureAlgorithms = null;
+				if (TlsUtilities.IsSignatureAlgorithmsExtensionAllowed(m_context.ServerVersion) && supportedSignatureAlgorithms == null)
 				{
-					list = TlsUtilities.GetDefaultSupportedSignatureAlgorithms(m_context);
+					supportedSignatureAlgorithms = TlsUtilities.GetDefaultSupportedSignatureAlgorithms(m_context);
 				}
-				IList<X509Name> list2 = new List<X509Name>();
+				IList<X509Name> certificateAuthorities = new List<X509Name>();
 				// The acceptable CA names sent to the client are the subjects of local-machine
 				// root certificates whose key usage allows certificate signing. A root with no key
 				// usage extension is not listed.
 				using (X509Store x509Store = new X509Store(StoreName.Root, StoreLocation.LocalMachine))
 				{
 					x509Store.Open(OpenFlags.OpenExistingOnly);
-					X509Certificate2Enumerator enumerator = x509Store.Certificates.GetEnumerator();
-					while (enumerator.MoveNext())
+					X509Certificate2Enumerator certificateEnumerator = x509Store.Certificates.GetEnumerator();
+					while (certificateEnumerator.MoveNext())
 					{
-						X509Certificate2 current = enumerator.Current;
-						X509ExtensionEnumerator enumerator2 = current.Extensions.GetEnumerator();
-						while (enumerator2.MoveNext())
+						X509Certificate2 rootCertificate = certificateEnumerator.Current;
+						X509ExtensionEnumerator extensionEnumerator = rootCertificate.Extensions.GetEnumerator();
+						while (extensionEnumerator.MoveNext())
 						{
-							System.Security.Cryptography.X509Certificates.X509Extension current2 = enumerator2.Current;
-							if (current2 is X509KeyUsageExtension && (((X509KeyUsageExtension)current2).KeyUsages & X509KeyUsageFlags.KeyCertSign) != 0)
+							System.Security.Cryptography.X509Certificates.X509Extension extension = extensionEnumerator.Current;
+							if (extension is X509KeyUsageExtension && (((X509KeyUsageExtension)extension).KeyUsages & X509KeyUsageFlags.KeyCertSign) != 0)
 							{
-								list2.Add(new X509Name(current.SubjectName.Name));
+								certificateAuthorities.Add(new X509Name(rootCertificate.SubjectName.Name));
 								break;
 							}
 						}
@@ -375,12 +375,12 @@ namespace TlsServers
 					{
 						certificateRequestContext = TlsUtilities.EmptyBytes;
 					}
-					IList<SignatureAndHashAlgorithm> list3 = null;
-					return new Org.BouncyCastle.Tls.CertificateRequest(certificateRequestContext, list, list3, list2);
+					IList<SignatureAndHashAlgorithm> supportedSignatureAlgorithmsCert = null;
+					return new Org.BouncyCastle.Tls.CertificateRequest(certificateRequestContext, supportedSignatureAlgorithms, supportedSignatureAlgorithmsCert, certificateAuthorities);
 				}
 				// This is the pre-1.3 form of the request, with certificate types and no request
 				// context.
-				return new Org.BouncyCastle.Tls.CertificateRequest(array, list, list2);
+				return new Org.BouncyCastle.Tls.CertificateRequest(certificateTypes, supportedSignatureAlgorithms, certificateAuthorities);
 			}
 			return null;
 		}
@@ -441,9 +441,9 @@ namespace TlsServers
 				log.Error("Client certificate validation failed: {0}", ex, ex.Message);
 				throw new TlsFatalAlert(42);
 			}
-			catch (EnterpriseDT.Mentalis.Security.Ssl.Shared.SslHandshakeException ex2)
+			catch (EnterpriseDT.Mentalis.Security.Ssl.Shared.SslHandshakeException ex)
 			{
-				log.Error("Client certificate validation failed: {0}", ex2, ex2.Message);
+				log.Error("Client certificate validation failed: {0}", ex, ex.Message);
 				throw new TlsFatalAlert(42);
 			}
 		}
