@@ -132,13 +132,13 @@ namespace TlsServers
 		protected TlsCredentialedSigner CreateDheDssCredentials()
 		{
 			log.Error("DHE_DSS certificates not supported");
-			throw new TlsFatalAlert(80);
+			throw new TlsFatalAlert(AlertDescription.internal_error);
 		}
 
 		protected TlsCredentialedSigner CreateEcdheEcdsaCredentials()
 		{
 			log.Error("ECDHE_ECDSA certificates not supported");
-			throw new TlsFatalAlert(80);
+			throw new TlsFatalAlert(AlertDescription.internal_error);
 		}
 
 		private Certificate BuildCertificateChain(ConnectionCallbacks certificate)
@@ -167,7 +167,7 @@ namespace TlsServers
 			}
 			// The configured certificate is unusable here, so the handshake fails with alert 42
 			// (bad_certificate).
-			throw new TlsFatalAlert(42);
+			throw new TlsFatalAlert(AlertDescription.bad_certificate);
 		}
 
 		protected TlsCredentialedSigner GetRsaSignerCredentials()
@@ -210,7 +210,7 @@ namespace TlsServers
 				AsymmetricCipherKeyPair rsaKeyPair = DotNetUtilities.GetRsaKeyPair(certificate.GetRsaPrivateKey());
 				return new BcDefaultTlsCredentialedSigner(tlsCryptoParameters, crypto, rsaKeyPair.Private, tlsCertificate, signatureAndHashAlgorithm);
 			}
-			throw new TlsFatalAlert(42);
+			throw new TlsFatalAlert(AlertDescription.bad_certificate);
 		}
 
 		public override TlsCredentials GetCredentials()
@@ -242,7 +242,7 @@ namespace TlsServers
 			case 1:
 				return CreateRsaDecryptorCredentials();
 			default:
-				throw new TlsFatalAlert(80);
+				throw new TlsFatalAlert(AlertDescription.internal_error);
 			}
 		}
 
@@ -406,7 +406,7 @@ namespace TlsServers
 		{
 			log.Debug("NotifyAlertReceived(level={0},desc={1})", alertLevel, alertDescription);
 			// Description 0 is close_notify, the peer's orderly shutdown.
-			if (alertDescription == 0)
+			if (alertDescription == AlertDescription.close_notify)
 			{
 				socketController.SetConnected(false);
 			}
@@ -426,7 +426,7 @@ namespace TlsServers
 				if (clientCertificate.Length == 0)
 				{
 					log.Error("No client certificate supplied");
-					throw new TlsFatalAlert(116);
+					throw new TlsFatalAlert(AlertDescription.certificate_required);
 				}
 				TlsCertificate certificateAt = clientCertificate.GetCertificateAt(0);
 				// Only the leaf, entry 0, is handed to the verifier, which checks it against this
@@ -439,12 +439,12 @@ namespace TlsServers
 			catch (EnterpriseDT.Mentalis.Security.Certificates.CertificateException ex)
 			{
 				log.Error("Client certificate validation failed: {0}", ex, ex.Message);
-				throw new TlsFatalAlert(42);
+				throw new TlsFatalAlert(AlertDescription.bad_certificate);
 			}
 			catch (EnterpriseDT.Mentalis.Security.Ssl.Shared.SslHandshakeException ex)
 			{
 				log.Error("Client certificate validation failed: {0}", ex, ex.Message);
-				throw new TlsFatalAlert(42);
+				throw new TlsFatalAlert(AlertDescription.bad_certificate);
 			}
 		}
 
