@@ -182,14 +182,14 @@ namespace TlsServers
 					{
 						// In TLS 1.3 only the RSA-PSS-RSAE schemes (signature codes 4 to 6) are
 						// usable with an RSA key. Legacy rsa (1) is accepted only below TLS 1.3.
-						if (sigAlg.Signature >= 4 && sigAlg.Signature <= 6)
+						if (sigAlg.Signature >= SignatureAlgorithm.rsa_pss_rsae_sha256 && sigAlg.Signature <= SignatureAlgorithm.rsa_pss_rsae_sha512)
 						{
 							signatureAndHashAlgorithm = sigAlg;
 							break;
 						}
 						continue;
 					}
-					if (sigAlg.Signature == 1)
+					if (sigAlg.Signature == SignatureAlgorithm.rsa)
 					{
 						signatureAndHashAlgorithm = sigAlg;
 						break;
@@ -228,18 +228,18 @@ namespace TlsServers
 			// handshake, and any other code ends in alert 80 (internal_error).
 			switch (keyExchangeAlgorithm)
 			{
-			case 3:
+			case KeyExchangeAlgorithm.DHE_DSS:
 				return CreateDheDssCredentials();
-			case 0:
-			case 11:
-			case 20:
+			case KeyExchangeAlgorithm.NULL:
+			case KeyExchangeAlgorithm.DH_anon:
+			case KeyExchangeAlgorithm.ECDH_anon:
 				return null;
-			case 17:
+			case KeyExchangeAlgorithm.ECDHE_ECDSA:
 				return CreateEcdheEcdsaCredentials();
-			case 5:
-			case 19:
+			case KeyExchangeAlgorithm.DHE_RSA:
+			case KeyExchangeAlgorithm.ECDHE_RSA:
 				return GetRsaSignerCredentials();
-			case 1:
+			case KeyExchangeAlgorithm.RSA:
 				return CreateRsaDecryptorCredentials();
 			default:
 				throw new TlsFatalAlert(AlertDescription.internal_error);
@@ -332,7 +332,7 @@ namespace TlsServers
 			if ((socketController.ConnectionInfo().GetSecurityFlags() & SecurityFlags.MutualAuthentication) != 0)
 			{
 				// Client certificate type 1 is rsa_sign, which is the only type asked for.
-				short[] certificateTypes = new short[1] { 1 };
+				short[] certificateTypes = new short[1] { ClientCertificateType.rsa_sign };
 				IList<SignatureAndHashAlgorithm> supportedSignatureAlgorithms = null;
 				if (TlsUtilities.IsSignatureAlgorithmsExtensionAllowed(m_context.ServerVersion) && supportedSignatureAlgorithms == null)
 				{
