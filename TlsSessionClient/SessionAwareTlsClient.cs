@@ -212,7 +212,7 @@ namespace TlsSessionClient
         public override short[] GetPskKeyExchangeModes()
         {
             // TLS 1.3 PSK with (EC)DHE key exchange mode (mode 1 = psk_dhe_ke)
-            return new short[] { 1 };
+            return new short[] { PskKeyExchangeMode.psk_dhe_ke };
         }
 
         public override void NotifyNewSessionTicket(NewSessionTicket newSessionTicket)
