@@ -532,13 +532,13 @@ internal class FtpSynchronizer
 		}
 		foreach (FTPFile file in files)
 		{
-			string text = file.Path;
-			if (text.StartsWith(rootDir))
+			string relativePath = file.Path;
+			if (relativePath.StartsWith(rootDir))
 			{
-				text = text.Substring(rootDir.Length);
+				relativePath = relativePath.Substring(rootDir.Length);
 			}
-			text = text.Replace("\\", "/");
-			table[text] = file;
+			relativePath = relativePath.Replace("\\", "/");
+			table[relativePath] = file;
 			if (file.Dir)
 			{
 				directories.Add(file.Path);
@@ -558,16 +558,16 @@ internal class FtpSynchronizer
 			foreach (FTPFileSyncPair key in actions.Keys)
 			{
 				FTPSyncFileAction action = (FTPSyncFileAction)actions[key];
-				string k;
-				string text;
+				string localPath;
+				string relativeDir;
 				switch (action)
 				{
 				case FTPSyncFileAction.Download:
-					k = key.RelativePath;
+					localPath = key.RelativePath;
 					try
 					{
-						k = CombineLocalPath(task.LocalPath, key.RelativePath.Replace('/', Path.DirectorySeparatorChar));
-						CreateLocalDirectory(Path.GetDirectoryName(k));
+						localPath = CombineLocalPath(task.LocalPath, key.RelativePath.Replace('/', Path.DirectorySeparatorChar));
+						CreateLocalDirectory(Path.GetDirectoryName(localPath));
 					}
 					catch (Exception ex)
 					{
@@ -575,22 +575,22 @@ internal class FtpSynchronizer
 						{
 							throw;
 						}
-						log.Error("Error while creating {0}", ex, k);
+						log.Error("Error while creating {0}", ex, localPath);
 						failedDirectories[key.RelativePath] = ex;
 					}
 					break;
 				case FTPSyncFileAction.Upload:
 					{
-						string text2 = task.ServerPath + key.RelativePath;
+						string serverPath = task.ServerPath + key.RelativePath;
 						// For a file the directory is the text up to and including its last slash;
 						// for "a/b.txt" that is "a/".
-						string dirPath = (key.LocalFile.Dir ? text2 : text2.Substring(0, text2.LastIndexOf("/") + 1));
-						text = (key.LocalFile.Dir ? key.RelativePath : key.RelativePath.Substring(0, key.RelativePath.LastIndexOf("/") + 1));
+						string dirPath = (key.LocalFile.Dir ? serverPath : serverPath.Substring(0, serverPath.LastIndexOf("/") + 1));
+						relativeDir = (key.LocalFile.Dir ? key.RelativePath : key.RelativePath.Substring(0, key.RelativePath.LastIndexOf("/") + 1));
 						try
 						{
 							// A folder under a parent that already failed is not tried again, to
 							// avoid repeated server errors.
-							if (FindFailedParent(text, failedDirectories.Keys) == null)
+							if (FindFailedParent(relativeDir, failedDirectories.Keys) == null)
 							{
 								CreateRemoteDir(taskConnection, dirPath, remoteDirectories, failedDirectories, task.ServerPath);
 							}
@@ -601,8 +601,8 @@ internal class FtpSynchronizer
 							{
 								throw;
 							}
-							log.Error("Error while creating {0}", ex, text);
-							failedDirectories[text] = ex;
+							log.Error("Error while creating {0}", ex, relativeDir);
+							failedDirectories[relativeDir] = ex;
 						}
 						break;
 					}
@@ -759,10 +759,10 @@ internal class FtpSynchronizer
 		string localFile = CombineLocalPath(task.LocalPath, pair.RelativePath);
 		task.Counter.Increment();
 		ExFTPConnection taskConnection = task.Connection;
-		IAsyncResult item = taskConnection.BeginDownloadFile(localFile, pair.RemoteFile.Path, OnDownloaded, new TransferState(task, pair, action));
+		IAsyncResult transfer = taskConnection.BeginDownloadFile(localFile, pair.RemoteFile.Path, OnDownloaded, new TransferState(task, pair, action));
 		lock (ActiveTransfers.SyncRoot)
 		{
-			ActiveTransfers.Add(item);
+			ActiveTransfers.Add(transfer);
 		}
 	}
 
@@ -772,23 +772,23 @@ internal class FtpSynchronizer
 		string remoteFile = AppendSlash(task.ServerPath) + pair.RelativePath;
 		task.Counter.Increment();
 		ExFTPConnection taskConnection = task.Connection;
-		IAsyncResult item = taskConnection.BeginUploadFile(pair.LocalFile.Path, remoteFile, OnUploaded, new TransferState(task, pair, action));
+		IAsyncResult transfer = taskConnection.BeginUploadFile(pair.LocalFile.Path, remoteFile, OnUploaded, new TransferState(task, pair, action));
 		lock (ActiveTransfers.SyncRoot)
 		{
-			ActiveTransfers.Add(item);
+			ActiveTransfers.Add(transfer);
 		}
 	}
 
 	private void DeleteRemoteFile(SyncTask task, FTPFileSyncPair pair, FTPSyncFileAction action)
 	{
 		log.Debug("DeleteRemoteFile {0} {1}", task.ServerPath, pair);
-		string text = AppendSlash(task.ServerPath) + pair.RelativePath;
+		string remoteFile = AppendSlash(task.ServerPath) + pair.RelativePath;
 		task.Counter.Increment();
 		ExFTPConnection taskConnection = task.Connection;
-		IAsyncResult item = taskConnection.BeginDeleteFile(text, OnDeleteFile, new TransferState(task, pair, action));
+		IAsyncResult transfer = taskConnection.BeginDeleteFile(remoteFile, OnDeleteFile, new TransferState(task, pair, action));
 		lock (ActiveTransfers.SyncRoot)
 		{
-			ActiveTransfers.Add(item);
+			ActiveTransfers.Add(transfer);
 		}
 	}
 
