@@ -40,7 +40,7 @@ namespace CipherSuiteLookup {
             if ((flags & (int)SslAlgorithms.TLS_CHACHA20_POLY1305_SHA256) != 0) { suites.Add(CipherSuite.TLS_CHACHA20_POLY1305_SHA256); }
 
             if ((flags & (int)SslAlgorithms.TLS_ECDHE_ECDSA_WITH_CHACHA20_POLY1305_SHA256) != 0) { suites.Add(CipherSuite.TLS_ECDHE_ECDSA_WITH_CHACHA20_POLY1305_SHA256); }
-            if ((flags & (int)SslAlgorithms.TLS_ECDHE_ECDSA_WITH_AES_128_GCM_SHA256) != 0) { suites.Add((int)CipherSuite.TLS_ECDHE_ECDSA_WITH_AES_128_GCM_SHA256); }
+            if ((flags & (int)SslAlgorithms.TLS_ECDHE_ECDSA_WITH_AES_128_GCM_SHA256) != 0) { suites.Add(CipherSuite.TLS_ECDHE_ECDSA_WITH_AES_128_GCM_SHA256); }
             if ((flags & (int)SslAlgorithms.TLS_ECDHE_ECDSA_WITH_AES_256_GCM_SHA384) != 0) { suites.Add(CipherSuite.TLS_ECDHE_ECDSA_WITH_AES_256_GCM_SHA384); }
             if ((flags & (int)SslAlgorithms.TLS_ECDHE_ECDSA_WITH_AES_128_CBC_SHA256) != 0) { suites.Add(CipherSuite.TLS_ECDHE_ECDSA_WITH_AES_128_CBC_SHA256); }
             if ((flags & (int)SslAlgorithms.TLS_ECDHE_ECDSA_WITH_AES_256_CBC_SHA384) != 0) { suites.Add(CipherSuite.TLS_ECDHE_ECDSA_WITH_AES_256_CBC_SHA384); }

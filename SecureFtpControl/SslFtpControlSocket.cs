@@ -159,7 +159,7 @@ namespace SecureFtpControl
             ListenOnActivePort(port, DataSocket);
 
             return new App.Ftp.Secure.SslActiveDataSocket(
-                (EnterpriseDT.Mentalis.Security.Ssl.SecureProtocol) (GetControlSecured() ? this.secureProtocolFlags.Protocol : EnterpriseDT.Mentalis.Security.Ssl.SecureProtocol.None),
+                (GetControlSecured() ? this.secureProtocolFlags.Protocol : EnterpriseDT.Mentalis.Security.Ssl.SecureProtocol.None),
                 proxyConnector, DataSocket, this.sslFlags);
         }
 
@@ -182,7 +182,7 @@ namespace SecureFtpControl
             ConnectPassiveDataSocket(address, port, DataSocket);
 
             return new SslPassiveDataSocket(
-                (EnterpriseDT.Mentalis.Security.Ssl.SecureProtocol) (GetControlSecured() ? this.secureProtocolFlags.Protocol : EnterpriseDT.Mentalis.Security.Ssl.SecureProtocol.None),
+                (GetControlSecured() ? this.secureProtocolFlags.Protocol : EnterpriseDT.Mentalis.Security.Ssl.SecureProtocol.None),
                 proxyConnector, DataSocket, this.sslFlags);
         }
 

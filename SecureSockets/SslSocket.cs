@@ -65,7 +65,7 @@ namespace SecureSockets
 				throw new IOException("Failed to accept connection " +
 					"within timeout period (" + timeoutSecs + ")");
 			}
-			return new SslSocket((SecureSocket) InnerSocket.Accept());
+			return new SslSocket(InnerSocket.Accept());
 		}
 
         #region [Begin][End]Accept
@@ -77,7 +77,7 @@ namespace SecureSockets
 
         public override BaseSocket EndAccept(IAsyncResult asyncResult)
         {
-		    return new SslSocket((SecureSocket) InnerSocket.EndAccept(asyncResult));
+		    return new SslSocket(InnerSocket.EndAccept(asyncResult));
         }
 
         #endregion
