@@ -332,7 +332,7 @@ namespace EnterpriseDT.Net.Ftp {
                 // If a control socket already exists the new value is passed to it at once.
                 // Otherwise Connect copies it onto the socket it creates.
                 if(c!=null)
-                    ((ControlSocketBase)(object)c).ForceConnectModeExtensions = value;
+                    c.ForceConnectModeExtensions = value;
             }
         } // ForceConnectModeExtensions
 

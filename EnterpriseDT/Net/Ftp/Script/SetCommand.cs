@@ -365,7 +365,7 @@ namespace EnterpriseDT.Net.Ftp.Script
 					// Int32.Parse accepts any int, including negative or out-of-range port
 					// numbers. Overflow throws OverflowException, which this catch does not
 					// handle.
-					engine.Port = (int)Int32.Parse(value);
+					engine.Port = Int32.Parse(value);
 				} catch (System.FormatException) {
 					msg = "Failed to set port - value '" + value + "' not understood";
 					return new CommandResult(true, msg, msg,
@@ -479,7 +479,7 @@ namespace EnterpriseDT.Net.Ftp.Script
 				try {
 					// The variable is set only after the engine accepts the value, so a bad value
 					// leaves both unchanged.
-					engine.Timeout = (int)Int32.Parse(value);
+					engine.Timeout = Int32.Parse(value);
 					engine.SetVariable(key, value);
 					msg = "Set timeout = " + value;
 					return new CommandResult(msg, msg);	
