@@ -155,7 +155,7 @@ internal class ReceiveBuffer : IDisposable
             {
                 // Chunks cannot run out here, because numBytesToRead is at most available and
                 // available matches the chunk total.
-                byte[] buf = chunks[0] as byte[];
+                byte[] buf = chunks[0];
                 chunks.RemoveAt(0);
                 int bytesToCopy = numBytesToRead - bytesRead;
                 if (buf.Length <= bytesToCopy)
