@@ -47,8 +47,8 @@ namespace TlsServers
 				// ST already being mapped, which makes Add throw, is only logged at debug level
 				// and does not stop the type from loading.
 				FieldInfo field = typeof(X509Name).GetField("DefaultSymbolsInternal", BindingFlags.Static | BindingFlags.NonPublic);
-				IDictionary<DerObjectIdentifier, string> value = (IDictionary<DerObjectIdentifier, string>)field.GetValue(null);
-				value.Add(X509Name.ST, "s");
+				IDictionary<DerObjectIdentifier, string> defaultSymbols = (IDictionary<DerObjectIdentifier, string>)field.GetValue(null);
+				defaultSymbols.Add(X509Name.ST, "s");
 			}
 			catch (Exception ex)
 			{
@@ -76,25 +76,25 @@ namespace TlsServers
 			// Only the versions enabled in the connection's protocol flags are offered, listed
 			// from lowest to highest.
 			SecureProtocol protocol = socketController.ConnectionInfo().Protocol;
-			IList list = new List<ProtocolVersion>();
+			IList enabledVersions = new List<ProtocolVersion>();
 			if ((protocol & SecureProtocol.Tls1) != 0)
 			{
-				list.Add(ProtocolVersion.TLSv10);
+				enabledVersions.Add(ProtocolVersion.TLSv10);
 			}
 			if ((protocol & SecureProtocol.Tls11) != 0)
 			{
-				list.Add(ProtocolVersion.TLSv11);
+				enabledVersions.Add(ProtocolVersion.TLSv11);
 			}
 			if ((protocol & SecureProtocol.Tls12) != 0)
 			{
-				list.Add(ProtocolVersion.TLSv12);
+				enabledVersions.Add(ProtocolVersion.TLSv12);
 			}
 			if ((protocol & SecureProtocol.Tls13) != 0)
 			{
-				list.Add(ProtocolVersion.TLSv13);
+				enabledVersions.Add(ProtocolVersion.TLSv13);
 			}
-			ProtocolVersion[] versions = new ProtocolVersion[list.Count];
-			list.CopyTo(versions, 0);
+			ProtocolVersion[] versions = new ProtocolVersion[enabledVersions.Count];
+			enabledVersions.CopyTo(versions, 0);
 			LogProtocolVersions(versions);
 			return versions;
 		}
@@ -428,10 +428,10 @@ namespace TlsServers
 					log.Error("No client certificate supplied");
 					throw new TlsFatalAlert(AlertDescription.certificate_required);
 				}
-				TlsCertificate certificateAt = clientCertificate.GetCertificateAt(0);
+				TlsCertificate leafCertificate = clientCertificate.GetCertificateAt(0);
 				// Only the leaf, entry 0, is handed to the verifier, which checks it against this
 				// connection's transport and settings.
-				ConnectionCallbacks serverCertificate = ConnectionCallbacks.FromBytes(certificateAt.GetEncoded());
+				ConnectionCallbacks serverCertificate = ConnectionCallbacks.FromBytes(leafCertificate.GetEncoded());
 				CertificateVerifier verifier = new CertificateVerifier(serverCertificate, null);
 				verifier.ValidateServerCertificate(serverCertificate, socketController.Transport(), socketController.ConnectionInfo(), true);
 				log.Info("Client certificate verified successfully");
