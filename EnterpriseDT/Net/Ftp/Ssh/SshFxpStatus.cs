@@ -67,7 +67,7 @@ namespace EnterpriseDT.Net.Ftp.Ssh
 		/// </summary>
 		internal bool IsOk() {
 			// Any nonzero code, including end-of-file, counts as not OK.
-			return errorCode == 0;
+			return errorCode == SSH_FX_OK;
 		}
 
 		/// <summary>
@@ -105,7 +105,7 @@ namespace EnterpriseDT.Net.Ftp.Ssh
         /// <param name="requestId">The file request id</param>
         /// <param name="errorCode">Status code from server</param>
         /// <param name="msg">Error message from server</param>
-        public SshFxpStatus(uint requestId, int errorCode, string msg, System.Text.Encoding encoding) : base(101) {
+        public SshFxpStatus(uint requestId, int errorCode, string msg, System.Text.Encoding encoding) : base(SSH_FXP_STATUS) {
 			RequestID = requestId;
 			this.errorCode = errorCode;
 			errorMessage = msg;
@@ -174,7 +174,7 @@ namespace EnterpriseDT.Net.Ftp.Ssh
 		/// </summary>
 		/// <param name="reader">the data stream as a SSHDataReader</param>
 		/// <param name="length">the data length of the message just read</param>
-        internal SshFxpStatus(SSHDataReader reader, int length, System.Text.Encoding encoding) : base(101, length) {
+        internal SshFxpStatus(SSHDataReader reader, int length, System.Text.Encoding encoding) : base(SSH_FXP_STATUS, length) {
             RequestID = reader.ReadUInt32();
             errorCode = reader.ReadInt32();
             this.encoding = encoding;
