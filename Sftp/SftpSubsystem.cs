@@ -223,7 +223,7 @@ namespace Sftp
 
 		internal void MakeDirectory(string dirPath)
 		{
-            string path = GetAbsolutePath2( dirPath );
+            string path = GetAbsolutePath( dirPath );
 			_log.Debug("Make directory: " + path);
 			uint id = NextRequestId();
 			FileAttributeSet attribs = new FileAttributeSet();
@@ -234,10 +234,10 @@ namespace Sftp
 
         internal string GetWorkingDirectory()
         {
-            return GetAbsolutePath2(".");
+            return GetAbsolutePath(".");
         }
 
-        internal string GetAbsolutePath2(string path)
+        internal string GetAbsolutePath(string path)
         {
             // Get absolute path (resolved links etc.)
             uint id = NextRequestId();
@@ -315,7 +315,7 @@ namespace Sftp
         /// <returns>File entry base.</returns>
 		internal SftpFiles.SftpFile OpenDirectory(string dirPath)
 		{
-            string path = GetAbsolutePath2( dirPath );
+            string path = GetAbsolutePath( dirPath );
 			_log.Debug("Opening directory " + path);
 			// First open directory to get its handle
 			uint id = NextRequestId();
