@@ -129,13 +129,9 @@ internal class SocketController : IDisposable
                                 throw new IOException("Socket closed before handshake is complete (1)");
                             }
 
-                            {
-                                SslAsyncResult pending = TakePendingRead();
-                                if (pending != null)
-                                {
-                                    pending.Finish();
-                                }
-                            }
+                            SslAsyncResult pending = TakePendingRead();
+                            if (pending != null)
+                                pending.Finish();
                             return;
                         }
 
