@@ -55,6 +55,20 @@ namespace FtpShell.Tests
 		}
 
 		[Fact]
+		public void VersionAndCipherSuiteChoicesReachTheTlsSettings()
+		{
+			var conn = new SecureFTPConnection();
+			conn.MaxSSLVersion = SSLFTPSSLVersion.TLS12;
+#pragma warning disable SYSLIB0014
+			Assert.Equal(SecurityProtocolType.Tls12, ServicePointManager.SecurityProtocol);
+#pragma warning restore SYSLIB0014
+			// the client hands its suites to the TLS layer as SslAlgorithms bits
+			int[] codes = CipherSuiteLookup.CipherSuiteConverter.ToCipherSuiteCodes(
+				(EnterpriseDT.Mentalis.Security.Ssl.SslAlgorithms)(int)(SSLFTPCipherSuite.DHE_RSA_AES_128_SHA | SSLFTPCipherSuite.DHE_RSA_AES_256_SHA));
+			Assert.Equal(new[] { Org.BouncyCastle.Tls.CipherSuite.TLS_DHE_RSA_WITH_AES_128_CBC_SHA, Org.BouncyCastle.Tls.CipherSuite.TLS_DHE_RSA_WITH_AES_256_CBC_SHA }, codes);
+		}
+
+		[Fact]
 		public void ExplicitPutGetAndListingWithProtectedData()
 		{
 			var conn = FtpsTestSupport.Connect(FtpsTestSupport.NewConnection(FileTransferProtocol.FTPSExplicit, TestServers.FtpPort));

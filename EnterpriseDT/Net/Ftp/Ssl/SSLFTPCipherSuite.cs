@@ -33,11 +33,8 @@ namespace EnterpriseDT.Net.Ftp.Ssl
         DHE_RSA_3DES_SHA = 0,
         [Obsolete("No longer available")]
         ECDHE_RSA_3DES_SHA = 0,
-        /// <summary>
-        /// These also equal NONE, so listing them in ALL_CIPHERS adds nothing to its value.
-        /// </summary>
-        DHE_RSA_AES_128_SHA = 0,
-        DHE_RSA_AES_256_SHA = 0,
+        DHE_RSA_AES_128_SHA = 8,
+        DHE_RSA_AES_256_SHA = 16,
         /// <summary>
         /// Each real suite owns one distinct bit. A new suite needs an unused power of two below
         /// the int sign bit.
