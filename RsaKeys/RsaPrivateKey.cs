@@ -110,15 +110,13 @@ namespace RsaKeys
             reader.ExpectByte(2);                // BER Integer
             byte[] coefficient = reader.ReadLengthPrefixed(); // BER Integer Data
 
-            // The arguments are positional. prime2/prime1 and exponent2/exponent1 are passed in
-            // that order, and each accessor returns the field it reads.
-            return new RsaPrivateKey(new BigInteger(modulus), new BigInteger(public_exp), new BigInteger(private_exp), new BigInteger(prime2),
-                new BigInteger(prime1), new BigInteger(exponent2), new BigInteger(exponent1), new BigInteger(coefficient));
+            // The arguments are positional, and each accessor returns the field it reads.
+            return new RsaPrivateKey(new BigInteger(modulus), new BigInteger(public_exp), new BigInteger(private_exp), new BigInteger(prime1),
+                new BigInteger(prime2), new BigInteger(exponent1), new BigInteger(exponent2), new BigInteger(coefficient));
         }
         /// <summary>
-        /// Writes the nine INTEGERs in the same order Decode reads them. Encode pairs GetPrime2
-        /// with the prime2 position and GetPrime1 with prime1, so a decoded key encodes back in the
-        /// same layout.
+        /// Writes the nine INTEGERs in the same order Decode reads them, so a decoded key encodes
+        /// back in the same layout.
         /// </summary>
         public static void Encode(DerWriter writer, RsaPrivateKey keys)
         {
@@ -139,16 +137,16 @@ namespace RsaKeys
             writer_BER.WriteLengthPrefixed(keys.GetPrivateExponent().getBytes(true));
 
             writer_BER.WriteByte(0x02);
-            writer_BER.WriteLengthPrefixed(keys.GetPrime2().getBytes(true));
-
-            writer_BER.WriteByte(0x02);
             writer_BER.WriteLengthPrefixed(keys.GetPrime1().getBytes(true));
 
             writer_BER.WriteByte(0x02);
-            writer_BER.WriteLengthPrefixed(keys.GetExponent2().getBytes(true));
+            writer_BER.WriteLengthPrefixed(keys.GetPrime2().getBytes(true));
 
             writer_BER.WriteByte(0x02);
             writer_BER.WriteLengthPrefixed(keys.GetExponent1().getBytes(true));
+
+            writer_BER.WriteByte(0x02);
+            writer_BER.WriteLengthPrefixed(keys.GetExponent2().getBytes(true));
 
             writer_BER.WriteByte(0x02);
             writer_BER.WriteLengthPrefixed(keys.GetCoefficient().getBytes(true));

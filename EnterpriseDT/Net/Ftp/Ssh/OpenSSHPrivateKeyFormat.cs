@@ -34,7 +34,7 @@ namespace EnterpriseDT.Net.Ftp.Ssh
 				if (pem.Type == PEM.RSA_PRIVATE_KEY)
 				{
 					RSAKeyInfo info = RSAKeyInfo.GetRSAKeyInfo(asn);
-					return new RSAKeyPair(info.PublicExponent, info.PrivateExponent, info.Modulus, info.CrtCoefficient, info.PrimeP, info.PrimeQ);
+					return new RSAKeyPair(info.PublicExponent, info.PrivateExponent, info.Modulus, info.CrtCoefficient, info.PrimeQ, info.PrimeP);
 				}
 				if (pem.Type == PEM.DSA_PRIVATE_KEY)
 				{

@@ -159,9 +159,7 @@ namespace EnterpriseDT.Net.Ftp.Ssh
 			byte[] data8 = asn.GetData();
 			asn.AssertByte ( 0x02 );
 			byte[] data9 = asn.GetData();
-			// In the file data5 is p and data6 is q, but they are passed crossed into the primeP
-			// and primeQ slots, and data7 and data8 likewise cross into the exponent slots.
-			return new RSAKeyInfo(new BigInteger (data2), new BigInteger (data3), new BigInteger (data4), new BigInteger (data6), new BigInteger (data5), new BigInteger (data8), new BigInteger (data7), new BigInteger( data9 ));
+			return new RSAKeyInfo(new BigInteger (data2), new BigInteger (data3), new BigInteger (data4), new BigInteger (data5), new BigInteger (data6), new BigInteger (data7), new BigInteger (data8), new BigInteger( data9 ));
 		}
 
 		/// <summary>
@@ -182,15 +180,13 @@ namespace EnterpriseDT.Net.Ftp.Ssh
 			sequence.WriteByte((byte)0x02);
 			sequence.WriteData(keyInfo.PrivateExponent.getBytes(true));
 			sequence.WriteByte((byte)0x02);
-			// PrimeQ goes in the file's p slot and PrimeExponentQ in its dP slot, the mirror of
-			// the crossing in GetRSAKeyInfo, so reading and writing keep the file unchanged.
-			sequence.WriteData(keyInfo.PrimeQ.getBytes(true));
-			sequence.WriteByte((byte)0x02);
 			sequence.WriteData(keyInfo.PrimeP.getBytes(true));
 			sequence.WriteByte((byte)0x02);
-			sequence.WriteData(keyInfo.PrimeExponentQ.getBytes(true));
+			sequence.WriteData(keyInfo.PrimeQ.getBytes(true));
 			sequence.WriteByte((byte)0x02);
 			sequence.WriteData(keyInfo.PrimeExponentP.getBytes(true));
+			sequence.WriteByte((byte)0x02);
+			sequence.WriteData(keyInfo.PrimeExponentQ.getBytes(true));
 			sequence.WriteByte((byte)0x02);
 			sequence.WriteData(keyInfo.CrtCoefficient.getBytes(true));
 
