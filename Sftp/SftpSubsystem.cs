@@ -575,7 +575,7 @@ namespace Sftp
 		internal void DeleteFile(string path)
 		{
 			uint id = NextRequestId();
-			SFTPMessage message = new SftpRmDir.RmDirRequest(id, path, PathEncoding);
+			SFTPMessage message = new SftpRemove.RemoveRequest(id, path, PathEncoding);
 			SendSFTPMessage(message);			
             ExpectStatusOk(id);
 		}
@@ -583,7 +583,7 @@ namespace Sftp
 		internal void RemoveDirectory(string path)
 		{
             uint id = NextRequestId();
-			SFTPMessage message = new SftpRemove.RemoveRequest(id, path, PathEncoding);
+			SFTPMessage message = new SftpRmDir.RmDirRequest(id, path, PathEncoding);
 			SendSFTPMessage(message);			
             ExpectStatusOk(id);
 		}
