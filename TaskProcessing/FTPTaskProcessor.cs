@@ -155,8 +155,7 @@ namespace TaskProcessing
 								// other code that locks the same object. The lease is made inside
 								// it and released before Exit.
 								Monitor.Enter (theConnection);
-								if (task.UsePool)
-									pool = new ConnectionLease (theConnection);
+								pool = task.UsePool ? new ConnectionLease (theConnection) : null;
 							}
 							if (task.MethodIdentifier != MethodIdentifier.Connect)
 								task.GetContext().ApplyTo (runConnection);
@@ -192,7 +191,7 @@ namespace TaskProcessing
 							|| (mainPool.FallBackToMainConnection && mainPool._RealSize() == 0)) {
 							// requeue failed task
 							BeginTask (task, true);
-						} else FailTask (task, e);
+						} else { FailTask (task, e); CompleteTask (task, runConnection); }
 						// Losing the main connection, or the pool state tested here without
 						// fallback enabled, purges every queued task with the same error.
 						if (!theConnection.IsConnected || (mainPool.AllConnectionsRetired() && !mainPool.FallBackToMainConnection))

@@ -100,6 +100,12 @@ namespace FtpShell.Tests
 			IAsyncResult result = conn.BeginDownloadFile(back, remote, null, null);
 			conn.EndDownloadFile(result);
 			Assert.Equal("asynchronous upload", File.ReadAllText(back));
+
+			// a close that is not abrupt says QUIT
+			var sent = new List<string>();
+			conn.CommandSent += delegate(object sender, FTPMessageEventArgs e) { sent.Add(e.Message); };
+			conn.EndClose(conn.BeginClose(null, null));
+			Assert.Contains("QUIT", sent);
 		}
 
 		[Fact]
@@ -140,7 +146,7 @@ namespace FtpShell.Tests
 			conn.ConcurrentTransferSettings.MaxConnections = 3;
 			Connect(conn);
 			conn.CreateDirectory(remoteDir);
-			ConnectionPool pool = (ConnectionPool)typeof(ExFTPConnection).GetField("pool", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(conn);
+			ConnectionPool pool = Pool(conn);
 			pool.ResetPool(); // as ExFTPConnection.Connect does after the check
 			// the pool's clone connects behind the licence check too, before it is handed a task
 			ExFTPConnection clone = pool.AcquireConnection();
@@ -166,6 +172,48 @@ namespace FtpShell.Tests
 			string[] names = conn.GetFiles(remoteDir);
 			for (int i = 0; i < 4; i++)
 				Assert.Contains(names, n => n.EndsWith("f" + i + ".txt"));
+		}
+
+		private static ConnectionPool Pool(ExFTPConnection conn)
+		{
+			return (ConnectionPool)typeof(ExFTPConnection).GetField("pool", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(conn);
+		}
+
+		[Fact]
+		public void MainConnectionInThePoolKeepsTheDirectoryANonPooledTaskSets()
+		{
+			ExFTPConnection conn = NewConnection();
+			conn.ConcurrentTransferSettings.Enabled = true;
+			conn.ConcurrentTransferSettings.MaxConnections = 1; // the main connection alone
+			Connect(conn);
+			conn.CreateDirectory(remoteDir);
+			Pool(conn).ResetPool();
+			IAsyncResult upload, cd;
+			// the tasks wait for the connection's lock, so the change of directory is queued
+			// behind the pooled upload and runs after it in the same loop
+			lock (conn)
+			{
+				upload = conn.BeginUploadFile(LocalFile("a.txt", "a"), remoteDir + "/a.txt", null, null);
+				cd = conn.BeginChangeWorkingDirectory(remoteDir, null, null);
+			}
+			conn.EndUploadFile(upload);
+			conn.EndChangeWorkingDirectory(cd);
+			Assert.EndsWith("/" + remoteDir, conn.ServerDirectory);
+		}
+
+		[Fact]
+		public void PooledTaskWhoseConnectionCannotConnectFailsToItsCaller()
+		{
+			ExFTPConnection conn = NewConnection();
+			conn.ConcurrentTransferSettings.Enabled = true;
+			conn.ConcurrentTransferSettings.MaxConnections = 3;
+			conn.ConcurrentTransferSettings.FallBackToMainConnection = false;
+			Connect(conn);
+			Pool(conn).ResetPool();
+			// the pool's clone connects through Connect, whose licence check refuses it
+			IAsyncResult result = conn.BeginUploadFile(LocalFile("x.txt", "x"), remoteDir + "/x.txt", null, null);
+			Assert.True(result.AsyncWaitHandle.WaitOne(30000));
+			Assert.Throws<EnterpriseDT.Util.License.NORREMEXLicenseException>(() => conn.EndUploadFile(result));
 		}
 
 		[Fact]

@@ -1205,7 +1205,7 @@ namespace EnterpriseDT.Net.Ftp
 		/// <returns>ID of new asynchronous task.</returns>
 		public virtual IAsyncResult BeginClose(AsyncCallback callback, object state)
 		{
-			return BeginTask(MethodIdentifier.Close, false, callback, state, true);
+			return BeginTask(MethodIdentifier.Close, false, callback, state, false);
 		}
 
 		/// <summary>
