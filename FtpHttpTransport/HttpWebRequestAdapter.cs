@@ -51,9 +51,9 @@ namespace FtpHttpTransport
 				instance.CookieContainer.Add(cookieCollection); //automatically sends cookies in new request
 			}
 
-			// Only an HTTP proxy is applied here; other proxy types leave the request's default
-			// proxy in place.
-			if(proxySettings.ProxyType.Equals(ProxyType.Http))
+			// Only an HTTP proxy is applied here; no settings or other proxy types leave the
+			// request's default proxy in place.
+			if(proxySettings != null && proxySettings.ProxyType.Equals(ProxyType.Http))
 			{
 				log.Debug("Setting HTTP proxy");
 				WebProxy proxy = new WebProxy(proxySettings.ProxyAddress,proxySettings.ProxyPort); 
@@ -123,7 +123,7 @@ namespace FtpHttpTransport
 		/// Asks the server to send only from byte startPosition to the end, for resuming a
 		/// transfer.
 		/// </summary>
-		public void AddRange(int startPosition)
+		public void AddRange(long startPosition)
 		{
 			this.instance.AddRange(startPosition);
 		}

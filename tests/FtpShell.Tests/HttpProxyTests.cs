@@ -94,6 +94,69 @@ namespace FtpShell.Tests
 		}
 
 		[Fact]
+		public void FailedDownloadOverALocalFileLetsGoOfIt()
+		{
+			var http = ConnectHttp(TestServers.HttpPort);
+			string local = Path.GetTempFileName();
+			try
+			{
+				foreach (FTPTransferType type in new[] { FTPTransferType.BINARY, FTPTransferType.ASCII })
+				{
+					http.TransferType = type;
+					Assert.Throws<FTPException>(() => http.Get(local, "missing.txt"));
+					using (File.Open(local, FileMode.Open, FileAccess.ReadWrite, FileShare.None)) { }
+				}
+			}
+			finally
+			{
+				File.Delete(local);
+			}
+		}
+
+		[Fact]
+		public void ResumedDownloadPastFourGigabytes()
+		{
+			// both files sparse: 4 GiB of hole, then the bytes that count
+			const long hole = 1L << 32;
+			string name = "big-" + Guid.NewGuid().ToString("N").Substring(0, 12) + ".bin";
+			string remote = Path.Combine(TestServers.RunDir, "www", name);
+			string local = Path.GetTempFileName();
+			var tail = Encoding.ASCII.GetBytes("the last bytes of a file past four gigabytes");
+			try
+			{
+				using (var f = new FileStream(remote, FileMode.Create)) { f.Seek(hole, SeekOrigin.Begin); f.Write(tail, 0, tail.Length); }
+				using (var f = new FileStream(local, FileMode.Create)) { f.SetLength(hole - 10); }
+				var http = ConnectHttp(TestServers.HttpPort);
+				http.Resume();
+				http.Get(local, name);
+				using (var f = new FileStream(local, FileMode.Open))
+				{
+					Assert.Equal(hole + tail.Length, f.Length);
+					var back = new byte[tail.Length];
+					f.Seek(hole, SeekOrigin.Begin);
+					Assert.Equal(tail.Length, f.Read(back, 0, back.Length));
+					Assert.Equal(tail, back);
+				}
+			}
+			finally
+			{
+				File.Delete(remote);
+				File.Delete(local);
+			}
+		}
+
+		[Fact]
+		public void NullProxySettingsMeanNoProxy()
+		{
+			var conn = new SecureFTPConnection();
+			conn.ProxySettings = null;
+			Assert.Null(conn.ProxySettings);
+			var http = ConnectHttp(TestServers.HttpPort);
+			http.ProxySettings = null;
+			Assert.Equal("hello over http\n", Encoding.ASCII.GetString(http.Get("hello.txt")));
+		}
+
+		[Fact]
 		public void HttpConnectAndRequestsBeforeItAreRefusedByTheLicenceCheck()
 		{
 			var http = new HttpClient();

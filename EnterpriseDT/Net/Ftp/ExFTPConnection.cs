@@ -722,8 +722,8 @@ namespace EnterpriseDT.Net.Ftp
 				bool changed = !Object.ReferenceEquals(ProxySettings, value);
 				this.ExActiveClient.ProxySettings = value;
 				// The handler is attached to the new settings object so that its changes are
-				// reported. A null value throws here, after it has already been assigned.
-				value.SetPropertyChanged(
+				// reported. A null value means no proxy and has no handler.
+				if (value != null) value.SetPropertyChanged(
 					new System.ComponentModel.PropertyChangedEventHandler(OnProxySettingsChanged));
 				if(changed) OnPropertyChanged("ProxySettings");
 			}

@@ -85,7 +85,7 @@ sslFTPClient.SocksContext=value;sshFTPClient.SocksContext=value;sshSCPClient.Soc
 }}
 [Description("Settings for HTTP and SOCKS proxies.")][TypeConverter(typeof(ExpandableObjectConverter))][Category("Connection")][DesignerSerializationVisibility(DesignerSerializationVisibility.Content)][PropertyOrder(9)][DefaultValue(null)]public override Net.Proxy.ProxySettings ProxySettings{get{return ExActiveClient.ProxySettings;}set{
 #pragma warning disable.
-bool propChanged=!Object.Equals(ProxySettings,value);sslFTPClient.ProxySettings=value;sshFTPClient.ProxySettings=value;sshSCPClient.ProxySettings=value;httpClient.ProxySettings=value;value.SetPropertyChanged(new PropertyChangedEventHandler(OnProxySettingsChanged));if (propChanged)OnPropertyChanged("ProxySettings");
+bool propChanged=!Object.Equals(ProxySettings,value);sslFTPClient.ProxySettings=value;sshFTPClient.ProxySettings=value;sshSCPClient.ProxySettings=value;httpClient.ProxySettings=value;if (value!=null)value.SetPropertyChanged(new PropertyChangedEventHandler(OnProxySettingsChanged));if (propChanged)OnPropertyChanged("ProxySettings");
 #pragma warning restore.
 }}
 [Category("FTP/FTPS/SFTP")][Description("The character-encoding to use for commands.")][DefaultValue(null)]public override Encoding CommandEncoding{get{return base.CommandEncoding;}set{

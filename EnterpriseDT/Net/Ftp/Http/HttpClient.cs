@@ -950,11 +950,13 @@ namespace EnterpriseDT.Net.Ftp.Http
 			{
 				LogResponse(response);
 				log.Error(ex.Message, ex);
+				if (output != null) output.Close();
 				throw new FTPException(ex.Message, ex);
 			}
 			catch (Exception ex)
 			{
 				log.Error(ex.Message, ex);
+				if (output != null) output.Close();
 				throw new FTPException(ex.Message, ex);
 			}
 
@@ -1238,9 +1240,8 @@ namespace EnterpriseDT.Net.Ftp.Http
 			
 			if (resume && _resumeMarker > 0)
 			{
-				// The resume offset is narrowed to int before it goes into the Range header. An
-				// offset above int.MaxValue (2,147,483,647) does not fit in the result.
-				int r = (int)_resumeMarker;
+				// The resume offset goes into the Range header whole, so offsets past 2 GB work too.
+				long r = _resumeMarker;
 				log.Debug("Adding range=" + r.ToString());
 				clientEx.AddRange(r);
 			}
@@ -1268,11 +1269,13 @@ namespace EnterpriseDT.Net.Ftp.Http
 			{
 				LogResponse(response);
 				log.Error(ex.Message, ex);
+				if (output != null) output.Close();
 				throw new FTPException(ex.Message, ex);
 			}
 			catch (Exception ex)
 			{
 				log.Error(ex.Message, ex);
+				if (output != null) output.Close();
 				throw new FTPException(ex.Message, ex);
 			}
 
@@ -1395,7 +1398,7 @@ namespace EnterpriseDT.Net.Ftp.Http
 
 			if (resume && _resumeMarker > 0)
 			{
-				int r = (int)_resumeMarker;
+				long r = _resumeMarker;
 				log.Debug("Adding range=" + r.ToString());
 				clientEx.AddRange(r);
 			}

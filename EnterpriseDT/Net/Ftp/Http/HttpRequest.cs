@@ -31,7 +31,7 @@ namespace EnterpriseDT.Net.Ftp.Http
 		/// <summary>
 		/// Asks for the resource from the given byte to its end.
 		/// </summary>
-		void AddRange(int startPosition);
+		void AddRange(long startPosition);
 
 		/// <summary>
 		/// Sends the request and returns the server's response.
